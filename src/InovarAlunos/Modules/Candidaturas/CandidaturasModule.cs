@@ -1,0 +1,283 @@
+using galnevex.API.Common;
+using galnevex.API.Extensions;
+using galnevex.API.InovarAlunos.Security;
+using galnevex.Services.Candidaturas.Entities;
+using galnevex.Services.Candidaturas.Models;
+using galnevex.Services.Candidaturas.Services;
+using Nancy;
+using Nancy.ModelBinding;
+using System;
+
+namespace galnevex.API.InovarAlunos.Modules.Candidaturas
+{
+    /// <summary>
+    /// Reads and saves the application settings and lists school years, under the management entry
+    /// point.
+    /// </summary>
+    public class CandidaturasConfigModule : SecuredModule
+    {
+        public CandidaturasConfigModule() : base(EndPointsManager.EntradaCandidaturasGestao)
+        {
+            Get["config"] = r => GetConfig();
+            Post["config/save"] = r => SaveConfig();
+            Get["config/anos"] = r => GetAnos();
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetAnos()
+        {
+            var anos = CandidaturasConfigService.GetAllAnos();
+            return Negotiate.SuccessWithModelAsJson(anos);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetConfig()
+        {
+            var config = CandidaturasConfigService.GetConfig();
+            return Negotiate.SuccessWithModelAsJson(config);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator SaveConfig()
+        {
+            try
+            {
+                var model = this.Bind<CandidaturasConfig>();
+
+                // The cast assumes the request was authenticated with an InovarAlunosIdentity. Any
+                // other identity type throws and ends in the 500 branch below.
+                var user = (InovarAlunosIdentity)this.Context.CurrentUser;
+                // The user name and IP of the caller go to the service with the settings being
+                // saved.
+                var result = CandidaturasConfigService.SaveConfig(model, user.UserName, user.IP);
+
+                return Negotiate.SuccessWithModelAsJson(result);
+            }
+            catch (Exception ex)
+            {
+
+                // A failure returns status 500 with the exception text as the JSON model. The
+                // other handlers that bind a body all follow this pattern.
+                return Negotiate
+                        .WithStatusCode(500)
+                        .WithContentType("application/json")
+                        .WithModel(ex.ToString());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Manages e-mail templates and communications to applicants, under the same management entry
+    /// point as the settings module.
+    /// </summary>
+    public class CandidaturasComunicacoesModule : SecuredModule
+    {
+        public CandidaturasComunicacoesModule() : base(EndPointsManager.EntradaCandidaturasGestao)
+        {
+            // The {oficiais} segment must convert to bool when passed to the handler. A value that
+            // does not convert fails the request before the service is called.
+            Get["comunicacoes/templates/all/{oficiais}"] = r => GetAllComunicacoesTemplate(r.Oficiais);
+            // The :int constraint stops non-numeric ids from matching this route.
+            Get["comunicacoes/templates/{id:int}"] = r => GetComunicacaoTemplateById(r.id);
+            Post["comunicacoes/templates/add"] = r => SaveComunicacaoTemplate();
+            Post["comunicacoes/templates/delete"] = r => DeleteComunicacaoTemplate();
+            Post["comunicacoes/comunicar"] = r => Comunicar();
+            Post["comunicacoes/validaremail"] = r => ValidarEmail();
+            Get["comunicacoes/estado/{id:int}"] = r => GetEstado(r.id);
+            Get["comunicacoes/"] = r => GetComunicacoes();
+            Post["comunicacoes/pesquisa"] = r => ComunicacoesPesquisa();
+            Post["comunicacoes/pagamento/resend"] = r => RenovacaoResendEmail();
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator RenovacaoResendEmail()
+        {
+            try
+            {
+                // The body is bound straight to an int, so the client sends the bare id and not an
+                // object that wraps it.
+                var id = this.Bind<int>();
+
+                var result = CandidaturasComunicarService.TryResendEmailPagamento(id);
+
+                return Negotiate.SuccessWithModelAsJson(result);
+            }
+            catch (Exception ex)
+            {
+
+                return Negotiate
+                        .WithStatusCode(500)
+                        .WithContentType("application/json")
+                        .WithModel(ex.ToString());
+            }
+        }
+
+        /// <summary>
+        /// This handler has no try/catch, so a service exception is left to the framework and does
+        /// not get the 500 response used by the posting handlers. The same holds for the other
+        /// plain GET handlers.
+        /// </summary>
+        private Nancy.Responses.Negotiation.Negotiator GetEstado(int id)
+        {
+            var estadoComunicacao = CandidaturasComunicarService.GetEstadoComunicacao(id);
+
+            return Negotiate.SuccessWithModelAsJson(estadoComunicacao);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetAllComunicacoesTemplate(bool oficiais)
+        {
+            var templates = CandidaturasTemplatesService.GetAll(oficiais);
+            return Negotiate.SuccessWithModelAsJson(templates);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetComunicacaoTemplateById(int id)
+        {
+            var template = CandidaturasTemplatesService.GetById(id);
+            return Negotiate.SuccessWithModelAsJson(template);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator SaveComunicacaoTemplate()
+        {
+            try
+            {
+                var model = this.Bind<CandidaturaTemplateEmailModel>();
+
+                var user = ((InovarAlunosIdentity)this.Context.CurrentUser);
+                var result = CandidaturasTemplatesService.Save(model, user.UserName, user.IP);
+
+                return Negotiate.SuccessWithModelAsJson(result);
+            }
+            catch (Exception ex)
+            {
+
+                return Negotiate
+                        .WithStatusCode(500)
+                        .WithContentType("application/json")
+                        .WithModel(ex.ToString());
+            }
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator DeleteComunicacaoTemplate()
+        {
+            try
+            {
+                // Like the payment resend, deletion takes the bare id as the whole request body.
+                var id = this.Bind<int>();
+
+                var result = CandidaturasTemplatesService.DeleteById(id);
+
+                return Negotiate.SuccessWithModelAsJson(result);
+            }
+            catch (Exception ex)
+            {
+
+                return Negotiate
+                        .WithStatusCode(500)
+                        .WithContentType("application/json")
+                        .WithModel(ex.ToString());
+            }
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator Comunicar()
+        {
+            try
+            {
+                var model = this.Bind<CandidaturaComunicarModel>();
+
+                var user = ((InovarAlunosIdentity)this.Context.CurrentUser);
+                // The base URL comes from the current request, so it follows whatever host the
+                // client called. The user name and IP of the caller are passed with it.
+                var result = CandidaturasComunicarService.Comunicar(model, galnevex.API.Extensions.NancyExtensions.GetBaseUrl(this.Context), false, user.UserName, user.IP);
+
+                return Negotiate.SuccessWithModelAsJson(result);
+            }
+            catch (Exception ex)
+            {
+
+                return Negotiate
+                        .WithStatusCode(500)
+                        .WithContentType("application/json")
+                        .WithModel(ex.ToString());
+            }
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator ValidarEmail()
+        {
+            try
+            {
+                var model = this.Bind<CandidaturaValidarEmailModel>();
+
+                var result = CandidaturasComunicarService.ValidarEmail(model);
+
+                return Negotiate.SuccessWithModelAsJson(result);
+            }
+            catch (Exception ex)
+            {
+
+                return Negotiate
+                        .WithStatusCode(500)
+                        .WithContentType("application/json")
+                        .WithModel(ex.ToString());
+            }
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetListaFormulariosSemResposta()
+        {
+            var formularios = ComunicacoesService.GetListaFormulariosSemResposta();
+
+            return Negotiate.SuccessWithModelAsJson(formularios);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetComunicacoes()
+        {
+            var comunicacoes = ComunicacoesService.GetComunicacoes();
+
+            return Negotiate.SuccessWithModelAsJson(comunicacoes);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator ComunicacoesPesquisa()
+        {
+            try
+            {
+                var filtros = this.Bind<ComunicacaoPesquisa>();
+
+                var comunicacoes = ComunicacoesService.ComunicacoesPesquisa(filtros);
+
+                return Negotiate.SuccessWithModelAsJson(comunicacoes);
+            }
+            catch (Exception ex)
+            {
+                return Negotiate
+                        .WithStatusCode(500)
+                        .WithContentType("application/json")
+                        .WithModel(ex.ToString());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Serves application analysis for a given date, under its own analysis entry point.
+    /// </summary>
+    public class CandidaturasAnaliseModule : SecuredModule
+    {
+        public CandidaturasAnaliseModule() : base(EndPointsManager.EntradaCandidaturasAnalise)
+        {
+            // The :datetime constraint lets only parseable dates reach GetGeral. Any other value
+            // leaves this route unmatched.
+            Get["geral/{data:datetime}"] = r => GetGeral(r.data);
+            Get["distribuicao/{data:datetime}/{anoletivo:int}"] = r => GetDistribuicao(r.data, r.anoletivo);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetGeral(DateTime data)
+        {
+            // The target school year is left null here. GetDistribuicao calls the same service
+            // method with a year set, so both endpoints return the same result type.
+            var result = CandidaturasAnaliseService.GetGeral(data, null);
+
+            return Negotiate.SuccessWithModelAsJson(result);
+        }
+
+        private Nancy.Responses.Negotiation.Negotiator GetDistribuicao(DateTime data, int anoLetivoDestino)
+        {
+            var result = CandidaturasAnaliseService.GetGeral(data, anoLetivoDestino);
+
+            return Negotiate.SuccessWithModelAsJson(result);
+        }
+    }
+}

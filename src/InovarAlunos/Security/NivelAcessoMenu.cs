@@ -1,0 +1,9 @@
+namespace galnevex.API.InovarAlunos.Security
+{
+    public enum NivelAcessoMenu
+    {
+        Consultar,
+        Editar,
+        Apagar
+    }
+}

@@ -1,0 +1,13 @@
+using galnevex.Services.Helpers;
+using System.Web;
+
+namespace galnevex.API
+{
+    public class Utils
+    {
+        public static string GetBaseURL()
+        {
+            return HttpContext.Current == null ? "" : Services.Helpers.Utils.GetBaseURL(HttpContext.Current.Request.Url.OriginalString, "route", "inicial.wgx", "api", "candidaturas.aspx");
+        }
+    }
+}
