@@ -4,6 +4,8 @@ using System.Web.Http;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http.Dispatcher;
+using System.Web.Http.ExceptionHandling;
+using galnevex.API.Common.ErrorHandling;
 
 
 namespace galnevex.API.App_Start
@@ -26,6 +28,8 @@ namespace galnevex.API.App_Start
             // Error details are never sent, on local requests too, in line with the global
             // handler's fixed message.
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Never;
+
+            config.Services.Replace(typeof(IExceptionHandler), new GlobalExceptionHandler());
         }
     }
 }

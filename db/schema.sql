@@ -1,0 +1,1 @@
+-- SQLite schema: only the tables and columns that the code reads or writes.
