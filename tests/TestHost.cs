@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Web.Http;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -51,6 +52,42 @@ namespace galnevex.API.Tests
                 db.Open();
                 return db.ExecuteScalar<T>(sql, param);
             }
+        }
+
+        public const string ApiKey = "test-api-key";
+
+        /// <summary>
+        /// Stores the API key and an API session as the login of the other program would, and
+        /// returns the session's id.
+        /// </summary>
+        public int AddSession(string token, string refreshToken, string roles, int userId = 7, string scope = "InovarAlunos",
+            DateTime? expiresAt = null, DateTime? start = null)
+        {
+            Execute("INSERT OR REPLACE INTO ApiKey (Id, Key) VALUES (1, @ApiKey)", new { ApiKey });
+            Execute(@"INSERT INTO ApiUserSession (SessionId, UserId, UserName, IP, Scope, Token, RefreshToken, ExpiresAt, Start, Roles)
+                      VALUES ('s', @userId, 'ana', '127.0.0.1', @scope, @token, @refreshToken, @expires, @start, @roles)",
+                new { userId, scope, token, refreshToken, roles, expires = expiresAt ?? DateTime.Now.AddMinutes(30), start = start ?? DateTime.Now });
+            return Scalar<int>("SELECT max(Id) FROM ApiUserSession");
+        }
+
+        public HttpResponseMessage Send(HttpMethod method, string url, string bearer = null, string perfil = null,
+            string apiKey = ApiKey, HttpContent content = null)
+        {
+            var request = new HttpRequestMessage(method, url) { Content = content };
+            if (apiKey != null) request.Headers.Add("apikey", apiKey);
+            if (bearer != null) request.Headers.Add("bearer", bearer);
+            if (perfil != null) request.Headers.Add("perfil", perfil);
+            return Client.SendAsync(request).Result;
+        }
+
+        public HttpResponseMessage Get(string url, string bearer = null, string perfil = null, string apiKey = ApiKey)
+        {
+            return Send(HttpMethod.Get, url, bearer, perfil, apiKey);
+        }
+
+        public static JToken Json(HttpResponseMessage response)
+        {
+            return JToken.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
         static string RepoRoot()
