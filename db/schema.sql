@@ -37,3 +37,18 @@ CREATE TABLE Professor (
     Pk_Professor INTEGER PRIMARY KEY AUTOINCREMENT,
     Fk_Utilizador INTEGER
 );
+
+CREATE TABLE Turma (
+    Pk_Turma INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Escola INTEGER
+);
+
+-- A school year's first and last day, per school and application.
+CREATE TABLE AnoLectivo (
+    Pk_AnoLectivo INTEGER PRIMARY KEY AUTOINCREMENT,
+    Ano INTEGER NOT NULL,
+    Fk_Escola INTEGER,
+    App INTEGER NOT NULL,
+    Inicio DATETIME NOT NULL,
+    Termo DATETIME NOT NULL
+);

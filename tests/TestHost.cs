@@ -1,6 +1,7 @@
 using Dapper;
 using Mono.Data.Sqlite;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Web.Http;
@@ -83,6 +84,30 @@ namespace galnevex.API.Tests
         public HttpResponseMessage Get(string url, string bearer = null, string perfil = null, string apiKey = ApiKey)
         {
             return Send(HttpMethod.Get, url, bearer, perfil, apiKey);
+        }
+
+        /// <summary>
+        /// A request through the Nancy engine as the ASP.NET handler runs it.
+        /// </summary>
+        public Nancy.Response Nancy(string method, string path, string bearer = null, string perfil = null, string apiKey = ApiKey)
+        {
+            var headers = new Dictionary<string, IEnumerable<string>>();
+            if (apiKey != null) headers["apikey"] = new[] { apiKey };
+            if (bearer != null) headers["bearer"] = new[] { bearer };
+            if (perfil != null) headers["perfil"] = new[] { perfil };
+            return nancy.Value.HandleRequest(new Nancy.Request
+            {
+                Method = method,
+                Url = new Nancy.Url { Scheme = "http", HostName = "127.0.0.1", Path = path },
+                Headers = new Nancy.RequestHeaders(headers)
+            });
+        }
+
+        readonly Lazy<Nancy.NancyEngine> nancy = new Lazy<Nancy.NancyEngine>(() => new Nancy.NancyEngine(new NancyBootstrapper()));
+
+        public static JToken Json(Nancy.Response response)
+        {
+            return JToken.Parse(System.Text.Encoding.UTF8.GetString(response.GetBody()));
         }
 
         public static JToken Json(HttpResponseMessage response)

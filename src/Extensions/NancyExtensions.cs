@@ -1,5 +1,4 @@
 using galnevex.API.GalmelioAlunos.Security;
-using GalmelioMais.Dal;
 using Nancy;
 using Nancy.Responses.Negotiation;
 using Nancy.Security;

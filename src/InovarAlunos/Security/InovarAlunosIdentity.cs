@@ -2,7 +2,7 @@ using System.Security.Principal;
 
 namespace galnevex.API.InovarAlunos.Security
 {
-    public class InovarAlunosIdentity : IIdentity
+    public class InovarAlunosIdentity : IIdentity, GalmelioAlunos.Security.GalmelioAlunosIdentity
     {
         public string AuthenticationType => "";
 
