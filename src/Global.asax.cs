@@ -17,6 +17,7 @@ namespace galnevex.API
         public static void Register(HttpConfiguration config)
         {
             WebApiConfig.Register(config);
+            SwaggerConfig.Register(config);
         }
     }
 }
