@@ -49,6 +49,93 @@ CREATE TABLE AnoLectivo (
     Ano INTEGER NOT NULL,
     Fk_Escola INTEGER,
     App INTEGER NOT NULL,
+    AnoLectivoX TEXT,
+    Activo INTEGER NOT NULL DEFAULT 0,
     Inicio DATETIME NOT NULL,
     Termo DATETIME NOT NULL
+);
+
+-- Holidays and breaks: days of a school year without lessons.
+CREATE TABLE DiaNaoLectivo (
+    AnoLetivo INTEGER NOT NULL,
+    Data DATETIME NOT NULL
+);
+
+-- The ways a school year is divided (terms, semesters…) and their periods.
+CREATE TABLE Organizacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AnoLetivo INTEGER NOT NULL,
+    Designacao TEXT,
+    PDAPorAno INTEGER NOT NULL DEFAULT 0,
+    Base INTEGER NOT NULL DEFAULT 0,
+    Tipo INTEGER NOT NULL DEFAULT 0,
+    Disponivel INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE OrganizacaoPeriodo (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdOrganizacao INTEGER NOT NULL,
+    Designacao TEXT,
+    DesignacaoCurta TEXT,
+    DesignacaoExtensaIntercalarCurta TEXT,
+    Inicio DATETIME NOT NULL,
+    Fim DATETIME NOT NULL,
+    Ativo INTEGER NOT NULL DEFAULT 1,
+    Intercalar INTEGER NOT NULL DEFAULT 0,
+    PeriodoClassico INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE AtividadeExtraPercursoPeriodo (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdPeriodo INTEGER NOT NULL,
+    MinAtividades INTEGER NOT NULL,
+    MaxAtividades INTEGER NOT NULL
+);
+
+CREATE TABLE Escola (
+    Pk_Escola INTEGER PRIMARY KEY,
+    NomeImpressao TEXT,
+    Logo BLOB
+);
+
+-- Rooms and their bookings (HoraInicio/HoraTermo as HH:mm).
+CREATE TABLE Sala (
+    Pk_Sala INTEGER PRIMARY KEY AUTOINCREMENT,
+    Abreviatura TEXT NOT NULL,
+    Activa INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE ReservaSala (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Sala INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    HoraInicio TEXT NOT NULL,
+    HoraTermo TEXT NOT NULL
+);
+
+-- Districts, municipalities, parishes and postcodes.
+CREATE TABLE Distritos_Misi (
+    Pk_DistritosMISI INTEGER PRIMARY KEY,
+    CodDist TEXT NOT NULL,
+    Distrito TEXT NOT NULL
+);
+
+CREATE TABLE Concelhos_Misi (
+    Pk_ConcelhosMISI INTEGER PRIMARY KEY,
+    CodConc TEXT NOT NULL,
+    Concelho TEXT NOT NULL
+);
+
+CREATE TABLE Freguesias_Misi (
+    Pk_FreguesiasMISI INTEGER PRIMARY KEY,
+    CodFreg TEXT NOT NULL,
+    Freguesia TEXT NOT NULL,
+    Observacoes TEXT
+);
+
+CREATE TABLE CodigoPostal (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    CodPostal4 TEXT NOT NULL,
+    CodPostal3 TEXT,
+    Localidade TEXT
 );

@@ -105,6 +105,26 @@ namespace galnevex.API.Tests
 
         readonly Lazy<Nancy.NancyEngine> nancy = new Lazy<Nancy.NancyEngine>(() => new Nancy.NancyEngine(new NancyBootstrapper()));
 
+        /// <summary>A logged-in teacher: the session that the Authenticated calls use.</summary>
+        public TestHost WithTeacher()
+        {
+            AddSession("T1", "R1", "[\"Docente\"]");
+            return this;
+        }
+
+        public HttpResponseMessage Authenticated(HttpMethod method, string url, object body = null)
+        {
+            var content = body == null ? null : new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+            return Send(method, url, "T1", "Docente", content: content);
+        }
+
+        public JToken GetJson(string url)
+        {
+            var response = Authenticated(HttpMethod.Get, url);
+            Xunit.Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
+            return Json(response);
+        }
+
         public static JToken Json(Nancy.Response response)
         {
             return JToken.Parse(System.Text.Encoding.UTF8.GetString(response.GetBody()));

@@ -17,6 +17,11 @@ namespace InovarDal
             {
                 return Connections.Open(nameof(IdentDataConnection));
             }
+
+            public static List<T> SelectParam<T>(Expression<Func<T, bool>> predicate) where T : new()
+            {
+                return Select(predicate);
+            }
         }
 
         public static List<T> Select<T>(Expression<Func<T, bool>> predicate) where T : new()

@@ -22,11 +22,12 @@ namespace SubSonic
         }
     }
 
-    public class SqlQuery
+    public partial class SqlQuery
     {
         readonly Func<IDbConnection> open;
         readonly string[] columns;
         readonly List<string> constraints = new List<string>();
+        readonly List<string> order = new List<string>();
         readonly DynamicParameters parameters = new DynamicParameters();
         string table;
 
@@ -52,6 +53,12 @@ namespace SubSonic
             return new Constraint(this, column);
         }
 
+        public SqlQuery OrderAsc(params string[] columns)
+        {
+            order.AddRange(columns.Select(c => "\"" + c + "\""));
+            return this;
+        }
+
         internal SqlQuery Add(string column, string op, object value)
         {
             var name = "p" + constraints.Count;
@@ -62,9 +69,12 @@ namespace SubSonic
 
         string Sql()
         {
-            var select = columns.Length == 0 ? "*" : string.Join(", ", columns.Select(c => "\"" + c + "\""));
+            // A column may carry an alias: "Pk_Distrito Id".
+            var select = columns.Length == 0 ? "*" : string.Join(", ", columns.Select(c =>
+                string.Join(" ", c.Split(' ').Select((part, i) => i == 0 ? "\"" + part + "\"" : part))));
             var sql = "SELECT " + select + " FROM \"" + table + "\"";
-            return constraints.Count == 0 ? sql : sql + " WHERE " + string.Join(" AND ", constraints);
+            if (constraints.Count > 0) sql += " WHERE " + string.Join(" AND ", constraints);
+            return order.Count == 0 ? sql : sql + " ORDER BY " + string.Join(", ", order);
         }
 
         public T ExecuteScalar<T>()
@@ -72,6 +82,30 @@ namespace SubSonic
             using (var db = open())
             {
                 return db.ExecuteScalar<T>(Sql(), parameters);
+            }
+        }
+    }
+
+    public partial class SqlQuery
+    {
+        public List<T> ExecuteTypedList<T>()
+        {
+            using (var db = open())
+            {
+                return db.Query<T>(Sql(), parameters).ToList();
+            }
+        }
+
+        public DataSet ExecuteDataSet()
+        {
+            using (var db = open())
+            using (var reader = db.ExecuteReader(Sql(), parameters))
+            {
+                var table = new DataTable();
+                table.Load(reader);
+                var set = new DataSet();
+                set.Tables.Add(table);
+                return set;
             }
         }
     }
@@ -90,6 +124,11 @@ namespace SubSonic
         public SqlQuery IsEqualTo(object value)
         {
             return query.Add(column, "=", value);
+        }
+
+        public SqlQuery Like(object value)
+        {
+            return query.Add(column, "LIKE", value);
         }
     }
 }

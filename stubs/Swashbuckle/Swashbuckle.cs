@@ -207,3 +207,6 @@ namespace Swashbuckle.Application
         }
     }
 }
+
+// Swashbuckle's annotations are imported by the project but none is used.
+namespace Swashbuckle.Swagger.Annotations { }

@@ -1,4 +1,8 @@
+using Dapper;
+using InovarDal;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace InovarServices.EnsinoBasico
 {
@@ -10,6 +14,34 @@ namespace InovarServices.EnsinoBasico
             public int AnoLectivo { get; set; }
             public DateTime Inicio { get; set; }
             public DateTime Termo { get; set; }
+        }
+
+        public class AnoLectivoItem
+        {
+            public int Ano { get; set; }
+            public string AnoLectivoX { get; set; }
+        }
+
+        /// <summary>The school's years, newest first.</summary>
+        public List<AnoLectivoItem> DaListaAnosLectivos(int pkEscola)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.Query<AnoLectivoItem>(
+                    "SELECT DISTINCT Ano, AnoLectivoX FROM AnoLectivo WHERE Fk_Escola = @pkEscola ORDER BY Ano DESC",
+                    new { pkEscola }).ToList();
+            }
+        }
+
+        /// <summary>The school's active year; 0 when none is active.</summary>
+        public int GetAnoLectivoActivo(int pkEscola)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int?>(
+                    "SELECT Ano FROM AnoLectivo WHERE Fk_Escola = @pkEscola AND Activo = 1 ORDER BY Ano DESC LIMIT 1",
+                    new { pkEscola }) ?? 0;
+            }
         }
     }
 }

@@ -1,8 +1,8 @@
 using galnevex.Services.Models;
 using galnevex.Services.Responses;
-using GalmelioDal.DALMISI;
-using GalmelioMais.Core.Extensions.Data;
-using GalmelioServices.GLOBAL_;
+using InovarDal.DALMISI;
+using InovarMais.Core.Extensions.Data;
+using InovarServices.GLOBAL_;
 using ServiceStack.Common;
 using SubSonic;
 using System;
@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-namespace galnevex.API.Services.GalmelioAlunos
+namespace galnevex.API.Services.InovarAlunos
 {
     public class LocalidadesService
     {

@@ -33,6 +33,7 @@ using InovarDal.IdentOrmModel;
 using MembershipRolesProfiles.Models.Membership;
 using galnevex.Services.Managers;
 using galnevex.Services.Integrations.Moodle;
+using DALDTOs = InovarServices.DALDTOs;
 
 namespace galnevex.API.Services.InovarAlunos
 {

@@ -1,0 +1,27 @@
+using Dapper;
+using InovarDal;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace InovarServices.GLOBAL_
+{
+    public class UtilService
+    {
+        /// <summary>
+        /// Looks the postcode up: [id, four digits, three digits, locality] of the known postcode
+        /// (the three digits too when given), or an empty list when there is none.
+        /// </summary>
+        public List<string> ValidaCodigoPostal(string codPostal4, string codPostal3, string localidade)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                var codigo = db.Query(
+                    @"SELECT Id, CodPostal4, CodPostal3, Localidade FROM CodigoPostal
+                      WHERE CodPostal4 = @codPostal4 AND (IFNULL(@codPostal3, '') = '' OR CodPostal3 = @codPostal3)
+                      ORDER BY Localidade = @localidade DESC, Id LIMIT 1",
+                    new { codPostal4, codPostal3, localidade }).FirstOrDefault() as IDictionary<string, object>;
+                return codigo == null ? new List<string>() : codigo.Values.Select(v => v?.ToString()).ToList();
+            }
+        }
+    }
+}

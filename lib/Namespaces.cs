@@ -1,0 +1,29 @@
+// Namespaces that the project imports with `using` but whose members it does not call.
+namespace InovarDal.DALIDENT { }
+namespace InovarDal.GLOBAL_ { }
+namespace galnevex.API.Services.InovarAlunos.Alunos { }
+namespace InovarMais.Reporting.EnsinoBasico { }
+namespace ESBDal { }
+namespace InovarDal.Model.ESB { }
+namespace galnevex.API.InovarAlunos.Models { }
+namespace InovarDal.DataAcessFactorys { }
+namespace InovarDal.DataStructBase { }
+namespace InovarDal.DataStructRegular { }
+namespace InovarDal.DAL { }
+namespace InovarMais.Core.Exceptions { }
+namespace InovarMais.Core.Persistence.Repository { }
+namespace InovarMais.Core.Interfaces { }
+namespace InovarMais.Core.Shared.Classes.Communications { }
+namespace InovarMais.Core.Shared.Classes.Utilities { }
+namespace MembershipRolesProfiles.Service { }
+namespace MembershipRolesProfiles.Models.Membership { }
+namespace galnevex.Services.Managers { }
+namespace galnevex.Services.Integrations.Moodle { }
+
+namespace InovarMais.Core
+{
+    /// <summary>Shared constants of the applications (none is read here).</summary>
+    public static class Globals
+    {
+    }
+}
