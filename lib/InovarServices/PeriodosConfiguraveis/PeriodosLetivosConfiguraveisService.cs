@@ -8,15 +8,8 @@ using System.Linq;
 namespace InovarServices.PeriodosConfiguraveis
 {
     /// <summary>A way of dividing a school year into periods (classic terms, semesters…).</summary>
-    public class OrganizacaoConfiguravel
+    public class OrganizacaoConfiguravel : Organizacao
     {
-        public int Id { get; set; }
-        public int AnoLetivo { get; set; }
-        public string Designacao { get; set; }
-        public bool PDAPorAno { get; set; }
-        public bool Base { get; set; }
-        public TipoOrganizacao Tipo { get; set; }
-        public bool Disponivel { get; set; }
         public List<PeriodoConfiguravel> Periodos { get; set; } = new List<PeriodoConfiguravel>();
     }
 
