@@ -139,3 +139,44 @@ CREATE TABLE CodigoPostal (
     CodPostal3 TEXT,
     Localidade TEXT
 );
+
+-- Lesson-time grids of a year, and the times given to school levels and classes.
+CREATE TABLE Grelha (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AnoLectivo INTEGER NOT NULL,
+    Grelha TEXT NOT NULL,
+    AutomatismoActivado INTEGER NOT NULL DEFAULT 0,
+    MinutosPorTempo INTEGER NOT NULL DEFAULT 50
+);
+
+CREATE TABLE GrelhaTempo (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdGrelha INTEGER NOT NULL,
+    Tempo INTEGER NOT NULL,
+    HoraInicio TEXT NOT NULL,
+    HoraTermo TEXT NOT NULL
+);
+
+CREATE TABLE EscolaAgrupamentoNivelEnsino (
+    Pk_EscolaAgrupamentoNivelEnsino INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_EscolaAgrupamento INTEGER NOT NULL,
+    Fk_NivelEnsino INTEGER NOT NULL
+);
+
+CREATE TABLE AnoLectivoTempoLectivo (
+    PK_AnoLectivoTempoLectivo INTEGER PRIMARY KEY AUTOINCREMENT,
+    FK_AnoLectivo INTEGER NOT NULL,
+    Tempo INTEGER NOT NULL,
+    HoraInicio TEXT NOT NULL,
+    HoraTermo TEXT NOT NULL,
+    FK_EscolaAgrupamentoNivelEnsino INTEGER NOT NULL
+);
+
+CREATE TABLE TempoLectivoTurma (
+    IdTempoLectivoTurma INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAnoLetivo INTEGER NOT NULL,
+    IdTurma INTEGER NOT NULL,
+    Tempo INTEGER NOT NULL,
+    HoraInicio TEXT NOT NULL,
+    HoraTermo TEXT NOT NULL
+);

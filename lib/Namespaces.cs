@@ -27,3 +27,5 @@ namespace InovarMais.Core
     {
     }
 }
+namespace InovarDal.DALPRM { }
+namespace InovarServices.EnsinoBasico.Escola { }

@@ -33,6 +33,17 @@ namespace InovarServices.EnsinoBasico
             }
         }
 
+        /// <summary>The id of the school's year; 0 when it has none.</summary>
+        public int DaPKAnoLectivoAno(int pkEscola, int ano)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int?>(
+                    "SELECT Pk_AnoLectivo FROM AnoLectivo WHERE Fk_Escola = @pkEscola AND Ano = @ano ORDER BY Pk_AnoLectivo LIMIT 1",
+                    new { pkEscola, ano }) ?? 0;
+            }
+        }
+
         /// <summary>The school's active year; 0 when none is active.</summary>
         public int GetAnoLectivoActivo(int pkEscola)
         {

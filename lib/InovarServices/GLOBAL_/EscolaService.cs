@@ -12,6 +12,17 @@ namespace InovarServices.GLOBAL_
 
     public class EscolaService
     {
+        /// <summary>The id of a teaching level in a school of the group; 0 when there is none.</summary>
+        public int DaPKEscolaAgrupamentoNivelEnsino(int idEscolaAgrupamento, int idNivel)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int?>(
+                    "SELECT Pk_EscolaAgrupamentoNivelEnsino FROM EscolaAgrupamentoNivelEnsino WHERE Fk_EscolaAgrupamento = @idEscolaAgrupamento AND Fk_NivelEnsino = @idNivel",
+                    new { idEscolaAgrupamento, idNivel }) ?? 0;
+            }
+        }
+
         public DadosEscola Get_DadosEscola(int pkEscola)
         {
             using (var db = Connections.Open("InovarGlobal"))

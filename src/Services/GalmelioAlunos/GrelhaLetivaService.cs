@@ -3,17 +3,17 @@ using galnevex.Services.Responses;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using GalmelioDal.DALMISI;
-using GalmelioServices.EnsinoBasico;
-using GalmelioDal.DALPRM;
-using GalmelioServices;
-using GalmelioServices.GLOBAL_;
+using InovarDal.DALMISI;
+using InovarServices.EnsinoBasico;
+using InovarDal.DALPRM;
+using InovarServices;
+using InovarServices.GLOBAL_;
 using ServiceStack.Common;
-using GalmelioServices.EnsinoBasico.AnoLectivo.TempoLectivo.Grelha;
-using GalmelioServices.GLOBAL_.Profissional;
-using GalmelioServices.DALDTOs;
+using InovarServices.EnsinoBasico.AnoLectivo.TempoLectivo.Grelha;
+using InovarServices.GLOBAL_.Profissional;
+using InovarServices.DALDTOs;
 
-namespace galnevex.API.Services.GalmelioAlunos
+namespace galnevex.API.Services.InovarAlunos
 {
     public class GrelhaLetivaService
     {
@@ -22,7 +22,7 @@ namespace galnevex.API.Services.GalmelioAlunos
             // Zero and negative years are rejected before any lookup.
             if (anoLetivo <= 0) return Result<List<Grelha>>.FromError();
 
-            var grelhas = new GalmelioServices.EnsinoBasico.AnoLectivo.TempoLectivo.Grelha.Service().GetGrids(anoLetivo);
+            var grelhas = new InovarServices.EnsinoBasico.AnoLectivo.TempoLectivo.Grelha.Service().GetGrids(anoLetivo);
             // An empty list is reported as an error, the same as a null result.
             if (grelhas == null || !grelhas.Any()) return Result<List<Grelha>>.FromError();
 

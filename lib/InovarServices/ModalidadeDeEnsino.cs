@@ -1,0 +1,10 @@
+namespace InovarServices
+{
+    public enum ModalidadeDeEnsino
+    {
+        Basico,
+        Profissional,
+        Vocacional,
+        EFA
+    }
+}
