@@ -30,12 +30,14 @@ CREATE TABLE BlazorRequest (
 -- School
 CREATE TABLE Configuracao (
     Fk_Escola INTEGER PRIMARY KEY,
-    UrlManuais TEXT
+    UrlManuais TEXT,
+    SumariosPorHoraInicioFim INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE Professor (
     Pk_Professor INTEGER PRIMARY KEY AUTOINCREMENT,
-    Fk_Utilizador INTEGER
+    Fk_Utilizador INTEGER,
+    Nome TEXT
 );
 
 CREATE TABLE Turma (
@@ -95,7 +97,16 @@ CREATE TABLE AtividadeExtraPercursoPeriodo (
 CREATE TABLE Escola (
     Pk_Escola INTEGER PRIMARY KEY,
     NomeImpressao TEXT,
-    Logo BLOB
+    Logo BLOB,
+    CodigoMISI INTEGER,
+    CalculaContagemPelasHoras INTEGER NOT NULL DEFAULT 0
+);
+
+-- Minutes of a lesson time per school year (below 1: hours).
+CREATE TABLE MinutosTempoLectivo (
+    CodigoEscola TEXT NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Valor REAL NOT NULL
 );
 
 -- Rooms and their bookings (HoraInicio/HoraTermo as HH:mm).
@@ -179,4 +190,51 @@ CREATE TABLE TempoLectivoTurma (
     Tempo INTEGER NOT NULL,
     HoraInicio TEXT NOT NULL,
     HoraTermo TEXT NOT NULL
+);
+
+-- Disciplines, their modules, the classes' offers of them per shift, and the lessons given
+-- (summaries, counted in lesson times and minutes).
+CREATE TABLE Disciplina (
+    Pk_Disciplina INTEGER PRIMARY KEY AUTOINCREMENT,
+    NomeExtenso TEXT NOT NULL
+);
+
+CREATE TABLE MatrizModulo (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdDisciplina INTEGER NOT NULL,
+    Ordem INTEGER NOT NULL,
+    Codigo TEXT,
+    Modulo TEXT,
+    TemposCurriculares REAL NOT NULL DEFAULT 0
+);
+
+CREATE TABLE OfertaTurno (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    IdDisciplina INTEGER NOT NULL,
+    IdGrupoOpcaoDisciplinar INTEGER NOT NULL DEFAULT 0,
+    Turno INTEGER NOT NULL DEFAULT 1,
+    IdOfertaCurricular INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE OfertaTurnoProfessor (
+    IdOfertaTurno INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL
+);
+
+CREATE TABLE ModuloNaoLecionado (
+    IdProfessor INTEGER NOT NULL,
+    IdOfertaTurno INTEGER NOT NULL,
+    IdMatrizModulo INTEGER NOT NULL
+);
+
+CREATE TABLE Sumario (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdOfertaTurno INTEGER NOT NULL,
+    IdMatrizModulo INTEGER,
+    IdProfessor INTEGER,
+    Data DATETIME NOT NULL,
+    Tempos REAL NOT NULL DEFAULT 1,
+    Minutos REAL
 );

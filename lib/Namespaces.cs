@@ -29,3 +29,7 @@ namespace InovarMais.Core
 }
 namespace InovarDal.DALPRM { }
 namespace InovarServices.EnsinoBasico.Escola { }
+namespace InovarDal.DALDTOs { }
+namespace InovarProfissionalDAL.DALDTOs { }
+namespace InovarServices.DTOs { }
+namespace InovarServices.EnsinoBasico.Configuracao { }

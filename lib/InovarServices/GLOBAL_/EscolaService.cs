@@ -8,6 +8,15 @@ namespace InovarServices.GLOBAL_
     {
         public int Pk_Escola { get; set; }
         public string NomeImpressao { get; set; }
+        public bool CalculaContagemPelasHoras { get; set; }
+    }
+
+    public class Escola
+    {
+        public DadosEscola Listar(int pkEscola)
+        {
+            return new EscolaService().Get_DadosEscola(pkEscola) ?? new DadosEscola();
+        }
     }
 
     public class EscolaService
@@ -23,11 +32,20 @@ namespace InovarServices.GLOBAL_
             }
         }
 
+        /// <summary>The school's code in the national school network; 0 when unknown.</summary>
+        public int DaCodigoEscolaMISI(int pkEscola)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int?>("SELECT CodigoMISI FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }) ?? 0;
+            }
+        }
+
         public DadosEscola Get_DadosEscola(int pkEscola)
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
-                return db.Query<DadosEscola>("SELECT Pk_Escola, NomeImpressao FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }).FirstOrDefault();
+                return db.Query<DadosEscola>("SELECT Pk_Escola, NomeImpressao, CalculaContagemPelasHoras FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }).FirstOrDefault();
             }
         }
     }

@@ -12,5 +12,11 @@ namespace galnevex.Services.Extensions
         {
             return DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
         }
+
+        /// <summary>The date and time written in the given exact format, or null when it is not.</summary>
+        public static DateTime? ToDateAndTimeNullable(this string value, string format)
+        {
+            return DateTime.TryParseExact(value, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : (DateTime?)null;
+        }
     }
 }

@@ -3,6 +3,7 @@ using InovarDal;
 using InovarMais.Core.Shared;
 using InovarServices.DALDTOs;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace InovarServices.GLOBAL_.Profissional
 {
@@ -17,6 +18,18 @@ namespace InovarServices.GLOBAL_.Profissional
                 return db.ExecuteScalar<int?>("SELECT Pk_AnoLectivo FROM AnoLectivo WHERE Ano = @anoLetivo AND App = @app ORDER BY Pk_AnoLectivo LIMIT 1",
                     new { anoLetivo, app = (int)AppItem.Profissional }) ?? 0;
             }
+        }
+
+        /// <summary>
+        /// The periods of the year (numbered from 1 in date order) with their first and last day;
+        /// null when the year has none.
+        /// </summary>
+        public static Dictionary<int, System.Tuple<System.DateTime, System.DateTime>> DaDatasPeriodosAnoLectivo(int anoLetivo)
+        {
+            var periodos = Semestres.MomentosAvaliacaoHelper.GetMomentosOuPeriodosByAnoLetivo(anoLetivo, false)
+                .Where(p => !p.Intercalar).ToList();
+            if (periodos.Count == 0) return null;
+            return periodos.Select((p, i) => new { i, p }).ToDictionary(x => x.i + 1, x => System.Tuple.Create(x.p.Inicio, x.p.Fim));
         }
 
         /// <summary>The classes take the lesson times of the year's grid, in place of the ones they had.</summary>
