@@ -31,7 +31,8 @@ CREATE TABLE BlazorRequest (
 CREATE TABLE Configuracao (
     Fk_Escola INTEGER PRIMARY KEY,
     UrlManuais TEXT,
-    SumariosPorHoraInicioFim INTEGER NOT NULL DEFAULT 0
+    SumariosPorHoraInicioFim INTEGER NOT NULL DEFAULT 0,
+    AnoCurricular123 INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE Professor (
@@ -42,7 +43,57 @@ CREATE TABLE Professor (
 
 CREATE TABLE Turma (
     Pk_Turma INTEGER PRIMARY KEY AUTOINCREMENT,
-    Fk_Escola INTEGER
+    Fk_Escola INTEGER,
+    NomeTurma TEXT,
+    AnoLectivo INTEGER,
+    FK_Ano INTEGER NOT NULL DEFAULT 0,
+    AnoEscolar TEXT,
+    NomeAnoEscolarFinal TEXT,
+    FK_Curso INTEGER NOT NULL DEFAULT 0,
+    Curso TEXT,
+    FK_DirectorTurma INTEGER NOT NULL DEFAULT 0,
+    FK_SubDirectorTurma INTEGER NOT NULL DEFAULT 0,
+    FK_Gestor INTEGER NOT NULL DEFAULT 0,
+    FK_NivelEnsino INTEGER NOT NULL DEFAULT 0,
+    FK_EscolaAgrupamento INTEGER NOT NULL DEFAULT 0,
+    FK_ProfessorSecretario INTEGER NOT NULL DEFAULT 0,
+    DiaSemanaAtende_DT INTEGER NOT NULL DEFAULT 0,
+    HoraInicioAtendimentoDT TEXT,
+    HoraTermoAtendimentoDT TEXT,
+    IDQuestionarioCaracterizacao TEXT,
+    MigrouTurmaNovoAno INTEGER NOT NULL DEFAULT 0,
+    ModalidadeEnsino INTEGER NOT NULL DEFAULT 0,
+    AppItem INTEGER NOT NULL DEFAULT 1,
+    ObservacaoP1 TEXT,
+    ObservacaoP2 TEXT,
+    ObservacaoP3 TEXT
+);
+
+-- A class's settings kept apart, one JSON value per kind (Tipo = the setting's class name).
+CREATE TABLE DadosExtraTurma (
+    IdTurma INTEGER NOT NULL,
+    Tipo TEXT NOT NULL,
+    Json TEXT NOT NULL,
+    PRIMARY KEY (IdTurma, Tipo)
+);
+
+-- A class's observations per assessment moment (classes assessed by semesters).
+CREATE TABLE ObsTurmaMomento (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    IdMomento INTEGER NOT NULL,
+    Observacao TEXT,
+    User TEXT
+);
+
+-- A class's weekly timetable (DiaSemana: 0 = Sunday).
+CREATE TABLE HorarioTurma (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    DiaSemana INTEGER NOT NULL,
+    Tempo INTEGER NOT NULL,
+    HoraInicio TEXT NOT NULL,
+    HoraTermo TEXT NOT NULL
 );
 
 -- A school year's first and last day, per school and application.
@@ -77,6 +128,7 @@ CREATE TABLE Organizacao (
 CREATE TABLE OrganizacaoPeriodo (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     IdOrganizacao INTEGER NOT NULL,
+    IdOrganizacaoPeriodoBase INTEGER NOT NULL DEFAULT 0,
     Designacao TEXT,
     DesignacaoCurta TEXT,
     DesignacaoExtensaIntercalarCurta TEXT,

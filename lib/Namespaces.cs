@@ -33,3 +33,4 @@ namespace InovarDal.DALDTOs { }
 namespace InovarProfissionalDAL.DALDTOs { }
 namespace InovarServices.DTOs { }
 namespace InovarServices.EnsinoBasico.Configuracao { }
+namespace InovarDal.AlunosOrmModel { }

@@ -7,6 +7,7 @@ namespace galnevex.API.Models
     {
         Classica,
         Semestre,
-        Trimestre
+        Trimestre,
+        PeriodosClassicos
     }
 }

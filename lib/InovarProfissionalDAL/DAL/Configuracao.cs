@@ -17,6 +17,7 @@ namespace InovarProfissionalDAL.DAL
 
         public int Fk_Escola { get; set; }
         public bool SumariosPorHoraInicioFim { get; set; }
+        public bool AnoCurricular123 { get; set; }
 
         public Configuracao()
         {
@@ -30,6 +31,7 @@ namespace InovarProfissionalDAL.DAL
                 if (row == null) return;
                 Fk_Escola = row.Fk_Escola;
                 SumariosPorHoraInicioFim = row.SumariosPorHoraInicioFim;
+                AnoCurricular123 = row.AnoCurricular123;
             }
         }
     }

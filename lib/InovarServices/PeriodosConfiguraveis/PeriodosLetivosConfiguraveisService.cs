@@ -1,6 +1,7 @@
 using Dapper;
 using galnevex.API.Models;
 using InovarDal;
+using InovarDal.IdentOrmModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,23 +9,9 @@ using System.Linq;
 namespace InovarServices.PeriodosConfiguraveis
 {
     /// <summary>A way of dividing a school year into periods (classic terms, semesters…).</summary>
-    public class OrganizacaoConfiguravel : Organizacao
+    public class OrganizacaoConfiguravel : galnevex.API.Models.Organizacao
     {
-        public List<PeriodoConfiguravel> Periodos { get; set; } = new List<PeriodoConfiguravel>();
-    }
-
-    public class PeriodoConfiguravel
-    {
-        public int Id { get; set; }
-        public int IdOrganizacao { get; set; }
-        public string Designacao { get; set; }
-        public string DesignacaoCurta { get; set; }
-        public string DesignacaoExtensaIntercalarCurta { get; set; }
-        public DateTime Inicio { get; set; }
-        public DateTime Fim { get; set; }
-        public bool Ativo { get; set; }
-        public bool Intercalar { get; set; }
-        public int PeriodoClassico { get; set; }
+        public List<OrganizacaoPeriodo> Periodos { get; set; } = new List<OrganizacaoPeriodo>();
     }
 
     public static class PeriodosLetivosConfiguraveisService
@@ -52,9 +39,9 @@ namespace InovarServices.PeriodosConfiguraveis
             }
         }
 
-        internal static List<PeriodoConfiguravel> GetPeriodos(System.Data.IDbConnection db, string organizacoes, object parameters)
+        internal static List<OrganizacaoPeriodo> GetPeriodos(System.Data.IDbConnection db, string organizacoes, object parameters)
         {
-            return db.Query<PeriodoConfiguravel>(
+            return db.Query<OrganizacaoPeriodo>(
                 "SELECT p.* FROM OrganizacaoPeriodo p JOIN Organizacao o ON o.Id = p.IdOrganizacao WHERE " + organizacoes + " ORDER BY p.Inicio",
                 parameters).ToList();
         }

@@ -1,6 +1,7 @@
 using Dapper;
 using galnevex.API.Models;
 using InovarDal;
+using InovarDal.IdentOrmModel;
 using InovarServices.PeriodosConfiguraveis;
 using System.Collections.Generic;
 
@@ -20,8 +21,14 @@ namespace InovarServices.Semestres
             }
         }
 
+        /// <summary>True when the class is set to be assessed by semesters.</summary>
+        public static bool VerificaTurmaUsaSemestres(int idTurma, InovarMais.Core.Shared.AppItem app)
+        {
+            return ((IDadosExtraTurmaService)new DadosExtraTurmaService()).Get<ConfigTurmaAvaliacaoSemestres>(idTurma).UsaSemestres;
+        }
+
         /// <summary>The semesters of the year, or the periods of its base organization.</summary>
-        public static List<PeriodoConfiguravel> GetMomentosOuPeriodosByAnoLetivo(int anoLetivo, bool usaSemestres)
+        public static List<OrganizacaoPeriodo> GetMomentosOuPeriodosByAnoLetivo(int anoLetivo, bool usaSemestres)
         {
             using (var db = Connections.Open("InovarGlobal"))
             {

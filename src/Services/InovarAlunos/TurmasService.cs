@@ -35,6 +35,7 @@ using galnevex.Services.Managers;
 using galnevex.Services.Integrations.Moodle;
 using InovarProfissionalDAL.DAL;
 using InovarServices.Semestres;
+using DALDTOs = InovarServices.DALDTOs;
 
 namespace galnevex.API.Services.InovarAlunos
 {

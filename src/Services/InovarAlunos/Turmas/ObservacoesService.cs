@@ -1,5 +1,5 @@
 using galnevex.API.Models.Turmas;
-using i9.Services.Responses;
+using galnevex.Services.Responses;
 using InovarDal.AlunosOrmModel;
 using InovarDal.DALENSINOBASICO;
 using InovarDal.DataAcessFactorys;

@@ -1,0 +1,9 @@
+namespace InovarServices.Semestres
+{
+    /// <summary>A class assessed by semesters, and the organization whose semesters it follows.</summary>
+    public class ConfigTurmaAvaliacaoSemestres
+    {
+        public bool UsaSemestres { get; set; }
+        public int IdOrganizacao { get; set; }
+    }
+}
