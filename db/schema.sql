@@ -290,3 +290,26 @@ CREATE TABLE Sumario (
     Tempos REAL NOT NULL DEFAULT 1,
     Minutos REAL
 );
+
+-- Settings of an application, by name.
+CREATE TABLE ConfiguracaoAplicacao (
+    App INTEGER NOT NULL,
+    Nome TEXT NOT NULL,
+    Valor TEXT,
+    PRIMARY KEY (App, Nome)
+);
+
+-- A class's documents and their files.
+CREATE TABLE DocumentoTurma (
+    PK_DocumentoTurma INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    App INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    Entidade TEXT,
+    Assunto TEXT,
+    NomeFicheiro TEXT,
+    Ficheiro BLOB,
+    Publicar INTEGER NOT NULL DEFAULT 0,
+    PublicarAte DATETIME,
+    Utilizador TEXT
+);

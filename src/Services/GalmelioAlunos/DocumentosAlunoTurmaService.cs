@@ -1,18 +1,19 @@
-using GalmelioMais.Core.Shared;
+using InovarMais.Core.Shared;
 using galnevex.Services.Responses;
 using galnevex.API.Models;
-using GalmelioServices.GLOBAL_;
+using InovarServices.GLOBAL_;
 using System.Collections.Generic;
 using System.Linq;
-using GalmelioServices;
+using UtilService = InovarServices.EnsinoBasico.UtilService;
+using InovarServices;
 
-namespace galnevex.API.Services.GalmelioAlunos
+namespace galnevex.API.Services.InovarAlunos
 {
     public class DocumentosAlunoTurmaService
     {
         public static bool PertenceMunicipio()
         {
-            var serv = new ConfigGalmelioAlunosManager(AppItem.Alunos);
+            var serv = new ConfigInovarAlunosManager(AppItem.Alunos);
             return serv.Municipio_DalroTec();
         }
 
@@ -36,7 +37,30 @@ namespace galnevex.API.Services.GalmelioAlunos
 
         public static byte[] GetFicheiroDocumento(int id, int idTurma, int app)
         {
-            return new GalmelioServices.GLOBAL_.DocumentosTurmaService().GetDocumentoFicheiro(id, idTurma, (AppItem)app);
+            return new InovarServices.GLOBAL_.DocumentosTurmaService().GetDocumentoFicheiro(id, idTurma, (AppItem)app);
+        }
+
+        /// <summary>
+        /// Saves a class's document with its file (a student's documents are not kept here).
+        /// </summary>
+        public static Result Save(DocumentoToSave dados, byte[] ficheiro, string userName, string ip)
+        {
+            if (dados?.Documento == null) return Result.FromError("Não existe documento.");
+            if ((dados.idAluno != null && dados.idAluno > 0) || dados.idTurma == null || dados.idTurma <= 0)
+                return Result.FromError("Não foi possível gravar o documento.");
+
+            var documento = dados.Documento;
+            new DocumentosTurmaService().GravaDocumento(dados.idTurma.Value, dados.App, new DocumentoTurma
+            {
+                PK_DocumentoTurma = documento.Id,
+                Data = documento.Data,
+                Entidade = documento.Entidade,
+                Assunto = documento.Assunto,
+                NomeFicheiro = dados.NomeFicheiro,
+                Publicar = documento.Publicar,
+                PublicarAte = documento.PublicarAte
+            }, ficheiro, UtilService.BuildBySubSonic(userName, ip, 250));
+            return Result.FromOk();
         }
 
         public static Result Delete(DocumentoToDelete doc, int idUser, string ip)

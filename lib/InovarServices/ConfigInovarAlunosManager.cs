@@ -1,0 +1,32 @@
+using Dapper;
+using InovarDal;
+using InovarMais.Core.Shared;
+
+namespace InovarServices
+{
+    /// <summary>The settings of one application, stored by name.</summary>
+    public class ConfigInovarAlunosManager
+    {
+        readonly AppItem app;
+
+        public ConfigInovarAlunosManager(AppItem app)
+        {
+            this.app = app;
+        }
+
+        string Valor(string nome)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<string>("SELECT Valor FROM ConfiguracaoAplicacao WHERE App = @app AND Nome = @nome",
+                    new { app = (int)app, nome });
+            }
+        }
+
+        /// <summary>True when the school is set to belong to the municipality's network.</summary>
+        public bool Municipio_DalroTec()
+        {
+            return bool.TryParse(Valor(nameof(Municipio_DalroTec)), out var valor) && valor;
+        }
+    }
+}
