@@ -313,3 +313,55 @@ CREATE TABLE DocumentoTurma (
     PublicarAte DATETIME,
     Utilizador TEXT
 );
+
+-- Minutes of teaching-team meetings and of meetings with guardians, their agendas and files
+-- (AnexoActa.Tipo: EquipaPedagogica or ReuniaoEE).
+CREATE TABLE EquipaPedagogicaActa (
+    Pk_EquipaPedagogicaActas INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    Hora TEXT,
+    FK_Sala INTEGER NOT NULL DEFAULT 0,
+    NumeroAta INTEGER NOT NULL DEFAULT 0,
+    TextoActa TEXT,
+    ActaBloqueada INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE EquipaPedagogicaActaTurma (
+    IdActa INTEGER NOT NULL,
+    IdTurma INTEGER NOT NULL
+);
+
+CREATE TABLE EquipaPedagogicaActaOrdemTrabalho (
+    idTrabalho INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdActa INTEGER NOT NULL,
+    TextoTrabalho TEXT
+);
+
+CREATE TABLE ReuniaoEncarregadoEducacao (
+    PK_ReuniaoEncarregadoDeEducacao INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    App INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    Encerrada INTEGER NOT NULL DEFAULT 0,
+    FK_Sala INTEGER NOT NULL DEFAULT 0,
+    NumAta INTEGER NOT NULL DEFAULT 0,
+    TextoAta TEXT
+);
+
+CREATE TABLE ReuniaoEncarregadoEducacaoOrdemTrabalho (
+    Pk_ReuniaoEncarregadoEducacaoOrdemTrabalho INTEGER PRIMARY KEY AUTOINCREMENT,
+    FK_ReuniaoEncarregadoEducacao INTEGER NOT NULL,
+    OrdemTrabalho TEXT
+);
+
+CREATE TABLE AnexoActa (
+    IDFile INTEGER PRIMARY KEY AUTOINCREMENT,
+    Tipo TEXT NOT NULL,
+    IdActa INTEGER NOT NULL,
+    IDLigacaoFilea INTEGER NOT NULL DEFAULT 0,
+    File BLOB,
+    FileNAme TEXT,
+    Num INTEGER NOT NULL DEFAULT 0,
+    Descricao TEXT
+);

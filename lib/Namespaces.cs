@@ -34,3 +34,4 @@ namespace InovarProfissionalDAL.DALDTOs { }
 namespace InovarServices.DTOs { }
 namespace InovarServices.EnsinoBasico.Configuracao { }
 namespace InovarDal.AlunosOrmModel { }
+namespace InovarServices.EnsinoBasico.Impressao { }

@@ -3,7 +3,7 @@ using InovarDal;
 
 namespace InovarServices.EnsinoBasico
 {
-    public class ProfessorServiceNovoLayout
+    public partial class ProfessorServiceNovoLayout
     {
         /// <summary>
         /// The teacher whose login is the given user; 0 when the user is no teacher.

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace InovarServices.EnsinoBasico
 {
-    public class TurmaServiceNovoLayout
+    public partial class TurmaServiceNovoLayout
     {
         /// <summary>True when the teacher directs the class.</summary>
         public bool VerificaDirectorTumaDaTurma(int idTurma, int idProfessor)

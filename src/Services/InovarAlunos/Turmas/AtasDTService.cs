@@ -4,7 +4,7 @@ using System.Web;
 using InovarMais.Core.Shared;
 using galnevex.API.Models;
 using galnevex.API.Models.Turmas;
-using i9.Services.Responses;
+using galnevex.Services.Responses;
 using InovarServices;
 using InovarServices.EnsinoBasico;
 using InovarServices.EnsinoBasico.Impressao;
