@@ -32,7 +32,10 @@ CREATE TABLE Configuracao (
     Fk_Escola INTEGER PRIMARY KEY,
     UrlManuais TEXT,
     SumariosPorHoraInicioFim INTEGER NOT NULL DEFAULT 0,
-    AnoCurricular123 INTEGER NOT NULL DEFAULT 0
+    AnoCurricular123 INTEGER NOT NULL DEFAULT 0,
+    OrdenarPautasAlfabeticamente INTEGER NOT NULL DEFAULT 0,
+    OrdemPautasAlfabetica INTEGER NOT NULL DEFAULT 0,
+    NumeroNaPautaProcesso INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE Professor (
@@ -248,7 +251,16 @@ CREATE TABLE TempoLectivoTurma (
 -- (summaries, counted in lesson times and minutes).
 CREATE TABLE Disciplina (
     Pk_Disciplina INTEGER PRIMARY KEY AUTOINCREMENT,
-    NomeExtenso TEXT NOT NULL
+    NomeExtenso TEXT NOT NULL,
+    NomeReduzido TEXT
+);
+
+-- A class's offer of a discipline and into how many shifts it is split.
+CREATE TABLE OfertaCurricular (
+    Pk_OfertaCurricular INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    IdDisciplina INTEGER NOT NULL,
+    NumeroTurnos INTEGER NOT NULL DEFAULT 1
 );
 
 CREATE TABLE MatrizModulo (
@@ -364,4 +376,25 @@ CREATE TABLE AnexoActa (
     FileNAme TEXT,
     Num INTEGER NOT NULL DEFAULT 0,
     Descricao TEXT
+);
+
+-- Students, their enrolment in a class, and their lines per curricular offer (with the shift).
+CREATE TABLE Aluno (
+    Pk_Aluno INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nome TEXT NOT NULL,
+    Processo INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE Matricula (
+    Pk_Matricula INTEGER PRIMARY KEY AUTOINCREMENT,
+    FK_Aluno INTEGER NOT NULL,
+    FK_Turma INTEGER NOT NULL,
+    NumeroOrdemTurma INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE LinhaMatricula (
+    Pk_LinhaMatricula INTEGER PRIMARY KEY AUTOINCREMENT,
+    FK_Matricula INTEGER NOT NULL,
+    FK_OfertaCurricular INTEGER NOT NULL,
+    FK_OfertaTurno INTEGER
 );

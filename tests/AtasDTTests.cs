@@ -18,7 +18,7 @@ namespace galnevex.API.Tests
                 INSERT INTO ReuniaoEncarregadoEducacao (PK_ReuniaoEncarregadoDeEducacao, IdTurma, App, Data, NumAta, TextoAta) VALUES
                     (7, 12, 2, '2024-10-03 18:30:00', 1, 'Apresentação'), (8, 12, 2, '2024-11-03 18:30:00', 2, NULL);
                 INSERT INTO ReuniaoEncarregadoEducacaoOrdemTrabalho (FK_ReuniaoEncarregadoEducacao, OrdemTrabalho) VALUES (7, 'Boas-vindas');
-                INSERT INTO Disciplina VALUES (5, 'Matemática'), (6, 'Inglês');
+                INSERT INTO Disciplina (Pk_Disciplina, NomeExtenso) VALUES (5, 'Matemática'), (6, 'Inglês');
                 INSERT INTO OfertaTurno (Id, IdTurma, AnoLetivo, IdDisciplina) VALUES (50, 12, 2024, 5), (60, 13, 2024, 6);");
         }
 

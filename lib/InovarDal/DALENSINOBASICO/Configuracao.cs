@@ -1,4 +1,6 @@
+using Dapper;
 using SubSonic;
+using System.Linq;
 
 namespace InovarDal.DALENSINOBASICO
 {
@@ -13,6 +15,27 @@ namespace InovarDal.DALENSINOBASICO
         {
             public const string Fk_Escola = nameof(Fk_Escola);
             public const string UrlManuais = nameof(UrlManuais);
+        }
+
+        public int Fk_Escola { get; set; }
+        public bool OrdenarPautasAlfabeticamente { get; set; }
+        public bool NumeroNaPautaProcesso { get; set; }
+
+        public Configuracao()
+        {
+        }
+
+        /// <summary>The row whose column has that value; the defaults when there is none.</summary>
+        public Configuracao(string column, object value)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                var row = db.Query<Configuracao>("SELECT * FROM Configuracao WHERE \"" + column.Replace("\"", "") + "\" = @value", new { value }).FirstOrDefault();
+                if (row == null) return;
+                Fk_Escola = row.Fk_Escola;
+                OrdenarPautasAlfabeticamente = row.OrdenarPautasAlfabeticamente;
+                NumeroNaPautaProcesso = row.NumeroNaPautaProcesso;
+            }
         }
     }
 }

@@ -18,6 +18,8 @@ namespace InovarProfissionalDAL.DAL
         public int Fk_Escola { get; set; }
         public bool SumariosPorHoraInicioFim { get; set; }
         public bool AnoCurricular123 { get; set; }
+        public bool OrdemPautasAlfabetica { get; set; }
+        public bool NumeroNaPautaProcesso { get; set; }
 
         public Configuracao()
         {
@@ -32,6 +34,8 @@ namespace InovarProfissionalDAL.DAL
                 Fk_Escola = row.Fk_Escola;
                 SumariosPorHoraInicioFim = row.SumariosPorHoraInicioFim;
                 AnoCurricular123 = row.AnoCurricular123;
+                OrdemPautasAlfabetica = row.OrdemPautasAlfabetica;
+                NumeroNaPautaProcesso = row.NumeroNaPautaProcesso;
             }
         }
     }

@@ -86,8 +86,18 @@ namespace InovarServices.EnsinoBasico
         public string Nome { get; set; }
     }
 
-    public static class TurmaService
+    public class TurmaService
     {
+        /// <summary>How many shifts the curricular offer is split into.</summary>
+        public int DaNumeroMaximoTurnosPelaOfertaCurricular(int idOfertaCurricular)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int?>("SELECT NumeroTurnos FROM OfertaCurricular WHERE Pk_OfertaCurricular = @idOfertaCurricular",
+                    new { idOfertaCurricular }) ?? 0;
+            }
+        }
+
         /// <summary>The class's discipline offers, by name.</summary>
         public static List<OfertaDisciplina> DaDisciplinasDaTurmasMostraOuNao(int idTurma)
         {

@@ -1,5 +1,6 @@
 using Dapper;
 using InovarDal;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -7,6 +8,18 @@ namespace InovarServices.GLOBAL_
 {
     public class UtilService
     {
+        /// <summary>
+        /// Orders the students as the school's grade sheets do: by name, or by process number, or
+        /// by their number in the class.
+        /// </summary>
+        public static void SetStudentsSorted<T>(ref List<T> alunos, Func<T, string> nome, Func<T, int> numeroOrdem, Func<T, int> processo,
+            bool alfabeticamente, bool numeroNaPautaProcesso)
+        {
+            alunos = alfabeticamente ? alunos.OrderBy(nome, StringComparer.CurrentCulture).ToList()
+                : numeroNaPautaProcesso ? alunos.OrderBy(processo).ToList()
+                : alunos.OrderBy(numeroOrdem).ToList();
+        }
+
         /// <summary>
         /// Looks the postcode up: [id, four digits, three digits, locality] of the known postcode
         /// (the three digits too when given), or an empty list when there is none.

@@ -13,6 +13,13 @@ namespace galnevex.Services.Extensions
             return DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The text as an int; 0 when it is no number.</summary>
+        public static int ToInt(this string value)
+        {
+            int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number);
+            return number;
+        }
+
         /// <summary>The date and time written in the given exact format, or null when it is not.</summary>
         public static DateTime? ToDateAndTimeNullable(this string value, string format)
         {

@@ -1,6 +1,6 @@
 using galnevex.API.Models;
-using i9.Services.Extensions;
-using i9.Services.Responses;
+using galnevex.Services.Extensions;
+using galnevex.Services.Responses;
 using InovarDal.DALENSINOBASICO;
 using InovarDal.DataAcessFactorys;
 using InovarProfissionalDAL.DAL;
