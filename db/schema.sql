@@ -35,7 +35,8 @@ CREATE TABLE Configuracao (
     AnoCurricular123 INTEGER NOT NULL DEFAULT 0,
     OrdenarPautasAlfabeticamente INTEGER NOT NULL DEFAULT 0,
     OrdemPautasAlfabetica INTEGER NOT NULL DEFAULT 0,
-    NumeroNaPautaProcesso INTEGER NOT NULL DEFAULT 0
+    NumeroNaPautaProcesso INTEGER NOT NULL DEFAULT 0,
+    VeSeAlunoJaTemSumario INTEGER NOT NULL DEFAULT 1
 );
 
 CREATE TABLE Professor (
@@ -93,6 +94,7 @@ CREATE TABLE ObsTurmaMomento (
 CREATE TABLE HorarioTurma (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     IdTurma INTEGER NOT NULL,
+    Fk_OfertaTurno INTEGER,
     DiaSemana INTEGER NOT NULL,
     Tempo INTEGER NOT NULL,
     HoraInicio TEXT NOT NULL,
@@ -389,12 +391,56 @@ CREATE TABLE Matricula (
     Pk_Matricula INTEGER PRIMARY KEY AUTOINCREMENT,
     FK_Aluno INTEGER NOT NULL,
     FK_Turma INTEGER NOT NULL,
-    NumeroOrdemTurma INTEGER NOT NULL DEFAULT 0
+    NumeroOrdemTurma INTEGER NOT NULL DEFAULT 0,
+    DataMatricula DATETIME,
+    DataAnulacao DATETIME
 );
 
 CREATE TABLE LinhaMatricula (
     Pk_LinhaMatricula INTEGER PRIMARY KEY AUTOINCREMENT,
     FK_Matricula INTEGER NOT NULL,
     FK_OfertaCurricular INTEGER NOT NULL,
-    FK_OfertaTurno INTEGER
+    FK_OfertaTurno INTEGER,
+    FK_Situacao INTEGER NOT NULL DEFAULT 1,
+    DataSituacao DATETIME
+);
+
+-- Absences: one row per lesson time and kind (regular), or one row of flags per lesson time
+-- (professional courses).
+CREATE TABLE TipoFalta (
+    Id INTEGER PRIMARY KEY,
+    Descricao TEXT,
+    PodeMarcarComOutras INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE FaltaAluno (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Id_LinhaMatricula INTEGER NOT NULL,
+    Id_MatrizModuloVocacional INTEGER NOT NULL DEFAULT 0,
+    Data DATETIME NOT NULL,
+    HoraInicio TEXT NOT NULL,
+    HoraTermo TEXT,
+    Id_TipoFalta INTEGER NOT NULL,
+    Utilizador TEXT
+);
+
+CREATE TABLE LinhaMatriculaFalta (
+    PK_LinhaMatriculaFalta INTEGER PRIMARY KEY AUTOINCREMENT,
+    FK_LinhaMatricula INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    FK_AnoLectivoTempoLectivo INTEGER,
+    HoraInicio TEXT,
+    HoraTermo TEXT,
+    Falta_Injustificada INTEGER NOT NULL DEFAULT 0,
+    Falta_Justificada INTEGER NOT NULL DEFAULT 0,
+    Falta_Material INTEGER NOT NULL DEFAULT 0,
+    Falta_Disciplinar INTEGER NOT NULL DEFAULT 0,
+    Falta_Pontualidade INTEGER NOT NULL DEFAULT 0,
+    Origem TEXT,
+    Log TEXT
+);
+
+CREATE TABLE Curso (
+    Pk_Curso INTEGER PRIMARY KEY AUTOINCREMENT,
+    FK_DirectorCurso INTEGER NOT NULL DEFAULT 0
 );

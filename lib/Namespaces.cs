@@ -1,11 +1,9 @@
 // Namespaces that the project imports with `using` but whose members it does not call.
 namespace InovarDal.DALIDENT { }
 namespace InovarDal.GLOBAL_ { }
-namespace galnevex.API.Services.InovarAlunos.Alunos { }
 namespace InovarMais.Reporting.EnsinoBasico { }
 namespace ESBDal { }
 namespace InovarDal.Model.ESB { }
-namespace galnevex.API.InovarAlunos.Models { }
 namespace InovarDal.DataAcessFactorys { }
 namespace InovarDal.DataStructBase { }
 namespace InovarDal.DataStructRegular { }
@@ -35,3 +33,4 @@ namespace InovarServices.DTOs { }
 namespace InovarServices.EnsinoBasico.Configuracao { }
 namespace InovarDal.AlunosOrmModel { }
 namespace InovarServices.EnsinoBasico.Impressao { }
+namespace InovarMais.Core.Extensions.Collections { }

@@ -13,7 +13,7 @@ namespace galnevex.API.Tests
             host.Execute(@"INSERT INTO EquipaPedagogicaActa (Pk_EquipaPedagogicaActas, IdTurma, Data, Hora, NumeroAta, TextoActa, ActaBloqueada) VALUES
                     (1, 12, '2024-10-01 00:00:00', '17:00', 1, 'Reunião intercalar', 1), (2, 12, '2024-12-18 00:00:00', '16:00', 2, NULL, 0);
                 INSERT INTO EquipaPedagogicaActaOrdemTrabalho (IdActa, TextoTrabalho) VALUES (1, 'Avaliação'), (1, 'Outros');
-                INSERT INTO EquipaPedagogicaActaTurma VALUES (1, 13);
+                INSERT INTO EquipaPedagogicaActaTurma (IdActa, IdTurma) VALUES (1, 13);
                 INSERT INTO AnexoActa (Tipo, IdActa, File, FileNAme, Num) VALUES ('EquipaPedagogica', 1, X'01', 'a.pdf', 1), ('ReuniaoEE', 7, X'02', 'ee.pdf', 1);
                 INSERT INTO ReuniaoEncarregadoEducacao (PK_ReuniaoEncarregadoDeEducacao, IdTurma, App, Data, NumAta, TextoAta) VALUES
                     (7, 12, 2, '2024-10-03 18:30:00', 1, 'Apresentação'), (8, 12, 2, '2024-11-03 18:30:00', 2, NULL);

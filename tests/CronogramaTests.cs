@@ -20,11 +20,11 @@ namespace galnevex.API.Tests
                     (50, 5, 1, 'M1', 'Funções', 3), (51, 5, 2, 'M2', 'Geometria', 2), (60, 6, 1, 'P1', 'Texto', 1);
                 INSERT INTO OfertaTurno (Id, IdTurma, AnoLetivo, IdDisciplina, Turno, IdOfertaCurricular) VALUES
                     (500, 12, 2024, 5, 1, 70), (600, 12, 2024, 6, 1, 70);
-                INSERT INTO OfertaTurnoProfessor VALUES (500, 1), (500, 2);
+                INSERT INTO OfertaTurnoProfessor (IdOfertaTurno, IdProfessor) VALUES (500, 1), (500, 2);
                 INSERT INTO Sumario (IdOfertaTurno, IdMatrizModulo, IdProfessor, Data, Tempos, Minutos) VALUES
                     (500, 50, 1, '2024-09-16 00:00:00', 2, 100), (500, 50, 2, '2024-09-18 00:00:00', 1, 50),
                     (500, 50, 1, '2024-09-20 00:00:00', 1, 50), (500, 51, 1, '2024-09-23 00:00:00', 1, 50);
-                INSERT INTO ModuloNaoLecionado VALUES (2, 500, 51)");
+                INSERT INTO ModuloNaoLecionado (IdProfessor, IdOfertaTurno, IdMatrizModulo) VALUES (2, 500, 51)");
         }
 
         public void Dispose() => host.Dispose();

@@ -16,13 +16,13 @@ namespace galnevex.API.Tests
                 INSERT INTO Turma (Pk_Turma, Fk_Escola, NomeTurma, AnoLectivo, AnoEscolar, FK_DirectorTurma, ModalidadeEnsino) VALUES
                     (12, 1, 'A', 2024, '7.º', 3, 0), (13, 1, 'B', 2024, '7.º', 4, 0), (14, 1, 'P', 2024, '10.º', 3, 1), (15, 1, 'C', 2024, '8.º', 4, 0);
                 INSERT INTO OfertaTurno (Id, IdTurma, AnoLetivo, IdDisciplina) VALUES (1, 15, 2024, 5);
-                INSERT INTO OfertaTurnoProfessor VALUES (1, 3);
+                INSERT INTO OfertaTurnoProfessor (IdOfertaTurno, IdProfessor) VALUES (1, 3);
                 INSERT INTO Organizacao (Id, AnoLetivo, Designacao, Base, Tipo) VALUES (1, 2024, 'Períodos', 1, 0), (2, 2024, 'Semestres', 0, 1), (3, 2024, 'Clássicos', 0, 3);
                 INSERT INTO OrganizacaoPeriodo (Id, IdOrganizacao, Designacao, DesignacaoCurta, Inicio, Fim) VALUES
                     (1, 1, '1.º Período', '1P', '2024-09-12', '2024-12-17'), (2, 1, '2.º Período', '2P', '2025-01-03', '2025-04-04'),
                     (3, 1, '3.º Período', '3P', '2025-04-22', '2025-06-30'), (21, 2, '1.º Semestre', '1S', '2024-09-12', '2025-01-31'),
                     (22, 2, '2.º Semestre', '2S', '2025-02-03', '2025-06-30');
-                INSERT INTO DadosExtraTurma VALUES (13, 'ConfigTurmaAvaliacaoSemestres', '{""UsaSemestres"":true,""IdOrganizacao"":2}');");
+                INSERT INTO DadosExtraTurma (IdTurma, Tipo, Json) VALUES (13, 'ConfigTurmaAvaliacaoSemestres', '{""UsaSemestres"":true,""IdOrganizacao"":2}');");
         }
 
         public void Dispose() => host.Dispose();
@@ -72,7 +72,7 @@ namespace galnevex.API.Tests
             Assert.Equal(new[] { 0, 1 }, configurados.Select(t => (int)t["Tempo"]));
             Assert.Equal("Todo o dia", (string)configurados[0]["HoraInicio"]);
 
-            host.Execute(@"INSERT INTO DadosExtraTurma VALUES (12, 'ConfigTurmaSumario', '{""SumarioRestritoAoHorario"":true}')");
+            host.Execute(@"INSERT INTO DadosExtraTurma (IdTurma, Tipo, Json) VALUES (12, 'ConfigTurmaSumario', '{""SumarioRestritoAoHorario"":true}')");
             var horario = host.GetJson("api/inovaralunos/turmas/temposLetivos/byconfig/12/2024-10-08")["Value"];
             Assert.Equal(new[] { 0, 3 }, horario.Select(t => (int)t["Tempo"]));
         }

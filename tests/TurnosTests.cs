@@ -11,13 +11,13 @@ namespace galnevex.API.Tests
 
         public TurnosTests()
         {
-            host.Execute(@"INSERT INTO Disciplina VALUES (5, 'Físico-Química', 'FQ'), (6, 'Inglês', 'ING');
-                INSERT INTO OfertaCurricular VALUES (80, 12, 5, 2), (81, 12, 6, 1);
+            host.Execute(@"INSERT INTO Disciplina (Pk_Disciplina, NomeExtenso, NomeReduzido) VALUES (5, 'Físico-Química', 'FQ'), (6, 'Inglês', 'ING');
+                INSERT INTO OfertaCurricular (Pk_OfertaCurricular, IdTurma, IdDisciplina, NumeroTurnos) VALUES (80, 12, 5, 2), (81, 12, 6, 1);
                 INSERT INTO OfertaTurno (Id, IdTurma, AnoLetivo, IdDisciplina, Turno, IdOfertaCurricular) VALUES
                     (801, 12, 2024, 5, 1, 80), (802, 12, 2024, 5, 2, 80), (803, 12, 2024, 5, 2, 80);
-                INSERT INTO Aluno VALUES (1, 'Zé', 30), (2, 'Ana', 10), (3, 'Rita', 20);
-                INSERT INTO Matricula VALUES (11, 1, 12, 1), (12, 2, 12, 3), (13, 3, 12, 2);
-                INSERT INTO LinhaMatricula VALUES (101, 11, 80, 801), (102, 12, 80, 803), (103, 13, 80, NULL)");
+                INSERT INTO Aluno (Pk_Aluno, Nome, Processo) VALUES (1, 'Zé', 30), (2, 'Ana', 10), (3, 'Rita', 20);
+                INSERT INTO Matricula (Pk_Matricula, FK_Aluno, FK_Turma, NumeroOrdemTurma) VALUES (11, 1, 12, 1), (12, 2, 12, 3), (13, 3, 12, 2);
+                INSERT INTO LinhaMatricula (Pk_LinhaMatricula, FK_Matricula, FK_OfertaCurricular, FK_OfertaTurno) VALUES (101, 11, 80, 801), (102, 12, 80, 803), (103, 13, 80, NULL)");
         }
 
         public void Dispose() => host.Dispose();

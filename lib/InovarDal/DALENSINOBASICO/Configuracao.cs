@@ -20,6 +20,7 @@ namespace InovarDal.DALENSINOBASICO
         public int Fk_Escola { get; set; }
         public bool OrdenarPautasAlfabeticamente { get; set; }
         public bool NumeroNaPautaProcesso { get; set; }
+        public bool VeSeAlunoJaTemSumario { get; set; } = true;
 
         public Configuracao()
         {
@@ -35,6 +36,7 @@ namespace InovarDal.DALENSINOBASICO
                 Fk_Escola = row.Fk_Escola;
                 OrdenarPautasAlfabeticamente = row.OrdenarPautasAlfabeticamente;
                 NumeroNaPautaProcesso = row.NumeroNaPautaProcesso;
+                VeSeAlunoJaTemSumario = row.VeSeAlunoJaTemSumario;
             }
         }
     }

@@ -26,7 +26,7 @@ namespace InovarProfissionalDAL.DAL
     }
 
     /// <summary>Shifts of the professional courses' classes.</summary>
-    public class TurmaService
+    public partial class TurmaService
     {
         /// <summary>The class's curricular offers; Turno is how many shifts each is split into.</summary>
         public List<DisciplinaTurmaProfissional> DaListaDisciplinasTurma(int idTurma, double valorTempoLectivo, bool comNaoCurriculares)

@@ -8,12 +8,14 @@ namespace InovarServices.EnsinoBasico
 {
     public class TempoLectivoDTO
     {
+        public int PK_TempoLectivoTurma { get; set; }
+        public int FK_Turma { get; set; }
         public int Tempo { get; set; }
         public string HoraInicio { get; set; }
         public string HoraTermo { get; set; }
     }
 
-    public class HorariosService
+    public partial class HorariosService
     {
         /// <summary>The lesson times of the class's timetable on that day of the week.</summary>
         public List<TempoLectivoDTO> Get_TemposLectivosTurmaDoDia(DateTime data, int idTurma)

@@ -24,7 +24,7 @@ namespace InovarServices.EnsinoBasico
             using (var db = Connections.Open("InovarGlobal"))
             {
                 return db.Query<TempoLectivoDTO>(
-                    @"SELECT t.Tempo, t.HoraInicio, t.HoraTermo FROM TempoLectivoTurma t
+                    @"SELECT t.IdTempoLectivoTurma AS PK_TempoLectivoTurma, t.IdTurma AS FK_Turma, t.Tempo, t.HoraInicio, t.HoraTermo FROM TempoLectivoTurma t
                       WHERE t.IdTurma = @idTurma AND (@todosOsAnos = 1 OR t.IdAnoLetivo = (SELECT max(IdAnoLetivo) FROM TempoLectivoTurma WHERE IdTurma = @idTurma))
                       ORDER BY t.Tempo", new { idTurma, todosOsAnos }).ToList();
             }

@@ -2,7 +2,7 @@ using InovarMais.Core.Extensions;
 
 namespace InovarServices.EnsinoBasico
 {
-    public class UtilService
+    public partial class UtilService
     {
         /// <summary>
         /// The audit session text of a write: user and address, cut to the column's length.

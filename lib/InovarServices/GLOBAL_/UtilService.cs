@@ -8,6 +8,18 @@ namespace InovarServices.GLOBAL_
 {
     public class UtilService
     {
+        /// <summary>True for null, DBNull or blank text.</summary>
+        public bool Empty(object value)
+        {
+            return value == null || value is DBNull || string.IsNullOrWhiteSpace(value.ToString());
+        }
+
+        /// <summary>The value as text, or the default for null or DBNull.</summary>
+        public string TryGetValue(object value, string defaultValue)
+        {
+            return value == null || value is DBNull ? defaultValue : value.ToString();
+        }
+
         /// <summary>
         /// Orders the students as the school's grade sheets do: by name, or by process number, or
         /// by their number in the class.
@@ -15,9 +27,21 @@ namespace InovarServices.GLOBAL_
         public static void SetStudentsSorted<T>(ref List<T> alunos, Func<T, string> nome, Func<T, int> numeroOrdem, Func<T, int> processo,
             bool alfabeticamente, bool numeroNaPautaProcesso)
         {
-            alunos = alfabeticamente ? alunos.OrderBy(nome, StringComparer.CurrentCulture).ToList()
-                : numeroNaPautaProcesso ? alunos.OrderBy(processo).ToList()
-                : alunos.OrderBy(numeroOrdem).ToList();
+            alunos = Ordena(alunos, nome, numeroOrdem, processo, alfabeticamente, numeroNaPautaProcesso).ToList();
+        }
+
+        public static void SetStudentsSorted<T>(ref IEnumerable<T> alunos, Func<T, string> nome, Func<T, int> numeroOrdem, Func<T, int> processo,
+            bool alfabeticamente, bool numeroNaPautaProcesso)
+        {
+            alunos = Ordena(alunos, nome, numeroOrdem, processo, alfabeticamente, numeroNaPautaProcesso).ToList();
+        }
+
+        static IEnumerable<T> Ordena<T>(IEnumerable<T> alunos, Func<T, string> nome, Func<T, int> numeroOrdem, Func<T, int> processo,
+            bool alfabeticamente, bool numeroNaPautaProcesso)
+        {
+            return alfabeticamente ? alunos.OrderBy(nome, StringComparer.CurrentCulture)
+                : numeroNaPautaProcesso ? alunos.OrderBy(processo)
+                : alunos.OrderBy(numeroOrdem);
         }
 
         /// <summary>

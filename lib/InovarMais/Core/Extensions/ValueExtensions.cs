@@ -1,0 +1,25 @@
+using System;
+using System.Linq;
+
+namespace InovarMais.Core.Extensions
+{
+    public static class ValueExtensions
+    {
+        /// <summary>True when the day lies between the two days, both included.</summary>
+        public static bool IsBetween(this DateTime value, DateTime inicio, DateTime fim)
+        {
+            return value.Date >= inicio.Date && value.Date <= fim.Date;
+        }
+
+        /// <summary>The day as dd-MM-yyyy.</summary>
+        public static string To_ddmmyyyy_ZeroPadded(this DateTime value)
+        {
+            return value.ToString("dd-MM-yyyy");
+        }
+
+        public static bool IsIn(this int value, params int[] values)
+        {
+            return values.Contains(value);
+        }
+    }
+}

@@ -1,0 +1,5 @@
+// Namespaces of the project that its files import with `using` but whose members they do not call.
+namespace galnevex.API.InovarAlunos.Models { }
+namespace galnevex.API.Services.InovarAlunos.Alunos { }
+namespace galnevex.API.Models.Professores { }
+namespace galnevex.API.Services.InovarAlunos.Diversos.Calendario { }
