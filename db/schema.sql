@@ -36,7 +36,8 @@ CREATE TABLE Configuracao (
     OrdenarPautasAlfabeticamente INTEGER NOT NULL DEFAULT 0,
     OrdemPautasAlfabetica INTEGER NOT NULL DEFAULT 0,
     NumeroNaPautaProcesso INTEGER NOT NULL DEFAULT 0,
-    VeSeAlunoJaTemSumario INTEGER NOT NULL DEFAULT 1
+    VeSeAlunoJaTemSumario INTEGER NOT NULL DEFAULT 1,
+    PDAsPriCicloPorDisciplina INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE Professor (
@@ -443,4 +444,50 @@ CREATE TABLE LinhaMatriculaFalta (
 CREATE TABLE Curso (
     Pk_Curso INTEGER PRIMARY KEY AUTOINCREMENT,
     FK_DirectorCurso INTEGER NOT NULL DEFAULT 0
+);
+
+-- Planned lessons: per shift offer and term, per class (days with lessons) and term, and per
+-- semester moment (IdOfertaTurno 0: the whole class).
+CREATE TABLE PrevistaDisciplina (
+    IdOfertaTurno INTEGER PRIMARY KEY,
+    numPrevistas1P INTEGER NOT NULL DEFAULT 0,
+    numPrevistas2P INTEGER NOT NULL DEFAULT 0,
+    numPrevistas3P INTEGER NOT NULL DEFAULT 0,
+    numIntercalares1P INTEGER NOT NULL DEFAULT 0,
+    numIntercalares2P INTEGER NOT NULL DEFAULT 0,
+    numIntercalares3P INTEGER NOT NULL DEFAULT 0,
+    bloqPrevistas1P INTEGER NOT NULL DEFAULT 0,
+    bloqPrevistas2P INTEGER NOT NULL DEFAULT 0,
+    bloqPrevistas3P INTEGER NOT NULL DEFAULT 0,
+    bloqIntercalares1P INTEGER NOT NULL DEFAULT 0,
+    bloqIntercalares2P INTEGER NOT NULL DEFAULT 0,
+    bloqIntercalares3P INTEGER NOT NULL DEFAULT 0,
+    Utilizador TEXT
+);
+
+CREATE TABLE PrevistaGlobal (
+    IdTurma INTEGER PRIMARY KEY,
+    numPrevistas1P INTEGER NOT NULL DEFAULT 0,
+    numPrevistas2P INTEGER NOT NULL DEFAULT 0,
+    numPrevistas3P INTEGER NOT NULL DEFAULT 0,
+    numIntercalares1P INTEGER NOT NULL DEFAULT 0,
+    numIntercalares2P INTEGER NOT NULL DEFAULT 0,
+    numIntercalares3P INTEGER NOT NULL DEFAULT 0,
+    bloqPrevistas1P INTEGER NOT NULL DEFAULT 0,
+    bloqPrevistas2P INTEGER NOT NULL DEFAULT 0,
+    bloqPrevistas3P INTEGER NOT NULL DEFAULT 0,
+    bloqIntercalares1P INTEGER NOT NULL DEFAULT 0,
+    bloqIntercalares2P INTEGER NOT NULL DEFAULT 0,
+    bloqIntercalares3P INTEGER NOT NULL DEFAULT 0,
+    Utilizador TEXT
+);
+
+CREATE TABLE PrevistaMomento (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    IdOfertaTurno INTEGER NOT NULL DEFAULT 0,
+    IdMomento INTEGER NOT NULL,
+    Numero INTEGER NOT NULL DEFAULT 0,
+    Bloqueado INTEGER NOT NULL DEFAULT 0,
+    Utilizador TEXT
 );

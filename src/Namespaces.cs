@@ -3,3 +3,5 @@ namespace galnevex.API.InovarAlunos.Models { }
 namespace galnevex.API.Services.InovarAlunos.Alunos { }
 namespace galnevex.API.Models.Professores { }
 namespace galnevex.API.Services.InovarAlunos.Diversos.Calendario { }
+namespace galnevex.API.Models.Validators { }
+namespace galnevex.API.Services.InovarAlunos.Sumarios { }

@@ -24,6 +24,20 @@ namespace InovarServices
         }
     }
 
+    /// <summary>The first and last day of a class's terms, and of their interim assessments.</summary>
+    public class ConfigTurmaAvaliacao
+    {
+        public System.DateTime Inicio1P { get; set; }
+        public System.DateTime Intercalar1P { get; set; }
+        public System.DateTime Fim1P { get; set; }
+        public System.DateTime Inicio2P { get; set; }
+        public System.DateTime Intercalar2P { get; set; }
+        public System.DateTime Fim2P { get; set; }
+        public System.DateTime Inicio3P { get; set; }
+        public System.DateTime Intercalar3P { get; set; }
+        public System.DateTime Fim3P { get; set; }
+    }
+
     /// <summary>How summaries are written for a class.</summary>
     public class ConfigTurmaSumario
     {

@@ -21,6 +21,7 @@ namespace InovarDal.DALENSINOBASICO
         public bool OrdenarPautasAlfabeticamente { get; set; }
         public bool NumeroNaPautaProcesso { get; set; }
         public bool VeSeAlunoJaTemSumario { get; set; } = true;
+        public bool PDAsPriCicloPorDisciplina { get; set; }
 
         public Configuracao()
         {
@@ -37,6 +38,7 @@ namespace InovarDal.DALENSINOBASICO
                 OrdenarPautasAlfabeticamente = row.OrdenarPautasAlfabeticamente;
                 NumeroNaPautaProcesso = row.NumeroNaPautaProcesso;
                 VeSeAlunoJaTemSumario = row.VeSeAlunoJaTemSumario;
+                PDAsPriCicloPorDisciplina = row.PDAsPriCicloPorDisciplina;
             }
         }
     }

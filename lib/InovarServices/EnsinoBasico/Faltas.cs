@@ -196,6 +196,12 @@ namespace InovarServices.EnsinoBasico
 
     public partial class TurmaServiceNovoLayout
     {
+        /// <summary>For each teaching level, whether the class's school year is of it.</summary>
+        public Dictionary<NivelEnsino, bool> VerificaAnoTurmaPelaTurma(int idTurma)
+        {
+            return VerificaNivelPelaTurma(idTurma);
+        }
+
         /// <summary>For each teaching level, whether the class is of it.</summary>
         public Dictionary<NivelEnsino, bool> VerificaNivelPelaTurma(int idTurma)
         {

@@ -5,5 +5,6 @@ namespace InovarServices.Semestres
     {
         public bool UsaSemestres { get; set; }
         public int IdOrganizacao { get; set; }
+        public System.Collections.Generic.List<InovarDal.IdentOrmModel.OrganizacaoPeriodo> Periodos { get; set; } = new System.Collections.Generic.List<InovarDal.IdentOrmModel.OrganizacaoPeriodo>();
     }
 }

@@ -1,6 +1,6 @@
 using galnevex.API.Models;
 using galnevex.API.Models.Turmas.AulasPrevistas;
-using i9.Services.Responses;
+using galnevex.Services.Responses;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
 using galnevex.API.Models.Turmas.AulasPrevistas;
-using i9.Services.Responses;
+using galnevex.Services.Responses;
 using System.Web;
 
 namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
