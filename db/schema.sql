@@ -68,7 +68,7 @@ CREATE TABLE Turma (
     IDQuestionarioCaracterizacao TEXT,
     MigrouTurmaNovoAno INTEGER NOT NULL DEFAULT 0,
     ModalidadeEnsino INTEGER NOT NULL DEFAULT 0,
-    AppItem INTEGER NOT NULL DEFAULT 1,
+    AppItem INTEGER NOT NULL DEFAULT 2,
     ObservacaoP1 TEXT,
     ObservacaoP2 TEXT,
     ObservacaoP3 TEXT

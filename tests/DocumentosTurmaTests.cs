@@ -35,7 +35,7 @@ namespace galnevex.API.Tests
         public void MunicipalitySettingIsReadFromTheApplicationSettings()
         {
             Assert.False((bool)host.GetJson("api/inovaralunos/alunos/documentos/municipio"));
-            host.Execute("INSERT INTO ConfiguracaoAplicacao (App, Nome, Valor) VALUES (2, 'Municipio_DalroTec', 'true')");
+            host.Execute("INSERT INTO ConfiguracaoAplicacao (App, Nome, Valor) VALUES (3, 'Municipio_DalroTec', 'true')");
             Assert.True((bool)host.GetJson("api/inovaralunos/alunos/documentos/municipio"));
         }
     }

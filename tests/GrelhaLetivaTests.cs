@@ -12,7 +12,7 @@ namespace galnevex.API.Tests
         public GrelhaLetivaTests()
         {
             host.Execute(@"INSERT INTO AnoLectivo (Pk_AnoLectivo, Ano, Fk_Escola, App, Inicio, Termo) VALUES
-                    (40, 2024, 1, 4, '2024-09-12', '2025-06-30'), (41, 2024, 1, 5, '2024-09-02', '2025-07-15');
+                    (40, 2024, 1, 2, '2024-09-12', '2025-06-30'), (41, 2024, 1, 1, '2024-09-02', '2025-07-15');
                 INSERT INTO Grelha (Id, AnoLectivo, Grelha, AutomatismoActivado, MinutosPorTempo) VALUES (1, 2024, 'Manhã', 1, 50), (2, 2024, 'Tarde', 0, 45);
                 INSERT INTO GrelhaTempo (IdGrelha, Tempo, HoraInicio, HoraTermo) VALUES
                     (1, 1, '08:20', '09:10'), (1, 2, '09:10', '10:00'), (2, 1, '13:30', '14:15');

@@ -14,7 +14,7 @@ namespace galnevex.API.Tests
             // 2024-10-08 is a Tuesday (DiaSemana 2).
             host.Execute(@"INSERT INTO Professor (Pk_Professor, Fk_Utilizador, Nome) VALUES (3, 7, 'Ana');
                 INSERT INTO Turma (Pk_Turma, Fk_Escola, NomeTurma, AnoLectivo, FK_NivelEnsino, FK_DirectorTurma) VALUES (12, 1, 'A', 2024, 3, 0);
-                INSERT INTO AnoLectivo (Pk_AnoLectivo, Ano, Fk_Escola, App, Inicio, Termo) VALUES (40, 2024, 1, 4, '2024-09-12', '2025-06-30');
+                INSERT INTO AnoLectivo (Pk_AnoLectivo, Ano, Fk_Escola, App, Inicio, Termo) VALUES (40, 2024, 1, 2, '2024-09-12', '2025-06-30');
                 INSERT INTO Disciplina (Pk_Disciplina, NomeExtenso) VALUES (5, 'Matemática'), (6, 'Inglês');
                 INSERT INTO OfertaCurricular (Pk_OfertaCurricular, IdTurma, IdDisciplina, NumeroTurnos) VALUES (80, 12, 5, 1), (81, 12, 6, 1);
                 INSERT INTO OfertaTurno (Id, IdTurma, AnoLetivo, IdDisciplina, Turno, IdOfertaCurricular) VALUES (801, 12, 2024, 5, 1, 80), (811, 12, 2024, 6, 1, 81);

@@ -14,7 +14,7 @@ namespace galnevex.API.Tests
             host.Execute(@"INSERT INTO Turma (Pk_Turma, Fk_Escola) VALUES (12, 1), (13, 2);
                 INSERT INTO AnoLectivo (Ano, Fk_Escola, App, Inicio, Termo) VALUES
                     (2024, 1, 2, '2024-09-12 00:00:00', '2025-06-30 00:00:00'),
-                    (2024, 1, 3, '2024-09-01 00:00:00', '2025-07-31 00:00:00'),
+                    (2024, 1, 1, '2024-09-01 00:00:00', '2025-07-31 00:00:00'),
                     (2024, 2, 2, '2024-09-16 00:00:00', '2025-06-20 00:00:00')");
         }
 
@@ -36,8 +36,10 @@ namespace galnevex.API.Tests
         public void AppThatIsNoAppItemFallsBackToIdentUnicoNacional()
         {
             var value = TestHost.Json(host.Nancy("GET", "/api/inovaralunos/anoletivo/limites/2024/12/999", "T1"))["Value"];
+            var profissional = TestHost.Json(host.Nancy("GET", "/api/inovaralunos/anoletivo/limites/2024/12/1", "T1"))["Value"];
 
-            Assert.Equal(new DateTime(2025, 7, 31), (DateTime)value["Termo"]);
+            Assert.Equal(new DateTime(2025, 6, 30), (DateTime)value["Termo"]);
+            Assert.Equal(new DateTime(2025, 7, 31), (DateTime)profissional["Termo"]);
         }
 
         [Fact]

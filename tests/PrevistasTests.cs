@@ -13,7 +13,7 @@ namespace galnevex.API.Tests
         {
             // September 2024: the 16th is a Monday; the 18th has no lessons (DiaNaoLectivo).
             host.Execute(@"INSERT INTO Turma (Pk_Turma, Fk_Escola, NomeTurma, AnoLectivo, FK_NivelEnsino) VALUES (12, 1, 'A', 2024, 3), (13, 1, 'B', 2024, 1);
-                INSERT INTO AnoLectivo (Ano, Fk_Escola, App, Inicio, Termo) VALUES (2024, 1, 4, '2024-09-16', '2025-06-30');
+                INSERT INTO AnoLectivo (Ano, Fk_Escola, App, Inicio, Termo) VALUES (2024, 1, 2, '2024-09-16', '2025-06-30');
                 INSERT INTO DiaNaoLectivo (AnoLetivo, Data) VALUES (2024, '2024-09-18 00:00:00');
                 INSERT INTO Disciplina (Pk_Disciplina, NomeExtenso) VALUES (5, 'Matemática'), (6, 'Inglês');
                 INSERT INTO OfertaTurno (Id, IdTurma, AnoLetivo, IdDisciplina, Turno) VALUES (801, 12, 2024, 5, 1), (811, 12, 2024, 6, 1);

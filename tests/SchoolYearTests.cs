@@ -14,9 +14,9 @@ namespace galnevex.API.Tests
         {
             host.Execute(@"INSERT INTO Turma (Pk_Turma, Fk_Escola) VALUES (12, 1);
                 INSERT INTO AnoLectivo (Ano, Fk_Escola, App, AnoLectivoX, Activo, Inicio, Termo) VALUES
-                    (2023, 1, 4, '2023/2024', 0, '2023-09-11 00:00:00', '2024-06-28 00:00:00'),
-                    (2024, 1, 4, '2024/2025', 1, '2024-09-12 00:00:00', '2025-06-30 00:00:00'),
-                    (2024, 1, 5, '2024/2025', 1, '2024-09-02 00:00:00', '2025-07-15 00:00:00');
+                    (2023, 1, 2, '2023/2024', 0, '2023-09-11 00:00:00', '2024-06-28 00:00:00'),
+                    (2024, 1, 2, '2024/2025', 1, '2024-09-12 00:00:00', '2025-06-30 00:00:00'),
+                    (2024, 1, 1, '2024/2025', 1, '2024-09-02 00:00:00', '2025-07-15 00:00:00');
                 INSERT INTO DiaNaoLectivo (AnoLetivo, Data) VALUES (2024, '2024-10-07 00:00:00');
                 INSERT INTO Organizacao (Id, AnoLetivo, Designacao, Base, Tipo, Disponivel) VALUES
                     (1, 2024, 'Períodos', 1, 0, 1), (2, 2024, 'Semestres', 0, 1, 1), (3, 2024, 'Antiga', 0, 2, 0);
@@ -33,7 +33,7 @@ namespace galnevex.API.Tests
         [Fact]
         public void YearLimitsAndYearsOfASchool()
         {
-            var limites = host.GetJson("api/inovaralunos/anoletivo/anoletivo/limites/2024/12/5")["Value"];
+            var limites = host.GetJson("api/inovaralunos/anoletivo/anoletivo/limites/2024/12/1")["Value"];
             Assert.Equal(new DateTime(2024, 9, 2), (DateTime)limites["Inicio"]);
 
             var anos = host.GetJson("api/inovaralunos/anoletivo/porescola/1")["Value"];
@@ -42,10 +42,10 @@ namespace galnevex.API.Tests
         }
 
         [Theory]
-        [InlineData("2024-10-08", 4, true)]
-        [InlineData("2024-10-07", 4, false)]
-        [InlineData("2024-10-12", 4, false)]
-        [InlineData("2024-09-05", 4, false)]
+        [InlineData("2024-10-08", 2, true)]
+        [InlineData("2024-10-07", 2, false)]
+        [InlineData("2024-10-12", 2, false)]
+        [InlineData("2024-09-05", 2, false)]
         [InlineData("2024-09-05", 1, true)]
         public void DayIsWithinTheSchoolDaysOfTheCalendar(string dia, int app, bool lectivo)
         {
