@@ -43,6 +43,15 @@ CREATE TABLE Configuracao (
 CREATE TABLE Professor (
     Pk_Professor INTEGER PRIMARY KEY AUTOINCREMENT,
     Fk_Utilizador INTEGER,
+    Nome TEXT,
+    Email TEXT,
+    NumeroContribuinte TEXT,
+    NumID TEXT
+);
+
+CREATE TABLE Utilizador (
+    Id INTEGER PRIMARY KEY,
+    UserName TEXT,
     Nome TEXT
 );
 
@@ -385,7 +394,21 @@ CREATE TABLE AnexoActa (
 CREATE TABLE Aluno (
     Pk_Aluno INTEGER PRIMARY KEY AUTOINCREMENT,
     Nome TEXT NOT NULL,
-    Processo INTEGER NOT NULL DEFAULT 0
+    Processo INTEGER NOT NULL DEFAULT 0,
+    NIF TEXT,
+    DataNascimento DATETIME,
+    Email TEXT,
+    EmailEE TEXT,
+    NomePai TEXT,
+    NomeMae TEXT,
+    Foto BLOB
+);
+
+CREATE TABLE EncarregadoEducacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nome TEXT,
+    NIF TEXT,
+    Email TEXT
 );
 
 CREATE TABLE Matricula (
@@ -490,4 +513,113 @@ CREATE TABLE PrevistaMomento (
     Numero INTEGER NOT NULL DEFAULT 0,
     Bloqueado INTEGER NOT NULL DEFAULT 0,
     Utilizador TEXT
+);
+
+-- Students' behaviour records and the behaviour scale of each application.
+CREATE TABLE MatriculaComportamentoAluno (
+    Pk_MatriculaComportamentoAluno INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Matricula INTEGER NOT NULL,
+    FK_Aluno INTEGER NOT NULL,
+    FK_Turma INTEGER NOT NULL,
+    FK_Disciplina INTEGER NOT NULL DEFAULT 0,
+    Fk_Professor INTEGER NOT NULL DEFAULT 0,
+    AppItem INTEGER NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    HoraInicio TEXT,
+    HoraTermo TEXT,
+    Local TEXT,
+    IdUtilizador INTEGER NOT NULL,
+    Comportamento TEXT,
+    Grau INTEGER NOT NULL,
+    Grau_Descricao TEXT,
+    Grau_Positivo INTEGER NOT NULL DEFAULT 0,
+    ConhecimentoDirecao INTEGER NOT NULL DEFAULT 0,
+    DisponivelEE INTEGER NOT NULL DEFAULT 0,
+    Utilizador TEXT
+);
+
+CREATE TABLE GrauComportamento (
+    App INTEGER NOT NULL,
+    Grau INTEGER NOT NULL,
+    Descricao TEXT NOT NULL,
+    Positiva INTEGER NOT NULL DEFAULT 0,
+    Ativo INTEGER NOT NULL DEFAULT 1
+);
+
+-- Birthday message settings (one row, Id 1), files, and the birthday emails sent.
+CREATE TABLE ConfMsgAniversario (
+    Id INTEGER PRIMARY KEY,
+    Assunto TEXT,
+    Mensagem TEXT,
+    MensagemEE INTEGER NOT NULL DEFAULT 0,
+    BCCDocente INTEGER NOT NULL DEFAULT 0,
+    OutroBCCDocente INTEGER NOT NULL DEFAULT 0,
+    BCC TEXT,
+    HoraEnvio TEXT,
+    IdAnexo INTEGER,
+    NomeAnexo TEXT,
+    CreatedBy TEXT,
+    CreatedOn DATETIME,
+    ModifiedBy TEXT,
+    ModifiedOn DATETIME
+);
+
+CREATE TABLE Ficheiro (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nome TEXT,
+    Conteudo BLOB
+);
+
+CREATE TABLE EmailEnviadoAluno (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAluno INTEGER NOT NULL,
+    Email TEXT,
+    Data DATETIME NOT NULL,
+    Assunto TEXT,
+    Utilizador TEXT
+);
+
+-- The data-protection log: each access, and the people whose data it saw.
+CREATE TABLE RGPDLog (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Data DATETIME NOT NULL,
+    IP TEXT,
+    Modulo TEXT,
+    Vista TEXT,
+    UtilizadorId INTEGER,
+    UtilizadorNome TEXT,
+    UtilizadorUserName TEXT,
+    Detalhes TEXT
+);
+
+CREATE TABLE RGPDLogEntidade (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdLog INTEGER NOT NULL,
+    Tipo INTEGER NOT NULL,
+    IdEntidade INTEGER,
+    Nome TEXT,
+    NumeroContribuinte TEXT,
+    NumeroIdentificacao TEXT,
+    Detalhes TEXT
+);
+
+-- Inclusive-education measures (Decree-Law 54/2018) and their documents (Tipo: 1 RTP, 2 PEI, 3 PIT).
+CREATE TABLE DL54Medida (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAluno INTEGER NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Nivel TEXT,
+    Medida TEXT,
+    Descricao TEXT,
+    DataInicio DATETIME,
+    DataFim DATETIME
+);
+
+CREATE TABLE DL54Documento (
+    IdAluno INTEGER NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Tipo INTEGER NOT NULL,
+    Texto TEXT,
+    PRIMARY KEY (IdAluno, AnoLetivo, Tipo)
 );

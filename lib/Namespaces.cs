@@ -31,6 +31,7 @@ namespace InovarDal.DALDTOs { }
 namespace InovarProfissionalDAL.DALDTOs { }
 namespace InovarServices.DTOs { }
 namespace InovarServices.EnsinoBasico.Configuracao { }
-namespace InovarDal.AlunosOrmModel { }
 namespace InovarServices.EnsinoBasico.Impressao { }
 namespace InovarMais.Core.Extensions.Collections { }
+namespace galnevex.Services.RegistoDiario.Models { }
+namespace galnevex.Services.RegistoDiario.Services { }

@@ -28,6 +28,7 @@ namespace galnevex.API.Tests
             Directory.CreateDirectory(dir);
             DbPath = Path.Combine(dir, "galnevex.db");
             AppDomain.CurrentDomain.SetData("DataDirectory", dir);
+            Directory.CreateDirectory(MailDirectory);
             Execute(File.ReadAllText(Path.Combine(RepoRoot(), "db", "schema.sql")));
 
             var config = new HttpConfiguration();
@@ -56,6 +57,9 @@ namespace galnevex.API.Tests
         }
 
         public const string ApiKey = "test-api-key";
+
+        /// <summary>Where Web.config's mail settings put outgoing email.</summary>
+        public const string MailDirectory = "/var/tmp/galnevex-mail";
 
         /// <summary>
         /// Stores the API key and an API session as the login of the other program would, and

@@ -23,6 +23,12 @@ namespace InovarServices
             }
         }
 
+        /// <summary>True when a new student's process number may be typed instead of given.</summary>
+        public bool PodeEditarNumeroProcessoNovoAluno()
+        {
+            return bool.TryParse(Valor(nameof(PodeEditarNumeroProcessoNovoAluno)), out var valor) && valor;
+        }
+
         /// <summary>True when the school is set to belong to the municipality's network.</summary>
         public bool Municipio_DalroTec()
         {

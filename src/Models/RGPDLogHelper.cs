@@ -1,5 +1,5 @@
 using InovarMais.Core.Shared;
-using InovarServices.RGPD_Helper;
+using static InovarServices.RGPD_Helper;
 using System.Collections.Generic;
 
 namespace galnevex.API.Models

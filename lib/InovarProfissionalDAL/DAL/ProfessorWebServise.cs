@@ -159,6 +159,12 @@ namespace InovarProfissionalDAL.DAL
             return new InovarServices.EnsinoBasico.TurmaServiceNovoLayout().VerificaDirectorTumaDaTurma(idTurma, idProfessor);
         }
 
+        /// <summary>True when the teacher directs the class.</summary>
+        public static bool IsDiretorTurma(int idProfessor, InovarMais.Core.Shared.AppItem app, int idTurma)
+        {
+            return new InovarServices.EnsinoBasico.TurmaServiceNovoLayout().VerificaDirectorTumaDaTurma(idTurma, idProfessor);
+        }
+
         /// <summary>True when the teacher directs the class's course.</summary>
         public bool VerificaDirectorCursoDaTurma(int idTurma, int idProfessor)
         {

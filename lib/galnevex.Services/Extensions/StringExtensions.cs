@@ -20,6 +20,12 @@ namespace galnevex.Services.Extensions
             return number;
         }
 
+        /// <summary>The day written in the given exact format, or null when it is not.</summary>
+        public static DateTime? ToDateNullable(this string value, string format)
+        {
+            return value.ToDateAndTimeNullable(format)?.Date;
+        }
+
         /// <summary>The date and time written in the given exact format, or null when it is not.</summary>
         public static DateTime? ToDateAndTimeNullable(this string value, string format)
         {

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
 using static InovarServices.RGPD_Helper;
+using DALDTOs = InovarServices.DALDTOs;
 
 namespace galnevex.API.Services.InovarAlunos
 {

@@ -13,6 +13,8 @@ using galnevex.Services.Responses;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TurmaService = InovarProfissionalDAL.DAL.TurmaService;
+using AlunoService = InovarServices.GLOBAL_.AlunoService;
 
 namespace galnevex.API.Services.InovarAlunos.ComportamentosAlunos
 {

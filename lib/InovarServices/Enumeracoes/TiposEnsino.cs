@@ -1,0 +1,9 @@
+namespace InovarServices.Enumeracoes
+{
+    public enum TiposEnsino
+    {
+        Basico,
+        Profissional,
+        Particular
+    }
+}
