@@ -307,6 +307,8 @@ CREATE TABLE ModuloNaoLecionado (
 
 CREATE TABLE Sumario (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    App INTEGER NOT NULL DEFAULT 2,
+    Descricao TEXT,
     IdOfertaTurno INTEGER NOT NULL,
     IdMatrizModulo INTEGER,
     IdProfessor INTEGER,
@@ -622,4 +624,23 @@ CREATE TABLE DL54Documento (
     Tipo INTEGER NOT NULL,
     Texto TEXT,
     PRIMARY KEY (IdAluno, AnoLetivo, Tipo)
+);
+
+-- Resources of summaries: links, or files kept in Ficheiro.
+CREATE TABLE SumarioRecursoLink (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdSumario INTEGER NOT NULL,
+    TipoSumario INTEGER NOT NULL,
+    App INTEGER NOT NULL,
+    Descricao TEXT,
+    Link TEXT,
+    Data DATETIME NOT NULL,
+    Origem INTEGER NOT NULL DEFAULT 0,
+    ThumbnailBase64 TEXT,
+    TipoRecurso INTEGER NOT NULL DEFAULT 0,
+    NomeFicheiro TEXT,
+    IdAulasConjuntas TEXT,
+    IdFicheiro INTEGER,
+    EvtaViaId TEXT,
+    Utilizador TEXT
 );

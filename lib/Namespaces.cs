@@ -35,3 +35,6 @@ namespace InovarServices.EnsinoBasico.Impressao { }
 namespace InovarMais.Core.Extensions.Collections { }
 namespace galnevex.Services.RegistoDiario.Models { }
 namespace galnevex.Services.RegistoDiario.Services { }
+namespace InovarServices.GLOBAL_.Sumarios { }
+namespace InovarServices.DALDTOs.Professores { }
+namespace InovarServices.EnsinoBasico.DTOs { }

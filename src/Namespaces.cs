@@ -1,7 +1,7 @@
 // Namespaces of the project that its files import with `using` but whose members they do not call.
-namespace galnevex.API.InovarAlunos.Models { }
 namespace galnevex.API.Services.InovarAlunos.Alunos { }
 namespace galnevex.API.Models.Professores { }
 namespace galnevex.API.Services.InovarAlunos.Diversos.Calendario { }
 namespace galnevex.API.Models.Validators { }
-namespace galnevex.API.Services.InovarAlunos.Sumarios { }
+namespace galnevex.API.Services.InovarAlunos.Diversos.Utilizadores { }
+namespace galnevex.API.Models.Contabilidade.CapitacoesAlunos { }

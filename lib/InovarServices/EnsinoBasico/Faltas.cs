@@ -13,7 +13,12 @@ namespace InovarServices.EnsinoBasico
         PrimeiroCiclo,
         SegundoCiclo,
         TerceiroCiclo,
-        Secundario
+        Secundario,
+        PrescolarRegular = PreEscolar,
+        PrimeiroCicloEBRegular = PrimeiroCiclo,
+        SegundoCicloEBRegular = SegundoCiclo,
+        TerceiroCicloEBRegular = TerceiroCiclo,
+        SecundarioRegular = Secundario
     }
 
     /// <summary>A student of a class with the enrolment line that lists them.</summary>
@@ -208,7 +213,7 @@ namespace InovarServices.EnsinoBasico
             using (var db = Connections.Open("InovarGlobal"))
             {
                 var nivel = db.ExecuteScalar<int?>("SELECT FK_NivelEnsino FROM Turma WHERE Pk_Turma = @idTurma", new { idTurma });
-                return Enum.GetValues(typeof(NivelEnsino)).Cast<NivelEnsino>().ToDictionary(n => n, n => (int)n == nivel);
+                return Enum.GetValues(typeof(NivelEnsino)).Cast<NivelEnsino>().Distinct().ToDictionary(n => n, n => (int)n == nivel);
             }
         }
 

@@ -30,6 +30,7 @@ namespace galnevex.Services.CredentialManager
         public static readonly ApiKeyKey PORTALIGEFE_API = new ApiKeyKey(2, nameof(PORTALIGEFE_API));
         public static readonly ApiKeyKey PORTALIGEFE_AES = new ApiKeyKey(3, nameof(PORTALIGEFE_AES));
         public static readonly ApiKeyKey MiddlewareAIApiKey = new ApiKeyKey(4, nameof(MiddlewareAIApiKey));
+        public static readonly ApiKeyKey EVTAVIA_API = new ApiKeyKey(5, nameof(EVTAVIA_API));
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ namespace galnevex.API.EvtaVia.Security
                 }
             }
 
-            var apiKey = "<API_KEY>";
+            var apiKey = galnevex.Services.CredentialManager.Service.GetApiKey(galnevex.Services.CredentialManager.ApiKeyKeys.EVTAVIA_API.Id)?.Key;
             var header = HttpExtensions.GetValueFromHeader(request, "x-api-key");
 
             // The key comparison ignores case, and a missing header fails.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using galnevex.Services.Responses;
-using InovarDal.IdentDataConnection;
+using static InovarDal.IdentDataConnection;
 using InovarDal.IdentOrmModel;
 using InovarServices.EnsinoBasico;
 using ServiceStack.OrmLite;

@@ -26,7 +26,7 @@ namespace galnevex.API.InovarAlunos.Controllers
         /// </summary>
         [HttpPost]
         [Route("save/alunosmatriculas")]
-        public IHttpActionResult SaveAlunosMatriculas(galnevex.API.Models.RGPDObjAlunos model)
+        public IHttpActionResult SaveAlunosMatriculas(Models.RGPDObjAlunos model)
         {
             var result = RGPDService.SaveLogAlunosMatriculas(model, UserIdentity);
 

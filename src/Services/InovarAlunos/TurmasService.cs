@@ -1,4 +1,3 @@
-using galnevex.API.InovarAlunos.Models;
 using galnevex.API.InovarAlunos.Security;
 using galnevex.API.Models;
 using galnevex.Services.Responses;

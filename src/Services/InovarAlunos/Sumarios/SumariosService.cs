@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using galnevex.API.Models.Sumarios;
-using i9.Services.Responses;
+using galnevex.Services.Responses;
 using InovarServices.EnsinoBasico;
 using InovarServices.EnsinoBasico.DTOs;
 using InovarServices.GLOBAL_;
