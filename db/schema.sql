@@ -307,6 +307,7 @@ CREATE TABLE ModuloNaoLecionado (
 
 CREATE TABLE Sumario (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Tipo INTEGER NOT NULL DEFAULT 1,
     App INTEGER NOT NULL DEFAULT 2,
     Descricao TEXT,
     IdOfertaTurno INTEGER NOT NULL,
@@ -643,4 +644,39 @@ CREATE TABLE SumarioRecursoLink (
     IdFicheiro INTEGER,
     EvtaViaId TEXT,
     Utilizador TEXT
+);
+
+CREATE TABLE AssinaturaSumario (
+    IdSumario INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL
+);
+
+-- Lessons (a timetable slot on a day) and teachers' absences from them.
+CREATE TABLE Aula (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdHorario INTEGER NOT NULL,
+    Data DATETIME NOT NULL
+);
+
+CREATE TABLE FaltaProfessor (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAula INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL,
+    App INTEGER NOT NULL,
+    UserId INTEGER NOT NULL,
+    Utilizador TEXT
+);
+
+-- History log of users' actions, and the certified names of print buttons.
+CREATE TABLE LogHistorico (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Chave TEXT,
+    Mensagem TEXT,
+    Utilizador TEXT,
+    Data DATETIME NOT NULL
+);
+
+CREATE TABLE BotaoImpressao (
+    NomeMenu TEXT PRIMARY KEY,
+    NomeCertificado TEXT
 );

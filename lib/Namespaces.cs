@@ -1,5 +1,4 @@
 // Namespaces that the project imports with `using` but whose members it does not call.
-namespace InovarDal.DALIDENT { }
 namespace InovarDal.GLOBAL_ { }
 namespace InovarMais.Reporting.EnsinoBasico { }
 namespace ESBDal { }
@@ -38,3 +37,4 @@ namespace galnevex.Services.RegistoDiario.Services { }
 namespace InovarServices.GLOBAL_.Sumarios { }
 namespace InovarServices.DALDTOs.Professores { }
 namespace InovarServices.EnsinoBasico.DTOs { }
+namespace InovarDal.Utils { }

@@ -196,6 +196,30 @@ namespace InovarServices.EnsinoBasico
 {
     public class ProfessorService
     {
+        /// <summary>Deletes a lesson summary, and any summary's signatures with it.</summary>
+        public void ApagaSumario(int idSumario, string user, string ip)
+        {
+            ApagaSumarioDoTipo(idSumario, Professor.PresencaService.TipoSumario.SumarioLectivo);
+        }
+
+        public void ApagaSumarioApoioIndividual(int idSumario, string user, string ip)
+        {
+            ApagaSumarioDoTipo(idSumario, Professor.PresencaService.TipoSumario.ApoioIndividualizado);
+        }
+
+        public void ApagarSumarioActividadeNaoLectiva(int idSumario, string user, string ip)
+        {
+            ApagaSumarioDoTipo(idSumario, Professor.PresencaService.TipoSumario.ActividadeNaoLectiva);
+        }
+
+        internal static void ApagaSumarioDoTipo(int idSumario, Professor.PresencaService.TipoSumario tipo)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                db.Execute("DELETE FROM Sumario WHERE Id = @idSumario AND Tipo = @tipo", new { idSumario, tipo = (int)tipo });
+            }
+        }
+
         public static DTOProfessores GetProfessor(int idProfessor)
         {
             using (var db = Connections.Open("InovarGlobal"))

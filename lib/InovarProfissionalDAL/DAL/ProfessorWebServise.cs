@@ -94,6 +94,15 @@ namespace InovarProfissionalDAL.DAL
             }
         }
 
+        /// <summary>Deletes a lesson summary written within the school year's limits.</summary>
+        public void ApagaSumarioWeb(int idSumario, DateTime inicio, DateTime fim, int userId, string perfil, string ip)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                db.Execute("DELETE FROM Sumario WHERE Id = @idSumario AND Tipo = 1 AND date(Data) BETWEEN date(@inicio) AND date(@fim)", new { idSumario, inicio, fim });
+            }
+        }
+
         /// <summary>Writes each student's absence flags at the lesson time (a row of none is removed).</summary>
         public void GravaMarcacaoFaltasAlunos(List<DTOFaltasAlunoParaSumario> alunos, DateTime data, int idTempoLectivo, string horaInicio, string horaTermo,
             string user, string origem, string log, int idAnoLectivo, string ip)
@@ -125,6 +134,14 @@ namespace InovarProfissionalDAL.DAL
                 }
                 transaction.Commit();
             }
+        }
+    }
+
+    public class ApoiosService
+    {
+        public void ApagaSumarioApoioIndividual(int idSumario, string user, string ip)
+        {
+            InovarServices.EnsinoBasico.ProfessorService.ApagaSumarioDoTipo(idSumario, InovarServices.EnsinoBasico.Professor.PresencaService.TipoSumario.ApoioIndividualizado);
         }
     }
 

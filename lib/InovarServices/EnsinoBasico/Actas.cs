@@ -112,6 +112,14 @@ namespace InovarServices.EnsinoBasico
 
     public partial class ProfessorServiceNovoLayout
     {
+        public void ApagaAssinaturasDoSumario(int idSumario)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                db.Execute("DELETE FROM AssinaturaSumario WHERE IdSumario = @idSumario", new { idSumario });
+            }
+        }
+
         /// <summary>The class's teaching-team minutes, newest first, with their files.</summary>
         public List<ActaEquipaPedagogica> DaListaDataHorasEAnexoActas(int idTurma)
         {

@@ -8,6 +8,17 @@ namespace InovarServices.GLOBAL_
 {
     public static class AnoLetivoService
     {
+        /// <summary>The active school year of the application (of the school, when one is given).</summary>
+        public static AnoLectivoService.AnoLectivoComLimites GetDatasAnoLectivoAtivo(int pkEscola, AppItem app)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.Query<AnoLectivoService.AnoLectivoComLimites>(
+                    @"SELECT Ano AS AnoLectivo, Inicio, Termo FROM AnoLectivo WHERE App = @app AND Activo = 1 AND (@pkEscola = 0 OR Fk_Escola = @pkEscola)
+                      ORDER BY Ano DESC LIMIT 1", new { pkEscola, app = (int)app }).FirstOrDefault() ?? new AnoLectivoService.AnoLectivoComLimites();
+            }
+        }
+
         /// <summary>
         /// The first and last day of a school year for a class: the limits that the class's
         /// school set for that year in the given application; null when it set none.

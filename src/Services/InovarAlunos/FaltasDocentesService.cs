@@ -72,12 +72,12 @@ namespace galnevex.API.Services.InovarAlunos
                 // Admins see the list and may continue; other users are blocked from marking
                 // absences over days with summaries.
                 if (isAdmin)
-                    return new VerificarSumarioResult(tem: true, podePreseguir: true, mensagem: string.Join(Environment.NewLine, sb));
+                    return new VerificarSumarioResult(temsumario: true, ok: true, message: string.Join(Environment.NewLine, sb));
                 else
-                    return new VerificarSumarioResult(tem: true, podePreseguir: false, mensagem: "Não e possível marcar faltas no intervalo de datas pretendido porque já existem sumários escritos.");
+                    return new VerificarSumarioResult(temsumario: true, ok: false, message: "Não e possível marcar faltas no intervalo de datas pretendido porque já existem sumários escritos.");
             }
             else
-                return new VerificarSumarioResult(tem: false, podePreseguir: true, "Marcar falta do dia " + dataInicio.ToString("dd-MM-yyyy") + " ao dia " + dataFim.ToString("dd-MM-yyyy") + " ?");
+                return new VerificarSumarioResult(temsumario: false, ok: true, "Marcar falta do dia " + dataInicio.ToString("dd-MM-yyyy") + " ao dia " + dataFim.ToString("dd-MM-yyyy") + " ?");
         }
 
 
@@ -228,7 +228,7 @@ namespace galnevex.API.Services.InovarAlunos
             // Id 0 has nothing to remove; a negative Id is an individualized support whose absence
             // is deleted by its own id.
             if (item.Id == 0) //por marcar
-                return new FaltasDocenteResult(item, false);
+                return new FaltasDocenteResult(item, false, "");
             else if (item.Id < 0) //Individualizado
             {
                 var serv = new InovarServices.EnsinoBasico.Professor.PresencaService();
