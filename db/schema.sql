@@ -680,3 +680,48 @@ CREATE TABLE BotaoImpressao (
     NomeMenu TEXT PRIMARY KEY,
     NomeCertificado TEXT
 );
+
+-- Adult education and technological specialisation courses: classes, areas and modules of a
+-- course, a class's modules, students' enrolments and their module lines.
+CREATE TABLE EFATurma (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nome TEXT,
+    IdCursoProprio INTEGER NOT NULL
+);
+
+CREATE TABLE EFAArea (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdCurso INTEGER NOT NULL,
+    Codigo TEXT,
+    Descricao TEXT
+);
+
+CREATE TABLE EFAModuloCurso (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdArea INTEGER NOT NULL,
+    Codigo TEXT,
+    Descricao TEXT
+);
+
+CREATE TABLE EFAModuloTurma (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    IdModuloCurso INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE EFAMatricula (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    IdAluno INTEGER NOT NULL,
+    DataFinalizacaoCurso DATETIME
+);
+
+CREATE TABLE EFALinhaMatricula (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdMatricula INTEGER NOT NULL,
+    IdModuloTurma INTEGER NOT NULL,
+    Data DATETIME,
+    AvaliacaoDescritiva TEXT,
+    Certificado INTEGER NOT NULL DEFAULT 0
+);

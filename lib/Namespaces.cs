@@ -38,3 +38,4 @@ namespace InovarServices.GLOBAL_.Sumarios { }
 namespace InovarServices.DALDTOs.Professores { }
 namespace InovarServices.EnsinoBasico.DTOs { }
 namespace InovarDal.Utils { }
+namespace InovarServices.EducacaoFormacaoAdultos { }
