@@ -105,6 +105,7 @@ CREATE TABLE HorarioTurma (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     IdTurma INTEGER NOT NULL,
     Fk_OfertaTurno INTEGER,
+    Sala TEXT,
     DiaSemana INTEGER NOT NULL,
     Tempo INTEGER NOT NULL,
     HoraInicio TEXT NOT NULL,
@@ -724,4 +725,27 @@ CREATE TABLE EFALinhaMatricula (
     Data DATETIME,
     AvaliacaoDescritiva TEXT,
     Certificado INTEGER NOT NULL DEFAULT 0
+);
+
+-- A class's test calendar (bookings of teachers).
+CREATE TABLE ProfessorAgenda (
+    Pk_ProfessorAgenda INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Turma INTEGER NOT NULL,
+    Fk_Professor INTEGER NOT NULL,
+    Fk_Disciplina INTEGER NOT NULL,
+    Descricao TEXT,
+    Data DATETIME NOT NULL,
+    HoraInicio TEXT,
+    HoraTermo TEXT,
+    Disciplina TEXT,
+    CreatedOn DATETIME,
+    Utilizador TEXT
+);
+
+-- The keys this application sends to the others.
+CREATE TABLE LigacaoApp (
+    AppOrigem INTEGER NOT NULL,
+    AppDestino INTEGER NOT NULL,
+    Chave TEXT NOT NULL,
+    PRIMARY KEY (AppOrigem, AppDestino)
 );

@@ -194,7 +194,7 @@ namespace InovarServices
 
 namespace InovarServices.EnsinoBasico
 {
-    public class ProfessorService
+    public partial class ProfessorService
     {
         /// <summary>Deletes a lesson summary, and any summary's signatures with it.</summary>
         public void ApagaSumario(int idSumario, string user, string ip)

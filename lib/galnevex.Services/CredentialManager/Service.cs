@@ -31,6 +31,7 @@ namespace galnevex.Services.CredentialManager
         public static readonly ApiKeyKey PORTALIGEFE_AES = new ApiKeyKey(3, nameof(PORTALIGEFE_AES));
         public static readonly ApiKeyKey MiddlewareAIApiKey = new ApiKeyKey(4, nameof(MiddlewareAIApiKey));
         public static readonly ApiKeyKey EVTAVIA_API = new ApiKeyKey(5, nameof(EVTAVIA_API));
+        public static readonly ApiKeyKey PAA_API = new ApiKeyKey(6, nameof(PAA_API));
     }
 
     /// <summary>

@@ -1,8 +1,8 @@
 using galnevex.endpoint.api;
 using galnevex.Services.Responses;
-using GalmelioMais.Core;
-using GalmelioMais.Core.Extensions.Enums;
-using GalmelioMais.Core.Shared;
+using InovarMais.Core;
+using InovarMais.Core.Extensions;
+using InovarMais.Core.Shared;
 using Newtonsoft.Json;
 using RestSharp;
 using System;
@@ -11,7 +11,7 @@ using System.Linq;
 
 using System.Net.Http;
 
-namespace galnevex.API.Services.GalmelioPAA
+namespace galnevex.API.Services.InovarPAA
 {
     public class CnnPAA
     {
@@ -78,7 +78,7 @@ namespace galnevex.API.Services.GalmelioPAA
 
             RestClient client = new RestClient(endpoint);
             RestRequest request = new RestRequest("api/report", Method.POST);
-            request.AddHeader("apikey", "YOUR_PAA_API_KEY");
+            request.AddHeader("apikey", global::galnevex.Services.CredentialManager.Service.GetApiKey(global::galnevex.Services.CredentialManager.ApiKeyKeys.PAA_API.Id)?.Key);
             request.AddHeader("RequestAppKey", LigacoesAutoService.GetMyKeyToSend(AppItem.Alunos, AppItem.PAA));
 
             request.AddJsonBody(op);

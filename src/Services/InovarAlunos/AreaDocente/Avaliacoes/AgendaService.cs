@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Web;
+using UtilService = InovarServices.EnsinoBasico.UtilService;
 
 namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
 {
