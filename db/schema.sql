@@ -167,7 +167,8 @@ CREATE TABLE Escola (
     NomeImpressao TEXT,
     Logo BLOB,
     CodigoMISI INTEGER,
-    CalculaContagemPelasHoras INTEGER NOT NULL DEFAULT 0
+    CalculaContagemPelasHoras INTEGER NOT NULL DEFAULT 0,
+    Acores INTEGER NOT NULL DEFAULT 0
 );
 
 -- Minutes of a lesson time per school year (below 1: hours).
@@ -265,7 +266,8 @@ CREATE TABLE TempoLectivoTurma (
 CREATE TABLE Disciplina (
     Pk_Disciplina INTEGER PRIMARY KEY AUTOINCREMENT,
     NomeExtenso TEXT NOT NULL,
-    NomeReduzido TEXT
+    NomeReduzido TEXT,
+    SemAvaliacao INTEGER NOT NULL DEFAULT 0
 );
 
 -- A class's offer of a discipline and into how many shifts it is split.
@@ -421,7 +423,12 @@ CREATE TABLE Matricula (
     FK_Turma INTEGER NOT NULL,
     NumeroOrdemTurma INTEGER NOT NULL DEFAULT 0,
     DataMatricula DATETIME,
-    DataAnulacao DATETIME
+    DataAnulacao DATETIME,
+    Retencoes INTEGER NOT NULL DEFAULT 0,
+    NEE INTEGER NOT NULL DEFAULT 0,
+    CEI INTEGER NOT NULL DEFAULT 0,
+    PIEF INTEGER NOT NULL DEFAULT 0,
+    CurriculoAlternativo INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE LinhaMatricula (
@@ -748,4 +755,41 @@ CREATE TABLE LigacaoApp (
     AppDestino INTEGER NOT NULL,
     Chave TEXT NOT NULL,
     PRIMARY KEY (AppOrigem, AppDestino)
+);
+
+-- Grade sheets: marks per enrolment, curricular offer and moment (classic term number or
+-- semester period id), the year's outcome of each enrolment, and the moments closed to changes.
+CREATE TABLE NotaAluno (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdMatricula INTEGER NOT NULL,
+    IdOfertaCurricular INTEGER NOT NULL,
+    Momento INTEGER NOT NULL,
+    CF TEXT,
+    FI INTEGER NOT NULL DEFAULT 0,
+    FJ INTEGER NOT NULL DEFAULT 0,
+    EX INTEGER NOT NULL DEFAULT 0,
+    NotaExame1 TEXT,
+    NotaExame2 TEXT,
+    NF INTEGER NOT NULL DEFAULT 0,
+    AV TEXT,
+    IdAval INTEGER NOT NULL DEFAULT 0,
+    IdSituacao INTEGER NOT NULL DEFAULT 0,
+    ExameExterno INTEGER NOT NULL DEFAULT 0,
+    CIF INTEGER NOT NULL DEFAULT 0,
+    NotaBloqueada INTEGER NOT NULL DEFAULT 0,
+    ExcluidaDeAvaliacao INTEGER NOT NULL DEFAULT 0,
+    Utilizador TEXT
+);
+
+CREATE TABLE MatriculaAverbamento (
+    IdMatricula INTEGER NOT NULL,
+    Momento INTEGER NOT NULL,
+    IdAverbamento INTEGER NOT NULL DEFAULT 0,
+    Descricao TEXT,
+    Bloqueado INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE TurmaNotasBloqueadas (
+    IdTurma INTEGER NOT NULL,
+    Momento INTEGER NOT NULL
 );

@@ -32,6 +32,15 @@ namespace InovarServices.GLOBAL_
             }
         }
 
+        /// <summary>True for a school of the Azores (its own assessment rules).</summary>
+        public bool VerificaEscolaAcores(int pkEscola)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int>("SELECT IFNULL(Acores, 0) FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }) == 1;
+            }
+        }
+
         /// <summary>The school's code in the national school network; 0 when unknown.</summary>
         public int DaCodigoEscolaMISI(int pkEscola)
         {

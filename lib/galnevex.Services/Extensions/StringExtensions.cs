@@ -13,11 +13,10 @@ namespace galnevex.Services.Extensions
             return DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The text as an int; 0 when it is no number.</summary>
-        public static int ToInt(this string value)
+        /// <summary>The text as an int; the default (0 unless given) when it is no number.</summary>
+        public static int ToInt(this string value, int valorPorOmissao = 0)
         {
-            int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number);
-            return number;
+            return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number) ? number : valorPorOmissao;
         }
 
         /// <summary>The day written in the given exact format, or null when it is not.</summary>

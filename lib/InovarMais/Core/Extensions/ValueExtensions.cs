@@ -17,9 +17,5 @@ namespace InovarMais.Core.Extensions
             return value.ToString("dd-MM-yyyy");
         }
 
-        public static bool IsIn(this int value, params int[] values)
-        {
-            return values.Contains(value);
-        }
     }
 }

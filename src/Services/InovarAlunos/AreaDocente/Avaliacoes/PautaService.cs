@@ -15,6 +15,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using UtilService = InovarServices.GLOBAL_.UtilService;
 
 namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
 {
