@@ -793,3 +793,55 @@ CREATE TABLE TurmaNotasBloqueadas (
     IdTurma INTEGER NOT NULL,
     Momento INTEGER NOT NULL
 );
+
+-- Resources: the catalogue (a tree), properties, categories and their approvers, bookings
+-- (Estado: 0 pending, 1 approved, 2 rejected, 3 cancelled) and the booking rules (one row).
+CREATE TABLE Recurso (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdPai INTEGER NOT NULL DEFAULT 0,
+    Nome TEXT NOT NULL,
+    Descricao TEXT,
+    Localizacao TEXT,
+    IdCategoria INTEGER NOT NULL DEFAULT 0,
+    Requisitavel INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE RecursoPropriedade (
+    IdRecurso INTEGER NOT NULL,
+    Nome TEXT NOT NULL,
+    Valor TEXT
+);
+
+CREATE TABLE CategoriaRecurso (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nome TEXT NOT NULL
+);
+
+CREATE TABLE AprovadorCategoria (
+    IdCategoria INTEGER NOT NULL,
+    IdUtilizador INTEGER NOT NULL
+);
+
+CREATE TABLE Requisicao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdRecurso INTEGER NOT NULL,
+    IdRequisitante INTEGER NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Inicio DATETIME NOT NULL,
+    Fim DATETIME NOT NULL,
+    Observacoes TEXT,
+    Estado INTEGER NOT NULL DEFAULT 0,
+    IdValidador INTEGER,
+    DataValidacao DATETIME,
+    ObservacoesValidacao TEXT,
+    CreatedOn DATETIME NOT NULL,
+    Utilizador TEXT
+);
+
+CREATE TABLE ConfiguracaoRecursos (
+    Id INTEGER PRIMARY KEY,
+    HorasValidacao INTEGER NOT NULL DEFAULT 0,
+    AprovaAutomaticamente INTEGER NOT NULL DEFAULT 0,
+    IdFicheiroRegulamento INTEGER,
+    NomeRegulamento TEXT
+);
