@@ -168,7 +168,8 @@ CREATE TABLE Escola (
     Logo BLOB,
     CodigoMISI INTEGER,
     CalculaContagemPelasHoras INTEGER NOT NULL DEFAULT 0,
-    Acores INTEGER NOT NULL DEFAULT 0
+    Acores INTEGER NOT NULL DEFAULT 0,
+    Madeira INTEGER NOT NULL DEFAULT 0
 );
 
 -- Minutes of a lesson time per school year (below 1: hours).
@@ -844,4 +845,33 @@ CREATE TABLE ConfiguracaoRecursos (
     AprovaAutomaticamente INTEGER NOT NULL DEFAULT 0,
     IdFicheiroRegulamento INTEGER,
     NomeRegulamento TEXT
+);
+
+-- Profiles created by the school, the profiles users hold, models kept whole, permanent log.
+CREATE TABLE TipoUtilizadorPrograma (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nome TEXT NOT NULL UNIQUE
+);
+
+CREATE TABLE UtilizadorPerfil (
+    IdUtilizador INTEGER NOT NULL,
+    Perfil TEXT NOT NULL
+);
+
+CREATE TABLE ModeloPersistido (
+    Nome TEXT PRIMARY KEY,
+    Modelo TEXT NOT NULL
+);
+
+CREATE TABLE LogPermanente (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    LogType TEXT NOT NULL,
+    CreatedBy TEXT,
+    CreatedOn DATETIME NOT NULL,
+    LogValue TEXT
+);
+
+-- School years that use OPSE.
+CREATE TABLE OPSEAnoLetivo (
+    AnoLetivo INTEGER PRIMARY KEY
 );

@@ -38,3 +38,11 @@ namespace InovarServices.DALDTOs.Professores { }
 namespace InovarServices.EnsinoBasico.DTOs { }
 namespace InovarDal.Utils { }
 namespace InovarServices.EducacaoFormacaoAdultos { }
+
+namespace InovarServices.Constants
+{
+    /// <summary>Shared constants of the applications (none is read here).</summary>
+    public static class AplicationConstants
+    {
+    }
+}

@@ -34,5 +34,23 @@ namespace InovarServices
         {
             return bool.TryParse(Valor(nameof(Municipio_DalroTec)), out var valor) && valor;
         }
+
+        /// <summary>True when the school runs extra activities.</summary>
+        public bool UsaAtividadesExtra()
+        {
+            return bool.TryParse(Valor(nameof(UsaAtividadesExtra)), out var valor) && valor;
+        }
+
+        /// <summary>True when applications use the second version (with pre-enrolments).</summary>
+        public bool UsaCandidaturasV2()
+        {
+            return bool.TryParse(Valor(nameof(UsaCandidaturasV2)), out var valor) && valor;
+        }
+
+        /// <summary>True when the school takes part in the "Eramos Um" circulars.</summary>
+        public bool EramosUm()
+        {
+            return bool.TryParse(Valor(nameof(EramosUm)), out var valor) && valor;
+        }
     }
 }

@@ -1,4 +1,5 @@
 using Dapper;
+using System;
 using InovarDal.IdentOrmModel;
 using InovarServices.EnsinoBasico;
 using System.Collections.Generic;
@@ -45,6 +46,41 @@ namespace InovarDal.DataAcessFactorys
                         db.Execute("INSERT INTO ObsTurmaMomento (IdTurma, IdMomento, Observacao, User) VALUES (@IdTurma, @IdMomento, @Observacao, @User)", o, transaction);
                 }
                 transaction.Commit();
+            }
+        }
+    }
+}
+
+namespace InovarDal.DataAcessFactorys
+{
+    /// <summary>An entry of the permanent log.</summary>
+    public class LogPermanente
+    {
+        public int Id { get; set; }
+        public string LogType { get; set; }
+        public string CreatedBy { get; set; }
+        public DateTime? CreatedOn { get; set; }
+        public string LogValue { get; set; }
+    }
+
+    /// <summary>The permanent log, kept per kind of entry.</summary>
+    public static class LogPermanenteFactory
+    {
+        public static List<LogPermanente> GetAll(string logType)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.Query<LogPermanente>("SELECT Id, LogType, CreatedBy, CreatedOn, LogValue FROM LogPermanente WHERE LogType = @logType",
+                    new { logType }).ToList();
+            }
+        }
+
+        public static void Save(string createdBy, string logValue, string logType)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                db.Execute("INSERT INTO LogPermanente (LogType, CreatedBy, CreatedOn, LogValue) VALUES (@logType, @createdBy, @createdOn, @logValue)",
+                    new { logType, createdBy, createdOn = DateTime.Now, logValue });
             }
         }
     }

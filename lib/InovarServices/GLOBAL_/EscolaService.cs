@@ -41,6 +41,15 @@ namespace InovarServices.GLOBAL_
             }
         }
 
+        /// <summary>True for a school of the mainland (neither the Azores nor Madeira).</summary>
+        public static bool VerificaEscolaContinente(int pkEscola)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int>("SELECT COUNT(*) FROM Escola WHERE Pk_Escola = @pkEscola AND Acores = 0 AND Madeira = 0", new { pkEscola }) > 0;
+            }
+        }
+
         /// <summary>The school's code in the national school network; 0 when unknown.</summary>
         public int DaCodigoEscolaMISI(int pkEscola)
         {

@@ -6,6 +6,8 @@ using InovarDal.Utils;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using ConfiguracaoDeAcesso = InovarServices.AcessoMenusAlunos.ConfiguracaoDeAcesso;
+using NewModelPersistence = InovarServices.NewModelPersistence;
 
 namespace galnevex.API.Services.InovarAlunos
 {

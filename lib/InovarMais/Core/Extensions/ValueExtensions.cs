@@ -17,5 +17,17 @@ namespace InovarMais.Core.Extensions
             return value.ToString("dd-MM-yyyy");
         }
 
+        /// <summary>The date and time as dd-MM-yyyy HH:mm:ss, or the given text when there is none.</summary>
+        public static string To_ddmmyyyyhhmmss(this DateTime? value, string seNulo)
+        {
+            return value?.ToString("dd-MM-yyyy HH:mm:ss") ?? seNulo;
+        }
+
+        /// <summary>"Sim" or "Não".</summary>
+        public static string ToHumanString(this bool value)
+        {
+            return value ? "Sim" : "Não";
+        }
+
     }
 }

@@ -1,6 +1,6 @@
 using galnevex.API.Models;
-using i9.Services.Models;
-using i9.Services.Responses;
+using galnevex.Services.Models;
+using galnevex.Services.Responses;
 using InovarDal.DALDTOs;
 using InovarServices;
 using InovarServices.DALDTOs;

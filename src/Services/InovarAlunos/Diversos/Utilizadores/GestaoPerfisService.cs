@@ -274,6 +274,7 @@ namespace galnevex.API.Services.InovarAlunos.Diversos.Utilizadores
             // The log is written before the list is saved, so a log entry exists even if this call
             // throws.
             InovarServices.NewModelPersistence.SerializeModel(listaPermissoesSave, "ConfigMenuAlunos");
+            ConfigureAccessService.Refresh(listaPermissoesSave);
 
             return Result.FromOk();
         }
@@ -301,7 +302,8 @@ namespace galnevex.API.Services.InovarAlunos.Diversos.Utilizadores
 
         private static InovarServices.AcessoMenusAlunos.ConfiguracaoDeAcesso FindPermissao(List<InovarServices.AcessoMenusAlunos.ConfiguracaoDeAcesso> existentes, string perfil, string menuPai, string menuDesc)
         {
-            return existentes.Find(x => string.Equals(x.DescMenuPai, menuPai, StringComparison.OrdinalIgnoreCase)
+            return existentes.Find(x => string.Equals(x.NomePerfil, perfil, StringComparison.OrdinalIgnoreCase)
+                                     && string.Equals(x.DescMenuPai, menuPai, StringComparison.OrdinalIgnoreCase)
                                      && string.Equals(x.DescSubMenu, menuDesc));
         }
 
