@@ -169,7 +169,9 @@ CREATE TABLE Escola (
     CodigoMISI INTEGER,
     CalculaContagemPelasHoras INTEGER NOT NULL DEFAULT 0,
     Acores INTEGER NOT NULL DEFAULT 0,
-    Madeira INTEGER NOT NULL DEFAULT 0
+    Madeira INTEGER NOT NULL DEFAULT 0,
+    CodigoEscola TEXT,
+    Fk_TipoContratoME INTEGER
 );
 
 -- Minutes of a lesson time per school year (below 1: hours).
@@ -874,4 +876,47 @@ CREATE TABLE LogPermanente (
 -- School years that use OPSE.
 CREATE TABLE OPSEAnoLetivo (
     AnoLetivo INTEGER PRIMARY KEY
+);
+
+-- The group's schools, their coordinators, teaching levels, and the national school network.
+CREATE TABLE EscolaAgrupamento (
+    Pk_EscolaAgrupamento INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Escola INTEGER NOT NULL,
+    CodigoEscola TEXT,
+    CodigoEscolaMISI INTEGER,
+    NomeEscola TEXT,
+    Fk_EscolaSede INTEGER NOT NULL DEFAULT 0,
+    Sigla TEXT,
+    Morada TEXT,
+    Id_CodigoPostal INTEGER NOT NULL DEFAULT 0,
+    Activa INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE CoordenadorEscolaAgrupamento (
+    Fk_EscolaAgrupamento INTEGER NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Fk_Professor INTEGER NOT NULL
+);
+
+CREATE TABLE NivelEnsino (
+    PK_NivelEnsino INTEGER PRIMARY KEY,
+    Designacao TEXT NOT NULL,
+    Activo INTEGER NOT NULL DEFAULT 1,
+    Portugal INTEGER NOT NULL DEFAULT 1,
+    Madeira INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE AgrupamentoMISI (
+    Codigo INTEGER PRIMARY KEY,
+    Nome TEXT
+);
+
+CREATE TABLE EscolaMISI (
+    Codigo TEXT PRIMARY KEY,
+    Agrup_ID INTEGER,
+    Nome TEXT,
+    Sede TEXT,
+    Freguesia TEXT,
+    Privada INTEGER NOT NULL DEFAULT 0,
+    Acores INTEGER NOT NULL DEFAULT 0
 );

@@ -8,8 +8,13 @@ namespace ServiceStack.Common
         /// <summary>The text as an int; 0 when it is no number.</summary>
         public static int ToInt(this string text)
         {
-            int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value);
-            return value;
+            return text.ToInt(0);
+        }
+
+        /// <summary>The text as an int; the default when it is no number.</summary>
+        public static int ToInt(this string text, int defaultValue)
+        {
+            return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
         }
     }
 }

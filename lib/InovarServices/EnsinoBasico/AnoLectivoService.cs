@@ -54,5 +54,28 @@ namespace InovarServices.EnsinoBasico
                     new { pkEscola }) ?? 0;
             }
         }
+
+        public class TempoLectivo
+        {
+            public int PK_AnoLectivoTempoLectivo { get; set; }
+            public int FK_AnoLectivo { get; set; }
+            public int FK_EscolaAgrupamentoNivelEnsino { get; set; }
+            public int Tempo { get; set; }
+            public string HoraInicio { get; set; }
+            public string HoraTermo { get; set; }
+        }
+
+        /// <summary>The lesson times of a teaching level of a school of the group in the year, in order.</summary>
+        public List<TempoLectivo> DaTemposLectivos(int pkEscolaAgrupamento, int pkAnoLectivo, int idNivelEnsino)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.Query<TempoLectivo>(
+                    @"SELECT t.PK_AnoLectivoTempoLectivo, t.FK_AnoLectivo, t.FK_EscolaAgrupamentoNivelEnsino, t.Tempo, t.HoraInicio, t.HoraTermo
+                      FROM AnoLectivoTempoLectivo t JOIN EscolaAgrupamentoNivelEnsino n ON n.Pk_EscolaAgrupamentoNivelEnsino = t.FK_EscolaAgrupamentoNivelEnsino
+                      WHERE t.FK_AnoLectivo = @pkAnoLectivo AND n.Fk_EscolaAgrupamento = @pkEscolaAgrupamento AND n.Fk_NivelEnsino = @idNivelEnsino ORDER BY t.Tempo",
+                    new { pkEscolaAgrupamento, pkAnoLectivo, idNivelEnsino }).ToList();
+            }
+        }
     }
 }

@@ -9,6 +9,8 @@ namespace InovarServices.GLOBAL_
         public int Pk_Escola { get; set; }
         public string NomeImpressao { get; set; }
         public bool CalculaContagemPelasHoras { get; set; }
+        public string CodigoEscola { get; set; }
+        public int Fk_TipoContratoME { get; set; }
     }
 
     public class Escola
@@ -19,7 +21,7 @@ namespace InovarServices.GLOBAL_
         }
     }
 
-    public class EscolaService
+    public partial class EscolaService
     {
         /// <summary>The id of a teaching level in a school of the group; 0 when there is none.</summary>
         public int DaPKEscolaAgrupamentoNivelEnsino(int idEscolaAgrupamento, int idNivel)
@@ -63,7 +65,7 @@ namespace InovarServices.GLOBAL_
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
-                return db.Query<DadosEscola>("SELECT Pk_Escola, NomeImpressao, CalculaContagemPelasHoras FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }).FirstOrDefault();
+                return db.Query<DadosEscola>("SELECT Pk_Escola, NomeImpressao, CalculaContagemPelasHoras, CodigoEscola, IFNULL(Fk_TipoContratoME, 0) AS Fk_TipoContratoME FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }).FirstOrDefault();
             }
         }
     }

@@ -60,5 +60,56 @@ namespace InovarServices.GLOBAL_
                 return codigo == null ? new List<string>() : codigo.Values.Select(v => v?.ToString()).ToList();
             }
         }
+
+        public DadosCodigoPostal DaDadosCodigoPostal(int idCodigoPostal)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.Query<DadosCodigoPostal>("SELECT CodPostal4 AS CP4, CodPostal3 AS CP3, Localidade FROM CodigoPostal WHERE Id = @idCodigoPostal",
+                    new { idCodigoPostal }).FirstOrDefault() ?? new DadosCodigoPostal();
+            }
+        }
+
+        /// <summary>The parish's code; "" when the id is unknown.</summary>
+        public string DaCodFreguesia(int idFreguesia)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<string>("SELECT CodFreg FROM Freguesias_Misi WHERE Pk_FreguesiasMISI = @idFreguesia", new { idFreguesia }) ?? "";
+            }
+        }
+
+        /// <summary>The parish's id; 0 when the code is unknown.</summary>
+        public int DaIDFreguesia(string codFreguesia)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<int?>("SELECT Pk_FreguesiasMISI FROM Freguesias_Misi WHERE CodFreg = @codFreguesia", new { codFreguesia }) ?? 0;
+            }
+        }
+
+        /// <summary>The teaching levels: only the active ones, and only those of Portugal or of Madeira, as asked.</summary>
+        public List<DadosNivelEnsino> DaListaNiveisEnsino(bool soActivos, bool portugal, bool madeira)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.Query<DadosNivelEnsino>(@"SELECT PK_NivelEnsino, Designacao FROM NivelEnsino
+                    WHERE (@soActivos = 0 OR Activo = 1) AND (@portugal = 0 OR Portugal = 1) AND (@madeira = 0 OR Madeira = 1) ORDER BY PK_NivelEnsino",
+                    new { soActivos, portugal, madeira }).ToList();
+            }
+        }
+    }
+
+    public class DadosCodigoPostal
+    {
+        public string CP4 { get; set; }
+        public string CP3 { get; set; }
+        public string Localidade { get; set; }
+    }
+
+    public class DadosNivelEnsino
+    {
+        public int PK_NivelEnsino { get; set; }
+        public string Designacao { get; set; }
     }
 }
