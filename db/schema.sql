@@ -171,7 +171,14 @@ CREATE TABLE Escola (
     Acores INTEGER NOT NULL DEFAULT 0,
     Madeira INTEGER NOT NULL DEFAULT 0,
     CodigoEscola TEXT,
-    Fk_TipoContratoME INTEGER
+    Fk_TipoContratoME INTEGER,
+    Email TEXT,
+    Fax TEXT,
+    Telefone TEXT,
+    Morada TEXT,
+    LogoME BLOB,
+    ImagemCabecalhoOficio BLOB,
+    ImagemRodapeOficio BLOB
 );
 
 -- Minutes of a lesson time per school year (below 1: hours).
@@ -410,14 +417,27 @@ CREATE TABLE Aluno (
     EmailEE TEXT,
     NomePai TEXT,
     NomeMae TEXT,
-    Foto BLOB
+    Foto BLOB,
+    Residencia TEXT,
+    Id_Codigo_Postal INTEGER NOT NULL DEFAULT 0,
+    MoradaPai TEXT,
+    CP4Pai TEXT,
+    CP3Pai TEXT,
+    CPLocalidadePai TEXT,
+    MoradaMae TEXT,
+    CP4Mae TEXT,
+    CP3Mae TEXT,
+    CPLocalidadeMae TEXT
 );
 
 CREATE TABLE EncarregadoEducacao (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     Nome TEXT,
     NIF TEXT,
-    Email TEXT
+    Email TEXT,
+    Tipo INTEGER NOT NULL DEFAULT 0,
+    Residencia TEXT,
+    Fk_CodigoPostal INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE Matricula (
@@ -431,7 +451,8 @@ CREATE TABLE Matricula (
     NEE INTEGER NOT NULL DEFAULT 0,
     CEI INTEGER NOT NULL DEFAULT 0,
     PIEF INTEGER NOT NULL DEFAULT 0,
-    CurriculoAlternativo INTEGER NOT NULL DEFAULT 0
+    CurriculoAlternativo INTEGER NOT NULL DEFAULT 0,
+    FK_EncarregadoEducacao INTEGER NOT NULL DEFAULT 0
 );
 
 CREATE TABLE LinhaMatricula (
@@ -919,4 +940,55 @@ CREATE TABLE EscolaMISI (
     Freguesia TEXT,
     Privada INTEGER NOT NULL DEFAULT 0,
     Acores INTEGER NOT NULL DEFAULT 0
+);
+
+-- The communications database: communications, their packages and attachments.
+CREATE TABLE RegistoComunicacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    SistemaCliente TEXT NOT NULL,
+    IdPacoteComunicacoes TEXT,
+    Perfil TEXT,
+    Assunto TEXT,
+    ConteudoText TEXT,
+    DataComunicacao DATETIME NOT NULL,
+    DataEnvio DATETIME,
+    MeioEnvio INTEGER NOT NULL,
+    Receptores TEXT NOT NULL
+);
+
+CREATE TABLE PacoteComunicacoes (
+    Id TEXT PRIMARY KEY,
+    SistemaCliente TEXT NOT NULL,
+    Perfil TEXT,
+    Arquivado INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE AnexoComunicacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdRegistoComunicacao INTEGER NOT NULL,
+    NomeFicheiro TEXT NOT NULL,
+    Conteudo BLOB NOT NULL
+);
+
+-- Email signatures, the class director's records and their kinds.
+CREATE TABLE AssinaturaEmail (
+    IdUtilizador INTEGER PRIMARY KEY,
+    Assinatura TEXT
+);
+
+CREATE TABLE TipoRegisto (
+    Id INTEGER PRIMARY KEY,
+    Designacao TEXT NOT NULL
+);
+
+CREATE TABLE RegistoDirectorTurma (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Data DATETIME NOT NULL,
+    Tipo TEXT,
+    FK_TipoRegisto INTEGER NOT NULL,
+    Texto TEXT,
+    FK_Matricula INTEGER NOT NULL,
+    App INTEGER NOT NULL,
+    FK_RegistoComunicacao INTEGER NOT NULL DEFAULT 0,
+    Utilizador TEXT
 );

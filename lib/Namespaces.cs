@@ -46,3 +46,7 @@ namespace InovarServices.Constants
     {
     }
 }
+namespace InovarMais.Core.Extensions.Dates { }
+namespace InovarMais.Reporting.Constants { }
+namespace galnevex.Services.Responses.Extensions { }
+namespace InovarDal.DALMATRICULAS { }

@@ -11,7 +11,12 @@ namespace InovarDal
     {
         public static IDbConnection Open(string name)
         {
-            var connection = new SqliteConnection(ConfigurationManager.ConnectionStrings[name].ConnectionString);
+            return OpenConnectionString(ConfigurationManager.ConnectionStrings[name].ConnectionString);
+        }
+
+        public static IDbConnection OpenConnectionString(string connectionString)
+        {
+            var connection = new SqliteConnection(connectionString);
             connection.Open();
             return connection;
         }

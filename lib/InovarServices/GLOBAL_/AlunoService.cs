@@ -26,8 +26,47 @@ namespace InovarServices.DALDTOs
 
 namespace InovarServices.GLOBAL_
 {
+    /// <summary>A student's address and those of the father and mother.</summary>
+    public class AlunoIdentificacao
+    {
+        public int Pk_Aluno { get; set; }
+        public string Residencia { get; set; }
+        public int Id_Codigo_Postal { get; set; }
+        public string MoradaPai { get; set; }
+        public string CP4Pai { get; set; }
+        public string CP3Pai { get; set; }
+        public string CPLocalidadePai { get; set; }
+        public string MoradaMae { get; set; }
+        public string CP4Mae { get; set; }
+        public string CP3Mae { get; set; }
+        public string CPLocalidadeMae { get; set; }
+    }
+
     public class AlunoService
     {
+        const string ColunasIdentificacao = "Pk_Aluno, Residencia, Id_Codigo_Postal, MoradaPai, CP4Pai, CP3Pai, CPLocalidadePai, MoradaMae, CP4Mae, CP3Mae, CPLocalidadeMae";
+
+        public AlunoIdentificacao DaDadosAluno(int processo)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.Query<AlunoIdentificacao>($"SELECT {ColunasIdentificacao} FROM Aluno WHERE Processo = @processo", new { processo }).First();
+            }
+        }
+
+        /// <summary>Saves the student's addresses (and the photo when one is given), logged under the key.</summary>
+        public void GravaAlunoBasico(AlunoIdentificacao aluno, byte[] foto, byte[] fotoEE, string userName, string ip, string chaveLog, int userId, bool validaDados)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                db.Execute(@"UPDATE Aluno SET Residencia = @Residencia, Id_Codigo_Postal = @Id_Codigo_Postal, MoradaPai = @MoradaPai, CP4Pai = @CP4Pai, CP3Pai = @CP3Pai,
+                    CPLocalidadePai = @CPLocalidadePai, MoradaMae = @MoradaMae, CP4Mae = @CP4Mae, CP3Mae = @CP3Mae, CPLocalidadeMae = @CPLocalidadeMae WHERE Pk_Aluno = @Pk_Aluno", aluno);
+                if (foto != null)
+                    db.Execute("UPDATE Aluno SET Foto = @foto WHERE Pk_Aluno = @Pk_Aluno", new { foto, aluno.Pk_Aluno });
+            }
+            new EnsinoBasico.LogService(userName, ip).SetLog(chaveLog, "Dados do aluno alterados: " + aluno.Pk_Aluno);
+        }
+
         const string Procura = @"SELECT a.Pk_Aluno AS PK_Aluno, a.Processo, a.Nome, IFNULL(m.Pk_Matricula, 0) AS FK_Matricula, IFNULL(t.Pk_Turma, 0) AS FK_Turma,
                 t.NomeTurma AS Turma, t.AnoEscolar AS Ano, e.NomeImpressao AS Escola, IFNULL(t.AppItem, 0) AS AppItem,
                 CASE WHEN t.Pk_Turma IS NULL THEN 'Sem matrícula no ano letivo' ELSE 'Encontrado' END AS ResultadoProcura

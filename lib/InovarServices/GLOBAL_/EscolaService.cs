@@ -11,6 +11,10 @@ namespace InovarServices.GLOBAL_
         public bool CalculaContagemPelasHoras { get; set; }
         public string CodigoEscola { get; set; }
         public int Fk_TipoContratoME { get; set; }
+        public string Email { get; set; }
+        public string Fax { get; set; }
+        public string Telefone { get; set; }
+        public string Morada { get; set; }
     }
 
     public class Escola
@@ -65,7 +69,7 @@ namespace InovarServices.GLOBAL_
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
-                return db.Query<DadosEscola>("SELECT Pk_Escola, NomeImpressao, CalculaContagemPelasHoras, CodigoEscola, IFNULL(Fk_TipoContratoME, 0) AS Fk_TipoContratoME FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }).FirstOrDefault();
+                return db.Query<DadosEscola>("SELECT Pk_Escola, NomeImpressao, CalculaContagemPelasHoras, CodigoEscola, IFNULL(Fk_TipoContratoME, 0) AS Fk_TipoContratoME, Email, Fax, Telefone, Morada FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }).FirstOrDefault();
             }
         }
     }

@@ -44,6 +44,12 @@ namespace InovarServices.GLOBAL_
                 : alunos.OrderBy(numeroOrdem);
         }
 
+        /// <summary>One PDF with the pages of all the given PDFs, in order.</summary>
+        public static byte[] JuntarVariosPDFsNumSo(List<byte[]> pdfs, bool numeraPaginas, bool frenteVerso)
+        {
+            return UglyToad.PdfPig.Writer.PdfMerger.Merge(pdfs);
+        }
+
         /// <summary>
         /// Looks the postcode up: [id, four digits, three digits, locality] of the known postcode
         /// (the three digits too when given), or an empty list when there is none.

@@ -34,6 +34,8 @@ using InovarDal.IdentOrmModel;
 using InovarDal.DALMATRICULAS;
 using InovarServices.DALDTOs;
 using InovarProfissionalDAL.DAL;
+using AlunoService = InovarServices.GLOBAL_.AlunoService;
+using TurmaService = InovarProfissionalDAL.DAL.TurmaService;
 
 namespace galnevex.API.Services.InovarAlunos
 {
