@@ -992,3 +992,12 @@ CREATE TABLE RegistoDirectorTurma (
     FK_RegistoComunicacao INTEGER NOT NULL DEFAULT 0,
     Utilizador TEXT
 );
+
+-- The menus' reports: a text model with {name} fields.
+CREATE TABLE Relatorio (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Menu TEXT NOT NULL,
+    Nome TEXT NOT NULL,
+    Modelo TEXT,
+    ApenasAdministradores INTEGER NOT NULL DEFAULT 0
+);

@@ -5,3 +5,4 @@ namespace galnevex.API.Services.InovarAlunos.Diversos.Calendario { }
 namespace galnevex.API.Models.Validators { }
 namespace galnevex.API.Services.InovarAlunos.Diversos.Utilizadores { }
 namespace galnevex.API.Models.Contabilidade.CapitacoesAlunos { }
+namespace galnevex.API.Models.Provas { }
