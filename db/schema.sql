@@ -1001,3 +1001,39 @@ CREATE TABLE Relatorio (
     Modelo TEXT,
     ApenasAdministradores INTEGER NOT NULL DEFAULT 0
 );
+
+-- Extracurricular activities: their teachers, school years (grades), enrolments and summaries.
+CREATE TABLE AtividadeExtra (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AnoLetivo INTEGER NOT NULL,
+    Nome TEXT NOT NULL,
+    Descricao TEXT,
+    IsPercurso INTEGER NOT NULL DEFAULT 0,
+    Vagas INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE AtividadeExtraProfessor (
+    IdAtividade INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL
+);
+
+CREATE TABLE AtividadeExtraAno (
+    IdAtividade INTEGER NOT NULL,
+    Ano INTEGER NOT NULL
+);
+
+CREATE TABLE AtividadeExtraMatricula (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAtividade INTEGER NOT NULL,
+    IdAluno INTEGER NOT NULL,
+    DataInicio DATETIME,
+    DataFim DATETIME
+);
+
+CREATE TABLE AtividadeExtraSumario (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAtividade INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    Texto TEXT
+);

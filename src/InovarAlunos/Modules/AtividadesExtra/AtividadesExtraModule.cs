@@ -6,11 +6,11 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
     using Nancy.ModelBinding;
     using Nancy.Responses.Negotiation;
     using Security;
-    using Services.AtividadesExtra;
-    using Services.AtividadesExtra.Models;
-    using Services.AtividadesExtra.Services;
-    using Services.Models;
-    using Services.Responses;
+    using galnevex.Services.AtividadesExtra;
+    using galnevex.Services.AtividadesExtra.Models;
+    using galnevex.Services.AtividadesExtra.Services;
+    using galnevex.Services.Models;
+    using galnevex.Services.Responses;
     using System;
     using System.Collections.Generic;
 
