@@ -1037,3 +1037,33 @@ CREATE TABLE AtividadeExtraSumario (
     Data DATETIME NOT NULL,
     Texto TEXT
 );
+
+CREATE TABLE AtividadeExtraConfig (
+    AnoLetivo INTEGER PRIMARY KEY,
+    InscricoesInicio DATETIME,
+    InscricoesFim DATETIME,
+    MaxAtividadesPorAluno INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE AtividadeExtraExcecao (
+    IdPeriodo INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    Motivo TEXT
+);
+
+-- Pathways: their activities and the students enrolled.
+CREATE TABLE AtividadeExtraPercurso (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AnoLetivo INTEGER NOT NULL,
+    Nome TEXT NOT NULL
+);
+
+CREATE TABLE AtividadeExtraPercursoAtividade (
+    IdPercurso INTEGER NOT NULL,
+    IdAtividade INTEGER NOT NULL
+);
+
+CREATE TABLE AtividadeExtraPercursoInscricao (
+    IdPercurso INTEGER NOT NULL,
+    IdAluno INTEGER NOT NULL
+);

@@ -50,3 +50,4 @@ namespace InovarMais.Core.Extensions.Dates { }
 namespace InovarMais.Reporting.Constants { }
 namespace galnevex.Services.Responses.Extensions { }
 namespace InovarDal.DALMATRICULAS { }
+namespace galnevex.Services.AtividadesExtra.Enums { }

@@ -53,3 +53,84 @@ namespace galnevex.API.Tests
         }
     }
 }
+
+namespace galnevex.API.Tests
+{
+    public class AtividadesExtraConfiguracoesTests : IDisposable
+    {
+        readonly TestHost host = new TestHost().WithTeacher();
+        const string Config = "api/inovaralunos/atividadesextra/configuracoes/";
+        const string Percurso = "api/inovaralunos/atividadesextra/percurso/";
+
+        public AtividadesExtraConfiguracoesTests()
+        {
+            host.Execute(@"INSERT INTO Organizacao (Id, AnoLetivo) VALUES (3, 2024);
+                INSERT INTO OrganizacaoPeriodo (Id, IdOrganizacao, Designacao, Inicio, Fim) VALUES (31, 3, '1º Período', '2024-09-12', '2024-12-20');
+                INSERT INTO Aluno (Pk_Aluno, Nome) VALUES (1, 'Rui'), (2, 'Eva');
+                INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome, IsPercurso) VALUES (1, 2023, 'Robótica', 0), (2, 2023, 'Xadrez', 1), (3, 2024, 'Xadrez', 1);
+                INSERT INTO AtividadeExtraProfessor (IdAtividade, IdProfessor) VALUES (1, 4)");
+        }
+
+        public void Dispose() => host.Dispose();
+
+        JToken Post(string url, object body) => TestHost.Json(host.Authenticated(HttpMethod.Post, url, body));
+
+        [Fact]
+        public void SettingsAndATermsDaysWithoutActivitiesAreSavedAndReadBack()
+        {
+            Assert.Equal("O máximo de atividades não pode ser inferior ao mínimo.",
+                (string)Post(Config + "saveConfig", new { AnoLetivo = 2024, Periodos = new[] { new { IdPeriodo = 31, MinAtividades = 3, MaxAtividades = 1 } } })["Message"]);
+            Assert.True((bool)Post(Config + "saveConfig", new { AnoLetivo = 2024, MaxAtividadesPorAluno = 2, InscricoesInicio = "2024-09-01", InscricoesFim = "2024-09-30",
+                Periodos = new[] { new { IdPeriodo = 31, MinAtividades = 1, MaxAtividades = 3 } } })["Ok"]);
+            var config = host.GetJson(Config + "config/2024")["Value"];
+            Assert.Equal(2, (int)config["MaxAtividadesPorAluno"]);
+            Assert.Equal(3, (int)config["Periodos"].Single()["MaxAtividades"]);
+
+            Assert.Equal("As exceções têm de estar dentro do período.",
+                (string)Post(Config + "saveExcecao", new { IdPeriodo = 31, Excecoes = new[] { new { Data = "2025-01-06", Motivo = "Reis" } } })["Message"]);
+            Assert.True((bool)Post(Config + "saveExcecao", new { IdPeriodo = 31, Excecoes = new[] { new { Data = "2024-12-02", Motivo = "Feriado" } } })["Ok"]);
+            Assert.Equal("Feriado", (string)host.GetJson(Config + "excecao/31")["Value"]["Excecoes"].Single()["Motivo"]);
+
+            Assert.True((bool)Post(Config + "periodo/remover", (int)config["Periodos"].Single()["Id"])["Ok"]);
+            Assert.Empty(host.GetJson(Config + "config/2024")["Value"]["Periodos"]);
+        }
+
+        [Fact]
+        public void LastYearsActivitiesAndPathwaysAreImportedOnceEach()
+        {
+            var importadas = TestHost.Json(host.Nancy("POST", "/" + Config + "importacao", "T1", "Docente",
+                body: new[] { new { IdAtividade = 1, AnoLetivo = 2024 }, new { IdAtividade = 2, AnoLetivo = 2024 } }));
+            Assert.Equal(1, (int)importadas["Value"]);
+            Assert.Equal(new[] { 4 }, host.GetJson("api/inovaralunos/atividadesextra/gestao/" + host.Scalar<int>("SELECT MAX(Id) FROM AtividadeExtra"))["Value"]["Professores"].Select(p => (int)p));
+            Assert.Equal(0, (int)Post("api/inovaralunos/atividadesextra/importacoes/importacaoAtividades", new[] { new { IdAtividade = 1, AnoLetivo = 2024 } })["Value"]);
+
+            host.Execute("INSERT INTO AtividadeExtraPercurso (Id, AnoLetivo, Nome) VALUES (7, 2023, 'Ciências'); INSERT INTO AtividadeExtraPercursoAtividade (IdPercurso, IdAtividade) VALUES (7, 2)");
+            var percurso = host.GetJson("api/inovaralunos/atividadesextra/importacoes/getPercursos/2024")["Value"].Single();
+            Assert.Equal(1, (int)Post("api/inovaralunos/atividadesextra/importacoes/importacaoPercursos", new[] { new { IdPercurso = (int)percurso["Id"], AnoLetivo = 2024 } })["Value"]);
+            Assert.Equal("Ciências", (string)host.GetJson(Percurso + "all/2024")["Value"].Single()["Nome"]);
+        }
+
+        [Fact]
+        public void APathwayIsSavedWithItsActivitiesAndTermsAndKeptWhileStudentsAreEnrolled()
+        {
+            Assert.True((bool)Post(Percurso + "save", new { AnoLetivo = 2024, Nome = "Desporto", Atividades = new[] { 3 },
+                Periodos = new[] { new { IdPeriodo = 31, MinAtividades = 1, MaxAtividades = 2 } } })["Ok"]);
+            var id = host.Scalar<int>("SELECT Id FROM AtividadeExtraPercurso");
+            var percurso = host.GetJson(Percurso + id)["Value"];
+            Assert.Equal(new[] { 3 }, percurso["Atividades"].Select(a => (int)a));
+            Assert.Equal(2, (int)percurso["Periodos"].Single()["MaxAtividades"]);
+
+            var inscricoes = new[] { new { IdPercurso = id, IdAluno = 1 }, new { IdPercurso = id, IdAluno = 2 } };
+            Assert.Equal(2, (int)Post(Percurso + "saveInscricao", inscricoes)["Inscritos"]);
+            Assert.Equal(0, (int)Post(Percurso + "saveInscricao", inscricoes)["Inscritos"]);
+            Assert.Equal(new[] { "Eva", "Rui" }, host.GetJson(Percurso + "inscricoes/" + id)["Value"].Select(i => (string)i["NomeAluno"]));
+            Assert.True((bool)host.GetJson(Percurso + $"verificarAluno/1/{id}")["Value"]);
+
+            Assert.Equal("O percurso tem alunos inscritos.", (string)Post(Percurso + "delete", id)["Message"]);
+            Assert.True((bool)Post(Percurso + "deleteInscricao", inscricoes[0])["Ok"]);
+            Assert.False((bool)host.GetJson(Percurso + $"verificarAluno/1/{id}")["Value"]);
+            Post(Percurso + "deleteInscricao", inscricoes[1]);
+            Assert.True((bool)Post(Percurso + "delete", id)["Ok"]);
+        }
+    }
+}

@@ -93,7 +93,7 @@ namespace galnevex.API.Tests
         /// <summary>
         /// A request through the Nancy engine as the ASP.NET handler runs it.
         /// </summary>
-        public Nancy.Response Nancy(string method, string path, string bearer = null, string perfil = null, string apiKey = ApiKey)
+        public Nancy.Response Nancy(string method, string path, string bearer = null, string perfil = null, string apiKey = ApiKey, object body = null)
         {
             var headers = new Dictionary<string, IEnumerable<string>>();
             if (apiKey != null) headers["apikey"] = new[] { apiKey };
@@ -103,7 +103,8 @@ namespace galnevex.API.Tests
             {
                 Method = method,
                 Url = new Nancy.Url { Scheme = "http", HostName = "127.0.0.1", Path = path },
-                Headers = new Nancy.RequestHeaders(headers)
+                Headers = new Nancy.RequestHeaders(headers),
+                Body = new Nancy.IO.RequestStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(body == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(body))))
             });
         }
 

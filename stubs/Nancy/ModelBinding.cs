@@ -33,17 +33,28 @@ namespace Nancy.ModelBinding
     {
         public static T Bind<T>(this NancyModule module, params string[] blackList)
         {
+            return (T)Bind(module, typeof(T), blackList);
+        }
+
+        /// <summary>The body bound to the type that the result is assigned to.</summary>
+        public static dynamic Bind(this NancyModule module, params string[] blackList)
+        {
+            return new DynamicModelBinderAdapter(module, blackList);
+        }
+
+        static object Bind(NancyModule module, Type type, string[] blackList)
+        {
             var context = module.Context;
-            var binder = context.ModelBinders.FirstOrDefault(b => b.CanBind(typeof(T)));
+            var binder = context.ModelBinders.FirstOrDefault(b => b.CanBind(type));
             if (binder != null)
             {
-                return (T)binder.Bind(context, typeof(T), null, BindingConfig.Default, blackList);
+                return binder.Bind(context, type, null, BindingConfig.Default, blackList);
             }
 
             var body = context.Request.Body.AsString();
             if (!string.IsNullOrWhiteSpace(body))
             {
-                return JsonConvert.DeserializeObject<T>(body);
+                return JsonConvert.DeserializeObject(body, type);
             }
 
             var form = (DynamicDictionary)context.Request.Form;
@@ -52,7 +63,25 @@ namespace Nancy.ModelBinding
             {
                 fields[key] = (string)form[key];
             }
-            return fields.ToObject<T>();
+            return fields.ToObject(type);
+        }
+
+        class DynamicModelBinderAdapter : System.Dynamic.DynamicObject
+        {
+            readonly NancyModule module;
+            readonly string[] blackList;
+
+            public DynamicModelBinderAdapter(NancyModule module, string[] blackList)
+            {
+                this.module = module;
+                this.blackList = blackList;
+            }
+
+            public override bool TryConvert(System.Dynamic.ConvertBinder binder, out object result)
+            {
+                result = Bind(module, binder.Type, blackList);
+                return true;
+            }
         }
     }
 }

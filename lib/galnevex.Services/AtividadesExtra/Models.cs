@@ -49,3 +49,71 @@ namespace galnevex.Services.AtividadesExtra.Models
         public DateTime? UltimoSumario { get; set; }
     }
 }
+
+namespace galnevex.Services.AtividadesExtra.Models
+{
+    using InovarDal.IdentOrmModel;
+
+    /// <summary>The year's settings: when students may enrol, how many activities each may take, and per term how many pathway activities.</summary>
+    public class AtividadeExtraConfigGeralModel
+    {
+        public int AnoLetivo { get; set; }
+        public DateTime? InscricoesInicio { get; set; }
+        public DateTime? InscricoesFim { get; set; }
+        /// <summary>0 for no limit.</summary>
+        public int MaxAtividadesPorAluno { get; set; }
+        public List<AtividadeExtraPercursoPeriodo> Periodos { get; set; } = new List<AtividadeExtraPercursoPeriodo>();
+    }
+
+    /// <summary>The days of a term without activities.</summary>
+    public class AtividadeExtraPeriodoExcecaoModel
+    {
+        public int IdPeriodo { get; set; }
+        public List<AtividadeExtraExcecao> Excecoes { get; set; } = new List<AtividadeExtraExcecao>();
+    }
+
+    public class AtividadeExtraExcecao
+    {
+        public DateTime Data { get; set; }
+        public string Motivo { get; set; }
+    }
+
+    /// <summary>An activity of a year to copy into another year.</summary>
+    public class AtividadeToImport
+    {
+        public int IdAtividade { get; set; }
+        public int AnoLetivo { get; set; }
+    }
+
+    /// <summary>A pathway of a year to copy into another year.</summary>
+    public class PercursosToImport
+    {
+        public int IdPercurso { get; set; }
+        public int AnoLetivo { get; set; }
+    }
+
+    /// <summary>A pathway: activities students choose from, term by term, within the terms' minimum and maximum.</summary>
+    public class AtividadeExtraPercurso
+    {
+        public int Id { get; set; }
+        public int AnoLetivo { get; set; }
+        public string Nome { get; set; }
+        public List<int> Atividades { get; set; } = new List<int>();
+        public List<AtividadeExtraPercursoPeriodo> Periodos { get; set; } = new List<AtividadeExtraPercursoPeriodo>();
+    }
+
+    public class AtividadeExtraPercursoSimples
+    {
+        public int Id { get; set; }
+        public int AnoLetivo { get; set; }
+        public string Nome { get; set; }
+    }
+
+    /// <summary>A student's enrolment in a pathway.</summary>
+    public class AtividadeExtraPercursoInscricao
+    {
+        public int IdPercurso { get; set; }
+        public int IdAluno { get; set; }
+        public string NomeAluno { get; set; }
+    }
+}
