@@ -1067,3 +1067,11 @@ CREATE TABLE AtividadeExtraPercursoInscricao (
     IdPercurso INTEGER NOT NULL,
     IdAluno INTEGER NOT NULL
 );
+
+CREATE TABLE AtividadeExtraHorario (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAtividade INTEGER NOT NULL,
+    IdSala INTEGER NOT NULL DEFAULT 0,
+    Inicio DATETIME NOT NULL,
+    Fim DATETIME NOT NULL
+);

@@ -134,3 +134,47 @@ namespace galnevex.API.Tests
         }
     }
 }
+
+namespace galnevex.API.Tests
+{
+    public class AtividadesExtraHorarioTests : IDisposable
+    {
+        readonly TestHost host = new TestHost().WithTeacher();
+        const string Horario = "api/inovaralunos/atividadesextra/horario/";
+
+        public AtividadesExtraHorarioTests()
+        {
+            host.Execute(@"INSERT INTO Sala (Pk_Sala, Abreviatura, Activa) VALUES (1, 'A1', 1), (2, 'B2', 1), (3, 'C3', 0);
+                INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome) VALUES (1, 2024, 'Robótica'), (2, 2024, 'Teatro');
+                INSERT INTO AtividadeExtraProfessor (IdAtividade, IdProfessor) VALUES (1, 4), (2, 5);
+                INSERT INTO AtividadeExtraExcecao (IdPeriodo, Data) VALUES (31, '2024-10-15')");
+        }
+
+        public void Dispose() => host.Dispose();
+
+        JToken Post(string url, object body) => TestHost.Json(host.Authenticated(HttpMethod.Post, Horario + url, body));
+
+        [Fact]
+        public void AWeeklyTimetableIsGeneratedIntoSessionsCopiedAndDeleted()
+        {
+            Assert.False((bool)Post("gerar", new { IdAtividade = 1, Inicio = "2024-10-01", Fim = "2024-10-31", DiaSemana = 2, HoraInicio = "15:00", HoraFim = "14:00" })["Ok"]);
+            Assert.Equal(4, (int)Post("gerar", new { IdAtividade = 1, IdSala = 1, Inicio = "2024-10-01", Fim = "2024-10-31", DiaSemana = 2, HoraInicio = "14:00", HoraFim = "15:30" })["Value"]);
+            var outubro = host.GetJson(Horario + "atividade/2024/1/2024-10-01/2024-10-31")["Value"];
+            Assert.Equal(new[] { 1, 8, 22, 29 }, outubro.Select(e => ((DateTime)e["Inicio"]).Day));
+
+            Assert.Equal("A sala está ocupada nesse período.", (string)Post("evento/save", new { IdAtividade = 2, IdSala = 1, Inicio = "2024-10-08T15:00:00", Fim = "2024-10-08T16:00:00" })["Message"]);
+            Assert.Equal(new[] { "B2" }, host.GetJson(Horario + "salas/disponiveis/2024-10-08T15-00/2024-10-08T16-00/true")["Value"].Select(s => (string)s["Name"]));
+            Assert.True((bool)Post("evento/save", new { IdAtividade = 2, IdSala = 2, Inicio = "2024-10-08T15:00:00", Fim = "2024-10-08T16:00:00" })["Ok"]);
+            Assert.Single(host.GetJson(Horario + "docente/2024/5/2024-10-01/2024-10-31")["Value"]);
+
+            Assert.Equal(2, (int)Post("copiar", new { IdAtividade = 1, Inicio = "2024-10-01", Fim = "2024-10-08", Destino = "2024-11-05" })["Value"]);
+            Assert.Equal(new[] { 5, 12 }, host.GetJson(Horario + "atividade/2024/1/2024-11-01/2024-11-30")["Value"].Select(e => ((DateTime)e["Inicio"]).Day));
+
+            var primeiro = outubro[0];
+            Assert.Equal("Robótica", (string)host.GetJson(Horario + "evento/" + (int)primeiro["Id"] + "/")["Value"]["NomeAtividade"]);
+            Assert.True((bool)Post("evento/delete", primeiro)["Ok"]);
+            Assert.False((bool)host.GetJson(Horario + "evento/" + (int)primeiro["Id"] + "/")["Ok"]);
+            Assert.Equal(3, (int)Post("evento/delete/betweendates", new { IdAtividade = 1, Inicio = "2024-10-01", Fim = "2024-10-31" })["Value"]);
+        }
+    }
+}

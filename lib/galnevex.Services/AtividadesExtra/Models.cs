@@ -117,3 +117,47 @@ namespace galnevex.Services.AtividadesExtra.Models
         public string NomeAluno { get; set; }
     }
 }
+
+namespace galnevex.Services.AtividadesExtra.Models
+{
+    /// <summary>A dated session of an activity, in a room (0 for none).</summary>
+    public class AtividadeExtraHorario
+    {
+        public int Id { get; set; }
+        public int IdAtividade { get; set; }
+        public string NomeAtividade { get; set; }
+        public int IdSala { get; set; }
+        public DateTime Inicio { get; set; }
+        public DateTime Fim { get; set; }
+    }
+
+    /// <summary>A weekly session of an activity to turn into dated sessions between two days.</summary>
+    public class AtividadeExtraGerarHorario
+    {
+        public int IdAtividade { get; set; }
+        public int IdSala { get; set; }
+        public DateTime Inicio { get; set; }
+        public DateTime Fim { get; set; }
+        public DayOfWeek DiaSemana { get; set; }
+        /// <summary>"HH:mm".</summary>
+        public string HoraInicio { get; set; }
+        public string HoraFim { get; set; }
+    }
+
+    /// <summary>The sessions of an activity between two days, copied to start on another day.</summary>
+    public class EventosToCopy
+    {
+        public int IdAtividade { get; set; }
+        public DateTime Inicio { get; set; }
+        public DateTime Fim { get; set; }
+        public DateTime Destino { get; set; }
+    }
+
+    /// <summary>The sessions of an activity between two days.</summary>
+    public class EventoToDelete
+    {
+        public int IdAtividade { get; set; }
+        public DateTime Inicio { get; set; }
+        public DateTime Fim { get; set; }
+    }
+}
