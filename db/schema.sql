@@ -1033,9 +1033,27 @@ CREATE TABLE AtividadeExtraMatricula (
 CREATE TABLE AtividadeExtraSumario (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
     IdAtividade INTEGER NOT NULL,
-    IdProfessor INTEGER NOT NULL,
+    IdHorario INTEGER NOT NULL DEFAULT 0,
     Data DATETIME NOT NULL,
+    Numero INTEGER NOT NULL DEFAULT 0,
     Texto TEXT
+);
+
+CREATE TABLE AtividadeExtraSumarioProfessor (
+    IdSumario INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL
+);
+
+CREATE TABLE AtividadeExtraFalta (
+    IdSumario INTEGER NOT NULL,
+    IdAluno INTEGER NOT NULL
+);
+
+CREATE TABLE AtividadeExtraAvaliacao (
+    IdAtividadeAluno INTEGER NOT NULL,
+    IdPeriodo INTEGER NOT NULL,
+    Avaliacao TEXT,
+    Observacoes TEXT
 );
 
 CREATE TABLE AtividadeExtraConfig (

@@ -40,7 +40,8 @@ namespace galnevex.API.Tests
             Assert.DoesNotContain(host.GetJson(Gestao + "byprofessor/5/2024")["Value"], a => (int)a["Id"] == id);
 
             host.Execute("INSERT INTO AtividadeExtraMatricula (IdAtividade, IdAluno) VALUES (@id, 1)", new { id });
-            host.Execute("INSERT INTO AtividadeExtraSumario (IdAtividade, IdProfessor, Data) VALUES (@id, 4, '2024-10-08'), (@id, 4, '2024-12-01')", new { id });
+            host.Execute(@"INSERT INTO AtividadeExtraSumario (Id, IdAtividade, Data) VALUES (1, @id, '2024-10-08'), (2, @id, '2024-12-01');
+                INSERT INTO AtividadeExtraSumarioProfessor (IdSumario, IdProfessor) VALUES (1, 4), (2, 4)", new { id });
             var analise = host.GetJson(Gestao + "analise/matriculas/2024")["Value"].Single(a => (int)a["IdAtividade"] == id);
             Assert.Equal(1, (int)analise["Inscritos"]);
             Assert.Equal(1, (int)host.GetJson(Gestao + "analise/sumarios/2024/4/2024-10-01/2024-10-31")["Value"].Single()["Sumarios"]);
@@ -175,6 +176,63 @@ namespace galnevex.API.Tests
             Assert.True((bool)Post("evento/delete", primeiro)["Ok"]);
             Assert.False((bool)host.GetJson(Horario + "evento/" + (int)primeiro["Id"] + "/")["Ok"]);
             Assert.Equal(3, (int)Post("evento/delete/betweendates", new { IdAtividade = 1, Inicio = "2024-10-01", Fim = "2024-10-31" })["Value"]);
+        }
+    }
+}
+
+namespace galnevex.API.Tests
+{
+    public class AtividadesExtraSumariosTests : IDisposable
+    {
+        readonly TestHost host = new TestHost().WithTeacher();
+        const string Api = "api/inovaralunos/atividadesextra/";
+
+        public AtividadesExtraSumariosTests()
+        {
+            host.Execute(@"INSERT INTO Professor (Pk_Professor, Fk_Utilizador, Nome) VALUES (4, 7, 'Ana'), (5, 8, 'Bruno');
+                INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome) VALUES (1, 2024, 'Robótica');
+                INSERT INTO AtividadeExtraProfessor (IdAtividade, IdProfessor) VALUES (1, 4), (1, 5);
+                INSERT INTO AtividadeExtraHorario (Id, IdAtividade, Inicio, Fim) VALUES (9, 1, '2024-10-08 14:00:00', '2024-10-08 15:00:00');
+                INSERT INTO AtividadeExtraMatricula (Id, IdAtividade, IdAluno) VALUES (20, 1, 1), (21, 1, 2)");
+        }
+
+        public void Dispose() => host.Dispose();
+
+        JToken Post(string url, object body) => TestHost.Json(host.Authenticated(HttpMethod.Post, Api + url, body));
+
+        [Fact]
+        public void ASummaryIsWrittenForASessionWithTeachersAndAbsencesReadBackAndDeleted()
+        {
+            var novo = (JObject)host.GetJson(Api + "sumarios/new/1/2024-10-08")["Value"];
+            Assert.Equal(9, (int)novo["IdHorario"]);
+            Assert.Equal(1, (int)novo["Numero"]);
+            novo["Texto"] = "Montagem do robô.";
+            novo["Professores"] = new JArray(4);
+            novo["Faltas"] = new JArray(3);
+            Assert.Equal("Só os alunos inscritos na atividade podem ter faltas.", (string)Post("sumarios/save", novo)["Message"]);
+            novo["Faltas"] = new JArray(2);
+            Assert.True((bool)Post("sumarios/save", novo)["Ok"]);
+            Assert.Equal(2, (int)host.GetJson(Api + "sumarios/new/1/2024-10-15")["Value"]["Numero"]);
+
+            var sumario = host.GetJson(Api + "sumarios/atividade/1")["Value"].Single();
+            Assert.Equal("Ana", (string)host.GetJson(Api + "sumarios/assinaturas/" + (int)sumario["Id"])["Value"].Single()["Nome"]);
+            Assert.Equal("Montagem do robô.", (string)host.GetJson(Api + "sumarios/" + (int)sumario["Id"])["Texto"]);
+            Assert.Equal(1, (int)host.GetJson(Api + "faltas/get/2024(2")["Value"].Single()["Faltas"]);
+            Assert.Equal(0, (int)host.GetJson(Api + "faltas/get/2024(1")["Value"].Single()["Faltas"]);
+
+            Assert.True((bool)Post("sumarios/delete", (int)sumario["Id"])["Ok"]);
+            Assert.Equal(JTokenType.Null, host.GetJson(Api + "sumarios/" + (int)sumario["Id"]).Type);
+            Assert.Equal(0, (int)host.GetJson(Api + "faltas/get/2024(2")["Value"].Single()["Faltas"]);
+        }
+
+        [Fact]
+        public void AnEnrolmentsAssessmentIsSavedPerTermAndReadBack()
+        {
+            Assert.Equal("O aluno não está inscrito na atividade.", (string)Post("avaliacao/save", new { IdAtividadeAluno = 99, IdPeriodo = 31, Avaliacao = "Bom" })["Message"]);
+            Assert.True((bool)Post("avaliacao/save", new { IdAtividadeAluno = 20, IdPeriodo = 31, Avaliacao = "Bom" })["Ok"]);
+            Assert.True((bool)Post("avaliacao/save", new { IdAtividadeAluno = 20, IdPeriodo = 31, Avaliacao = "Muito bom", Observacoes = "Empenhado" })["Ok"]);
+            var avaliacao = host.GetJson(Api + "avaliacao/20")["Value"].Single();
+            Assert.Equal("Muito bom", (string)avaliacao["Avaliacao"]);
         }
     }
 }

@@ -156,7 +156,8 @@ namespace galnevex.Services.AtividadesExtra.Services
             {
                 return Result<List<AtividadeExtraAnaliseSumarios>>.FromOk(db.Query<AtividadeExtraAnaliseSumarios>(@"SELECT a.Id AS IdAtividade, a.Nome, COUNT(s.Id) AS Sumarios, MAX(s.Data) AS UltimoSumario
                     FROM AtividadeExtra a JOIN AtividadeExtraProfessor p ON p.IdAtividade = a.Id
-                    LEFT JOIN AtividadeExtraSumario s ON s.IdAtividade = a.Id AND s.IdProfessor = p.IdProfessor AND date(s.Data) BETWEEN date(@inicio) AND date(@fim)
+                    LEFT JOIN AtividadeExtraSumario s ON s.IdAtividade = a.Id AND date(s.Data) BETWEEN date(@inicio) AND date(@fim)
+                        AND EXISTS (SELECT 1 FROM AtividadeExtraSumarioProfessor sp WHERE sp.IdSumario = s.Id AND sp.IdProfessor = p.IdProfessor)
                     WHERE a.AnoLetivo = @anoLetivo AND p.IdProfessor = @idProfessor GROUP BY a.Id, a.Nome ORDER BY a.Nome", new { anoLetivo, idProfessor, inicio, fim }).ToList());
             }
         }

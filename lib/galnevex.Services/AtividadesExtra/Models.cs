@@ -161,3 +161,38 @@ namespace galnevex.Services.AtividadesExtra.Models
         public DateTime Fim { get; set; }
     }
 }
+
+namespace galnevex.Services.AtividadesExtra.Models
+{
+    /// <summary>A lesson summary of an activity, with the teachers present and the students absent.</summary>
+    public class AtividadeExtraSumario
+    {
+        public int Id { get; set; }
+        public int IdAtividade { get; set; }
+        public int IdHorario { get; set; }
+        public DateTime Data { get; set; }
+        /// <summary>The lesson's number within the activity.</summary>
+        public int Numero { get; set; }
+        public string Texto { get; set; }
+        public List<int> Professores { get; set; } = new List<int>();
+        /// <summary>The students (ids) absent.</summary>
+        public List<int> Faltas { get; set; } = new List<int>();
+    }
+
+    /// <summary>A student's absences in an activity.</summary>
+    public class AtividadeExtraFaltasAluno
+    {
+        public int IdAtividade { get; set; }
+        public string Nome { get; set; }
+        public int Faltas { get; set; }
+    }
+
+    /// <summary>The assessment of a student's enrolment in an activity, in one term.</summary>
+    public class AtividadesExtraAvaliacaoModel
+    {
+        public int IdAtividadeAluno { get; set; }
+        public int IdPeriodo { get; set; }
+        public string Avaliacao { get; set; }
+        public string Observacoes { get; set; }
+    }
+}

@@ -24,25 +24,25 @@ namespace galnevex.API.GalmelioAlunos.Modules.AtividadesExtra
         #region Get's        
         private Nancy.Responses.Negotiation.Negotiator GetByAtividade(int idAtividade)
         {
-            var res = Services.AtividadesExtra.Services.SumariosService.GetByAtividade(idAtividade);
+            var res = galnevex.Services.AtividadesExtra.Services.SumariosService.GetByAtividade(idAtividade);
             return Negotiate.SuccessWithModelAsJson(res);
         }
 
         private Nancy.Responses.Negotiation.Negotiator GetById(int idSumario)
         {
-            var res = Services.AtividadesExtra.Services.SumariosService.GetById(idSumario);
+            var res = galnevex.Services.AtividadesExtra.Services.SumariosService.GetById(idSumario);
             return Negotiate.SuccessWithModelAsJson(res);
         }
 
        private Nancy.Responses.Negotiation.Negotiator GetNew(int idAtividade, DateTime data)
        {
-            var res = Services.AtividadesExtra.Services.SumariosService.GetNew(idAtividade, data);
+            var res = galnevex.Services.AtividadesExtra.Services.SumariosService.GetNew(idAtividade, data);
             return Negotiate.SuccessWithModelAsJson(res);
        }
 
         private Nancy.Responses.Negotiation.Negotiator GetProfessoresPresentes(int idSumario)
         {
-            var res = Services.AtividadesExtra.Services.SumariosService.GetProfessoresPresentes(idSumario);
+            var res = galnevex.Services.AtividadesExtra.Services.SumariosService.GetProfessoresPresentes(idSumario);
             return Negotiate.SuccessWithModelAsJson(res);
         }
 
@@ -57,7 +57,7 @@ namespace galnevex.API.GalmelioAlunos.Modules.AtividadesExtra
 
                 var user = (GalmelioAlunosIdentity)Context.CurrentUser;
 
-                var res = Services.AtividadesExtra.Services.SumariosService.Save(p, user.UserName, user.IP);
+                var res = galnevex.Services.AtividadesExtra.Services.SumariosService.Save(p, user.UserName, user.IP);
 
                 return Negotiate.SuccessWithModelAsJson(res);
             }
@@ -72,7 +72,7 @@ namespace galnevex.API.GalmelioAlunos.Modules.AtividadesExtra
             var p = this.Bind<int>();
             var user = (GalmelioAlunosIdentity)Context.CurrentUser;
 
-            var res = Services.AtividadesExtra.Services.SumariosService.Delete(p, user.UserName, user.IP);
+            var res = galnevex.Services.AtividadesExtra.Services.SumariosService.Delete(p, user.UserName, user.IP);
             return Negotiate.SuccessWithModelAsJson(res);
         }
         #endregion

@@ -6,9 +6,9 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
     using Nancy.ModelBinding;
     using Nancy.Responses.Negotiation;
     using Security;
-    using Services.AtividadesExtra.Models;
-    using Services.AtividadesExtra.Services;
-    using Services.Responses;
+    using galnevex.Services.AtividadesExtra.Models;
+    using galnevex.Services.AtividadesExtra.Services;
+    using galnevex.Services.Responses;
     using System;
     using System.Collections.Generic;
 
