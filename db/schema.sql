@@ -1093,3 +1093,10 @@ CREATE TABLE AtividadeExtraHorario (
     Inicio DATETIME NOT NULL,
     Fim DATETIME NOT NULL
 );
+
+CREATE TABLE AtividadeExtraInscricao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdAtividade INTEGER NOT NULL,
+    IdAluno INTEGER NOT NULL,
+    Observacoes TEXT
+);

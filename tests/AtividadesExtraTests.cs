@@ -236,3 +236,48 @@ namespace galnevex.API.Tests
         }
     }
 }
+
+namespace galnevex.API.Tests
+{
+    public class AtividadesExtraInscricoesTests : IDisposable
+    {
+        readonly TestHost host = new TestHost().WithTeacher();
+        const string Gestao = "api/inovaralunos/atividadesextra/gestao/";
+
+        public AtividadesExtraInscricoesTests()
+        {
+            host.Execute(@"INSERT INTO Aluno (Pk_Aluno, Nome) VALUES (1, 'Rui'), (2, 'Eva');
+                INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome, Vagas) VALUES (1, 2024, 'Robótica', 1), (2, 2024, 'Teatro', 0), (3, 2024, 'Xadrez', 0);
+                INSERT INTO AtividadeExtraHorario (IdAtividade, Inicio, Fim) VALUES (1, '2024-10-08 14:00:00', '2024-10-08 15:00:00'), (2, '2024-10-08 14:30:00', '2024-10-08 15:30:00')");
+        }
+
+        public void Dispose() => host.Dispose();
+
+        JToken Post(string url, object body) => TestHost.Json(host.Authenticated(HttpMethod.Post, Gestao + url, body));
+
+        [Fact]
+        public void StudentsAreRegisteredWithinPlacesAndWithoutClashesThenEnrolledAndEnded()
+        {
+            var inscricao = Post("inscricoes/inscreveralunos", new { IdAtividade = 1, Alunos = new[] { 1, 2 } });
+            Assert.False((bool)inscricao["Ok"]);
+            Assert.Equal("Eva: a atividade não tem vagas.", (string)inscricao["Message"]);
+            Assert.Equal(1, (int)inscricao["Inscritos"]);
+            Assert.Equal("Rui: tem outra atividade ao mesmo tempo.", (string)Post("inscricoes/inscreveralunos", new { IdAtividade = 2, Alunos = new[] { 1 } })["Message"]);
+            Assert.True((bool)Post("inscricoes/inscreveralunos", new { IdAtividade = 3, Alunos = new[] { 1 } })["Ok"]);
+
+            var registo = host.GetJson(Gestao + "inscricoes/1")["Value"].Single();
+            Assert.True((bool)Post("inscricoes/observacoes", new { Id = (int)registo["Id"], Observacoes = "Traz portátil" })["Ok"]);
+            Assert.Equal(1, (int)Post("matriculas/matricular/atividade", new { IdAtividade = 1, DataInicio = "2024-10-01" })["Value"]);
+            Assert.Equal(0, (int)Post("matriculas/matricular", new[] { new { IdInscricao = (int)registo["Id"], DataInicio = "2024-10-01" } })["Value"]);
+            Assert.True((bool)host.GetJson(Gestao + "inscricoes/1")["Value"].Single()["Matriculado"]);
+            Assert.Equal("O aluno já está matriculado na atividade.", (string)Post("inscricoes/remover", (int)registo["Id"])["Message"]);
+
+            var matricula = host.GetJson(Gestao + "matriculas/1")["Value"].Single();
+            Assert.Equal("A data de termo não pode ser anterior à data de início.", (string)Post("matriculas/update/datatermo", new { Id = (int)matricula["Id"], DataTermo = "2024-09-01" })["Message"]);
+            Assert.True((bool)Post("matriculas/update/datatermo", new { Id = (int)matricula["Id"], DataTermo = "2024-12-20" })["Ok"]);
+            Assert.Equal(20, ((DateTime)host.GetJson(Gestao + "matriculas/1")["Value"].Single()["DataFim"]).Day);
+            Assert.True((bool)Post("matriculas/remover", (int)matricula["Id"])["Ok"]);
+            Assert.True((bool)Post("inscricoes/remover", (int)registo["Id"])["Ok"]);
+        }
+    }
+}

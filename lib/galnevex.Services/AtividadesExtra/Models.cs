@@ -196,3 +196,62 @@ namespace galnevex.Services.AtividadesExtra.Models
         public string Observacoes { get; set; }
     }
 }
+
+namespace galnevex.Services.AtividadesExtra.Models
+{
+    /// <summary>Students to register for an activity.</summary>
+    public class AtividadeExtraInscreverAtividadeObj
+    {
+        public int IdAtividade { get; set; }
+        public List<int> Alunos { get; set; } = new List<int>();
+    }
+
+    /// <summary>A student's registration for an activity, and whether it became an enrolment.</summary>
+    public class AtividadeExtraInscricao
+    {
+        public int Id { get; set; }
+        public int IdAtividade { get; set; }
+        public int IdAluno { get; set; }
+        public string Nome { get; set; }
+        public string Observacoes { get; set; }
+        public bool Matriculado { get; set; }
+    }
+
+    public class AtividadeExtraObsUpdate
+    {
+        public int Id { get; set; }
+        public string Observacoes { get; set; }
+    }
+
+    /// <summary>A student's enrolment in an activity, from a day until a day (open when none).</summary>
+    public class AtividadeExtraMatricula
+    {
+        public int Id { get; set; }
+        public int IdAtividade { get; set; }
+        public int IdAluno { get; set; }
+        public string Nome { get; set; }
+        public DateTime? DataInicio { get; set; }
+        public DateTime? DataFim { get; set; }
+    }
+
+    /// <summary>A registration to turn into an enrolment from the day.</summary>
+    public class AtividadeExtraMatricularObj
+    {
+        public int IdInscricao { get; set; }
+        public DateTime DataInicio { get; set; }
+    }
+
+    /// <summary>Every registration of the activity to turn into an enrolment from the day.</summary>
+    public class AtividadeExtraMatricularAtividadeObj
+    {
+        public int IdAtividade { get; set; }
+        public DateTime DataInicio { get; set; }
+    }
+
+    /// <summary>The last day of an enrolment.</summary>
+    public class AtividadeExtraMatriculaUpdateObj
+    {
+        public int Id { get; set; }
+        public DateTime? DataTermo { get; set; }
+    }
+}

@@ -1,5 +1,5 @@
-using i9.Services.AtividadesExtra.Models;
-using i9.Services.AtividadesExtra.Services;
+using galnevex.Services.AtividadesExtra.Models;
+using galnevex.Services.AtividadesExtra.Services;
 using System.Web.Http;
 
 namespace galnevex.API.InovarAlunos.Controllers.AtividadesExtra
