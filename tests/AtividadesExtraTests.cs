@@ -281,3 +281,48 @@ namespace galnevex.API.Tests
         }
     }
 }
+
+namespace galnevex.API.Tests
+{
+    public class AtividadesExtraConsultaTests : IDisposable
+    {
+        readonly TestHost host = new TestHost().WithTeacher();
+        const string Consulta = "api/inovaralunos/atividadesextra/consulta/inscricoes/";
+
+        public AtividadesExtraConsultaTests()
+        {
+            host.Execute(@"INSERT INTO Aluno (Pk_Aluno, Nome) VALUES (1, 'Rui');
+                INSERT INTO Turma (Pk_Turma, AnoLectivo, FK_Ano) VALUES (900, 2024, 5);
+                INSERT INTO Matricula (Pk_Matricula, FK_Aluno, FK_Turma) VALUES (11, 1, 900);
+                INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome, Vagas) VALUES (1, 2024, 'Robótica', 10), (2, 2024, 'Teatro', 0), (3, 2024, 'Xadrez', 0), (4, 2023, 'Coro', 0), (5, 2025, 'Dança', 0);
+                INSERT INTO AtividadeExtraAno (IdAtividade, Ano) VALUES (2, 7), (5, 6);
+                INSERT INTO AtividadeExtraPercurso (Id, AnoLetivo, Nome) VALUES (7, 2024, 'Ciências');
+                INSERT INTO AtividadeExtraInscricao (IdAtividade, IdAluno) VALUES (4, 1);
+                INSERT INTO AtividadeExtraConfig (AnoLetivo, MaxAtividadesPorAluno) VALUES (2024, 1)");
+        }
+
+        public void Dispose() => host.Dispose();
+
+        [Fact]
+        public void AStudentSeesTheActivitiesOfTheirGradeAndRegistersWithinTheMost()
+        {
+            Assert.Equal(new[] { "Robótica", "Xadrez" }, host.GetJson(Consulta + "2024/11/1")["Value"].Select(a => (string)a["Nome"]));
+            Assert.Equal(new[] { "Dança" }, host.GetJson(Consulta + "nextyear/2024/11/1")["Value"].Select(a => (string)a["Nome"]));
+            Assert.False((bool)host.GetJson(Consulta + "mostraproximoano/2024")["Value"]);
+
+            Assert.Equal("Só pode inscrever-se em 1 atividades.",
+                (string)TestHost.Json(host.Authenticated(HttpMethod.Post, Consulta + "save", new { IdAluno = 1, AnoLetivo = 2024, Atividades = new[] { 1, 3 } }))["Message"]);
+            Assert.Equal(2, (int)TestHost.Json(host.Authenticated(HttpMethod.Post, Consulta + "save", new { IdAluno = 1, AnoLetivo = 2024, Atividades = new[] { 1 }, Percursos = new[] { 7 } }))["Inscritos"]);
+            var robotica = host.GetJson(Consulta + "2024/11/1")["Value"][0];
+            Assert.True((bool)robotica["Inscrito"]);
+            Assert.Equal(9, (int)robotica["VagasLivres"]);
+            Assert.True((bool)host.GetJson(Consulta + "percursos/2024/11/1")["Value"].Single()["Inscrito"]);
+            Assert.Equal(new[] { "Ciências", "Robótica" }, host.GetJson(Consulta + "all/1/2024")["Value"].Select(i => (string)i["Nome"]));
+            Assert.Equal("Coro", (string)host.GetJson(Consulta + "historico/1/2024")["Value"].Single()["Nome"]);
+
+            host.Execute("UPDATE AtividadeExtraConfig SET InscricoesFim = '2024-09-30'");
+            Assert.Equal("As inscrições não estão abertas.",
+                (string)TestHost.Json(host.Authenticated(HttpMethod.Post, Consulta + "save", new { IdAluno = 1, AnoLetivo = 2024, Atividades = new[] { 3 } }))["Message"]);
+        }
+    }
+}

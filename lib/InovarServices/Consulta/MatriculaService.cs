@@ -11,6 +11,8 @@ namespace InovarServices.Consulta
         public int MatriculaId { get; set; }
         public int AlunoId { get; set; }
         public int AnoLectivo { get; set; }
+        /// <summary>The school year (grade) of the enrolment's class.</summary>
+        public int AnoId { get; set; }
     }
 
     public class MatriculaService
@@ -21,7 +23,7 @@ namespace InovarServices.Consulta
             using (var db = Connections.Open("InovarGlobal"))
             {
                 return db.Query<StudentDetail>(
-                    @"SELECT m.Pk_Matricula AS MatriculaId, m.FK_Aluno AS AlunoId, t.AnoLectivo FROM Matricula m JOIN Turma t ON t.Pk_Turma = m.FK_Turma
+                    @"SELECT m.Pk_Matricula AS MatriculaId, m.FK_Aluno AS AlunoId, t.AnoLectivo, t.FK_Ano AS AnoId FROM Matricula m JOIN Turma t ON t.Pk_Turma = m.FK_Turma
                       WHERE m.Pk_Matricula = @idMatricula", new { idMatricula }).FirstOrDefault() ?? new StudentDetail { MatriculaId = idMatricula };
             }
         }

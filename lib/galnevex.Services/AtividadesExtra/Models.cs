@@ -255,3 +255,43 @@ namespace galnevex.Services.AtividadesExtra.Models
         public DateTime? DataTermo { get; set; }
     }
 }
+
+namespace galnevex.Services.AtividadesExtra.Models
+{
+    /// <summary>An activity or pathway a student may register for, with the places left and whether they are registered.</summary>
+    public class AtividadeExtraParaInscrever
+    {
+        public int Id { get; set; }
+        public string Nome { get; set; }
+        public int Vagas { get; set; }
+        /// <summary>-1 when the places have no limit.</summary>
+        public int VagasLivres { get; set; }
+        public bool Inscrito { get; set; }
+    }
+
+    /// <summary>A student's registration in a year.</summary>
+    public class AtividadeExtraInscricaoAluno
+    {
+        public int AnoLetivo { get; set; }
+        public int IdAtividade { get; set; }
+        public string Nome { get; set; }
+        public bool IsPercurso { get; set; }
+        public bool Matriculado { get; set; }
+    }
+
+    /// <summary>The activities and pathways a student registers for in a year.</summary>
+    public class AtividadeExtraInscreverAlunoObj
+    {
+        public int IdAluno { get; set; }
+        public int AnoLetivo { get; set; }
+        public List<int> Atividades { get; set; } = new List<int>();
+        public List<int> Percursos { get; set; } = new List<int>();
+    }
+
+    /// <summary>A student's class in a year, and its school year (grade).</summary>
+    public class AlunoTurma
+    {
+        public int IdTurma { get; set; }
+        public int IdAno { get; set; }
+    }
+}

@@ -4,6 +4,7 @@ using InovarServices.Consulta;
 using InovarServices.Enumeracoes;
 using InovarServices.GLOBAL_;
 using System.Web.Http;
+using MatriculaService = InovarServices.Consulta.MatriculaService;
 
 namespace galnevex.API.InovarAlunos.Controllers.AtividadesExtra
 {
