@@ -326,3 +326,47 @@ namespace galnevex.API.Tests
         }
     }
 }
+
+namespace galnevex.API.Tests
+{
+    public class AtividadesExtraRelatoriosTests : IDisposable
+    {
+        readonly TestHost host = new TestHost().WithTeacher();
+        const string Relatorio = "api/inovaralunos/atividadesextra/relatorio/";
+
+        public AtividadesExtraRelatoriosTests()
+        {
+            host.Execute(@"INSERT INTO Aluno (Pk_Aluno, Nome) VALUES (1, 'Rui'), (2, 'Eva'), (3, 'Ana');
+                INSERT INTO Turma (Pk_Turma, AnoLectivo, NomeTurma) VALUES (900, 2024, '5A'), (901, 2024, '6B');
+                INSERT INTO Matricula (Pk_Matricula, FK_Aluno, FK_Turma) VALUES (11, 1, 900), (12, 2, 900), (13, 3, 901);
+                INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome) VALUES (1, 2024, 'Robotica'), (2, 2024, 'Teatro');
+                INSERT INTO AtividadeExtraMatricula (IdAtividade, IdAluno) VALUES (1, 1), (1, 2), (2, 1);
+                INSERT INTO AtividadeExtraSumario (Id, IdAtividade, Data) VALUES (1, 1, '2024-10-08'), (2, 1, '2024-11-05');
+                INSERT INTO AtividadeExtraFalta (IdSumario, IdAluno) VALUES (1, 2), (2, 2)");
+        }
+
+        public void Dispose() => host.Dispose();
+
+        string Texto(HttpResponseMessage resposta)
+        {
+            Assert.Equal("application/pdf", resposta.Content.Headers.ContentType.MediaType);
+            using (var pdf = UglyToad.PdfPig.PdfDocument.Open(resposta.Content.ReadAsByteArrayAsync().Result))
+                return string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+        }
+
+        [Fact]
+        public void TheActivitiesStudentsAreListedByClassAndActivityWithTheMonthsAbsences()
+        {
+            Assert.Equal(new[] { "5A" }, host.GetJson(Relatorio + "turmasComAtividades/2024")["Value"].Select(t => (string)t["Nome"]));
+            Assert.Equal(new[] { "Eva", "Rui" }, host.GetJson(Relatorio + "alunosComAtividades/2024")["Value"].Select(a => (string)a["Name"]));
+
+            Assert.Contains("5A Eva: Robotica Rui: Robotica Rui: Teatro", Texto(host.Authenticated(HttpMethod.Post, Relatorio + "turma", new { AnoLetivo = 2024, Turma = new[] { new { Id = 900 } } })));
+            Assert.Contains("Robotica: 2 alunos Teatro: 1 alunos", Texto(host.Authenticated(HttpMethod.Post, Relatorio + "turmaACE", new { AnoLetivo = 2024, Turma = new[] { new { Id = 900 } } })));
+            Assert.Contains("Eva (5A): 1 faltas", Texto(host.Authenticated(HttpMethod.Post, Relatorio + "alunoAtividade", new { AnoLetivo = 2024, IdAtividade = new[] { 1 }, IdMes = 10 })));
+            Assert.Equal(System.Net.HttpStatusCode.NoContent, host.Authenticated(HttpMethod.Post, Relatorio + "aluno", new { AnoLetivo = 2024, IdAluno = new[] { 3 } }).StatusCode);
+
+            Assert.Contains("Robotica Eva Rui", Texto(host.Authenticated(HttpMethod.Post, Relatorio + "relacaoAlunos/fotos", new { AnoLetivo = 2024, IdAtividade = new[] { 1 } })));
+            Assert.Equal(1, host.Scalar<int>("SELECT COUNT(*) FROM RGPDLog"));
+        }
+    }
+}

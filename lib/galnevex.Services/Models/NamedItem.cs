@@ -21,3 +21,13 @@ namespace galnevex.Services.Models
     {
     }
 }
+
+namespace galnevex.Services.Models
+{
+    /// <summary>A class: its id and name.</summary>
+    public class TurmaSimplesModel
+    {
+        public int Id { get; set; }
+        public string Nome { get; set; }
+    }
+}
