@@ -1100,3 +1100,10 @@ CREATE TABLE AtividadeExtraInscricao (
     IdAluno INTEGER NOT NULL,
     Observacoes TEXT
 );
+
+-- The prices of the billed activities.
+CREATE TABLE AtividadeExtraPlanoFaturacao (
+    IdAtividade INTEGER PRIMARY KEY,
+    PrecoMensal NUMERIC NOT NULL DEFAULT 0,
+    PrecoSessao NUMERIC NOT NULL DEFAULT 0
+);

@@ -370,3 +370,29 @@ namespace galnevex.API.Tests
         }
     }
 }
+
+namespace galnevex.API.Tests
+{
+    public class AtividadesExtraFaturacaoTests : IDisposable
+    {
+        readonly TestHost host = new TestHost().WithTeacher();
+
+        public void Dispose() => host.Dispose();
+
+        [Fact]
+        public void TheMonthsBillingComesFromTheEnrolmentsOfTheMonthAndItsSessions()
+        {
+            host.Execute(@"INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome) VALUES (1, 2024, 'Robótica'), (2, 2024, 'Teatro');
+                INSERT INTO AtividadeExtraHorario (IdAtividade, Inicio, Fim) VALUES (1, '2024-10-08 14:00:00', '2024-10-08 15:00:00'), (1, '2024-10-15 14:00:00', '2024-10-15 15:00:00'),
+                    (1, '2024-11-05 14:00:00', '2024-11-05 15:00:00');
+                INSERT INTO AtividadeExtraMatricula (IdAtividade, IdAluno, DataInicio, DataFim) VALUES (1, 1, '2024-10-01', NULL), (1, 2, '2024-10-01', '2024-10-31')");
+            Assert.False((bool)host.GetJson("api/inovaralunos/atividadesextra/faturacao/ligado/2024")["Value"]);
+            host.Execute("INSERT INTO AtividadeExtraPlanoFaturacao (IdAtividade, PrecoMensal, PrecoSessao) VALUES (1, 20, 2.5)");
+            Assert.True((bool)host.GetJson("api/inovaralunos/atividadesextra/faturacao/ligado/2024")["Value"]);
+
+            var meses = host.GetJson("api/inovaralunos/atividadesextra/faturacao/planos/2024")["Value"].Single()["Meses"];
+            Assert.Equal(new[] { 50m, 22.5m }, meses.Select(m => (decimal)m["Valor"]));
+            Assert.Equal(new[] { 2, 1 }, meses.Select(m => (int)m["Alunos"]));
+        }
+    }
+}

@@ -295,3 +295,26 @@ namespace galnevex.Services.AtividadesExtra.Models
         public int IdAno { get; set; }
     }
 }
+
+namespace galnevex.Services.AtividadesExtra.Models
+{
+    /// <summary>An activity's prices, and what they come to month by month.</summary>
+    public class PlanoFaturacao
+    {
+        public int IdAtividade { get; set; }
+        public string Nome { get; set; }
+        public decimal PrecoMensal { get; set; }
+        public decimal PrecoSessao { get; set; }
+        public List<MesFaturacao> Meses { get; set; } = new List<MesFaturacao>();
+    }
+
+    /// <summary>A month's billing of an activity: each student enrolled in the month pays the monthly price and each session.</summary>
+    public class MesFaturacao
+    {
+        public int Ano { get; set; }
+        public int Mes { get; set; }
+        public int Alunos { get; set; }
+        public int Sessoes { get; set; }
+        public decimal Valor { get; set; }
+    }
+}
