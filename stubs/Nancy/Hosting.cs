@@ -172,8 +172,10 @@ namespace Nancy.Hosting.Aspnet
 {
     /// <summary>
     /// Runs an ASP.NET request through the Nancy engine of the application's bootstrapper.
+    /// Asynchronous like Web API's own handler: under mod_mono a synchronous handler now and then
+    /// ends in Apache's own 500 ("failed to get client block").
     /// </summary>
-    public class NancyHttpRequestHandler : IHttpHandler
+    public class NancyHttpRequestHandler : HttpTaskAsyncHandler
     {
         static readonly Lazy<NancyEngine> Engine = new Lazy<NancyEngine>(() =>
         {
@@ -183,13 +185,21 @@ namespace Nancy.Hosting.Aspnet
             return new NancyEngine((DefaultNancyBootstrapper)Activator.CreateInstance(bootstrapper));
         });
 
-        public bool IsReusable => true;
+        public override bool IsReusable => true;
 
-        public void ProcessRequest(HttpContext context)
+        public override System.Threading.Tasks.Task ProcessRequestAsync(HttpContext context)
+        {
+            ProcessRequest(context);
+            return System.Threading.Tasks.Task.FromResult(0);
+        }
+
+        public override void ProcessRequest(HttpContext context)
         {
             var http = context.Request;
+            // The body is read only when there is one.
             var body = new MemoryStream();
-            http.InputStream.CopyTo(body);
+            if (http.ContentLength > 0)
+                http.InputStream.CopyTo(body);
             body.Position = 0;
 
             var form = new DynamicDictionary();
@@ -231,6 +241,7 @@ namespace Nancy.Hosting.Aspnet
             foreach (var header in response.Headers) context.Response.AppendHeader(header.Key, header.Value);
             var bytes = response.GetBody();
             if (bytes.Length > 0) context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+
         }
     }
 }
