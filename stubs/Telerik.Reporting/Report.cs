@@ -2,7 +2,6 @@
 // text boxes, and rendering it as "PDF" lays them out top to bottom on A4 pages (PdfPig), in
 // the standard Helvetica fonts (so without accents).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
@@ -15,7 +14,6 @@ namespace Telerik.Reporting
 {
     public class Report
     {
-        public string Name { get; set; }
         public List<TextBox> Items { get; } = new List<TextBox>();
     }
 
@@ -38,7 +36,7 @@ namespace Telerik.Reporting.Processing
     {
         const double Largura = 595, Altura = 842, Margem = 50;
 
-        public RenderingResult RenderReport(string format, Report report, Hashtable deviceInfo)
+        public RenderingResult RenderReport(string format, Report report)
         {
             if (!string.Equals(format, "PDF", StringComparison.OrdinalIgnoreCase))
                 throw new NotSupportedException(format);

@@ -8,7 +8,7 @@ namespace InovarMais.Reporting
     {
         public Report Imprime(T dados, string tipoLetra)
         {
-            var relatorio = new Report { Name = GetType().FullName };
+            var relatorio = new Report();
             Preenche(relatorio, dados, tipoLetra);
             return relatorio;
         }
@@ -23,7 +23,7 @@ namespace InovarMais.Reporting.Utils
     {
         public static byte[] ToPDF(this Report relatorio)
         {
-            return new ReportProcessor().RenderReport("PDF", relatorio, null).DocumentBytes;
+            return new ReportProcessor().RenderReport("PDF", relatorio).DocumentBytes;
         }
     }
 }

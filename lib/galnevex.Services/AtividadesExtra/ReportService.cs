@@ -45,7 +45,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             var lista = grupos.ToList();
             if (!lista.Any())
                 return null;
-            var relatorio = new Report { Name = titulo };
+            var relatorio = new Report();
             relatorio.Items.Add(new TextBox { Value = titulo, FontSize = 14, Bold = true });
             foreach (var grupo in lista)
             {

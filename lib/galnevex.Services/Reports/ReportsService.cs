@@ -72,7 +72,7 @@ namespace galnevex.Services.Reports
 
                 var parametros = model.Parametros ?? new Dictionary<string, string>();
                 var texto = Regex.Replace((string)relatorio.Modelo ?? "", @"\{(\w+)\}", m => parametros.TryGetValue(m.Groups[1].Value, out var valor) ? valor : "");
-                var report = new Report { Name = relatorio.Nome };
+                var report = new Report();
                 report.Items.Add(new TextBox { Value = relatorio.Nome, FontSize = 14, Bold = true });
                 report.Items.Add(new TextBox { Value = texto });
                 return Result<ReportFile>.FromOk(new ReportFile { File = report.ToPDF(), FileName = relatorio.Nome + ".pdf" });
