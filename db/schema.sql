@@ -1107,3 +1107,95 @@ CREATE TABLE AtividadeExtraPlanoFaturacao (
     PrecoMensal NUMERIC NOT NULL DEFAULT 0,
     PrecoSessao NUMERIC NOT NULL DEFAULT 0
 );
+
+-- Applications: the forms (their questions are JSON), the applications with their answers and
+-- files, notes, history, the settings per school year, e-mail templates and communications.
+CREATE TABLE CandidaturaFormulario (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Titulo TEXT NOT NULL,
+    Descricao TEXT,
+    PreInscricao INTEGER NOT NULL DEFAULT 0,
+    Apagado INTEGER NOT NULL DEFAULT 0,
+    Perguntas TEXT NOT NULL
+);
+
+CREATE TABLE Candidatura (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    NIF INTEGER NOT NULL,
+    Nome TEXT,
+    DataNascimento DATETIME,
+    Email TEXT,
+    NIFEncarregado TEXT,
+    AnoLetivoDestino INTEGER NOT NULL,
+    Estado INTEGER NOT NULL DEFAULT 0,
+    Validada INTEGER NOT NULL DEFAULT 0,
+    Nota NUMERIC,
+    Pontuacao NUMERIC,
+    DataCriacao DATETIME NOT NULL,
+    DataPreInscricao DATETIME,
+    NumeroRecibo INTEGER,
+    DataPagamento DATETIME,
+    Fk_Aluno INTEGER,
+    Ativa INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE CandidaturaResposta (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Candidatura INTEGER NOT NULL,
+    Fk_Formulario INTEGER NOT NULL,
+    IdPergunta TEXT NOT NULL,
+    Valor TEXT,
+    NomeFicheiro TEXT,
+    Ficheiro BLOB,
+    Pontuacao NUMERIC
+);
+
+CREATE TABLE CandidaturaObservacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Candidatura INTEGER NOT NULL,
+    Utilizador TEXT NOT NULL,
+    Data DATETIME NOT NULL,
+    Texto TEXT
+);
+
+CREATE TABLE CandidaturaHistorico (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Candidatura INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    Utilizador TEXT,
+    Descricao TEXT NOT NULL
+);
+
+CREATE TABLE CandidaturasConfigAno (
+    Fk_AnoLetivo INTEGER PRIMARY KEY,
+    DataInicio DATETIME NOT NULL,
+    DataFim DATETIME NOT NULL,
+    ValorPreInscricao NUMERIC NOT NULL DEFAULT 0
+);
+
+CREATE TABLE CandidaturaTemplateEmail (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Nome TEXT NOT NULL,
+    Assunto TEXT,
+    Corpo TEXT,
+    Oficial INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE CandidaturaComunicacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Data DATETIME NOT NULL,
+    Assunto TEXT,
+    Corpo TEXT,
+    Fk_Formulario INTEGER,
+    Utilizador TEXT
+);
+
+-- Estado: 0 to send, 1 sent, 2 failed.
+CREATE TABLE CandidaturaComunicacaoDestinatario (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Comunicacao INTEGER NOT NULL,
+    Fk_Candidatura INTEGER NOT NULL,
+    Email TEXT,
+    Estado INTEGER NOT NULL DEFAULT 0,
+    Respondido INTEGER NOT NULL DEFAULT 0
+);

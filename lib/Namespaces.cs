@@ -51,3 +51,4 @@ namespace InovarMais.Reporting.Constants { }
 namespace galnevex.Services.Responses.Extensions { }
 namespace InovarDal.DALMATRICULAS { }
 namespace galnevex.Services.AtividadesExtra.Enums { }
+namespace galnevex.Services.Candidaturas.Entities { }

@@ -7,7 +7,7 @@ namespace galnevex.API
     {
         public static string GetBaseURL()
         {
-            return HttpContext.Current == null ? "" : Services.Helpers.Utils.GetBaseURL(HttpContext.Current.Request.Url.OriginalString, "route", "inicial.wgx", "api", "candidaturas.aspx");
+            return HttpContext.Current == null ? "" : galnevex.Services.Helpers.Utils.GetBaseURL(HttpContext.Current.Request.Url.OriginalString, "route", "inicial.wgx", "api", "candidaturas.aspx");
         }
     }
 }

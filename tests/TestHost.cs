@@ -93,7 +93,8 @@ namespace galnevex.API.Tests
         /// <summary>
         /// A request through the Nancy engine as the ASP.NET handler runs it.
         /// </summary>
-        public Nancy.Response Nancy(string method, string path, string bearer = null, string perfil = null, string apiKey = ApiKey, object body = null)
+        public Nancy.Response Nancy(string method, string path, string bearer = null, string perfil = null, string apiKey = ApiKey, object body = null,
+            string formJson = null, params Nancy.ModelBinding.HttpFile[] files)
         {
             var headers = new Dictionary<string, IEnumerable<string>>();
             if (apiKey != null) headers["apikey"] = new[] { apiKey };
@@ -104,7 +105,9 @@ namespace galnevex.API.Tests
                 Method = method,
                 Url = new Nancy.Url { Scheme = "http", HostName = "127.0.0.1", Path = path },
                 Headers = new Nancy.RequestHeaders(headers),
-                Body = new Nancy.IO.RequestStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(body == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(body))))
+                Body = new Nancy.IO.RequestStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(body == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(body)))),
+                Form = new Nancy.DynamicDictionary { ["json"] = formJson },
+                Files = files
             });
         }
 
