@@ -1199,3 +1199,64 @@ CREATE TABLE CandidaturaComunicacaoDestinatario (
     Estado INTEGER NOT NULL DEFAULT 0,
     Respondido INTEGER NOT NULL DEFAULT 0
 );
+
+-- Daily record: questionnaires per year and class (questions as JSON), the records of a class's
+-- days with each student's answers, notices with students and files, guardians' reactions.
+CREATE TABLE RegistoDiarioQuestionario (
+    Id TEXT PRIMARY KEY,
+    AnoLetivo INTEGER NOT NULL,
+    Nome TEXT NOT NULL,
+    Perguntas TEXT NOT NULL DEFAULT '[]'
+);
+
+CREATE TABLE RegistoDiarioQuestionarioTurma (
+    IdQuestionario TEXT NOT NULL,
+    IdTurma INTEGER NOT NULL PRIMARY KEY
+);
+
+CREATE TABLE RegistoDiario (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdTurma INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    IdQuestionario TEXT NOT NULL,
+    Publicado INTEGER NOT NULL DEFAULT 0,
+    Resumo TEXT,
+    Utilizador TEXT
+);
+
+CREATE TABLE RegistoDiarioResposta (
+    IdRegistoDiario INTEGER NOT NULL,
+    IdMatricula INTEGER NOT NULL,
+    IdDescritor TEXT NOT NULL,
+    Valor TEXT
+);
+
+CREATE TABLE RegistoDiarioCartaz (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdRegistoDiario INTEGER NOT NULL,
+    IdProfessor INTEGER NOT NULL,
+    Titulo TEXT NOT NULL,
+    Texto TEXT
+);
+
+CREATE TABLE RegistoDiarioCartazAluno (
+    IdCartaz INTEGER NOT NULL,
+    IdMatricula INTEGER NOT NULL
+);
+
+CREATE TABLE RegistoDiarioCartazFicheiro (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdCartaz INTEGER NOT NULL,
+    Nome TEXT,
+    Ficheiro BLOB NOT NULL
+);
+
+CREATE TABLE RegistoDiarioReacao (
+    IdRegistoDiario INTEGER NOT NULL,
+    IdMatricula INTEGER NOT NULL,
+    IdReacao INTEGER NOT NULL,
+    Comentario TEXT,
+    Utilizador TEXT,
+    Data DATETIME NOT NULL,
+    PRIMARY KEY (IdRegistoDiario, IdMatricula)
+);

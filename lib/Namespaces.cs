@@ -31,8 +31,6 @@ namespace InovarProfissionalDAL.DALDTOs { }
 namespace InovarServices.DTOs { }
 namespace InovarServices.EnsinoBasico.Configuracao { }
 namespace InovarServices.EnsinoBasico.Impressao { }
-namespace galnevex.Services.RegistoDiario.Models { }
-namespace galnevex.Services.RegistoDiario.Services { }
 namespace InovarServices.GLOBAL_.Sumarios { }
 namespace InovarServices.DALDTOs.Professores { }
 namespace InovarServices.EnsinoBasico.DTOs { }

@@ -4,7 +4,6 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
     using galnevex.API.Common;
     using galnevex.API.Extensions;
     using galnevex.API.InovarAlunos.Security;
-    using galnevex.API.InovarAlunos.Extensions;
     using galnevex.Services.RegistoDiario.Models;
     using galnevex.Services.RegistoDiario.Services;
     using InovarServices.Consulta;
