@@ -178,7 +178,8 @@ CREATE TABLE Escola (
     Morada TEXT,
     LogoME BLOB,
     ImagemCabecalhoOficio BLOB,
-    ImagemRodapeOficio BLOB
+    ImagemRodapeOficio BLOB,
+    NIF TEXT
 );
 
 -- Minutes of a lesson time per school year (below 1: hours).
@@ -427,7 +428,8 @@ CREATE TABLE Aluno (
     MoradaMae TEXT,
     CP4Mae TEXT,
     CP3Mae TEXT,
-    CPLocalidadeMae TEXT
+    CPLocalidadeMae TEXT,
+    Sexo TEXT
 );
 
 CREATE TABLE EncarregadoEducacao (
@@ -1259,4 +1261,17 @@ CREATE TABLE RegistoDiarioReacao (
     Utilizador TEXT,
     Data DATETIME NOT NULL,
     PRIMARY KEY (IdRegistoDiario, IdMatricula)
+);
+
+-- The AI middleware: the school's access key to it, and the users' sub-keys it issued.
+CREATE TABLE MiddlewareAIAccessKey (
+    Id INTEGER PRIMARY KEY,
+    Chave TEXT NOT NULL,
+    Data DATETIME NOT NULL
+);
+
+CREATE TABLE MiddlewareAISubKey (
+    Utilizador TEXT PRIMARY KEY,
+    Chave TEXT NOT NULL,
+    Expira DATETIME NOT NULL
 );

@@ -50,3 +50,4 @@ namespace galnevex.Services.Responses.Extensions { }
 namespace InovarDal.DALMATRICULAS { }
 namespace galnevex.Services.AtividadesExtra.Enums { }
 namespace galnevex.Services.Candidaturas.Entities { }
+namespace SchoolLlmLib { }

@@ -143,7 +143,7 @@ namespace galnevex.API.Tests
             return JToken.Parse(response.Content.ReadAsStringAsync().Result);
         }
 
-        static string RepoRoot()
+        public static string RepoRoot()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "db", "schema.sql")))

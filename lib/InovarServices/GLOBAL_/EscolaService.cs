@@ -74,3 +74,18 @@ namespace InovarServices.GLOBAL_
         }
     }
 }
+
+namespace InovarServices.GLOBAL_
+{
+    public partial class EscolaService
+    {
+        /// <summary>The school's tax number.</summary>
+        public static string GetNIFEscola(int pkEscola, InovarMais.Core.Shared.AppItem app)
+        {
+            using (var db = Connections.Open("InovarGlobal"))
+            {
+                return db.ExecuteScalar<string>("SELECT NIF FROM Escola WHERE Pk_Escola = @pkEscola", new { pkEscola }) ?? "";
+            }
+        }
+    }
+}

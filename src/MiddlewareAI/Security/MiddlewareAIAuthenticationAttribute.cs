@@ -52,7 +52,7 @@ namespace galnevex.API.MiddlewareAI.Security
 
         private bool CheckKey(HttpRequestMessage request)
         {
-            Services.CredentialManager.ApiKey apiK = Service.GetApiKey(ApiKeyKeys.MiddlewareAIApiKey.Id);
+            galnevex.Services.CredentialManager.ApiKey apiK = Service.GetApiKey(ApiKeyKeys.MiddlewareAIApiKey.Id);
 
             if (apiK == null)
             {
