@@ -1275,3 +1275,67 @@ CREATE TABLE MiddlewareAISubKey (
     Chave TEXT NOT NULL,
     Expira DATETIME NOT NULL
 );
+
+-- Timetabling (AGSE): recruitment groups, the teachers' school and group, the teachers' weekly
+-- load maps (base timetables and their events), needs per group, the recruitment group of each
+-- subject, and the exports.
+CREATE TABLE AgseGrupoRecrutamento (
+    Codigo TEXT PRIMARY KEY,
+    Nome TEXT NOT NULL
+);
+
+CREATE TABLE AgseDocente (
+    IdProfessor INTEGER PRIMARY KEY,
+    IdEscola TEXT NOT NULL,
+    CodigoGrupo TEXT NOT NULL
+);
+
+CREATE TABLE AgseHorario (
+    Id TEXT PRIMARY KEY,
+    IdProfessor INTEGER NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Nome TEXT NOT NULL,
+    Inicio DATETIME NOT NULL
+);
+
+-- Tipo: Letiva, NaoLetiva or Extra; DiaSemana 2 (Monday) to 7.
+CREATE TABLE AgseManchaEvento (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdHorario TEXT NOT NULL,
+    DiaSemana INTEGER NOT NULL,
+    HoraInicio TEXT NOT NULL,
+    HoraFim TEXT NOT NULL,
+    Tipo TEXT NOT NULL,
+    IdTurma INTEGER,
+    IdDisciplina INTEGER,
+    Descricao TEXT
+);
+
+CREATE TABLE AgseNecessidade (
+    AnoLetivo INTEGER NOT NULL,
+    IdEscola TEXT NOT NULL,
+    CodigoGrupo TEXT NOT NULL,
+    IdTurma INTEGER NOT NULL,
+    IdDisciplina INTEGER NOT NULL,
+    Horas NUMERIC NOT NULL,
+    Observacoes TEXT,
+    PRIMARY KEY (AnoLetivo, IdEscola, CodigoGrupo, IdTurma, IdDisciplina)
+);
+
+CREATE TABLE AgseGrupoRecrutamentoDisciplina (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AnoLetivo INTEGER NOT NULL,
+    IdDisciplina INTEGER NOT NULL,
+    IdTurma INTEGER NOT NULL DEFAULT 0,
+    CodigoGrupo TEXT NOT NULL
+);
+
+CREATE TABLE AgseExportacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AnoLetivo INTEGER NOT NULL,
+    Tipo TEXT NOT NULL,
+    Data DATETIME NOT NULL,
+    Utilizador TEXT,
+    Json TEXT NOT NULL,
+    Relatorio TEXT NOT NULL
+);
