@@ -1339,3 +1339,72 @@ CREATE TABLE AgseExportacao (
     Json TEXT NOT NULL,
     Relatorio TEXT NOT NULL
 );
+
+-- Receipts of a school's year and the suppliers (by tax number).
+CREATE TABLE Recibo (
+    PK_Recibo INTEGER PRIMARY KEY AUTOINCREMENT,
+    Fk_Escola INTEGER NOT NULL,
+    Ano INTEGER NOT NULL,
+    Numero_Recibo TEXT NOT NULL,
+    Data_Recibo DATETIME NOT NULL,
+    NIF_Entidade TEXT,
+    Nome_Entidade TEXT,
+    Descricao_Recibo TEXT,
+    Valor_Recibo NUMERIC NOT NULL DEFAULT 0,
+    Forma_Pagamento TEXT,
+    Numero_Cheque TEXT,
+    Utilizador TEXT
+);
+
+CREATE TABLE Fornecedor (
+    PK_Fornecedor INTEGER PRIMARY KEY AUTOINCREMENT,
+    NIF TEXT NOT NULL,
+    Nome TEXT NOT NULL,
+    Morada TEXT,
+    Email TEXT
+);
+
+-- Kaizen: whether the integration is active with its key, and the files generated per year.
+CREATE TABLE KaizenIntegracao (
+    Id INTEGER PRIMARY KEY,
+    Ativo INTEGER NOT NULL DEFAULT 0,
+    ApiKey TEXT
+);
+
+CREATE TABLE KaizenFicheiro (
+    AnoLetivo INTEGER PRIMARY KEY,
+    Ficheiro BLOB NOT NULL,
+    Data DATETIME NOT NULL
+);
+
+-- SIOE: the SIOE name of each parish; the parishes under the Ministry's column names.
+CREATE TABLE FreguesiaSIOE (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdFreguesia INTEGER NOT NULL,
+    Freguesia TEXT
+);
+
+CREATE VIEW Me_Freguesia AS SELECT Pk_FreguesiasMISI AS PK_MEFreguesia, CodFreg, Freguesia FROM Freguesias_Misi;
+
+-- IGEFE: the exports of a year (their file and report, and the portal's id once it took them) and
+-- the validation and export tasks.
+CREATE TABLE IgefeExportacao (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    AnoLetivo INTEGER NOT NULL,
+    Data DATETIME NOT NULL,
+    Utilizador TEXT,
+    IdIgefe TEXT,
+    Relatorio TEXT NOT NULL,
+    Ficheiro BLOB NOT NULL
+);
+
+CREATE TABLE IgefeTarefa (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Tipo TEXT NOT NULL,
+    AnoLetivo INTEGER NOT NULL,
+    Estado TEXT NOT NULL,
+    Inicio DATETIME NOT NULL,
+    Fim DATETIME,
+    Resultado TEXT,
+    Utilizador TEXT
+);

@@ -8,6 +8,35 @@ namespace InovarServices.GLOBAL_
 {
     public class UtilService
     {
+        /// <summary>A Portuguese tax number: nine digits, the last one (when asked) its check digit.</summary>
+        public static bool ValidaNIF(string nif, bool validaDigitoControlo)
+        {
+            nif = nif?.Trim() ?? "";
+            if (nif.Length != 9 || !nif.All(char.IsDigit)) return false;
+            if (!validaDigitoControlo) return true;
+            var soma = Enumerable.Range(0, 8).Sum(i => (nif[i] - '0') * (9 - i));
+            var digito = 11 - soma % 11;
+            return (digito >= 10 ? 0 : digito) == nif[8] - '0';
+        }
+
+        /// <summary>The text as a date (the day's format or ISO).</summary>
+        public static DateTime CDateMinha(string data)
+        {
+            return DateTime.Parse(data, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>The table as a workbook: its column names, then its rows.</summary>
+        public byte[] ExportToNewByteArrayExcel(System.Data.DataTable tabela)
+        {
+            using (var livro = new ClosedXML.Excel.XLWorkbook())
+            using (var stream = new System.IO.MemoryStream())
+            {
+                livro.Worksheets.Add(tabela, string.IsNullOrEmpty(tabela.TableName) ? "Folha1" : tabela.TableName);
+                livro.SaveAs(stream);
+                return stream.ToArray();
+            }
+        }
+
         /// <summary>True for null, DBNull or blank text.</summary>
         public bool Empty(object value)
         {

@@ -1,4 +1,5 @@
-using galnevex.API.GalmelioAlunos.Controllers;
+using galnevex.API.InovarAlunos.Controllers;
+using InovarServices.GLOBAL_;
 using ContabilidadeDAL.DAL;
 using galnevex.Services.Responses;
 using System;

@@ -3,9 +3,9 @@ using System.Web.Http;
 using galnevex.API.InovarAlunos.Controllers;
 using galnevex.API.Models.InovarPessoal.SIOE;
 using galnevex.API.Services.InovarPessoal;
-using i9.Services.Models;
+using galnevex.Services.Models;
 using InovarServices;
-using i9.Services.Responses;
+using galnevex.Services.Responses;
 
 namespace galnevex.API.InovarPessoal.Controllers
 {

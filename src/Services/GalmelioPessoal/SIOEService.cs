@@ -1,13 +1,13 @@
-using GalmelioMais.Core.Extensions.Collections;
-using GalmelioMais.Core.Extensions.Data;
-using galnevex.API.Models.GalmelioPessoal.SIOE;
+using InovarMais.Core.Extensions.Collections;
+using InovarMais.Core.Extensions.Data;
+using galnevex.API.Models.InovarPessoal.SIOE;
 using System.Linq;
-using GalmelioServices;
+using InovarServices;
 using galnevex.Services.Responses;
-using GalmelioServices.GLOBAL_;
+using InovarServices.GLOBAL_;
 using System.Collections.Generic;
 
-namespace galnevex.API.Services.GalmelioPessoal
+namespace galnevex.API.Services.InovarPessoal
 {
     public class SIOEService
     {
@@ -19,7 +19,7 @@ namespace galnevex.API.Services.GalmelioPessoal
             var data = SIOEFreguesiasService.GetAll();
             if (data == null || !data.Any()) return Result<List<FreguesiasSIOE>>.FromOk(items);
 
-            var dt = GalmelioDal.DALPESSOAL.DB.Select().From(GalmelioDal.DALPESSOAL.Me_Freguesia.Schema).ExecuteDataSet().Tables[0];
+            var dt = InovarDal.DALPESSOAL.DB.Select().From(InovarDal.DALPESSOAL.Me_Freguesia.Schema).ExecuteDataSet().Tables[0];
 
             var dict = dt.ToDictionary("PK_MEFreguesia", "Freguesia");
 
@@ -29,7 +29,7 @@ namespace galnevex.API.Services.GalmelioPessoal
                 {
                     Id = f.Id,
                     IdFreguesia = f.IdFreguesia,
-                    FreguesiaGalmelio = dict.Try(f.IdFreguesia, ""),
+                    FreguesiaInovar = dict.Try(f.IdFreguesia, ""),
                     FreguesiaCorrespondencia = f.Freguesia
                 });
             }

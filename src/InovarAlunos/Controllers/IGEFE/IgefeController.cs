@@ -38,7 +38,7 @@ namespace galnevex.API.InovarAlunos.Controllers.IGEFE
             var texto = IgefeExportacaoService.GetRelatorio(id).Value;
 
             if (string.IsNullOrWhiteSpace(texto))
-                return this.PDFOrNoContent();
+                return this.PDFOrNoContent(null);
 
             var pdfObj = RelatorioErrosTexto.Pdf($"RELATÓRIO IGEFE - {anoLetivo}/{anoLetivo+1}", texto);
             return this.PDFOrNoContent(pdfObj);

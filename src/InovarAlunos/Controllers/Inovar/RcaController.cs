@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Web.Http;
 using galnevex.API.Common.Security;
@@ -15,7 +16,7 @@ namespace galnevex.API.InovarAlunos.Controllers.Inovar
         [Route("exportar")]
         public IHttpActionResult Exportar(PedidoExportacaoRca pedido)
         {
-            var urlBaixarFicheiro = Utils.GetBaseURL(Request.RequestUri.OriginalString, "route", "inicial.wgx", "api", "candidaturas.aspx");
+            var urlBaixarFicheiro = galnevex.Services.Helpers.Utils.GetBaseURL(Request.RequestUri.OriginalString, "route", "inicial.wgx", "api", "candidaturas.aspx");
             
             var response = IGEFERcaAutoExportService.Executar(pedido, ActionContext.GetCallerIPFromHeaders(), urlBaixarFicheiro);
 

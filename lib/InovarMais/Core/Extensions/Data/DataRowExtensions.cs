@@ -29,3 +29,18 @@ namespace InovarMais.Core.Extensions.Data
         }
     }
 }
+
+namespace InovarMais.Core.Extensions.Data
+{
+    public static class DataTableExtensions
+    {
+        /// <summary>The rows as a map from a whole-number column to a text column.</summary>
+        public static System.Collections.Generic.Dictionary<int, string> ToDictionary(this DataTable table, string keyColumn, string valueColumn)
+        {
+            var mapa = new System.Collections.Generic.Dictionary<int, string>();
+            foreach (DataRow row in table.Rows)
+                mapa[Convert.ToInt32(row[keyColumn])] = row[valueColumn]?.ToString();
+            return mapa;
+        }
+    }
+}
