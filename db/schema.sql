@@ -305,7 +305,8 @@ CREATE TABLE OfertaTurno (
     IdDisciplina INTEGER NOT NULL,
     IdGrupoOpcaoDisciplinar INTEGER NOT NULL DEFAULT 0,
     Turno INTEGER NOT NULL DEFAULT 1,
-    IdOfertaCurricular INTEGER NOT NULL DEFAULT 0
+    IdOfertaCurricular INTEGER NOT NULL DEFAULT 0,
+    MostraNaImpressao INTEGER NOT NULL DEFAULT 1
 );
 
 CREATE TABLE OfertaTurnoProfessor (

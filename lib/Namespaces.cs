@@ -51,3 +51,4 @@ namespace InovarDal.DALMATRICULAS { }
 namespace galnevex.Services.AtividadesExtra.Enums { }
 namespace galnevex.Services.Candidaturas.Entities { }
 namespace SchoolLlmLib { }
+namespace InovarServices.ServicesInovarAlunos.DataRelated { }

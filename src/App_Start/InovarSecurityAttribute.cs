@@ -49,13 +49,14 @@ namespace galnevex.API.App_Start
                 }
             }
 
-            user = InovarAlunosIdentityManager.ValidateUser(actionContext);
+            var userAndPerfis = InovarAlunosIdentityManager.ValidateUser(actionContext);
+            user = userAndPerfis?.User;
 
             // A null result and an unauthenticated identity are both refused the same way.
             if (user != null && user.IsAuthenticated)
             {
                 // Later code reads the caller from this principal.
-                actionContext.ControllerContext.RequestContext.Principal = new InovarAlunosPrincipal(user);
+                actionContext.ControllerContext.RequestContext.Principal = new InovarAlunosPrincipal(user, userAndPerfis.Perfis.ToArray());
             }
             else
             {

@@ -84,6 +84,7 @@ namespace InovarServices.EnsinoBasico
     {
         public int IDOferta { get; set; }
         public string Nome { get; set; }
+        public bool MostraNaImpressao { get; set; }
     }
 
     public class TurmaService
@@ -98,13 +99,13 @@ namespace InovarServices.EnsinoBasico
             }
         }
 
-        /// <summary>The class's discipline offers, by name.</summary>
+        /// <summary>The class's discipline offers, by name, with whether printouts show them.</summary>
         public static List<OfertaDisciplina> DaDisciplinasDaTurmasMostraOuNao(int idTurma)
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
                 return db.Query<OfertaDisciplina>(
-                    @"SELECT o.Id AS IDOferta, d.NomeExtenso AS Nome FROM OfertaTurno o JOIN Disciplina d ON d.Pk_Disciplina = o.IdDisciplina
+                    @"SELECT o.Id AS IDOferta, d.NomeExtenso AS Nome, o.MostraNaImpressao FROM OfertaTurno o JOIN Disciplina d ON d.Pk_Disciplina = o.IdDisciplina
                       WHERE o.IdTurma = @idTurma ORDER BY d.NomeExtenso, o.Turno", new { idTurma }).ToList();
             }
         }
