@@ -202,10 +202,8 @@ namespace galnevex.API.Tests
                 Assert.Equal(new[] { "Rita", "Rui" }, new[] { folha.Cell(2, 2).GetString(), folha.Cell(3, 2).GetString() });
                 Assert.Equal("Outra", folha.Cell(3, coluna).GetString());
             }
-            Assert.Equal(HttpStatusCode(host.Authenticated(HttpMethod.Get, Gestao + "excel/2025/true")), 200);
+            Assert.Equal(System.Net.HttpStatusCode.OK, host.Authenticated(HttpMethod.Get, Gestao + "excel/2025/true").StatusCode);
         }
-
-        static int HttpStatusCode(HttpResponseMessage r) => (int)r.StatusCode;
 
         [Fact]
         public void TheStudentsRecordIsCreatedOnceAndSiblingsFoundByTheGuardian()
