@@ -1267,8 +1267,7 @@ CREATE TABLE RegistoDiarioReacao (
 -- The AI middleware: the school's access key to it, and the users' sub-keys it issued.
 CREATE TABLE MiddlewareAIAccessKey (
     Id INTEGER PRIMARY KEY,
-    Chave TEXT NOT NULL,
-    Data DATETIME NOT NULL
+    Chave TEXT NOT NULL
 );
 
 CREATE TABLE MiddlewareAISubKey (

@@ -14,10 +14,10 @@ namespace DW
         /// <summary>The previous year's warehouse when a filter asks for its school year.</summary>
         public static WareHouse ResolveWarehouse(WareHouse wh, WareHouse whAnterior, List<FilterClause> filters)
         {
-            if (whAnterior?.Year == null || filters == null) return wh;
-            var anterior = FilterEngine.Apply(new List<Dictionary<string, object>> { new Dictionary<string, object> { ["ano_letivo"] = FormatAnoLetivo(whAnterior.Year.Year) } },
-                filters.Where(f => string.Equals(f.Field, "ano_letivo", StringComparison.OrdinalIgnoreCase)).ToList()).Any();
-            return anterior && filters.Any(f => string.Equals(f.Field, "ano_letivo", StringComparison.OrdinalIgnoreCase)) ? whAnterior : wh;
+            var anos = filters?.Where(f => string.Equals(f.Field, "ano_letivo", StringComparison.OrdinalIgnoreCase)).ToList();
+            if (whAnterior?.Year == null || anos == null || !anos.Any()) return wh;
+            var linha = new Dictionary<string, object> { ["ano_letivo"] = FormatAnoLetivo(whAnterior.Year.Year) };
+            return FilterEngine.Apply(new List<Dictionary<string, object>> { linha }, anos).Any() ? whAnterior : wh;
         }
 
         public static List<Dictionary<string, object>> GetAlunosForQuery(WareHouse wh, List<FilterClause> filters)

@@ -13,7 +13,6 @@ namespace galnevex.Integrations.MiddlewareAI
     public class MiddlewareAIAccessKey
     {
         public string Key { get; set; }
-        public DateTime Data { get; set; }
     }
 
     /// <summary>The school's access key to the AI middleware (one, replaced when saved again).</summary>
@@ -23,8 +22,7 @@ namespace galnevex.Integrations.MiddlewareAI
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
-                db.Execute("INSERT OR REPLACE INTO MiddlewareAIAccessKey (Id, Chave, Data) VALUES (1, @key, @agora); DELETE FROM MiddlewareAISubKey",
-                    new { key, agora = DateTime.Now });
+                db.Execute("INSERT OR REPLACE INTO MiddlewareAIAccessKey (Id, Chave) VALUES (1, @key); DELETE FROM MiddlewareAISubKey", new { key });
             }
         }
 
@@ -32,7 +30,7 @@ namespace galnevex.Integrations.MiddlewareAI
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
-                return db.Query<MiddlewareAIAccessKey>("SELECT Chave AS Key, Data FROM MiddlewareAIAccessKey WHERE Id = 1").FirstOrDefault();
+                return db.Query<MiddlewareAIAccessKey>("SELECT Chave AS Key FROM MiddlewareAIAccessKey WHERE Id = 1").FirstOrDefault();
             }
         }
     }

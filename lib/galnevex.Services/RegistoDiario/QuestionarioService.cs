@@ -54,10 +54,7 @@ namespace galnevex.Services.RegistoDiario.Services
 
         public static Result<List<NamedItem<int>>> GetAnos()
         {
-            using (var db = Connections.Open("InovarGlobal"))
-            {
-                return Result<List<NamedItem<int>>>.FromOk(db.Query<NamedItem<int>>("SELECT DISTINCT Ano AS Id, AnoLectivoX AS Name FROM AnoLectivo ORDER BY Ano DESC").ToList());
-            }
+            return Result<List<NamedItem<int>>>.FromOk(new AnoLectivoService().DaListaAnosLectivos(1).Select(a => new NamedItem<int>(a.Ano, a.AnoLectivoX)).ToList());
         }
 
         /// <summary>Deletes a questionnaire no record uses.</summary>

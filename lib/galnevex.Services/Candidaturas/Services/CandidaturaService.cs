@@ -138,7 +138,7 @@ namespace galnevex.Services.Candidaturas.Services
             {
                 var questionario = dados.IdFormulario > 0 ? FormulariosService.Ler(db, dados.IdFormulario, true) : FormulariosService.LerPreInscricao(db);
                 if (questionario == null) return Result.FromError("Formulário não encontrado.");
-                var perguntas = questionario.PreInscricao ? FormulariosService.PerguntasSistema.Where(s => questionario.Perguntas.All(p => p.Id != s.Id)).Concat(questionario.Perguntas) : questionario.Perguntas;
+                var perguntas = questionario.PreInscricao ? FormulariosService.ComPerguntasSistema(questionario) : questionario.Perguntas;
                 var guardados = db.Query<string>("SELECT IdPergunta FROM CandidaturaResposta WHERE Fk_Candidatura = @IdCandidatura AND Fk_Formulario = @Id AND Ficheiro IS NOT NULL",
                     new { dados.IdCandidatura, questionario.Id }).ToList();
                 var erro = CriarCandidaturaService.Validar(perguntas, dados, guardados);
@@ -182,7 +182,7 @@ namespace galnevex.Services.Candidaturas.Services
                 {
                     var questionario = FormulariosService.Ler(db, g.Key, true) ?? new Questionario { Id = g.Key };
                     if (questionario.PreInscricao)
-                        questionario.Perguntas.InsertRange(0, FormulariosService.PerguntasSistema.Where(s => questionario.Perguntas.All(p => p.Id != s.Id)));
+                        questionario.Perguntas = FormulariosService.ComPerguntasSistema(questionario);
                     return Tuple.Create(questionario, g.ToList());
                 }).ToList();
         }

@@ -46,10 +46,7 @@ namespace galnevex.Services.Candidaturas.Services
 
         public static Result<List<NamedItem<int>>> GetAllAnos()
         {
-            using (var db = Connections.Open("InovarGlobal"))
-            {
-                return Result<List<NamedItem<int>>>.FromOk(db.Query<NamedItem<int>>("SELECT DISTINCT Ano AS Id, AnoLectivoX AS Name FROM AnoLectivo ORDER BY Ano DESC").ToList());
-            }
+            return Result<List<NamedItem<int>>>.FromOk(new AnoLectivoService().DaListaAnosLectivos(1).Select(a => new NamedItem<int>(a.Ano, a.AnoLectivoX)).ToList());
         }
 
         /// <summary>The years whose application period holds the day.</summary>

@@ -38,7 +38,7 @@ namespace galnevex.Services.Candidaturas.Services
             {
                 var questionario = FormulariosService.LerPreInscricao(db);
                 if (questionario == null) return Result<int>.FromError("Não existe formulário de pré-inscrição.");
-                var erro = Validar(FormulariosService.PerguntasSistema.Where(s => questionario.Perguntas.All(p => p.Id != s.Id)).Concat(questionario.Perguntas), dados);
+                var erro = Validar(FormulariosService.ComPerguntasSistema(questionario), dados);
                 if (erro != null) return Result<int>.FromError(erro);
 
                 var campos = Campos(dados);

@@ -24,6 +24,12 @@ namespace galnevex.Services.Candidaturas.Services
             new QPergunta { Id = "nifencarregado", Texto = "NIF do encarregado de educação", Tipo = "Numero", Obrigatoria = false, Sistema = true }
         };
 
+        /// <summary>The form's questions after the system questions it lacks.</summary>
+        internal static List<QPergunta> ComPerguntasSistema(Questionario questionario)
+        {
+            return PerguntasSistema.Where(s => questionario.Perguntas.All(p => p.Id != s.Id)).Concat(questionario.Perguntas).ToList();
+        }
+
         class LinhaFormulario
         {
             public int Id { get; set; }
@@ -59,7 +65,7 @@ namespace galnevex.Services.Candidaturas.Services
                 var questionario = LerPreInscricao(db);
                 if (questionario == null) return Result<Questionario>.FromError("Não existe formulário de pré-inscrição.");
                 if (comPerguntasSistema)
-                    questionario.Perguntas.InsertRange(0, PerguntasSistema.Where(s => questionario.Perguntas.All(p => p.Id != s.Id)));
+                    questionario.Perguntas = ComPerguntasSistema(questionario);
                 if (apenasObrigatorias)
                     questionario.Perguntas.RemoveAll(p => !p.Obrigatoria);
                 return Result<Questionario>.FromOk(questionario);
