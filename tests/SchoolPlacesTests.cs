@@ -47,6 +47,7 @@ namespace galnevex.API.Tests
 
             var salas = host.GetJson("api/inovaralunos/salas/disponiveis/2024-10-08T08-30/2024-10-08T10-00/false")["Value"];
             Assert.Equal(new[] { "A1:False", "A2:True", "Velha:True" }, salas.Select(s => (string)s["Nome"] + ":" + (bool)s["Disponivel"]));
+            Assert.False((bool)host.GetJson("api/inovaralunos/salas/disponiveis/amanha/2024-10-08T10-00/true")["Ok"]);
         }
 
         [Fact]

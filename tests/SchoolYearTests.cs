@@ -35,6 +35,7 @@ namespace galnevex.API.Tests
         {
             var limites = host.GetJson("api/inovaralunos/anoletivo/anoletivo/limites/2024/12/1")["Value"];
             Assert.Equal(new DateTime(2024, 9, 2), (DateTime)limites["Inicio"]);
+            Assert.Equal(0, (int)host.GetJson("api/inovaralunos/anoletivo/anoletivo/limites/2024/99/1")["Value"]["AnoLectivo"]);
 
             var anos = host.GetJson("api/inovaralunos/anoletivo/porescola/1")["Value"];
             Assert.Equal(new[] { 2024, 2023 }, anos.Select(a => (int)a["Id"]));

@@ -19,8 +19,8 @@ namespace galnevex.API.Tests
                 INSERT INTO OfertaTurnoProfessor (IdOfertaTurno, IdProfessor) VALUES (1, 3);
                 INSERT INTO Organizacao (Id, AnoLetivo, Designacao, Base, Tipo) VALUES (1, 2024, 'Períodos', 1, 0), (2, 2024, 'Semestres', 0, 1), (3, 2024, 'Clássicos', 0, 3);
                 INSERT INTO OrganizacaoPeriodo (Id, IdOrganizacao, Designacao, DesignacaoCurta, Inicio, Fim) VALUES
-                    (1, 1, '1.º Período', '1P', '2024-09-12', '2024-12-17'), (2, 1, '2.º Período', '2P', '2025-01-03', '2025-04-04'),
-                    (3, 1, '3.º Período', '3P', '2025-04-22', '2025-06-30'), (21, 2, '1.º Semestre', '1S', '2024-09-12', '2025-01-31'),
+                    (4, 1, '1.º Período', '1P', '2024-09-12', '2024-12-17'), (5, 1, '2.º Período', '2P', '2025-01-03', '2025-04-04'),
+                    (6, 1, '3.º Período', '3P', '2025-04-22', '2025-06-30'), (21, 2, '1.º Semestre', '1S', '2024-09-12', '2025-01-31'),
                     (22, 2, '2.º Semestre', '2S', '2025-02-03', '2025-06-30');
                 INSERT INTO DadosExtraTurma (IdTurma, Tipo, Json) VALUES (13, 'ConfigTurmaAvaliacaoSemestres', '{""UsaSemestres"":true,""IdOrganizacao"":2}');");
         }

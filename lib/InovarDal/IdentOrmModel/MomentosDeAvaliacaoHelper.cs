@@ -41,6 +41,17 @@ namespace InovarDal.IdentOrmModel
                     "SELECT p.* FROM OrganizacaoPeriodo p JOIN Organizacao o ON o.Id = p.IdOrganizacao WHERE " + organizacao + " ORDER BY p.Inicio, p.Fim",
                     new { config.IdOrganizacao, anoLetivo }).ToList();
             }
+            if (!HasConfig)
+            {
+                // Without a configuration the moments are the year's periods numbered from 1 in
+                // order, the interim ones after them, each still pointing at its period.
+                var numeros = periodos.OrderBy(p => p.Intercalar).Select((p, i) => new { p.Id, Numero = i + 1 }).ToDictionary(n => n.Id, n => n.Numero);
+                foreach (var p in periodos)
+                {
+                    p.IdOrganizacaoPeriodoBase = numeros.TryGetValue(p.IdOrganizacaoPeriodoBase, out var numero) ? numero : 0;
+                    p.Id = numeros[p.Id];
+                }
+            }
         }
 
         /// <summary>The moments, interim ones left out.</summary>

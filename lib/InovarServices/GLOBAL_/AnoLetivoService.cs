@@ -21,7 +21,7 @@ namespace InovarServices.GLOBAL_
 
         /// <summary>
         /// The first and last day of a school year for a class: the limits that the class's
-        /// school set for that year in the given application; null when it set none.
+        /// school set for that year in the given application; an empty one when it set none.
         /// </summary>
         public static AnoLectivoService.AnoLectivoComLimites GetDatasAnoLectivo(int ano, int idTurma, AppItem app)
         {
@@ -31,7 +31,7 @@ namespace InovarServices.GLOBAL_
                     @"SELECT a.Ano AS AnoLectivo, a.Inicio, a.Termo
                       FROM AnoLectivo a JOIN Turma t ON t.Fk_Escola = a.Fk_Escola
                       WHERE a.Ano = @ano AND t.Pk_Turma = @idTurma AND a.App = @app",
-                    new { ano, idTurma, app = (int)app }).FirstOrDefault();
+                    new { ano, idTurma, app = (int)app }).FirstOrDefault() ?? new AnoLectivoService.AnoLectivoComLimites();
             }
         }
     }

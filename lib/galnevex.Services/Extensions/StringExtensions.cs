@@ -6,11 +6,11 @@ namespace galnevex.Services.Extensions
     public static class StringExtensions
     {
         /// <summary>
-        /// Reads a date and time written in the given exact format.
+        /// Reads a date and time written in the given exact format; DateTime.MinValue when it is not.
         /// </summary>
         public static DateTime ToDateAndTime(this string value, string format)
         {
-            return DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
+            return value.ToDateAndTimeNullable(format) ?? DateTime.MinValue;
         }
 
         /// <summary>The text as an int; the default (0 unless given) when it is no number.</summary>
