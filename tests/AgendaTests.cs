@@ -32,8 +32,8 @@ namespace galnevex.API.Tests
             Assert.Equal(new[] { "15-10-2024" }, host.GetJson("api/inovaralunos/areadocente/avaliacoes/agenda/marcacoes/12/2024/10")["Value"].Select(d => (string)d));
             var evento = host.GetJson("api/inovaralunos/areadocente/avaliacoes/agenda/eventos/12/2024-10-15")["Value"].Single();
             Assert.Equal("Teste de equações", (string)evento["Descricao"]);
-            Assert.True((bool)host.GetJson("api/inovaralunos/areadocente/avaliacoes/agenda/existe/0/12/2024-10-15/08:20")["Value"]);
-            Assert.False((bool)host.GetJson($"api/inovaralunos/areadocente/avaliacoes/agenda/existe/{evento["Id"]}/12/2024-10-15/08:20")["Value"]);
+            Assert.True((bool)host.GetJson("api/inovaralunos/areadocente/avaliacoes/agenda/existe/0/12/2024-10-15/08-20")["Value"]);
+            Assert.False((bool)host.GetJson($"api/inovaralunos/areadocente/avaliacoes/agenda/existe/{evento["Id"]}/12/2024-10-15/08-20")["Value"]);
 
             Assert.True((bool)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/areadocente/avaliacoes/agenda/remover", (int)evento["Id"]))["Ok"]);
             Assert.Empty(host.GetJson("api/inovaralunos/areadocente/avaliacoes/agenda/marcacoes/12/2024/10")["Value"]);

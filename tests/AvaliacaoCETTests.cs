@@ -40,6 +40,7 @@ namespace galnevex.API.Tests
             Assert.True((bool)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/efa/avaliacao/datasfinais/save", finais))["Ok"]);
             var globais = host.GetJson("api/inovaralunos/efa/avaliacao/avaliacoesglobais/30")["Value"];
             Assert.Equal(new DateTime(2025, 7, 1), (DateTime)globais.Single(g => (int)g["IdMatricula"] == 50)["dataFinalizacaoCurso"]);
+            Assert.Equal("1/2,0/1", string.Join(",", globais.OrderBy(g => (int)g["IdMatricula"]).Select(g => $"{g["ModulosCertificados"]}/{g["Modulos"]}")));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace galnevex.API.Tests
 
         public PautaTests()
         {
-            host.Execute(@"INSERT INTO Turma (Pk_Turma, Fk_Escola, NomeTurma, AnoLectivo, FK_Ano, FK_NivelEnsino) VALUES (12, 1, '7.º A', 2024, 7, 3), (20, 1, '11.º B', 2024, 11, 4);
+            host.Execute(@"INSERT INTO Turma (Pk_Turma, Fk_Escola, NomeTurma, AnoLectivo, FK_Ano, FK_NivelEnsino) VALUES (12, 1, '7.º A', 2024, 7, 3), (20, 1, '11.º B', 2024, 11, 4), (30, 1, '12.º C', 2024, 12, 4);
                 INSERT INTO Organizacao (Id, AnoLetivo, Base, Tipo) VALUES (1, 2024, 1, 0);
                 INSERT INTO OrganizacaoPeriodo (Id, IdOrganizacao, Designacao, Inicio, Fim, PeriodoClassico) VALUES (1, 1, '1.º Período', '2000-01-01', '2099-12-31', 1);
                 INSERT INTO Disciplina (Pk_Disciplina, NomeExtenso) VALUES (1, 'Português'), (2, 'Matemática'), (3, 'Inglês'), (4, 'Física');
@@ -40,6 +40,7 @@ namespace galnevex.API.Tests
             var ze = pauta["Alunos"][0]["Avaliacoes"];
             Assert.Equal(",2,4", string.Join(",", ze.Select(a => (string)a["CF"])));
             Assert.Equal(new[] { "1", "2", "3", "4", "5" }, ze[2]["NotasPossiveis"].Select(n => (string)n));
+            Assert.Equal(5, ze[0]["NotasPossiveis"].Count());
             Assert.Equal(new[] { "--", "T", "NT" }, ((JObject)pauta["Alunos"][0]["AverbamentosBasico"]).Properties().Select(p => p.Name));
 
             host.Execute("INSERT INTO Configuracao (Fk_Escola, OrdenarPautasAlfabeticamente) VALUES (1, 1)");
@@ -69,11 +70,12 @@ namespace galnevex.API.Tests
         [Fact]
         public void SecondaryOutcomeCountsDisciplinesBelowTenAndWaitsForExams()
         {
-            object Pedido(int a, int b, int c, bool exame) => new
+            object Pedido(int a, int b, int c, bool exame, int idTurma = 20) => new
             {
                 IsSecundario = true,
                 Aluno = new
                 {
+                    IdTurma = idTurma,
                     Avaliacoes = new object[]
                     {
                         new { IdOfertaCurricular = 81, IdMatrizCurricular = 2, CF = a.ToString(), ExameExterno = exame, NotaExame1 = "--" },
@@ -88,6 +90,7 @@ namespace galnevex.API.Tests
             Assert.Equal("NP,NP,P", string.Join(",", resultado["Avaliacoes"].Select(a => (string)a["AV"])));
             Assert.Equal(2, (int)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/areadocente/avaliacoes/pauta/averbamento", Pedido(9, 8, 7, false)))["IdAverbamento"]);
             Assert.Equal(6, (int)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/areadocente/avaliacoes/pauta/averbamento", Pedido(12, 12, 12, true)))["IdAverbamento"]);
+            Assert.Equal(3, (int)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/areadocente/avaliacoes/pauta/averbamento", Pedido(12, 12, 12, false, 30)))["IdAverbamento"]);
         }
     }
 }

@@ -45,14 +45,14 @@ namespace InovarServices
             }
         }
 
-        /// <summary>The class's students with how many of their modules are certified.</summary>
+        /// <summary>The class's students with how many of their modules are certified (given a certification date).</summary>
         public static List<DTOAvaliacaoGlobal> DaAvaliacaoGlobalCET(int idTurma)
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
                 return db.Query<DTOAvaliacaoGlobal>(
                     @"SELECT m.Id AS IdMatricula, a.Nome, m.DataFinalizacaoCurso AS dataFinalizacaoCurso,
-                             (SELECT count(*) FROM EFALinhaMatricula l WHERE l.IdMatricula = m.Id AND l.Certificado = 1) AS ModulosCertificados,
+                             (SELECT count(*) FROM EFALinhaMatricula l WHERE l.IdMatricula = m.Id AND l.Data IS NOT NULL) AS ModulosCertificados,
                              (SELECT count(*) FROM EFALinhaMatricula l WHERE l.IdMatricula = m.Id) AS Modulos
                       FROM EFAMatricula m JOIN Aluno a ON a.Pk_Aluno = m.IdAluno WHERE m.IdTurma = @idTurma ORDER BY a.Nome", new { idTurma }).ToList();
             }

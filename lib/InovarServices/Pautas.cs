@@ -172,6 +172,9 @@ namespace InovarServices
                             NotaBloqueada = n.NotaBloqueada, CFMomentoAnterior1 = n.CFMomentoAnterior1
                         })
                         .Where(n => n.Disciplina != null).ToList();
+                    // A subject with no mark yet in the moment is there all the same, without marks.
+                    aluno.Disciplinas.AddRange(disciplinas.Where(d => !aluno.Disciplinas.Any(n => n.Disciplina.ID == d.ID))
+                        .Select(d => new DTODisciplinaPautaComAvaliacoes { Disciplina = d }));
                 }
                 return alunos;
             }
@@ -273,7 +276,7 @@ namespace InovarServices.MenuPauta
         /// </summary>
         public DTOResultadoAverbamentos CalculoAverbamento(DTOAlunosPauta aluno)
         {
-            var ultimoAno = aluno.IDAno == 12;
+            var ultimoAno = new EnsinoBasico.TurmaServiceNovoLayout().DaPKAnoTurma(aluno.IDTurma) == 12;
             var resultado = new DTOResultadoAverbamentos();
             foreach (var d in aluno.Disciplinas.Where(d => !d.ExcluidaDeAvaliacao))
             {

@@ -112,9 +112,13 @@ namespace InovarServices.EnsinoBasico
             }
         }
 
-        /// <summary>True when the class has no other booking starting at that time of the day.</summary>
+        /// <summary>
+        /// True when the class has no other booking starting at that time of the day; the hour as
+        /// a URL segment writes it ("08-30") or as it is stored ("08:30").
+        /// </summary>
         public bool VerificaPodeGravarAgendaProfessor(int idProfessorAgenda, int idTurma, DateTime dia, string horaInicio, bool mesmoDia)
         {
+            horaInicio = horaInicio?.Replace('-', ':');
             using (var db = Connections.Open("InovarGlobal"))
             {
                 return db.ExecuteScalar<int>(
