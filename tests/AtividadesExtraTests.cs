@@ -40,11 +40,13 @@ namespace galnevex.API.Tests
             Assert.DoesNotContain(host.GetJson(Gestao + "byprofessor/5/2024")["Value"], a => (int)a["Id"] == id);
 
             host.Execute("INSERT INTO AtividadeExtraMatricula (IdAtividade, IdAluno) VALUES (@id, 1)", new { id });
-            host.Execute(@"INSERT INTO AtividadeExtraSumario (Id, IdAtividade, Data) VALUES (1, @id, '2024-10-08'), (2, @id, '2024-12-01');
+            host.Execute(@"INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome) VALUES (99, 2024, 'Arte'); INSERT INTO AtividadeExtraProfessor (IdAtividade, IdProfessor) VALUES (99, 4);
+                INSERT INTO AtividadeExtraSumario (Id, IdAtividade, Data) VALUES (1, @id, '2024-10-08 00:00:00'), (2, @id, '2024-12-01 00:00:00');
                 INSERT INTO AtividadeExtraSumarioProfessor (IdSumario, IdProfessor) VALUES (1, 4), (2, 4)", new { id });
             var analise = host.GetJson(Gestao + "analise/matriculas/2024")["Value"].Single(a => (int)a["IdAtividade"] == id);
             Assert.Equal(1, (int)analise["Inscritos"]);
-            Assert.Equal(1, (int)host.GetJson(Gestao + "analise/sumarios/2024/4/2024-10-01/2024-10-31")["Value"].Single()["Sumarios"]);
+            var sumarios = host.GetJson(Gestao + "analise/sumarios/2024/4/2024-10-01/2024-10-31")["Value"];
+            Assert.Equal("Arte 0 ,Robótica 1 08-10-2024", string.Join(",", sumarios.Select(a => $"{a["Nome"]} {a["Sumarios"]} {(DateTime?)a["UltimoSumario"]:dd-MM-yyyy}")));
 
             Assert.Equal("A atividade tem alunos inscritos.", (string)Post(Gestao + "delete", id)["Message"]);
             Assert.False((bool)host.GetJson(Gestao + "podeapagar/" + id)["Ok"]);
@@ -108,7 +110,9 @@ namespace galnevex.API.Tests
             host.Execute("INSERT INTO AtividadeExtraPercurso (Id, AnoLetivo, Nome) VALUES (7, 2023, 'Ciências'); INSERT INTO AtividadeExtraPercursoAtividade (IdPercurso, IdAtividade) VALUES (7, 2)");
             var percurso = host.GetJson("api/inovaralunos/atividadesextra/importacoes/getPercursos/2024")["Value"].Single();
             Assert.Equal(1, (int)Post("api/inovaralunos/atividadesextra/importacoes/importacaoPercursos", new[] { new { IdPercurso = (int)percurso["Id"], AnoLetivo = 2024 } })["Value"]);
-            Assert.Equal("Ciências", (string)host.GetJson(Percurso + "all/2024")["Value"].Single()["Nome"]);
+            var importado = host.GetJson(Percurso + "all/2024")["Value"].Single();
+            Assert.Equal("Ciências", (string)importado["Nome"]);
+            Assert.Equal(new[] { 3 }, host.GetJson(Percurso + (int)importado["Id"])["Value"]["Atividades"].Select(a => (int)a));
         }
 
         [Fact]
@@ -168,8 +172,10 @@ namespace galnevex.API.Tests
             Assert.True((bool)Post("evento/save", new { IdAtividade = 2, IdSala = 2, Inicio = "2024-10-08T15:00:00", Fim = "2024-10-08T16:00:00" })["Ok"]);
             Assert.Single(host.GetJson(Horario + "docente/2024/5/2024-10-01/2024-10-31")["Value"]);
 
-            Assert.Equal(2, (int)Post("copiar", new { IdAtividade = 1, Inicio = "2024-10-01", Fim = "2024-10-08", Destino = "2024-11-05" })["Value"]);
-            Assert.Equal(new[] { 5, 12 }, host.GetJson(Horario + "atividade/2024/1/2024-11-01/2024-11-30")["Value"].Select(e => ((DateTime)e["Inicio"]).Day));
+            host.Execute("INSERT INTO AtividadeExtraExcecao (IdPeriodo, Data) VALUES (31, '2024-11-05')");
+            Assert.Equal(1, (int)Post("copiar", new { IdAtividade = 1, Inicio = "2024-10-01", Fim = "2024-10-08", Destino = "2024-11-05" })["Value"]);
+            Assert.Equal(new[] { 12 }, host.GetJson(Horario + "atividade/2024/1/2024-11-01/2024-11-30")["Value"].Select(e => ((DateTime)e["Inicio"]).Day));
+            Assert.Equal(0, (int)Post("copiar", new { IdAtividade = 1, Inicio = "2024-10-01", Fim = "2024-10-08", Destino = "2024-11-05" })["Value"]);
 
             var primeiro = outubro[0];
             Assert.Equal("Robótica", (string)host.GetJson(Horario + "evento/" + (int)primeiro["Id"] + "/")["Value"]["NomeAtividade"]);
@@ -385,13 +391,13 @@ namespace galnevex.API.Tests
             host.Execute(@"INSERT INTO AtividadeExtra (Id, AnoLetivo, Nome) VALUES (1, 2024, 'Robótica'), (2, 2024, 'Teatro');
                 INSERT INTO AtividadeExtraHorario (IdAtividade, Inicio, Fim) VALUES (1, '2024-10-08 14:00:00', '2024-10-08 15:00:00'), (1, '2024-10-15 14:00:00', '2024-10-15 15:00:00'),
                     (1, '2024-11-05 14:00:00', '2024-11-05 15:00:00');
-                INSERT INTO AtividadeExtraMatricula (IdAtividade, IdAluno, DataInicio, DataFim) VALUES (1, 1, '2024-10-01', NULL), (1, 2, '2024-10-01', '2024-10-31')");
+                INSERT INTO AtividadeExtraMatricula (IdAtividade, IdAluno, DataInicio, DataFim) VALUES (1, 1, '2024-10-01', NULL), (1, 2, '2024-10-01', '2024-10-10')");
             Assert.False((bool)host.GetJson("api/inovaralunos/atividadesextra/faturacao/ligado/2024")["Value"]);
             host.Execute("INSERT INTO AtividadeExtraPlanoFaturacao (IdAtividade, PrecoMensal, PrecoSessao) VALUES (1, 20, 2.5)");
             Assert.True((bool)host.GetJson("api/inovaralunos/atividadesextra/faturacao/ligado/2024")["Value"]);
 
             var meses = host.GetJson("api/inovaralunos/atividadesextra/faturacao/planos/2024")["Value"].Single()["Meses"];
-            Assert.Equal(new[] { 50m, 22.5m }, meses.Select(m => (decimal)m["Valor"]));
+            Assert.Equal(new[] { 47.5m, 22.5m }, meses.Select(m => (decimal)m["Valor"]));
             Assert.Equal(new[] { 2, 1 }, meses.Select(m => (int)m["Alunos"]));
         }
     }

@@ -5,6 +5,7 @@ using galnevex.Services.Responses;
 using InovarDal;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace galnevex.Services.AtividadesExtra.Services
@@ -154,11 +155,15 @@ namespace galnevex.Services.AtividadesExtra.Services
         {
             using (var db = Connections.Open("InovarGlobal"))
             {
-                return Result<List<AtividadeExtraAnaliseSumarios>>.FromOk(db.Query<AtividadeExtraAnaliseSumarios>(@"SELECT a.Id AS IdAtividade, a.Nome, COUNT(s.Id) AS Sumarios, MAX(s.Data) AS UltimoSumario
+                // SQLite gives MAX of a date as its text.
+                return Result<List<AtividadeExtraAnaliseSumarios>>.FromOk(db.Query<(int IdAtividade, string Nome, int Sumarios, string UltimoSumario)>(
+                    @"SELECT a.Id AS IdAtividade, a.Nome, COUNT(s.Id) AS Sumarios, MAX(s.Data) AS UltimoSumario
                     FROM AtividadeExtra a JOIN AtividadeExtraProfessor p ON p.IdAtividade = a.Id
                     LEFT JOIN AtividadeExtraSumario s ON s.IdAtividade = a.Id AND date(s.Data) BETWEEN date(@inicio) AND date(@fim)
                         AND EXISTS (SELECT 1 FROM AtividadeExtraSumarioProfessor sp WHERE sp.IdSumario = s.Id AND sp.IdProfessor = p.IdProfessor)
-                    WHERE a.AnoLetivo = @anoLetivo AND p.IdProfessor = @idProfessor GROUP BY a.Id, a.Nome ORDER BY a.Nome", new { anoLetivo, idProfessor, inicio, fim }).ToList());
+                    WHERE a.AnoLetivo = @anoLetivo AND p.IdProfessor = @idProfessor GROUP BY a.Id, a.Nome ORDER BY a.Nome", new { anoLetivo, idProfessor, inicio, fim })
+                    .Select(a => new AtividadeExtraAnaliseSumarios { IdAtividade = a.IdAtividade, Nome = a.Nome, Sumarios = a.Sumarios,
+                        UltimoSumario = a.UltimoSumario == null ? (DateTime?)null : DateTime.Parse(a.UltimoSumario, CultureInfo.InvariantCulture) }).ToList());
             }
         }
     }

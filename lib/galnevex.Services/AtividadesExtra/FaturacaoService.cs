@@ -13,7 +13,8 @@ namespace galnevex.Services.AtividadesExtra.Services
     {
         /// <summary>
         /// The year's activities with prices, each month from its first to its last session: the
-        /// students enrolled in the month and the sessions held.
+        /// students enrolled in the month and the sessions held; each enrolment pays the month and
+        /// the sessions within its own dates.
         /// </summary>
         public static Result<List<PlanoFaturacao>> GetPlanosFaturacao(int anoLetivo)
         {
@@ -28,10 +29,11 @@ namespace galnevex.Services.AtividadesExtra.Services
                     foreach (var mes in sessoes.Select(s => new DateTime(s.Year, s.Month, 1)).Distinct().OrderBy(m => m))
                     {
                         var fimMes = mes.AddMonths(1).AddDays(-1);
-                        var alunos = matriculas.Count(m => (m.Inicio == null || m.Inicio.Value.Date <= fimMes) && (m.Fim == null || m.Fim.Value.Date >= mes));
-                        var numeroSessoes = sessoes.Count(s => s.Year == mes.Year && s.Month == mes.Month);
-                        plano.Meses.Add(new MesFaturacao { Ano = mes.Year, Mes = mes.Month, Alunos = alunos, Sessoes = numeroSessoes,
-                            Valor = alunos * (plano.PrecoMensal + plano.PrecoSessao * numeroSessoes) });
+                        var inscritas = matriculas.Where(m => (m.Inicio == null || m.Inicio.Value.Date <= fimMes) && (m.Fim == null || m.Fim.Value.Date >= mes)).ToList();
+                        var doMes = sessoes.Where(s => s.Year == mes.Year && s.Month == mes.Month).ToList();
+                        plano.Meses.Add(new MesFaturacao { Ano = mes.Year, Mes = mes.Month, Alunos = inscritas.Count, Sessoes = doMes.Count,
+                            Valor = inscritas.Sum(m => plano.PrecoMensal + plano.PrecoSessao
+                                * doMes.Count(s => (m.Inicio == null || m.Inicio.Value.Date <= s.Date) && (m.Fim == null || m.Fim.Value.Date >= s.Date))) });
                     }
                 }
                 return Result<List<PlanoFaturacao>>.FromOk(planos);

@@ -29,6 +29,11 @@ namespace galnevex.Services.AtividadesExtra.Services
                 new { idSala, idEvento, inicio, fim }) > 0;
         }
 
+        static HashSet<DateTime> DiasSemAtividades(IDbConnection db, IDbTransaction transaction = null)
+        {
+            return new HashSet<DateTime>(db.Query<DateTime>("SELECT Data FROM AtividadeExtraExcecao", transaction: transaction).Select(d => d.Date));
+        }
+
         public static Result<AtividadeExtraHorario> GetById(int idHorario)
         {
             using (var db = Connections.Open("InovarGlobal"))
@@ -126,7 +131,7 @@ namespace galnevex.Services.AtividadesExtra.Services
             using (var db = Connections.Open("InovarGlobal"))
             using (var transaction = db.BeginTransaction())
             {
-                var excecoes = new HashSet<DateTime>(db.Query<DateTime>("SELECT Data FROM AtividadeExtraExcecao", transaction: transaction).Select(d => d.Date));
+                var excecoes = DiasSemAtividades(db, transaction);
                 for (var dia = model.Inicio.Date; dia <= model.Fim.Date; dia = dia.AddDays(1))
                 {
                     if (dia.DayOfWeek != model.DiaSemana || excecoes.Contains(dia) || SalaOcupada(db, model.IdSala, dia + horaInicio, dia + horaFim))
@@ -140,19 +145,28 @@ namespace galnevex.Services.AtividadesExtra.Services
             return Result<int>.FromOk(criados);
         }
 
-        /// <summary>Copies the activity's sessions between the two days to start on the destination day; returns how many.</summary>
+        /// <summary>
+        /// Copies the activity's sessions between the two days to start on the destination day, but
+        /// for the days without activities and those the room is taken; returns how many.
+        /// </summary>
         public static Result<int> CopiarHorario(EventosToCopy model, string userName, string ip)
         {
             if (model == null || model.Fim < model.Inicio)
                 return Result<int>.FromError("");
 
             var desvio = model.Destino.Date - model.Inicio.Date;
-            int copiados;
+            var copiados = 0;
             using (var db = Connections.Open("InovarGlobal"))
             {
                 var eventos = db.Query<AtividadeExtraHorario>(Eventos + " WHERE h.IdAtividade = @IdAtividade AND date(h.Inicio) BETWEEN date(@Inicio) AND date(@Fim)", model).ToList();
-                copiados = db.Execute("INSERT INTO AtividadeExtraHorario (IdAtividade, IdSala, Inicio, Fim) VALUES (@IdAtividade, @IdSala, @Inicio, @Fim)",
-                    eventos.Select(e => new { e.IdAtividade, e.IdSala, Inicio = e.Inicio + desvio, Fim = e.Fim + desvio }));
+                var excecoes = DiasSemAtividades(db);
+                foreach (var e in eventos)
+                {
+                    if (excecoes.Contains((e.Inicio + desvio).Date) || SalaOcupada(db, e.IdSala, e.Inicio + desvio, e.Fim + desvio))
+                        continue;
+                    copiados += db.Execute("INSERT INTO AtividadeExtraHorario (IdAtividade, IdSala, Inicio, Fim) VALUES (@IdAtividade, @IdSala, @Inicio, @Fim)",
+                        new { e.IdAtividade, e.IdSala, Inicio = e.Inicio + desvio, Fim = e.Fim + desvio });
+                }
             }
             Log(userName, ip, "Horário copiado: atividade " + model.IdAtividade + ", " + copiados + " sessões");
             return Result<int>.FromOk(copiados);

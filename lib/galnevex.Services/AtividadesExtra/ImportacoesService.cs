@@ -58,6 +58,12 @@ namespace galnevex.Services.AtividadesExtra.Services
                 percurso.Id = 0;
                 percurso.AnoLetivo = item.AnoLetivo;
                 percurso.Periodos = null;
+                using (var db = Connections.Open("InovarGlobal"))
+                {
+                    // Each activity becomes its copy (of the same name) in the destination year.
+                    percurso.Atividades = db.Query<int>(@"SELECT n.Id FROM AtividadeExtra a JOIN AtividadeExtra n ON n.Nome = a.Nome AND n.AnoLetivo = @AnoLetivo
+                        WHERE a.Id IN @Atividades", percurso).ToList();
+                }
                 if (PercursosService.Save(percurso, userName, ip).Ok)
                     copiados++;
             }
