@@ -1408,3 +1408,6 @@ CREATE TABLE IgefeTarefa (
     Resultado TEXT,
     Utilizador TEXT
 );
+
+-- The menus' rights per profile, stored empty until menus are configured.
+INSERT INTO ModeloPersistido (Nome, Modelo) VALUES ('ConfigMenuAlunos', '[]');

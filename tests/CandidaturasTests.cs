@@ -176,6 +176,8 @@ namespace galnevex.API.Tests
         {
             var id = (int)Criar("Rita", 1)["Value"];
             Criar("Rui", 2);
+            Func<JToken> nascimento = () => host.GetJson(Gestao + "pontuacao/questionarios/" + id)["Value"].Single(r => (string)r["Resposta"] == "2015-03-04");
+            Post(Gestao + "pontuacao/pontuar", new { IdCandidatura = id, Pontuacoes = new[] { new { IdResposta = (int)nascimento()["IdResposta"], Pontuacao = 10 } } });
             Func<int, JToken> editar = nif => TestHost.Json(host.Nancy("POST", "/" + Gestao + "editar", "T1", "Docente", formJson: JsonConvert.SerializeObject(new
             {
                 IdCandidatura = id, Respostas = new[] { new { IdPergunta = "nome", Valor = "Rita Sousa" }, new { IdPergunta = "nif", Valor = nif.ToString() },
@@ -186,6 +188,7 @@ namespace galnevex.API.Tests
             var candidatura = host.GetJson(Publico + "byId/" + id)["Value"];
             Assert.Equal("Rita Sousa", (string)candidatura["Nome"]);
             Assert.Equal(3, (int)candidatura["NIF"]);
+            Assert.Equal(10, (decimal)nascimento()["Pontuacao"]);
             Assert.Single(host.GetJson(Gestao + "respostascandidatura/" + id)["Value"].Single()["Ficheiros"]);
         }
 

@@ -24,7 +24,7 @@ namespace galnevex.API.Tests
             host.Execute(@"INSERT INTO Turma (Pk_Turma, AnoLectivo, NomeTurma, FK_Ano) VALUES (900, 2025, '7A', 7);
                 INSERT INTO Aluno (Pk_Aluno, Nome, Processo, NIF) VALUES (1, 'Rita', 101, '123456789'), (2, 'Rui', 102, NULL);
                 INSERT INTO Matricula (Pk_Matricula, FK_Aluno, FK_Turma) VALUES (11, 1, 900), (12, 2, 900);
-                INSERT INTO ModeloPersistido (Nome, Modelo) VALUES ('ConfigMenuAlunos', @modelo)", new { modelo = JsonConvert.SerializeObject(new[] { Menu(false) }) });
+                INSERT OR REPLACE INTO ModeloPersistido (Nome, Modelo) VALUES ('ConfigMenuAlunos', @modelo)", new { modelo = JsonConvert.SerializeObject(new[] { Menu(false) }) });
         }
 
         public void Dispose() => host.Dispose();

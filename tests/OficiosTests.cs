@@ -60,7 +60,7 @@ namespace galnevex.API.Tests
             Assert.Equal(HttpStatusCode.NoContent, host.Get(Api + "print/0", "T1", "Docente").StatusCode);
 
             Assert.True((bool)Post("arquivar", new { IdOficio = (string)oficio["IdOficio"], IdTurma = 900, IdProfessor = 4, App = 2 })["Ok"]);
-            Assert.StartsWith("DTSubstituto_", (string)host.GetJson(Api + "all/900/4/2")["Value"].Single()["IdOficio"]);
+            Assert.False((bool)host.GetJson(Api + "all/900/4/2")["Ok"]);
             Assert.Equal("Reunião", (string)host.GetJson(Api + "arquivados/900/4/2")["Value"].Single()["Assunto"]);
             Assert.True((bool)Post("recuperar", new { Ids = new[] { (string)oficio["IdOficio"] }, IdTurma = 900, IdProfessor = 4, App = 2 })["Ok"]);
             Assert.Equal((string)oficio["IdOficio"], (string)host.GetJson(Api + "all/900/4/2")["Value"].Single()["IdOficio"]);

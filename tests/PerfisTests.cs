@@ -39,9 +39,29 @@ namespace galnevex.API.Tests
         static object Menu(string perfil, string pai, string sub, bool criar) => new { DescSubMenu = sub, DescMenuPai = pai, NomePerfil = perfil, PCriar = criar, PEditar = false, PApagar = false, SoLeitura = true };
 
         [Fact]
+        public void ANewProfileGetsEveryMenuWithoutRightsAndItsRowsFollowItsRenameAndDelete()
+        {
+            const string Perfis = "api/inovaralunos/diversos/utilizadores/perfis/";
+            Assert.Empty(host.GetJson(Perfis + "permissoes/Secretaria/2024")["Value"]);
+            host.Execute("INSERT OR REPLACE INTO ModeloPersistido (Nome, Modelo) VALUES ('ConfigMenuAlunos', @modelo)",
+                new { modelo = JsonConvert.SerializeObject(new[] { Menu("Docente", "Área Administrativa - Alunos", "Matrículas", true) }) });
+
+            Assert.True(Ok(Perfis + "save", new { Nome = "Secretaria" }));
+            var linha = host.GetJson(Perfis + "permissoes/secretaria/2024")["Value"].Single();
+            Assert.Equal("Matrículas False False", $"{linha["DescSubMenu"]} {linha["PCriar"]} {linha["SoLeitura"]}");
+            Assert.True(Ok(Perfis + "permissoes/save", new[] {
+                Menu("Docente", "Área Administrativa - Alunos", "Matrículas", true), Menu("Secretaria", "Área Administrativa - Alunos", "Matrículas", true) }));
+
+            Assert.True(Ok(Perfis + "save", new { NomeAntigo = "Secretaria", Nome = "Secretaria Geral" }));
+            Assert.True((bool)host.GetJson(Perfis + "permissoes/Secretaria%20Geral/2024")["Value"].Single()["PCriar"]);
+            Assert.True(Ok(Perfis + "delete", "Secretaria Geral"));
+            Assert.DoesNotContain("Secretaria", host.Scalar<string>("SELECT Modelo FROM ModeloPersistido"));
+        }
+
+        [Fact]
         public void PermissionsAreFilteredLoggedPerProfileAndGiveTheMenuRights()
         {
-            host.Execute("INSERT INTO ModeloPersistido (Nome, Modelo) VALUES ('ConfigMenuAlunos', @modelo)", new
+            host.Execute("INSERT OR REPLACE INTO ModeloPersistido (Nome, Modelo) VALUES ('ConfigMenuAlunos', @modelo)", new
             {
                 modelo = JsonConvert.SerializeObject(new[] {
                     Menu("Administrador", "Área Administrativa - Alunos", "Matrículas", true),

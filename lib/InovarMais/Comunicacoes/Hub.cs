@@ -118,11 +118,13 @@ namespace InovarMais.Comunicacoes.Hub.API.V1
             }
         }
 
+        /// <summary>The communications with those ids, but for those of an archived package.</summary>
         public List<RegistoComunicacaoV1> CarregarRegistosComunicacao(string sistema, IEnumerable<int> ids)
         {
             using (var db = Abre())
             {
-                return db.Query<LinhaRegisto>($"SELECT {ColunasRegisto} FROM RegistoComunicacao r WHERE r.SistemaCliente = @sistema AND r.Id IN @ids ORDER BY r.Id",
+                return db.Query<LinhaRegisto>($@"SELECT {ColunasRegisto} FROM RegistoComunicacao r LEFT JOIN PacoteComunicacoes p ON p.Id = r.IdPacoteComunicacoes
+                    WHERE r.SistemaCliente = @sistema AND r.Id IN @ids AND IFNULL(p.Arquivado, 0) = 0 ORDER BY r.Id",
                     new { sistema, ids }).Select(l => l.ToRegisto()).ToList();
             }
         }

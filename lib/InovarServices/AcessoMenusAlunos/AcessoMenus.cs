@@ -36,9 +36,22 @@ namespace InovarServices.AcessoMenusAlunos
         }
     }
 
-    /// <summary>The profiles created by the school (user types of the program).</summary>
+    /// <summary>
+    /// The profiles created by the school (user types of the program), each with its rows in the
+    /// "ConfigMenuAlunos" model.
+    /// </summary>
     public class AcessoMenusViewModel
     {
+        /// <summary>Stores the model as the change leaves it, and the access rights read from it.</summary>
+        static void AlteraModelo(Func<List<ConfiguracaoDeAcesso>, IEnumerable<ConfiguracaoDeAcesso>> alteracao)
+        {
+            var modelo = alteracao(NewModelPersistence.DeSerializeModel<List<ConfiguracaoDeAcesso>>("ConfigMenuAlunos") ?? new List<ConfiguracaoDeAcesso>()).ToList();
+            NewModelPersistence.SerializeModel(modelo, "ConfigMenuAlunos");
+            galnevex.API.Services.InovarAlunos.ConfigureAccessService.Refresh(modelo);
+        }
+
+        static bool DoPerfil(ConfiguracaoDeAcesso linha, string nome) => string.Equals(linha.NomePerfil, nome, StringComparison.OrdinalIgnoreCase);
+
         public List<string> GetListaPerfisManuais()
         {
             using (var db = Connections.Open("InovarGlobal"))
@@ -53,9 +66,12 @@ namespace InovarServices.AcessoMenusAlunos
             {
                 db.Execute("INSERT INTO TipoUtilizadorPrograma (Nome) VALUES (@nome)", new { nome });
             }
+            // One row per menu of the model, all rights off.
+            AlteraModelo(modelo => modelo.Concat(modelo.GroupBy(x => new { x.DescMenuPai, x.DescSubMenu })
+                .Select(menu => new ConfiguracaoDeAcesso(menu.Key.DescSubMenu, menu.Key.DescMenuPai, nome, false, false, false, false)).ToList()));
         }
 
-        /// <summary>Renames the profile; its users keep it under the new name.</summary>
+        /// <summary>Renames the profile; its users and menu rows keep it under the new name.</summary>
         public void AlteraTipoUtilizadorPrograma(string nomeAntigo, string nome)
         {
             using (var db = Connections.Open("InovarGlobal"))
@@ -65,6 +81,11 @@ namespace InovarServices.AcessoMenusAlunos
                 db.Execute("UPDATE UtilizadorPerfil SET Perfil = @nome WHERE Perfil = @nomeAntigo", new { nomeAntigo, nome }, transaction);
                 transaction.Commit();
             }
+            AlteraModelo(modelo =>
+            {
+                modelo.Where(x => DoPerfil(x, nomeAntigo)).ToList().ForEach(x => x.NomePerfil = nome);
+                return modelo;
+            });
         }
 
         public void ApagaTipoUtilizadorPrograma(string nome)
@@ -73,6 +94,7 @@ namespace InovarServices.AcessoMenusAlunos
             {
                 db.Execute("DELETE FROM TipoUtilizadorPrograma WHERE Nome = @nome", new { nome });
             }
+            AlteraModelo(modelo => modelo.Where(x => !DoPerfil(x, nome)));
         }
 
         public bool TemUtilizadoresAssociados(string nome)

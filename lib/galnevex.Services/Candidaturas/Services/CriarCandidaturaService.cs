@@ -138,13 +138,20 @@ namespace galnevex.Services.Candidaturas.Services
             return null;
         }
 
-        /// <summary>Replaces the form's answers; a file answer is replaced only when a new file comes.</summary>
+        /// <summary>
+        /// Replaces the form's answers, an unchanged one with its points; a file answer is replaced
+        /// only when a new file comes.
+        /// </summary>
         internal static void GuardarRespostas(IDbConnection db, IDbTransaction transaction, int idCandidatura, int idFormulario, RespostasCandidatura dados)
         {
+            var anteriores = db.Query<(string IdPergunta, string Valor, decimal? Pontuacao)>(
+                "SELECT IdPergunta, Valor, Pontuacao FROM CandidaturaResposta WHERE Fk_Candidatura = @idCandidatura AND Fk_Formulario = @idFormulario AND Ficheiro IS NULL",
+                new { idCandidatura, idFormulario }, transaction).ToList();
             db.Execute("DELETE FROM CandidaturaResposta WHERE Fk_Candidatura = @idCandidatura AND Fk_Formulario = @idFormulario AND Ficheiro IS NULL",
                 new { idCandidatura, idFormulario }, transaction);
-            db.Execute("INSERT INTO CandidaturaResposta (Fk_Candidatura, Fk_Formulario, IdPergunta, Valor) VALUES (@idCandidatura, @idFormulario, @IdPergunta, @Valor)",
-                dados.Respostas.Select(r => new { idCandidatura, idFormulario, r.IdPergunta, r.Valor }), transaction);
+            db.Execute("INSERT INTO CandidaturaResposta (Fk_Candidatura, Fk_Formulario, IdPergunta, Valor, Pontuacao) VALUES (@idCandidatura, @idFormulario, @IdPergunta, @Valor, @Pontuacao)",
+                dados.Respostas.Select(r => new { idCandidatura, idFormulario, r.IdPergunta, r.Valor,
+                    anteriores.FirstOrDefault(a => a.IdPergunta == r.IdPergunta && a.Valor == r.Valor).Pontuacao }), transaction);
             foreach (var ficheiro in dados.Ficheiros.Where(f => f.FileContent != null))
             {
                 var linha = new { idCandidatura, idFormulario, ficheiro.IdPergunta, ficheiro.NomeFicheiro, ficheiro.FileContent };
