@@ -44,7 +44,7 @@ namespace galnevex.API.Tests
             var id = (string)horario["Id"];
             Assert.Equal(new[] { "Matemática", "Matemática" }, host.GetJson(Agse + $"eventos/1/500/4/{id}/2")["Value"].Select(e => (string)e["Disciplina"]));
 
-            Assert.StartsWith("Há eventos sobrepostos", (string)Post(Agse + "mancha/guardarhoraextra", new { IdHorario = id, DiaSemana = 2, HoraInicio = "08:45", HoraFim = "09:00" })["Message"]);
+            Assert.StartsWith("Há eventos sobrepostos", (string)Post(Agse + "mancha/guardarhoraextra", new { IdHorario = id, DiaSemana = 2, HoraInicio = "9:00", HoraFim = "9:15" })["Message"]);
             Assert.True((bool)Post(Agse + "mancha/guardarhoraextra", new { IdHorario = id, DiaSemana = 4, HoraInicio = "14:00", HoraFim = "15:00", Descricao = "Apoio" })["Ok"]);
             var mancha = host.GetJson(Agse + "mancha/4/2")["Value"];
             Assert.Equal(1.66m, (decimal)mancha["HorasPorTipo"]["Letiva"]);

@@ -69,6 +69,7 @@ namespace galnevex.API.Tests
             Assert.Equal(new[] { "Rita", "Rui" }, registo["Alunos"].Select(a => (string)a["Nome"]));
             Assert.Equal("Comeu pouco", (string)registo["Alunos"][0]["Respostas"].Single()["Valor"]);
             Assert.Empty(registo["Alunos"][1]["Respostas"]);
+            Assert.Equal("Rita", (string)host.GetJson(Base + id)["Value"]["Alunos"].Single()["Nome"]);
             Assert.Equal(questionario, (string)host.GetJson(Base + "0/900")["Value"]["IdQuestionario"]);
 
             using (var livro = new XLWorkbook(new MemoryStream(host.Authenticated(HttpMethod.Get, Base + "exportgrid/" + id).Content.ReadAsByteArrayAsync().Result)))

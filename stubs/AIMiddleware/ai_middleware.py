@@ -56,6 +56,9 @@ def ultimo_turno(resultado):
 
 
 class Handler(BaseHTTPRequestHandler):
+    # HTTP/1.1, as the program's client expects (each answer carries its Content-Length).
+    protocol_version = "HTTP/1.1"
+
     def responde(self, codigo, corpo):
         dados = json.dumps(corpo, ensure_ascii=False).encode("utf-8")
         self.send_response(codigo)

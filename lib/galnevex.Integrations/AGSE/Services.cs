@@ -61,7 +61,7 @@ namespace galnevex.Integrations.AGSE
             {
                 if (e.DiaSemana < 2 || e.DiaSemana > 7) return "Dia da semana inválido.";
                 if (Horas(e.HoraInicio, e.HoraFim) <= 0) return $"Horas inválidas: {e.HoraInicio}-{e.HoraFim}.";
-                if (lista.Any(o => o != e && o.DiaSemana == e.DiaSemana && string.CompareOrdinal(o.HoraInicio, e.HoraFim) < 0 && string.CompareOrdinal(e.HoraInicio, o.HoraFim) < 0))
+                if (lista.Any(o => o != e && o.DiaSemana == e.DiaSemana && Horas(o.HoraInicio, e.HoraFim) > 0 && Horas(e.HoraInicio, o.HoraFim) > 0))
                     return $"Há eventos sobrepostos no dia {e.DiaSemana} às {e.HoraInicio}.";
             }
             return null;

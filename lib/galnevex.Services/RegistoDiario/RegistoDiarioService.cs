@@ -38,9 +38,12 @@ namespace galnevex.Services.RegistoDiario.Services
         static RegistoDiarioModel Ler(IDbConnection db, int id)
         {
             var registo = db.Query<RegistoDiarioModel>("SELECT Id, IdTurma, Data, IdQuestionario, Publicado, Resumo FROM RegistoDiario WHERE Id = @id", new { id }).FirstOrDefault();
-            if (registo != null)
-                registo.Alunos = db.Query<RegistoDiarioResposta>("SELECT IdMatricula, IdDescritor, Valor FROM RegistoDiarioResposta WHERE IdRegistoDiario = @id", new { id })
-                    .GroupBy(r => r.IdMatricula).Select(g => new RegistoDiarioAluno { IdMatricula = g.Key, Respostas = g.ToList() }).ToList();
+            if (registo == null)
+                return null;
+            var nomes = db.Query<(int IdMatricula, string Nome)>(@"SELECT m.Pk_Matricula, a.Nome FROM Matricula m JOIN Aluno a ON a.Pk_Aluno = m.FK_Aluno
+                WHERE m.Pk_Matricula IN (SELECT IdMatricula FROM RegistoDiarioResposta WHERE IdRegistoDiario = @id)", new { id }).ToDictionary(n => n.IdMatricula, n => n.Nome);
+            registo.Alunos = db.Query<RegistoDiarioResposta>("SELECT IdMatricula, IdDescritor, Valor FROM RegistoDiarioResposta WHERE IdRegistoDiario = @id", new { id })
+                .GroupBy(r => r.IdMatricula).Select(g => new RegistoDiarioAluno { IdMatricula = g.Key, Nome = nomes.TryGetValue(g.Key, out var nome) ? nome : null, Respostas = g.ToList() }).ToList();
             return registo;
         }
 
