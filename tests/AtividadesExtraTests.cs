@@ -223,12 +223,12 @@ namespace galnevex.API.Tests
             var sumario = host.GetJson(Api + "sumarios/atividade/1")["Value"].Single();
             Assert.Equal("Ana", (string)host.GetJson(Api + "sumarios/assinaturas/" + (int)sumario["Id"])["Value"].Single()["Nome"]);
             Assert.Equal("Montagem do robô.", (string)host.GetJson(Api + "sumarios/" + (int)sumario["Id"])["Texto"]);
-            Assert.Equal(1, (int)host.GetJson(Api + "faltas/get/2024(2")["Value"].Single()["Faltas"]);
-            Assert.Equal(0, (int)host.GetJson(Api + "faltas/get/2024(1")["Value"].Single()["Faltas"]);
+            Assert.Equal(1, (int)host.GetJson(Api + "faltas/get/2024/2")["Value"].Single()["Faltas"]);
+            Assert.Equal(0, (int)host.GetJson(Api + "faltas/get/2024/1")["Value"].Single()["Faltas"]);
 
             Assert.True((bool)Post("sumarios/delete", (int)sumario["Id"])["Ok"]);
             Assert.Equal(JTokenType.Null, host.GetJson(Api + "sumarios/" + (int)sumario["Id"]).Type);
-            Assert.Equal(0, (int)host.GetJson(Api + "faltas/get/2024(2")["Value"].Single()["Faltas"]);
+            Assert.Equal(0, (int)host.GetJson(Api + "faltas/get/2024/2")["Value"].Single()["Faltas"]);
         }
 
         [Fact]

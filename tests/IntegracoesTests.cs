@@ -76,9 +76,27 @@ namespace galnevex.API.Tests
             Assert.EndsWith("api/inovaralunos/igefe/historico/ficheiro/" + resposta["Value"]["IdExportacao"], (string)resposta["Value"]["UrlFicheiro"]);
             Assert.Equal("P-7", host.Scalar<string>("SELECT IdIgefe FROM IgefeExportacao"));
 
+            // The export is logged with the caller's address, not the server's host name.
+            var pedido = new HttpRequestMessage(HttpMethod.Post, "api/inovaralunos/inovar/rca/exportar") { Content = new StringContent("{\"AnoLetivo\":2025}", Encoding.UTF8, "application/json") };
+            pedido.Headers.Add("apikey", new galnevex.Services.Encryption.AESEncryption("segredo", CipherMode.CBC, 256, 128, PaddingMode.PKCS7).Encrypt("portal-key"));
+            pedido.Properties["MS_HttpContext"] = new Chamador();
+            Assert.True((bool)TestHost.Json(host.Client.SendAsync(pedido).Result)["Ok"]);
+            Assert.Equal("PortalIgefe (127.0.0.2)", host.Scalar<string>("SELECT Utilizador FROM IgefeExportacao ORDER BY Id DESC"));
+
             Permissoes(Menu(true));
             Assert.True((bool)Post(Igefe + "historico/limparidigefe/" + resposta["Value"]["IdExportacao"], null)["Ok"]);
             Assert.Null(host.Scalar<string>("SELECT IdIgefe FROM IgefeExportacao"));
+        }
+    }
+
+    /// <summary>The ASP.NET context of a request from 127.0.0.2.</summary>
+    class Chamador : System.Web.HttpContextBase
+    {
+        public override System.Web.HttpRequestBase Request { get; } = new Pedido();
+
+        class Pedido : System.Web.HttpRequestBase
+        {
+            public override string UserHostAddress => "127.0.0.2";
         }
     }
 

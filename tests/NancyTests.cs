@@ -56,6 +56,17 @@ namespace galnevex.API.Tests
         }
 
         [Fact]
+        public void AFailedSaveAnswers500WithoutTheExceptionsDetails()
+        {
+            foreach (var rota in new[] { "configuracoes/saveConfig", "avaliacao/save", "horario/evento/save", "consulta/inscricoes/save" })
+            {
+                var response = host.Nancy("POST", "/api/inovaralunos/atividadesextra/" + rota, "T1", "Docente", body: "não é um modelo");
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                Assert.Equal("Não foi possível efetuar a operação", (string)TestHost.Json(response));
+            }
+        }
+
+        [Fact]
         public void ModuleRefreshReplacesTheTokens()
         {
             var token = TestHost.Json(host.Nancy("GET", "/api/inovaralunos/negotiator/refreshtoken/R1", "T1"));

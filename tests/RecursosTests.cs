@@ -69,6 +69,9 @@ namespace galnevex.API.Tests
             Assert.Equal(1, host.Scalar<int>("SELECT Estado FROM Requisicao WHERE Id = @id", new { id }));
 
             Assert.True((bool)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/gestaorecursos/requisicoes/cancelar", id))["Ok"]);
+            Assert.Equal(2, host.GetJson("api/inovaralunos/gestaorecursos/requisicoes/byRequisitante/2024/true")["Value"].Count());
+            Assert.Equal(1, host.GetJson($"api/inovaralunos/gestaorecursos/requisicoes/byRecurso/{portatil}/2024/true")["Value"].Count());
+            Assert.Equal(2, host.GetJson($"api/inovaralunos/gestaorecursos/requisicoes/byRecurso/{portatil}/2024/false")["Value"].Count());
             Assert.Equal("Informática", (string)TestHost.Json(host.Send(HttpMethod.Get, "api/inovaralunos/gestaorecursos/requisicoes/aprovador/categorias", "T8", "Docente"))["Value"].Single()["Nome"]);
         }
 

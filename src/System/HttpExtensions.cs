@@ -77,7 +77,7 @@ namespace System
         };
             if (keys == null || !keys.Intersect(cloudflareKeys).Any())
             {
-                return context.Request.RequestUri.DnsSafeHost;
+                return GetCallerAddress(context.Request);
             }
 
             foreach (string cloudflareKey in cloudflareKeys)
@@ -91,7 +91,17 @@ namespace System
                     }
                 }
             }
-            return context.Request.RequestUri.DnsSafeHost;
+            return GetCallerAddress(context.Request);
+        }
+
+        /// <summary>
+        /// The address of the caller as ASP.NET reads it; empty when the request carries no ASP.NET
+        /// context.
+        /// </summary>
+        private static string GetCallerAddress(HttpRequestMessage request)
+        {
+            object httpContext;
+            return request.Properties.TryGetValue("MS_HttpContext", out httpContext) ? ((System.Web.HttpContextBase)httpContext).Request.UserHostAddress : "";
         }
 
         /// <summary>
@@ -106,9 +116,9 @@ namespace System
 
             string ret = context.Request.RequestUri.AbsolutePath.ToLower();
 
-            if (ret.Contains("api"))
+            if (ret.Contains("/api/"))
             {
-                ret = ret.Split(new string[] { "api" }, StringSplitOptions.None)[0];
+                ret = ret.Split(new string[] { "/api/" }, StringSplitOptions.None)[0] + "/";
             }
 
             return ret;

@@ -26,11 +26,12 @@ namespace galnevex.Services.GestaoRecursos.Services
             }
         }
 
-        public static Result<List<Requisicao>> GetByRequisitante(int anoLetivo, int idRequisitante) =>
-            Lista("q.AnoLetivo = @anoLetivo AND q.IdRequisitante = @idRequisitante", new { anoLetivo, idRequisitante });
+        /// <summary>The year's bookings of a requester (only the pending and approved when soAtivas).</summary>
+        public static Result<List<Requisicao>> GetByRequisitante(int anoLetivo, int idRequisitante, bool soAtivas) =>
+            Lista("q.AnoLetivo = @anoLetivo AND q.IdRequisitante = @idRequisitante AND (@soAtivas = 0 OR q.Estado IN (0, 1))", new { anoLetivo, idRequisitante, soAtivas });
 
-        public static Result<List<Requisicao>> GetByRecurso(int anoLetivo, int idRecurso) =>
-            Lista("q.AnoLetivo = @anoLetivo AND q.IdRecurso = @idRecurso", new { anoLetivo, idRecurso });
+        public static Result<List<Requisicao>> GetByRecurso(int anoLetivo, int idRecurso, bool soAtivas) =>
+            Lista("q.AnoLetivo = @anoLetivo AND q.IdRecurso = @idRecurso AND (@soAtivas = 0 OR q.Estado IN (0, 1))", new { anoLetivo, idRecurso, soAtivas });
 
         /// <summary>The year's pending and approved bookings (of one requester when given).</summary>
         public static Result<List<Requisicao>> GetAll(int anoLetivo, int? idRequisitante) =>

@@ -6,7 +6,7 @@ namespace galnevex.API.InovarAlunos.Controllers.AtividadesExtra
     [RoutePrefix("api/inovaralunos/atividadesextra/faltas")]
     public class FaltasController : BaseApiController
     {
-        [HttpGet, Route("get/{anoLetivo}({idAluno}")]
+        [HttpGet, Route("get/{anoLetivo}/{idAluno}")]
         public IHttpActionResult GetFaltasMenuInicial(int anoLetivo, int idAluno)
         {
             var result = FaltasService.GetFaltasMenuInicial(anoLetivo, idAluno);

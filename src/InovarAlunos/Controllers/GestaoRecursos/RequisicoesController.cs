@@ -12,7 +12,7 @@ namespace galnevex.API.InovarAlunos.Controllers.GestaoRecursos
         [Route("byRequisitante/{anoLetivo:int}/{soAtivas:bool}")]
         public IHttpActionResult GetByRequisitante(int anoLetivo, bool soAtivas)
         {
-            var result = RequisicoesService.GetByRequisitante(anoLetivo, UserIdentity.UserId);
+            var result = RequisicoesService.GetByRequisitante(anoLetivo, UserIdentity.UserId, soAtivas);
             return Ok(result);
         }
 
@@ -28,7 +28,7 @@ namespace galnevex.API.InovarAlunos.Controllers.GestaoRecursos
         [Route("byRecurso/{idRecurso:int}/{anoLetivo:int}/{soAtivas:bool}")]
         public IHttpActionResult GetByRecurso(int idRecurso, int anoLetivo, bool soAtivas)
         {
-            var result = RequisicoesService.GetByRecurso(anoLetivo, idRecurso);
+            var result = RequisicoesService.GetByRecurso(anoLetivo, idRecurso, soAtivas);
             return Ok(result);
         }
 

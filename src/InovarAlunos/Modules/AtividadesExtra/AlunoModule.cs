@@ -57,7 +57,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             {
                 // The error reply carries status 500 with the exception's full text as its JSON
                 // model, so the failure never reaches Nancy's own error handling.
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -94,7 +94,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception ex)
             {
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -113,7 +113,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception ex)
             {
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -142,7 +142,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception ex)
             {
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
     }

@@ -89,7 +89,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
         /// <summary>
         /// Binding, the identity cast and the service call all sit inside the try. A malformed body
         /// or a user that is not an InovarAlunosIdentity therefore ends as a 500 whose JSON model
-        /// is the exception text.
+        /// is a fixed message.
         /// </summary>
         private Negotiator Save()
         {
@@ -104,7 +104,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception ex)
             {
-                return base.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                return base.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 

@@ -33,8 +33,8 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
         }
 
         /// <summary>
-        /// Any exception from binding, the identity cast or the save becomes a 500 carrying the
-        /// exception text. The user name and IP are recorded with the evaluation.
+        /// Any exception from binding, the identity cast or the save becomes a 500 carrying a
+        /// fixed message. The user name and IP are recorded with the evaluation.
         /// </summary>
         private Negotiator SaveAvaliacao()
         {
@@ -47,7 +47,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception ex)
             {
-                return base.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                return base.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
     }

@@ -51,10 +51,10 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (System.Exception ex)
             {
-                // Any exception becomes a 500 whose JSON body is the full ex.ToString() text,
-                // stack trace included. Callers get the error as a string instead of the usual
+                // Any exception becomes a 500 whose JSON body is a fixed message, without the
+                // exception's details. Callers get the error as a string instead of the usual
                 // success model.
-                return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel(ex.ToString());
+                return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -91,7 +91,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (System.Exception ex)
             {
-                return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel(ex.ToString());
+                return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -112,7 +112,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (System.Exception ex)
             {
-                return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel(ex.ToString());
+                return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel("Não foi possível efetuar a operação");
             }
         }
     }

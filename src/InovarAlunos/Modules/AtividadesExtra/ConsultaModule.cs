@@ -104,7 +104,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
                 return Negotiate
                     .WithStatusCode(HttpStatusCode.InternalServerError)
                     .WithContentType("application/json")
-                    .WithModel(e.ToString());
+                    .WithModel("Não foi possível efetuar a operação");
             }
         }
     }

@@ -10,7 +10,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
     {
         public FaltasModule() : base(EndPointsManager.AtividadesExtraFaltas)
         {
-            Get["get/{anoLetivo:int}({idAluno:int}"] = r => GetFaltasMenuInicial((int)r.anoLetivo, (int)r.idAluno);
+            Get["get/{anoLetivo:int}/{idAluno:int}"] = r => GetFaltasMenuInicial((int)r.anoLetivo, (int)r.idAluno);
         }
 
         private Nancy.Responses.Negotiation.Negotiator GetFaltasMenuInicial(int anoLetivo, int idAluno)

@@ -69,10 +69,9 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception e)
             {
-                // Failures come back as a 500 whose body is the full exception text, so callers of
-                // save, generate and copy get the error detail instead of Nancy's default error
-                // page.
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(e.ToString());
+                // Failures come back as a 500 whose body is a fixed message, so callers of save,
+                // generate and copy get an error model instead of Nancy's default error page.
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -118,7 +117,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception e)
             {
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(e.ToString());
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -136,7 +135,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception e)
             {
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(e.ToString());
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 

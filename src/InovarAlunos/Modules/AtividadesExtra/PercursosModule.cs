@@ -73,9 +73,9 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception ex)
             {
-                // A failure during binding or saving becomes a 500 whose JSON body is the
-                // exception text, so the caller gets a response instead of an unhandled error.
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                // A failure during binding or saving becomes a 500 whose JSON body is a fixed
+                // message, so the caller gets a response instead of an unhandled error.
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
         
@@ -91,7 +91,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             }
             catch (Exception ex)
             {
-                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(ex.ToString());
+                return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 

@@ -246,7 +246,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
         }
         /// <summary>
         /// This handler and QuestionarioSave catch every exception and return a 500 status whose
-        /// body is the full ex.ToString() text, including the stack trace. The JSON content type is
+        /// body is a fixed message, without the exception's details. The JSON content type is
         /// set, but the body is a plain string.
         /// </summary>
         private Negotiator DeleteSubFormulario()
@@ -266,7 +266,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                 .WithStatusCode(HttpStatusCode.InternalServerError)
                 .WithContentType("application/json")
-                .WithModel(ex.ToString());
+                .WithModel("Não foi possível efetuar a operação");
             }
         }
         private Negotiator QuestionarioSave()
@@ -285,7 +285,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                 .WithStatusCode(HttpStatusCode.InternalServerError)
                 .WithContentType("application/json")
-                .WithModel(ex.ToString());
+                .WithModel("Não foi possível efetuar a operação");
             }
         }
 

@@ -53,12 +53,12 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
             catch (Exception ex)
             {
 
-                // A failure returns status 500 with the exception text as the JSON model. The
+                // A failure returns status 500 with a fixed message as the JSON model. The
                 // other handlers that bind a body all follow this pattern.
                 return Negotiate
                         .WithStatusCode(500)
                         .WithContentType("application/json")
-                        .WithModel(ex.ToString());
+                        .WithModel("Não foi possível efetuar a operação");
             }
         }
     }
@@ -104,7 +104,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                         .WithStatusCode(500)
                         .WithContentType("application/json")
-                        .WithModel(ex.ToString());
+                        .WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -149,7 +149,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                         .WithStatusCode(500)
                         .WithContentType("application/json")
-                        .WithModel(ex.ToString());
+                        .WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -170,7 +170,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                         .WithStatusCode(500)
                         .WithContentType("application/json")
-                        .WithModel(ex.ToString());
+                        .WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -193,7 +193,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                         .WithStatusCode(500)
                         .WithContentType("application/json")
-                        .WithModel(ex.ToString());
+                        .WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -213,7 +213,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                         .WithStatusCode(500)
                         .WithContentType("application/json")
-                        .WithModel(ex.ToString());
+                        .WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -246,7 +246,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 return Negotiate
                         .WithStatusCode(500)
                         .WithContentType("application/json")
-                        .WithModel(ex.ToString());
+                        .WithModel("Não foi possível efetuar a operação");
             }
         }
     }

@@ -37,9 +37,9 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
             } catch(Exception ex)
             {
                 return this.Negotiate
-                           .WithStatusCode(HttpStatusCode.OK)
+                           .WithStatusCode(HttpStatusCode.InternalServerError)
                            .WithContentType("application/json")
-                           .WithModel(ex.ToString());
+                           .WithModel("Não foi possível efetuar a operação");
             }
         }
 

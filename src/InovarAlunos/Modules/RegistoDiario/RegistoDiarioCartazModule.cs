@@ -46,7 +46,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
                 return Negotiate
                     .WithStatusCode((Nancy.HttpStatusCode)500)
                     .WithContentType("application/json")
-                    .WithModel(e.ToString());
+                    .WithModel("Não foi possível efetuar a operação");
             }
         }
         private Negotiator DeleteCartaz()
@@ -63,7 +63,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
                 return Negotiate
                     .WithStatusCode((Nancy.HttpStatusCode)500)
                     .WithContentType("application/json")
-                    .WithModel(e.ToString());
+                    .WithModel("Não foi possível efetuar a operação");
             }
         }
         private Cartaz GetCartaz()

@@ -38,7 +38,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
             }
             catch(Exception e)
             {
-              return  this.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel(e.ToString());
+              return  this.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
 

@@ -109,7 +109,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")
-                                .WithModel(e.ToString());
+                                .WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -129,7 +129,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")
-                                .WithModel(e.ToString());
+                                .WithModel("Não foi possível efetuar a operação");
             }
         }
 

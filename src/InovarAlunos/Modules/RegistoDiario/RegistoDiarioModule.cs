@@ -63,7 +63,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")
-                                .WithModel(e.ToString());
+                                .WithModel("Não foi possível efetuar a operação");
             }
         }
 
@@ -81,7 +81,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")
-                                .WithModel(e.ToString());
+                                .WithModel("Não foi possível efetuar a operação");
             }
         }
 
