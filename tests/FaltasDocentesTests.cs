@@ -73,13 +73,19 @@ namespace galnevex.API.Tests
         [Fact]
         public void AbsenceOverARangeMarksEveryLessonAndCanRemoveTheSummaries()
         {
-            var resultado = TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/faltas/docentes/marcarfaltas",
-                new { IdProfessor = 3, DataInicio = new DateTime(2024, 10, 7), DataFim = new DateTime(2024, 10, 8), RemoverSumarios = true }));
+            var pedido = new { IdProfessor = 3, DataInicio = new DateTime(2024, 10, 7), DataFim = new DateTime(2024, 10, 8), RemoverSumarios = true };
+            var resultado = TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/faltas/docentes/marcarfaltas", pedido));
 
             Assert.True((bool)resultado["Ok"]);
             Assert.Equal(2, host.Scalar<int>("SELECT count(*) FROM FaltaProfessor WHERE IdProfessor = 3"));
-            Assert.Equal(0, host.Scalar<int>("SELECT count(*) FROM Sumario"));
+            Assert.Equal(1, host.Scalar<int>("SELECT count(*) FROM Sumario"));
             Assert.Equal(1, host.Scalar<int>("SELECT count(*) FROM LogHistorico"));
+
+            // Only an administrator's request removes the summaries.
+            host.AddSession("A1", "RA", "[\"Administrador\"]", userId: 8);
+            var corpo = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(pedido), System.Text.Encoding.UTF8, "application/json");
+            Assert.True((bool)TestHost.Json(host.Send(HttpMethod.Post, "api/inovaralunos/faltas/docentes/marcarfaltas", "A1", "Administrador", content: corpo))["Ok"]);
+            Assert.Equal(0, host.Scalar<int>("SELECT count(*) FROM Sumario"));
         }
     }
 }

@@ -59,17 +59,24 @@ namespace galnevex.API.Tests
         [Fact]
         public void UntickingDeletesTheStoredAbsence()
         {
-            host.Execute("INSERT INTO FaltaAluno (Id, Id_LinhaMatricula, Data, HoraInicio, Id_TipoFalta) VALUES (9, 101, '2024-10-08 00:00:00', '09:10', 1)");
-            var guardar = new
+            const string Guardadas = "INSERT INTO FaltaAluno (Id_LinhaMatricula, Data, HoraInicio, Id_TipoFalta) VALUES (101, '2024-10-08 00:00:00', '08:20', 1), (101, '2024-10-08 00:00:00', '09:10', 1)";
+            object Guardar(int idDisciplina, params object[] faltas) => new
             {
                 App = 2, Data = new DateTime(2024, 10, 8), IdTurma = 12,
-                Disciplina = new { IdDisciplina = 5, IdOfertaTurno = 801 },
-                Tempos = new[] { new { IdOfertaTurno = 801, HoraInicio = "09:10", HoraTermo = "10:00" } },
-                Faltas = new[] { new { IdAluno = 1, IdMatricula = 11, IdLinhaMatricula = 101, Faltas = new[] { new { IdTipoFalta = 1, Marcada = false } } } }
+                Disciplina = new { IdDisciplina = idDisciplina, IdOfertaTurno = 801 },
+                Tempos = new[] { new { IdOfertaTurno = 801, HoraInicio = "08:20", HoraTermo = "09:10" }, new { IdOfertaTurno = 801, HoraInicio = "09:10", HoraTermo = "10:00" } },
+                Faltas = new[] { new { IdAluno = 1, IdMatricula = 11, IdLinhaMatricula = 101, Faltas = faltas } }
             };
 
-            Assert.True((bool)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/turmas/marcacaofaltas/save", guardar))["Ok"]);
+            host.Execute(Guardadas);
+            Assert.True((bool)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/turmas/marcacaofaltas/save", Guardar(5, new { IdTipoFalta = 1, Marcada = false })))["Ok"]);
             Assert.Equal(0, host.Scalar<int>("SELECT count(*) FROM FaltaAluno"));
+
+            // All subjects: the unticked absence goes in every period, the ticked one is written in each.
+            host.Execute(Guardadas);
+            Assert.True((bool)TestHost.Json(host.Authenticated(HttpMethod.Post, "api/inovaralunos/turmas/marcacaofaltas/save",
+                Guardar(0, new { IdTipoFalta = 1, Marcada = false }, new { IdTipoFalta = 2, Marcada = true })))["Ok"]);
+            Assert.Equal("08:20:2,09:10:2", host.Scalar<string>("SELECT group_concat(HoraInicio || ':' || Id_TipoFalta) FROM (SELECT * FROM FaltaAluno ORDER BY HoraInicio)"));
         }
 
         [Fact]

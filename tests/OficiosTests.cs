@@ -45,6 +45,9 @@ namespace galnevex.API.Tests
             var previsao = Post("previsualizar", Oficio(destinatario));
             Assert.True(EPdf(previsao["Value"]["File"]));
             Assert.Equal(HttpStatusCode.NoContent, host.Authenticated(HttpMethod.Post, Api + "previsualizar", Oficio(new JObject())).StatusCode);
+            var comLetra = JObject.FromObject(Oficio(destinatario));
+            comLetra["Mensagem"] = "<p style=\"font-family: Arial\">Reunião de pais às 18h.</p>";
+            Assert.True(EPdf(Post("previsualizar", comLetra)["Value"]["File"]));
 
             Assert.True((bool)Post("save", Oficio(destinatario))["Ok"]);
             Assert.Equal(2, host.Scalar<int>("SELECT COUNT(*) FROM AnexoComunicacao"));

@@ -49,6 +49,14 @@ namespace galnevex.API.Tests
         }
 
         [Fact]
+        public void ASecondarySubjectWhoseMatrixHasNoAssessmentIsExcluded()
+        {
+            host.Execute("UPDATE Disciplina SET SemAvaliacao = 1 WHERE Pk_Disciplina = 4");
+            var avaliacoes = host.GetJson("api/inovaralunos/areadocente/avaliacoes/pauta/true/3/20/1/2024/false")["Value"]["Alunos"].Single()["Avaliacoes"];
+            Assert.Equal("Física:True,Inglês:False,Matemática:False", string.Join(",", avaliacoes.Select(a => a["NomeDisciplina"] + ":" + a["ExcluidaAvaliacao"])));
+        }
+
+        [Fact]
         public void BasicOutcomeHoldsBackWithPortugueseAndMathematicsBelowThree()
         {
             object Pedido(string mat) => new

@@ -81,6 +81,7 @@ namespace galnevex.API.Tests
                 Menu("Docente", "Área Administrativa - Alunos", "Matrículas", true) }));
             Assert.Contains("Docente: Área Administrativa - Alunos - Matrículas: Pode criar: Não » Sim",
                 (string)host.GetJson("api/inovaralunos/diversos/utilizadores/perfis/historico")["Value"].Single());
+            Assert.Equal(2, host.GetJson("api/inovaralunos/diversos/utilizadores/perfis/permissoes/Docente/2024")["Value"].Count());
 
             var acesso = host.GetJson("api/inovaralunos/permissoes/acesso/config/%C3%81rea%20Administrativa%20-%20Alunos/matr%C3%ADculas");
             Assert.True((bool)acesso["Value"]["Criar"]);

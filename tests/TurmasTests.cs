@@ -100,6 +100,9 @@ namespace galnevex.API.Tests
             var lidas = host.GetJson("api/inovaralunos/turmas/observacoes/all/2024/13")["Value"];
             Assert.Equal(new[] { "2.º Semestre:segundo", "1.º Semestre:" }, lidas.Select(o => (string)o["Momento"] + ":" + (string)o["Observacao"]));
             Assert.Equal("ana » 127.0.0.1", host.Scalar<string>("SELECT User FROM ObsTurmaMomento"));
+
+            host.Execute("INSERT INTO ObsTurmaMomento (IdTurma, IdMomento, Observacao) VALUES (13, 99, 'de outro período')");
+            Assert.Equal(3, host.GetJson("api/inovaralunos/turmas/observacoes/all/2024/13")["Value"].Count());
         }
     }
 }

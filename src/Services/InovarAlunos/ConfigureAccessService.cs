@@ -35,17 +35,19 @@ namespace galnevex.API.Services.InovarAlunos
 
         private static void SetPermissoes(List<ConfiguracaoDeAcesso> lista)
         {
-            // A fresh dictionary is assigned before filling, so a null list leaves an empty cache
-            // and every lookup fails.
-            _perfisAcessos = new ConcurrentDictionary<string, ConfiguracaoDeAcesso>();
+            // A fresh dictionary is filled and only then assigned, so lookups meanwhile still see
+            // the previous cache; a null list leaves an empty cache and every lookup fails.
+            var perfisAcessos = new ConcurrentDictionary<string, ConfiguracaoDeAcesso>();
 
-            if (lista == null)
-                return;
+            if (lista != null)
+            {
+                // Duplicate keys after lower-casing keep only their first entry.
+                var permissoesUnicas = lista.GroupBy(x => GetKey(x.NomePerfil, x.DescMenuPai, x.DescSubMenu));
+                foreach (var permissao in permissoesUnicas)
+                    perfisAcessos.TryAdd(permissao.Key, permissao.First());
+            }
 
-            // Duplicate keys after lower-casing keep only their first entry.
-            var permissoesUnicas = lista.GroupBy(x => GetKey(x.NomePerfil, x.DescMenuPai, x.DescSubMenu));
-            foreach (var permissao in permissoesUnicas)
-                _perfisAcessos.TryAdd(permissao.Key, permissao.First());
+            _perfisAcessos = perfisAcessos;
         }
 
 

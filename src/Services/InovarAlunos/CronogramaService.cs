@@ -240,10 +240,10 @@ namespace galnevex.API.Services.InovarAlunos
                 dt.Columns.Add("Data_Inicio_Modulo", typeof(string));
                 dt.Columns.Add("Data_Fim_Modulo", typeof(string));
 
-                // A discipline whose module list is empty adds no rows.
+                // A discipline whose module list is empty or missing adds no rows.
                 foreach (var d in disciplinas)
                 {
-                    foreach (var m in d.Lista_Modulos)
+                    foreach (var m in d.Lista_Modulos ?? new List<ModuloCronogramaProfissional>())
                     {
                         // Teachers are joined with ";" here rather than " ; " as in the JSON
                         // models. Dates are written as the source strings, not parsed.

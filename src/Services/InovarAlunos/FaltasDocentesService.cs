@@ -128,7 +128,8 @@ namespace galnevex.API.Services.InovarAlunos
             string name;
             name = new InovarDal.DALIDENT.Professor(idProfessor).Nome;
 
-            if (!removerSumarios)
+            // Summaries are only deleted for admins who asked for it, as for a single absence.
+            if (!(removerSumarios && isAdmin))
             {
                 const string SingularMessage = "Há sumários escritos pelo(a) docente ";
                 var sb = new List<string>();

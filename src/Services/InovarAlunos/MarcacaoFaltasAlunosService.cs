@@ -297,6 +297,9 @@ namespace galnevex.API.Services.InovarAlunos
                         {
                             var faltaJaGravada = faltasJaGravadasNoTempoAtual.FirstOrDefault(x => x.Id_TipoFalta == falta.IdTipoFalta);
                             var idFaltaJaGravada = faltaJaGravada?.Id ?? 0;
+                            // The type sent for this period; the request's own stays as it is for
+                            // the next periods.
+                            var idTipoFalta = falta.IdTipoFalta;
 
                             if (todasAsDisciplinas)
                             {   //quando a disciplina é todas, destidata de marcada significa apagar a relacao (para cada tipo de falta)
@@ -309,20 +312,20 @@ namespace galnevex.API.Services.InovarAlunos
                                     // id. Types listed as allowed at the same time as others are
                                     // not cleared this way and are sent with their own type.
                                     if (faltasJaGravadasNoTempoAtual.Any(x => x.Id_TipoFalta == falta.IdTipoFalta && !falta.IdTipoFalta.IsIn(sameTimeAbsences)))
-                                        falta.IdTipoFalta = 0;
+                                        idTipoFalta = 0;
                                 }
 
-                                objFaltasGravar.Add(new FaltaObj(time, idFaltaJaGravada, falta.IdTipoFalta, alunosFaltas.Disciplina.IdMatrizModuloVocacional));
+                                objFaltasGravar.Add(new FaltaObj(time, idFaltaJaGravada, idTipoFalta, alunosFaltas.Disciplina.IdMatrizModuloVocacional));
                             }
                             else
                             {
                                 if (falta.Marcada == false)//apaga
-                                    falta.IdTipoFalta = 0;
+                                    idTipoFalta = 0;
 
                                 // An unticked absence with no stored id is dropped, since there is
                                 // nothing to delete.
                                 if (falta.Marcada || idFaltaJaGravada > 0) //grava ou tem id ja gravado (se for 0 nao tem nada gravado para este tempo e nem nao a ser apagado)
-                                    objFaltasGravar.Add(new FaltaObj(time, idFaltaJaGravada, falta.IdTipoFalta, alunosFaltas.Disciplina.IdMatrizModuloVocacional));
+                                    objFaltasGravar.Add(new FaltaObj(time, idFaltaJaGravada, idTipoFalta, alunosFaltas.Disciplina.IdMatrizModuloVocacional));
                             }
                         }
                     }

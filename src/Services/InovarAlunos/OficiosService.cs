@@ -453,7 +453,7 @@ namespace galnevex.API.Services.InovarAlunos
 
         private static string HtmlStripper(string html)
         {
-            html = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, @"<\/(p|br|li|ul)>", Environment.NewLine, RegexOptions.IgnoreCase), @"<[^>]*(>|$)", string.Empty));
+            html = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, @"<(\/(p|br|li|ul)|br\s*\/?)>", Environment.NewLine, RegexOptions.IgnoreCase), @"<[^>]*(>|$)", string.Empty));
             return html.Trim(Environment.NewLine.ToCharArray());
         }
 
@@ -714,7 +714,8 @@ namespace galnevex.API.Services.InovarAlunos
             if (mensagemOficio.Contains("font-family"))
             {
                 var pos = mensagemOficio.IndexOf("font-family");
-                var fim = mensagemOficio.IndexOf(";", pos + 1);
+                // The value ends at its semicolon, or at the end of the style attribute.
+                var fim = mensagemOficio.IndexOfAny(new[] { ';', '"' }, pos + 1);
                 result = mensagemOficio.Substring(pos, fim - pos);
                 result = result.Replace("font-family:", "");
                 result = result.Replace(";\"", "");

@@ -86,9 +86,8 @@ namespace galnevex.API.Services.InovarAlunos
         /// <returns></returns>
         public static Result SaveLogAlunosMatriculas(Models.RGPDObjAlunos model, InovarAlunosIdentity user)
         {
-            // Alunos is not checked for null; a null list throws before the try and is not caught
-            // here.
-            if (model == null || !model.Alunos.Any())
+            // A missing or empty student list is an error result.
+            if (model == null || model.Alunos == null || !model.Alunos.Any())
             {
                 return Result.FromError("");
             }

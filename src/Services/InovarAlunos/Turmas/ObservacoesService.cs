@@ -27,13 +27,13 @@ namespace galnevex.API.Services.InovarAlunos.Turmas
             List<ObservacaoTurma> result = new List<ObservacaoTurma>();
             if (configuracao.HasConfig)
             {
-                 // A stored observation whose period is not among the configured periods makes
-                 // Find return null, and reading Designacao then throws.
+                 // A stored observation whose period is not among the configured periods is
+                 // listed without a period name.
                  result = ObsTurmaMomentoFactory.GetByTurma(idTurma).Select(x => new ObservacaoTurma {
                     IdObservacao = x.Id,
                     IdTurma = x.IdTurma,
                     IdMomento = x.IdMomento,
-                    Momento = listaPeriodos.Find(p => p.Id == x.IdMomento).Designacao,
+                    Momento = listaPeriodos.Find(p => p.Id == x.IdMomento)?.Designacao,
                     Observacao = x.Observacao
                 }).ToList();
                 // Every configured period gets an entry: periods with nothing stored are added

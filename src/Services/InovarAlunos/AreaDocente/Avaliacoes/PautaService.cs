@@ -164,9 +164,6 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
                         scModel.FJ = discpScore.FJ == 0 ? "--" : discpScore.FJ.ToString();
                         scModel.ExameExterno = discpScore.ExameExterno;
                         scModel.IdLinhaMatriculaNota = discpScore.IdLMN;
-                        // This assignment overwrites the value set just above, so the stored
-                        // exclusion flag is what the model finally carries.
-                        scModel.ExcluidaAvaliacao = discpScore.ExcluidaDeAvaliacao;
                         scModel.NotaBloqueada = discpScore.NotaBloqueada;
 
                         if (isSecundario == false)
@@ -180,7 +177,7 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
 
                             if (scModel.NotasPossiveis.Any() && cache.Any() && cache.ContainsKey(cacheKey))
                             {
-                                // A continue here or further down skips scoreModels.Add, so this
+                                // A continue here skips scoreModels.Add, so this
                                 // subject would be missing from the student's row.
                                 continue;
                             }
@@ -198,9 +195,8 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
                             if (scoresSimplePossibleCount == null || !scoresSimplePossibleCount.Any())
                             {
                                 // If no allowed marks come back for a basic-school subject, the
-                                // subject is left out of the student's list, not added with an
-                                // empty list.
-                                continue;
+                                // subject is still added, with an empty list, so the student's row
+                                // keeps one entry per subject.
                             }
                             else
                             {

@@ -263,6 +263,9 @@ namespace galnevex.API.Services.InovarAlunos.Diversos.Utilizadores
                                                                                                   permissao.PCriar, permissao.PEditar, permissao.PApagar, permissao.SoLeitura));
             }
 
+            // The stored entries that were not posted (other profiles' menus) are kept.
+            listaPermissoesSave.AddRange(permissoesExistentes.Where(x => FindPermissao(listaPermissoesSave, x.NomePerfil, x.DescMenuPai, x.DescSubMenu) == null));
+
             // Every change from one save goes into a single log entry, one line per changed menu.
             // Nothing is logged when no flag changed, but the list is still saved.
             if (listaLog.Any())

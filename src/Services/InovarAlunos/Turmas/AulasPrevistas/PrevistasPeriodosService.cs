@@ -132,7 +132,9 @@ namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
                 }
 
                 var newGlob = MapGlobal(valGlob);
+                res.IsPrevistasGlobais = true;
                 res.GlobalSemestre = MapGlobalToSemestre(model.IdTurma, newGlob);
+                res.DisciplinasSemestre = new List<PrevistasDisciplinaSemestre>();
             }
             else
             {
@@ -156,6 +158,7 @@ namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
                 res.DisciplinasSemestre = previstasDisc.Select(d => MapDisciplinaToSemestre(MapDisciplina(d))).ToList();
             }
 
+            res.Momentos = GetMomentosPeriodos();
             return Result<PrevistasTurmaResult>.FromOk(res);
         }
 

@@ -62,9 +62,8 @@ namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
         }
 
         /// <summary>
-        /// Every class is recalculated and saved with the same moments and lock choice. The result
-        /// of each class is discarded, so a failure for one class is not reported and the method
-        /// still returns success.
+        /// Every class is recalculated and saved with the same moments and lock choice. A class
+        /// whose calculation fails does not stop the others, and the result names it.
         /// </summary>
         public static Result CalcularEmMassa(PrevistasTurmaCalcularEmMassa model, string user, string ip)
         {
@@ -73,16 +72,18 @@ namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
                 return Result.FromError("");
             }
 
+            var turmasComErro = new System.Collections.Generic.List<int>();
             foreach (var idTurma in model.IdsTurmas)
             {
-                Calcular(new PrevistasTurmaParaCalculo
+                if (!Calcular(new PrevistasTurmaParaCalculo
                 {
                     IdTurma = idTurma,
                     IdsMomentos = model.IdsMomentos,
                     BloquearTodos = model.BloquearMomentos
-                }, user, ip, true);
+                }, user, ip, true).Ok)
+                    turmasComErro.Add(idTurma);
             }
-            return Result.FromOk();
+            return turmasComErro.Count > 0 ? Result.FromError("Não foi possível calcular as turmas " + string.Join(", ", turmasComErro) + ".") : Result.FromOk();
         }
 
         /// <summary>
