@@ -78,6 +78,19 @@ namespace galnevex.API.Tests
         }
 
         [Fact]
+        public void ToolCallsTheModelWritesBadlyAreAnsweredByTheToolsValidation()
+        {
+            Ano(2034);
+            host.Execute("INSERT INTO ApiKey (Id, Key) VALUES (4, 'mw')");
+            host.Send(HttpMethod.Post, "api/middlewareai/accesskey", apiKey: "mw", content: new StringContent("{\"Key\":\"escola-1\"}", Encoding.UTF8, "application/json"));
+
+            Assert.Contains("Entidade '' não existe", (string)Perguntar("query_data [\"faltas\"]", 2034)["TextoResposta"]);
+            Assert.Contains("Entidade '' não existe", (string)Perguntar("query_data {\"filters\":[]}", 2034)["TextoResposta"]);
+            // A number written with a space between its thousands.
+            Assert.Equal(4, Perguntar("query_data {\"entity\":\"faltas\",\"filters\":[{\"field\":\"injustificadas\",\"operator\":\"menor\",\"value\":\"1 000\"}]}", 2034)["DadosTabela"]["Linhas"].Count());
+        }
+
+        [Fact]
         public void ReportsAreBuiltFromTheWarehouse()
         {
             Ano(2033);

@@ -5,7 +5,8 @@ its answers are computed from the request, in the format AgentLoop and ResponseP
   POST /api/v1/subkeys            X-API-Key: the school's access key; {name, expiresInDays}
                                   -> {key, name, expiresAt}, a user's key for the chat
   POST /api/v1/chat/completions   X-API-Key: a key issued above; {messages, tools, modelId}
-    first turn (last message from the user): asks for the tool the message names - search_entity
+    first turn (last message from the user): asks for the tool the message names - a message
+    "query_data <arguments>" (or search_entity) with those arguments as written, search_entity
     for "procura <nome>", else query_data over the entity its words name (notas/avaliações,
     faltas, ocorrências, resumo, else alunos), with a "turma <nome>" filter, nota_positiva = false
     for "negativas" and a limit for "top <n>";
@@ -20,6 +21,9 @@ subkeys = {}
 
 def primeiro_turno(mensagem, tools):
     m = mensagem.lower()
+    literal = re.match(r"\s*(query_data|search_entity)\s+(.+)", mensagem, re.S)
+    if literal:
+        return literal.group(1), literal.group(2).strip()
     procura = re.search(r"procura\s+(.+)", mensagem, re.I)
     if procura:
         return "search_entity", {"entity": "alunos", "term": procura.group(1).strip(" ?.")}
@@ -92,7 +96,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.responde(200, dict(uso, finishReason="stop", completionTokens=1,
                                                content=json.dumps({"tipo": "Erro", "erro": "Ferramenta %s não disponível." % nome})))
             chamada = {"id": "call_" + uuid.uuid4().hex[:8], "type": "function",
-                       "function": {"name": nome, "arguments": json.dumps(args, ensure_ascii=False)}}
+                       "function": {"name": nome, "arguments": args if isinstance(args, str) else json.dumps(args, ensure_ascii=False)}}
             return self.responde(200, dict(uso, finishReason="tool_calls", content="", toolCalls=[chamada], completionTokens=20))
         self.responde(404, {"error": "rota desconhecida"})
 

@@ -204,7 +204,11 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                         var fnName = tc["function"]?["name"]?.ToString();
                         // Turns string-encoded arrays and objects into real JSON before the
                         // arguments are recorded and passed to the dispatcher.
-                        var args   = NormalizarArgumentos(JObject.Parse(tc["function"]?["arguments"]?.ToString() ?? "{}"));
+                        // Arguments that are not a JSON object reach the tool as none, so its
+                        // validation answers the model instead of the run failing.
+                        JObject argsObj;
+                        try { argsObj = JObject.Parse(tc["function"]?["arguments"]?.ToString() ?? "{}"); } catch { argsObj = new JObject(); }
+                        var args   = NormalizarArgumentos(argsObj);
 
                         // This runs inside Select, which ToArray evaluates on the calling thread,
                         // so this list is only written sequentially. Only the work inside Task.Run

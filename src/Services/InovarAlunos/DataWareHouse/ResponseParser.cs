@@ -181,6 +181,12 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                             // Já existe texto legítimo da resposta — erro é redundante, limpa-o
                             response.Erro = null;
                         }
+                        else if (!string.IsNullOrWhiteSpace(erroObj["textoResposta"]?.ToString()))
+                        {
+                            // The answer itself came inside 'erro': it becomes the response's text.
+                            response.TextoResposta = erroObj["textoResposta"].ToString();
+                            response.Erro = null;
+                        }
                         else if (!string.IsNullOrWhiteSpace(mensagemExtraida))
                         {
                             response.Erro = mensagemExtraida;
@@ -418,7 +424,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             var grafico = new DW.Chat.ChatGrafico
             {
                 Titulo      = obj["titulo"]?.ToString(),
-                Legenda  = obj["legenda"]?.ToObject<bool>() ?? true,
+                Legenda  = obj["legenda"]?.ToObject<bool?>() ?? true,
                 Labels      = obj["labels"]?.ToObject<List<string>>() ?? new List<string>(),
                 TipoGrafico = _tiposGrafico.ContainsKey(tipoGraficoStr) ? _tiposGrafico[tipoGraficoStr] : DW.Chat.ChatGraficoTipo.Barras,
             };
@@ -446,7 +452,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             var tabela = new DW.Chat.ChatTabela
             {
                 Titulo = obj["titulo"]?.ToString(),
-                TotalLinhas = obj["totalLinhas"]?.ToObject<int>() ?? 0,
+                TotalLinhas = obj["totalLinhas"]?.ToObject<int?>() ?? 0,
             };
 
             JArray colunasArray = obj["colunas"] as JArray;

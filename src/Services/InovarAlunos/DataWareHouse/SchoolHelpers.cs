@@ -146,8 +146,9 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
         internal static string NormalizarNomeTurma(string nome)
         {
             if (string.IsNullOrWhiteSpace(nome)) return "";
-            // Keeps only letters and digits, so "10.º A" and "10A" both become "10A".
-            return new string(nome.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
+            // Keeps only letters and digits, without the ordinal signs, so "10.º A" and "10A" both
+            // become "10A".
+            return new string(nome.Where(c => char.IsLetterOrDigit(c) && c != 'º' && c != 'ª').ToArray()).ToUpperInvariant();
         }
 
         internal static string NormalizarNumeroAluno(string n)

@@ -16,7 +16,9 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
         private static readonly string _base;
         private static readonly string _domainSection;
         private static readonly string _schemaSection;
-        private static readonly ConcurrentDictionary<string, string> _sessionCache = new ConcurrentDictionary<string, string>();
+        // The session blocks of each warehouse, kept while that warehouse lives.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DW.WareHouse, ConcurrentDictionary<string, string>> _sessionCache =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<DW.WareHouse, ConcurrentDictionary<string, string>>();
 
         /// <summary>
         /// Resources and the schema are read once per process; any change to them needs a restart
@@ -44,14 +46,15 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                                   int anoLetivo, DW.TipoOrganizacao org)
         {
             var studentCount = wh?.Students?.Count ?? 0;
-            // The cache key holds only year, organisation, whether last year's warehouse exists
-            // and the student count, so two warehouses matching on these share one session block
-            // even if classes, subjects or grades differ. Entries are never removed, so the cache
-            // grows by one per distinct key.
-            var baseKey = $"{anoLetivo}|{org}|{(whAnterior != null ? "1" : "0")}|{studentCount}";
+            // Blocks are cached per warehouse, so a reloaded warehouse never reuses the block of
+            // another with other classes, subjects or grades; the key holds year, organisation,
+            // the student count and what the block shows of last year's warehouse.
+            var baseKey = $"{anoLetivo}|{org}|{(whAnterior != null ? "1" : "0")}|{studentCount}|{whAnterior?.Students?.Count ?? 0}|{whAnterior?.Turmas?.Count ?? 0}";
             // GetOrAdd may run BuildSession more than once under contention; only one result is
             // kept, which is harmless because the builder has no side effects.
-            var sessionBlock = _sessionCache.GetOrAdd(baseKey, _ => BuildSession(wh, whAnterior, anoLetivo, org));
+            var sessionBlock = wh == null
+                ? BuildSession(wh, whAnterior, anoLetivo, org)
+                : _sessionCache.GetValue(wh, _ => new ConcurrentDictionary<string, string>()).GetOrAdd(baseKey, _ => BuildSession(wh, whAnterior, anoLetivo, org));
 
             // The base template must contain the {schemaBlock} and {sessionBlock} placeholders;
             // the domain section is always appended after it.
@@ -192,9 +195,10 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                         // Trims a dangling " (" left when a field had no description, then closes
                         // the parenthesis only if one remains. Example: "turma (; agg: count"
                         // becomes "turma (; agg: count)".
-                        line = line.TrimEnd('(', ' ') + (line.Contains('(') ? ")" : "");
-                        // A field with neither description, enum nor aggregations ends as "nome()"
-                        // here, and this strips it back to the bare name.
+                        var semParentesesVazio = line.TrimEnd('(', ' ');
+                        line = semParentesesVazio + (semParentesesVazio.Contains('(') ? ")" : "");
+                        // A field with neither description, enum nor aggregations is left as the
+                        // bare name above; an empty "()" is stripped all the same.
                         if (line.EndsWith("()")) line = line.Substring(0, line.Length - 2);
 
                         fieldLines.Add(line);

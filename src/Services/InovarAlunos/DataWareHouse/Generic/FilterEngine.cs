@@ -146,9 +146,9 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Generic {
                 return false;
             }
 
-            // Takes the first number in the text: "20 000 €" yields 20, not 20000, and "(20000)"
-            // yields positive 20000.
-            var match = System.Text.RegularExpressions.Regex.Match(raw, "-?\\d+(?:[\\.,]\\d+)?");
+            // Takes the first number in the text, with spaces between digits read as thousands
+            // separators: "20 000 €" yields 20000, and "(20000)" yields positive 20000.
+            var match = System.Text.RegularExpressions.Regex.Match(System.Text.RegularExpressions.Regex.Replace(raw, "(?<=\\d)\\s+(?=\\d)", ""), "-?\\d+(?:[\\.,]\\d+)?");
             if (!match.Success) {
                 return false;
             }

@@ -39,7 +39,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Generic {
             // never produce errors or warnings.
             foreach (var agg in query.Aggregations ?? new List<AggregationClause>()) {
                 // Só verificamos campos conhecidos no schema
-                if (!entity.Fields.TryGetValue(agg.Field, out var field)) continue;
+                if (agg.Field == null || !entity.Fields.TryGetValue(agg.Field, out var field)) continue;
 
                 // sum sobre campos numéricos é a fonte mais comum de dupla contagem
                 if (agg.Function == "sum") {

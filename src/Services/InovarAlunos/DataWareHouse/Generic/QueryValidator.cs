@@ -26,14 +26,14 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Generic
         };
 
         /// <summary>
-        /// Expects non-null query, schema and query.Entity. A null Entity throws in TryGetValue.
+        /// Expects non-null query and schema. A null Entity is reported as an unknown entity.
         /// </summary>
         public ValidationResult Validate(QueryDataRequest query, SchemaDefinition schema)
         {
             List<ValidationError> errors = new List<ValidationError>();
             List<string> warnings = new List<string>();
 
-            if (!schema.Entities.TryGetValue(query.Entity, out EntitySchema entitySchema))
+            if (query.Entity == null || !schema.Entities.TryGetValue(query.Entity, out EntitySchema entitySchema))
             {
                 string available = string.Join(", ", schema.Entities.Keys);
                 errors.Add(new ValidationError
@@ -124,7 +124,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Generic
                 foreach (FilterClause filter in query.Filters)
                 {
                     // Filter field names are matched case-sensitively against the schema keys.
-                    if (!entitySchema.Fields.TryGetValue(filter.Field, out FieldSchema fieldSchema))
+                    if (filter.Field == null || !entitySchema.Fields.TryGetValue(filter.Field, out FieldSchema fieldSchema))
                     {
                         errors.Add(new ValidationError
                         {
@@ -205,7 +205,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Generic
             {
                 foreach (AggregationClause agg in query.Aggregations)
                 {
-                    if (!entitySchema.Fields.TryGetValue(agg.Field, out FieldSchema explicitFieldSchema))
+                    if (agg.Field == null || !entitySchema.Fields.TryGetValue(agg.Field, out FieldSchema explicitFieldSchema))
                     {
                         errors.Add(new ValidationError
                         {
@@ -379,7 +379,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Generic
         {
             if (value is decimal dec) { parsed = dec; return true; }
             // NumberStyles.Any with the invariant culture accepts "1,000" as 1000 and "$5" as 5.
-            return decimal.TryParse(value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed);
+            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed);
         }
     }
 }

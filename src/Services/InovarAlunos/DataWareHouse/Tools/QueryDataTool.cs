@@ -372,7 +372,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Tools
             if (wh == null || wh.Year == null) return;
             // Entities unknown to the schema get no defaults; the validator then judges them as
             // given.
-            if (!SchemaLoader.Schema.Entities.TryGetValue(request.Entity, out var entity)) return;
+            if (request.Entity == null || !SchemaLoader.Schema.Entities.TryGetValue(request.Entity, out var entity)) return;
 
             if (request.Filters == null)
                 request.Filters = new List<FilterClause>();
