@@ -30,6 +30,7 @@ namespace galnevex.Services.GestaoRecursos.Services
         public static Result<List<Requisicao>> GetByRequisitante(int anoLetivo, int idRequisitante, bool soAtivas) =>
             Lista("q.AnoLetivo = @anoLetivo AND q.IdRequisitante = @idRequisitante AND (@soAtivas = 0 OR q.Estado IN (0, 1))", new { anoLetivo, idRequisitante, soAtivas });
 
+        /// <summary>The year's bookings of a resource (only the pending and approved when soAtivas).</summary>
         public static Result<List<Requisicao>> GetByRecurso(int anoLetivo, int idRecurso, bool soAtivas) =>
             Lista("q.AnoLetivo = @anoLetivo AND q.IdRecurso = @idRecurso AND (@soAtivas = 0 OR q.Estado IN (0, 1))", new { anoLetivo, idRecurso, soAtivas });
 
