@@ -1,283 +1,150 @@
 using galnevex.API.Common;
+using galnevex.API.Common.Binding;
 using galnevex.API.Extensions;
-using galnevex.API.InovarAlunos.Security;
-using galnevex.Services.Candidaturas.Entities;
 using galnevex.Services.Candidaturas.Models;
 using galnevex.Services.Candidaturas.Services;
+using InovarMais.Core.Extensions;
+using InovarServices.EnsinoBasico;
 using Nancy;
 using Nancy.ModelBinding;
+using Nancy.Responses.Negotiation;
+using Newtonsoft.Json;
 using System;
+using System.Linq;
 
 namespace galnevex.API.InovarAlunos.Modules.Candidaturas
 {
-    /// <summary>
-    /// Reads and saves the application settings and lists school years, under the management entry
-    /// point.
-    /// </summary>
-    public class CandidaturasConfigModule : SecuredModule
+    public class CandidaturasModule : SecuredModule
     {
-        public CandidaturasConfigModule() : base(EndPointsManager.EntradaCandidaturasGestao)
+        public CandidaturasModule() : base(EndPointsManager.EntradaCandidaturas)
         {
-            Get["config"] = r => GetConfig();
-            Post["config/save"] = r => SaveConfig();
-            Get["config/anos"] = r => GetAnos();
+            Get["ping"] = r => Ping();
+
+            Get["byId/{id}"] = r  => GetById(r.id);
+
+            Get["logotipoescola"] = r => GetLogotipoEscola();
+
+            Get["formularios/preinscricao"] = r => GetQuestionarioPreInscricao();
+
+            Post["criar"] = r => CriarCandidatura();
+
+            Get["podecriar/{nif:int}/{idCandidatura:int}"] = r => PodeCriarCandidatura(r.nif, r.idCandidatura);
+
+            Get["formularios/{id:int}"] = r => GetQuestionarioById(r.id);
+
+            Get["formularios/responder/preinscricao"] = r => GetDadosReponderPreInscricao();
+
+            Get["formularios/responder/bycomunicacao/{id:int}"] = r => GetDadosReponderByComunicacao(r.id);
+
+            Post["formularios/subformulario/responder"] = r => SaveRespostasSubFormulario();
+
+            Get["comprovativo/{id:int}"] = r => Comprovativo(r.id);
         }
 
-        private Nancy.Responses.Negotiation.Negotiator GetAnos()
+        private Negotiator GetById(int id)
         {
-            var anos = CandidaturasConfigService.GetAllAnos();
-            return Negotiate.SuccessWithModelAsJson(anos);
+            var result = CandidaturaService.GetSimplesById(id);
+
+            return this.Negotiate.SuccessWithModelAsJson(result);
         }
 
-        private Nancy.Responses.Negotiation.Negotiator GetConfig()
+        private Negotiator Ping()
         {
-            var config = CandidaturasConfigService.GetConfig();
-            return Negotiate.SuccessWithModelAsJson(config);
+            return this.Negotiate.SuccessWithModelAsJson(true);
         }
 
-        private Nancy.Responses.Negotiation.Negotiator SaveConfig()
+        private Response GetLogotipoEscola()
         {
-            try
+ 
+            var res = ImagensService.GetLogoEscola(1);
+
+            return MyResponses.ImageOrNoContent(res, "image/jpeg");
+        }
+
+        private Negotiator GetQuestionarioPreInscricao()
+        {
+            var result = FormulariosService.GetPreInscricao(true, false);
+
+            return this.Negotiate.SuccessWithModelAsJson(result);
+        }
+
+        private Negotiator GetQuestionarioById(int id)
+        {
+            var result = FormulariosService.GetById(id);
+
+            return this.Negotiate.SuccessWithModelAsJson(result);
+        }
+
+
+        private Negotiator GetDadosReponderPreInscricao()
+        {
+            var result = FormulariosService.GetDadosParaResponderPreInscricao();
+            return this.Negotiate.SuccessWithModelAsJson(result);
+        }
+
+        private Negotiator GetDadosReponderByComunicacao(int idComunicacao)
+        {
+            var result = FormulariosService.GetDadosParaResponderByComunicacao(idComunicacao);
+
+            return this.Negotiate.SuccessWithModelAsJson(result);
+        }
+
+        private Negotiator CriarCandidatura()
+        {
+            var request = this.Bind<MultipartRequest>();
+
+            var dados = JsonConvert.DeserializeObject<RespostasCandidatura>(request.Json);
+            SetFicheiros(dados, request.Files);
+
+            var result = CriarCandidaturaService.CriarCandidatura(dados);
+
+            return this.Negotiate.SuccessWithModelAsJson(result);
+        }
+
+        private Negotiator PodeCriarCandidatura(int nif, int idCandidatura)
+        {
+            var result = CriarCandidaturaService.PodeCriarCandidatura(nif, idCandidatura);
+
+            return this.Negotiate.SuccessWithModelAsJson(result);
+        }
+
+        private Negotiator SaveRespostasSubFormulario()
+        {
+            var request = this.Bind<MultipartRequest>();
+
+            var dados = JsonConvert.DeserializeObject<RespostasCandidatura>(request.Json);
+            SetFicheiros(dados, request.Files);
+
+            var result = CriarCandidaturaService.SaveRespostasSubFormulario(dados);
+
+            return this.Negotiate.SuccessWithModelAsJson(result);
+        }
+
+        internal static void SetFicheiros(RespostasCandidatura dados, System.Collections.Generic.List<HttpFile> files)
+        {
+            if (files != null && files.Any())
             {
-                var model = this.Bind<CandidaturasConfig>();
-
-                // The cast assumes the request was authenticated with an InovarAlunosIdentity. Any
-                // other identity type throws and ends in the 500 branch below.
-                var user = (InovarAlunosIdentity)this.Context.CurrentUser;
-                // The user name and IP of the caller go to the service with the settings being
-                // saved.
-                var result = CandidaturasConfigService.SaveConfig(model, user.UserName, user.IP);
-
-                return Negotiate.SuccessWithModelAsJson(result);
-            }
-            catch (Exception ex)
-            {
-
-                // A failure returns status 500 with a fixed message as the JSON model. The
-                // other handlers that bind a body all follow this pattern.
-                return Negotiate
-                        .WithStatusCode(500)
-                        .WithContentType("application/json")
-                        .WithModel("Não foi possível efetuar a operação");
-            }
-        }
-    }
-
-    /// <summary>
-    /// Manages e-mail templates and communications to applicants, under the same management entry
-    /// point as the settings module.
-    /// </summary>
-    public class CandidaturasComunicacoesModule : SecuredModule
-    {
-        public CandidaturasComunicacoesModule() : base(EndPointsManager.EntradaCandidaturasGestao)
-        {
-            // The {oficiais} segment must convert to bool when passed to the handler. A value that
-            // does not convert fails the request before the service is called.
-            Get["comunicacoes/templates/all/{oficiais}"] = r => GetAllComunicacoesTemplate(r.Oficiais);
-            // The :int constraint stops non-numeric ids from matching this route.
-            Get["comunicacoes/templates/{id:int}"] = r => GetComunicacaoTemplateById(r.id);
-            Post["comunicacoes/templates/add"] = r => SaveComunicacaoTemplate();
-            Post["comunicacoes/templates/delete"] = r => DeleteComunicacaoTemplate();
-            Post["comunicacoes/comunicar"] = r => Comunicar();
-            Post["comunicacoes/validaremail"] = r => ValidarEmail();
-            Get["comunicacoes/estado/{id:int}"] = r => GetEstado(r.id);
-            Get["comunicacoes/"] = r => GetComunicacoes();
-            Post["comunicacoes/pesquisa"] = r => ComunicacoesPesquisa();
-            Post["comunicacoes/pagamento/resend"] = r => RenovacaoResendEmail();
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator RenovacaoResendEmail()
-        {
-            try
-            {
-                // The body is bound straight to an int, so the client sends the bare id and not an
-                // object that wraps it.
-                var id = this.Bind<int>();
-
-                var result = CandidaturasComunicarService.TryResendEmailPagamento(id);
-
-                return Negotiate.SuccessWithModelAsJson(result);
-            }
-            catch (Exception ex)
-            {
-
-                return Negotiate
-                        .WithStatusCode(500)
-                        .WithContentType("application/json")
-                        .WithModel("Não foi possível efetuar a operação");
-            }
-        }
-
-        /// <summary>
-        /// This handler has no try/catch, so a service exception is left to the framework and does
-        /// not get the 500 response used by the posting handlers. The same holds for the other
-        /// plain GET handlers.
-        /// </summary>
-        private Nancy.Responses.Negotiation.Negotiator GetEstado(int id)
-        {
-            var estadoComunicacao = CandidaturasComunicarService.GetEstadoComunicacao(id);
-
-            return Negotiate.SuccessWithModelAsJson(estadoComunicacao);
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator GetAllComunicacoesTemplate(bool oficiais)
-        {
-            var templates = CandidaturasTemplatesService.GetAll(oficiais);
-            return Negotiate.SuccessWithModelAsJson(templates);
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator GetComunicacaoTemplateById(int id)
-        {
-            var template = CandidaturasTemplatesService.GetById(id);
-            return Negotiate.SuccessWithModelAsJson(template);
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator SaveComunicacaoTemplate()
-        {
-            try
-            {
-                var model = this.Bind<CandidaturaTemplateEmailModel>();
-
-                var user = ((InovarAlunosIdentity)this.Context.CurrentUser);
-                var result = CandidaturasTemplatesService.Save(model, user.UserName, user.IP);
-
-                return Negotiate.SuccessWithModelAsJson(result);
-            }
-            catch (Exception ex)
-            {
-
-                return Negotiate
-                        .WithStatusCode(500)
-                        .WithContentType("application/json")
-                        .WithModel("Não foi possível efetuar a operação");
+                foreach (var file in files)
+                {
+                    foreach (var resposta in dados.Ficheiros)
+                    {
+                        if (file.Name.Equals(resposta.IdFicheiro, StringComparison.OrdinalIgnoreCase))
+                        {
+                            resposta.FileContent = file.Value.ToByteArray(8192);
+                        }
+                    }
+                }
             }
         }
 
-        private Nancy.Responses.Negotiation.Negotiator DeleteComunicacaoTemplate()
+        private Response Comprovativo(int idCandidatura)
         {
-            try
-            {
-                // Like the payment resend, deletion takes the bare id as the whole request body.
-                var id = this.Bind<int>();
+            var res = CriarCandidaturaService.GetComprovativoCandidatura(idCandidatura);
+            
+            if (res.Ok)
+                return MyResponses.PDFOrNoContent(res.Value);
 
-                var result = CandidaturasTemplatesService.DeleteById(id);
-
-                return Negotiate.SuccessWithModelAsJson(result);
-            }
-            catch (Exception ex)
-            {
-
-                return Negotiate
-                        .WithStatusCode(500)
-                        .WithContentType("application/json")
-                        .WithModel("Não foi possível efetuar a operação");
-            }
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator Comunicar()
-        {
-            try
-            {
-                var model = this.Bind<CandidaturaComunicarModel>();
-
-                var user = ((InovarAlunosIdentity)this.Context.CurrentUser);
-                // The base URL comes from the current request, so it follows whatever host the
-                // client called. The user name and IP of the caller are passed with it.
-                var result = CandidaturasComunicarService.Comunicar(model, galnevex.API.Extensions.NancyExtensions.GetBaseUrl(this.Context), false, user.UserName, user.IP);
-
-                return Negotiate.SuccessWithModelAsJson(result);
-            }
-            catch (Exception ex)
-            {
-
-                return Negotiate
-                        .WithStatusCode(500)
-                        .WithContentType("application/json")
-                        .WithModel("Não foi possível efetuar a operação");
-            }
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator ValidarEmail()
-        {
-            try
-            {
-                var model = this.Bind<CandidaturaValidarEmailModel>();
-
-                var result = CandidaturasComunicarService.ValidarEmail(model);
-
-                return Negotiate.SuccessWithModelAsJson(result);
-            }
-            catch (Exception ex)
-            {
-
-                return Negotiate
-                        .WithStatusCode(500)
-                        .WithContentType("application/json")
-                        .WithModel("Não foi possível efetuar a operação");
-            }
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator GetListaFormulariosSemResposta()
-        {
-            var formularios = ComunicacoesService.GetListaFormulariosSemResposta();
-
-            return Negotiate.SuccessWithModelAsJson(formularios);
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator GetComunicacoes()
-        {
-            var comunicacoes = ComunicacoesService.GetComunicacoes();
-
-            return Negotiate.SuccessWithModelAsJson(comunicacoes);
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator ComunicacoesPesquisa()
-        {
-            try
-            {
-                var filtros = this.Bind<ComunicacaoPesquisa>();
-
-                var comunicacoes = ComunicacoesService.ComunicacoesPesquisa(filtros);
-
-                return Negotiate.SuccessWithModelAsJson(comunicacoes);
-            }
-            catch (Exception ex)
-            {
-                return Negotiate
-                        .WithStatusCode(500)
-                        .WithContentType("application/json")
-                        .WithModel("Não foi possível efetuar a operação");
-            }
-        }
-    }
-
-    /// <summary>
-    /// Serves application analysis for a given date, under its own analysis entry point.
-    /// </summary>
-    public class CandidaturasAnaliseModule : SecuredModule
-    {
-        public CandidaturasAnaliseModule() : base(EndPointsManager.EntradaCandidaturasAnalise)
-        {
-            // The :datetime constraint lets only parseable dates reach GetGeral. Any other value
-            // leaves this route unmatched.
-            Get["geral/{data:datetime}"] = r => GetGeral(r.data);
-            Get["distribuicao/{data:datetime}/{anoletivo:int}"] = r => GetDistribuicao(r.data, r.anoletivo);
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator GetGeral(DateTime data)
-        {
-            // The target school year is left null here. GetDistribuicao calls the same service
-            // method with a year set, so both endpoints return the same result type.
-            var result = CandidaturasAnaliseService.GetGeral(data, null);
-
-            return Negotiate.SuccessWithModelAsJson(result);
-        }
-
-        private Nancy.Responses.Negotiation.Negotiator GetDistribuicao(DateTime data, int anoLetivoDestino)
-        {
-            var result = CandidaturasAnaliseService.GetGeral(data, anoLetivoDestino);
-
-            return Negotiate.SuccessWithModelAsJson(result);
+            return MyResponses.NoContent();
         }
     }
 }
