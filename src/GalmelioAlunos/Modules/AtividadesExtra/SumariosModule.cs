@@ -5,7 +5,6 @@ using galnevex.API.Extensions;
 using galnevex.API.GalmelioAlunos.Security;
 using galnevex.Services.Responses;
 using galnevex.Services.AtividadesExtra.Models;
-using galnevex.API.Common;
 
 namespace galnevex.API.GalmelioAlunos.Modules.AtividadesExtra
 {

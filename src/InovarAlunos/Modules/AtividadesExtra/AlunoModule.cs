@@ -53,10 +53,10 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(resultado);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // The error reply carries status 500 with the exception's full text as its JSON
-                // model, so the failure never reaches Nancy's own error handling.
+                // The error reply carries status 500 with a fixed message as its JSON model, so the
+                // failure never reaches Nancy's own error handling.
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
         }
@@ -92,7 +92,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(resultado);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
@@ -111,7 +111,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(resultado);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
@@ -140,7 +140,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(resultado);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }

@@ -102,7 +102,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
                 Result result = AtividadeService.Save(model, identity.UserName, identity.IP);
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return base.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }

@@ -49,7 +49,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(respSave);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 // Any exception becomes a 500 whose JSON body is a fixed message, without the
                 // exception's details. Callers get the error as a string instead of the usual
@@ -89,7 +89,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(respSave);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel("Não foi possível efetuar a operação");
             }
@@ -110,7 +110,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(respSave);
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 return Negotiate.WithContentType("application/json").WithStatusCode(500).WithModel("Não foi possível efetuar a operação");
             }

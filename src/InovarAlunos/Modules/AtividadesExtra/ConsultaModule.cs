@@ -99,7 +99,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 return Negotiate
                     .WithStatusCode(HttpStatusCode.InternalServerError)

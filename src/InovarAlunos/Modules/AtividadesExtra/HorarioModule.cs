@@ -62,12 +62,12 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
 
                 // The cast assumes the secured base module always sets an InovarAlunosIdentity;
                 // user name and IP are passed on with every write.
-                var idIdentity = (InovarAlunosIdentity)Context.CurrentUser;
-                var result = HorarioService.Save(evento, idIdentity.UserName, idIdentity.IP);
+                var identity = (InovarAlunosIdentity)Context.CurrentUser;
+                var result = HorarioService.Save(evento, identity.UserName, identity.IP);
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Failures come back as a 500 whose body is a fixed message, so callers of save,
                 // generate and copy get an error model instead of Nancy's default error page.
@@ -81,8 +81,8 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             // through Nancy's own error handling.
             var evento = this.Bind<AtividadeExtraHorario>();
 
-            var idIdentity = (InovarAlunosIdentity)Context.CurrentUser;
-            var result = HorarioService.DeleteEvento(evento, idIdentity.UserName, idIdentity.IP);
+            var identity = (InovarAlunosIdentity)Context.CurrentUser;
+            var result = HorarioService.DeleteEvento(evento, identity.UserName, identity.IP);
 
             return Negotiate.SuccessWithModelAsJson(result);
         }
@@ -92,8 +92,8 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             // The body binds to EventoToDelete, which carries the range of events to remove.
             var evento = this.Bind<EventoToDelete>();
 
-            var idIdentity = (InovarAlunosIdentity)Context.CurrentUser;
-            var result = HorarioService.DeleteHorarioEntreDatas(evento, idIdentity.UserName, idIdentity.IP);
+            var identity = (InovarAlunosIdentity)Context.CurrentUser;
+            var result = HorarioService.DeleteHorarioEntreDatas(evento, identity.UserName, identity.IP);
 
             return Negotiate.SuccessWithModelAsJson(result);
         }
@@ -110,12 +110,12 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
             {
                 var evento = this.Bind<AtividadeExtraGerarHorario>();
 
-                var idIdentity = (InovarAlunosIdentity)Context.CurrentUser;
-                var result = HorarioService.GerarHorario(evento, idIdentity.UserName, idIdentity.IP);
+                var identity = (InovarAlunosIdentity)Context.CurrentUser;
+                var result = HorarioService.GerarHorario(evento, identity.UserName, identity.IP);
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }
@@ -128,12 +128,12 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
                 // The body binds to EventosToCopy, which describes the events the service copies.
                 var model = this.Bind<EventosToCopy>();
 
-                var idIdentity = (InovarAlunosIdentity)Context.CurrentUser;
-                var result = HorarioService.CopiarHorario(model, idIdentity.UserName, idIdentity.IP);
+                var identity = (InovarAlunosIdentity)Context.CurrentUser;
+                var result = HorarioService.CopiarHorario(model, identity.UserName, identity.IP);
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }

@@ -71,7 +71,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
                 AtividadeExtraInscreverResult result = PercursosService.SavePercursoInscricao(inscricao, identity.UserName, identity.IP);
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A failure during binding or saving becomes a 500 whose JSON body is a fixed
                 // message, so the caller gets a response instead of an unhandled error.
@@ -89,7 +89,7 @@ namespace galnevex.API.InovarAlunos.Modules.AtividadesExtra
                 Result result = PercursosService.Save(param, identity.UserName, identity.IP);
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }

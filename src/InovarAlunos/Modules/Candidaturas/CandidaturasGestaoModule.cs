@@ -95,8 +95,8 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
         {
             var res = CandidaturaService.GetFileResposta(idCandidatura, idFile);
 
-            // When the service has no file, res.Value is presumably empty, so the client gets No
-            // Content instead of a download.
+            // When the service has no file, res.Value is null, so the client gets No Content instead
+            // of a download.
             return MyResponses.FileOrNoContent(res.Value, "application/octet-stream");
         }
         private Negotiator GetRespostas(int idCandidatura)
@@ -259,7 +259,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                 Result result = FormulariosService.TryDelete(id);
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch(Exception ex)
+            catch (Exception)
             {
                 // The other handlers wrap results in SuccessWithModelAsJson; only these two catch
                 // blocks set the status code explicitly.
@@ -280,7 +280,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return Negotiate
                 .WithStatusCode(HttpStatusCode.InternalServerError)

@@ -34,7 +34,7 @@ namespace galnevex.API.InovarAlunos.Modules.Candidaturas
                            .WithStatusCode(HttpStatusCode.OK)
                            .WithContentType("application/json")
                            .WithModel(data);
-            } catch(Exception ex)
+            } catch (Exception)
             {
                 return this.Negotiate
                            .WithStatusCode(HttpStatusCode.InternalServerError)

@@ -41,10 +41,10 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 return Negotiate
-                    .WithStatusCode((Nancy.HttpStatusCode)500)
+                    .WithStatusCode(Nancy.HttpStatusCode.InternalServerError)
                     .WithContentType("application/json")
                     .WithModel("Não foi possível efetuar a operação");
             }
@@ -58,10 +58,10 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
                 return Negotiate
-                    .WithStatusCode((Nancy.HttpStatusCode)500)
+                    .WithStatusCode(Nancy.HttpStatusCode.InternalServerError)
                     .WithContentType("application/json")
                     .WithModel("Não foi possível efetuar a operação");
             }
@@ -114,9 +114,9 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
 
         private Negotiator GetCartazesDoProfessor(int idProfessor)
         {
-            var alunos = RegistoDiarioCartazService.GetCartazesDoProfessor(idProfessor);
+            var cartazes = RegistoDiarioCartazService.GetCartazesDoProfessor(idProfessor);
 
-            return Negotiate.SuccessWithModelAsJson(alunos);
+            return Negotiate.SuccessWithModelAsJson(cartazes);
         }
         private Negotiator GetAlunosDoCartaz(int idCartaz, int idRegisto)
         {

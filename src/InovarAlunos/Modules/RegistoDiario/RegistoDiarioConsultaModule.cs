@@ -36,7 +36,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
                
                 return this.Negotiate.SuccessWithModelAsJson(result);
             }
-            catch(Exception e)
+            catch (Exception)
             {
               return  this.Negotiate.WithStatusCode(HttpStatusCode.InternalServerError).WithContentType("application/json").WithModel("Não foi possível efetuar a operação");
             }

@@ -105,7 +105,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
                                 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")
@@ -125,7 +125,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")

@@ -59,7 +59,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")
@@ -77,7 +77,7 @@ namespace galnevex.API.InovarAlunos.Modules.RegistoDiario
 
                 return Negotiate.SuccessWithModelAsJson(result);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return Negotiate.WithStatusCode(HttpStatusCode.InternalServerError)
                                 .WithContentType("application/json")
