@@ -43,11 +43,11 @@ namespace galnevex.API.InovarAlunos.Controllers
         [HttpGet, Route("limites/validadia/{anoLetivo:int}/{dia:datetime}/{app:int}")]
         public IHttpActionResult DataDentroDosLimites(int anoLetivo, DateTime dia, int app)
         {
-            List<DateTime> datasLectivas = new List<DateTime>();
+            List<DateTime> datasLectivas;
 
-            if (app == 1)
+            if ((AppItem)app == AppItem.Profissional)
             {
-                datasLectivas = ((InovarServices.EnsinoBasico.AnoLectivo.TempoLectivo.Dias.Service)new InovarServices.GLOBAL_.Profissional.AnoLectivo.TempoLectivo.Dias.Service(anoLetivo)).DatasLectivas;
+                datasLectivas = new InovarServices.GLOBAL_.Profissional.AnoLectivo.TempoLectivo.Dias.Service(anoLetivo).DatasLectivas;
             }
             else
             {

@@ -24,7 +24,7 @@ namespace galnevex.API.InovarAlunos.Controllers
         /// </summary>
         [HttpGet]
         [Route("usasemestres/{idTurma:int}/{app:int}")]
-        public IHttpActionResult GetTurmas(int idTurma, int app)
+        public IHttpActionResult TurmaUsaSemestres(int idTurma, int app)
         {
             var result = TurmasService.TurmaUsaSemestres(idTurma, app);
 

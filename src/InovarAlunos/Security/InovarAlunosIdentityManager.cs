@@ -52,12 +52,12 @@ namespace galnevex.API.InovarAlunos.Security
             // The refreshtoken test must come before the general negotiator test, because that
             // path also contains "negotiator".
             var path = context.Request.RequestUri.AbsolutePath.ToLower();
-            var ValidateExpiration = true;
+            var validateExpiration = true;
             if (path.Contains("negotiator/refreshtoken"))
             {
                 // An expired access token is still accepted here so it can be exchanged, but it
                 // must still match a stored session.
-                ValidateExpiration = false;
+                validateExpiration = false;
             }
             else if (path.Contains("negotiator"))
             {
@@ -75,7 +75,7 @@ namespace galnevex.API.InovarAlunos.Security
                 perfilHeader = Encoding.UTF8.GetString(Convert.FromBase64String(perfilHeader));
             }
 
-            return ValidateUser(token, perfilHeader, ValidateExpiration);
+            return ValidateUser(token, perfilHeader, validateExpiration);
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace galnevex.API.InovarAlunos.Security
     {
         public new InovarAlunosIdentity Identity => (InovarAlunosIdentity)base.Identity;
 
-        public InovarAlunosPrincipal(InovarAlunosIdentity identity, string[] roles) : base((IIdentity)identity, roles)
+        public InovarAlunosPrincipal(InovarAlunosIdentity identity, string[] roles) : base(identity, roles)
         {
         }
 

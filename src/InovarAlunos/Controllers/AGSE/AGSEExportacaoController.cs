@@ -43,8 +43,7 @@ namespace galnevex.API.InovarAlunos.Controllers.AGSE
         }
 
         /// <summary>
-        /// The report and JSON routes take an export id, presumably one taken from the list route,
-        /// not a school year.
+        /// The report and JSON routes take an export id from the list route, not a school year.
         /// </summary>
         [HttpGet, Route("relatorio/{id:int}")]
         public IHttpActionResult GetRelatorio(int id)

@@ -24,7 +24,7 @@ namespace galnevex.API.InovarAlunos.Controllers.Alunos
         [HttpGet, Route("processo/podeeditar")]
         public IHttpActionResult PodeEscolherProcesso()
         {
-            var manager = new ConfigInovarAlunosManager((AppItem)2);
+            var manager = new ConfigInovarAlunosManager(AppItem.IdentUnicoNacional);
             var result = manager.PodeEditarNumeroProcessoNovoAluno();
 
             return this.Ok(Result<bool>.FromOk(result));

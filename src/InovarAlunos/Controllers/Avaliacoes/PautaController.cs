@@ -15,16 +15,16 @@ namespace galnevex.API.InovarAlunos.Controllers.Avaliacoes
         [Route("pauta/{isSecundario:bool}/{idProf:int}/{idTurma:int}/{periodo:int}/{anoLetivo:int}/{usaSemestres:bool}")]
         public IHttpActionResult GetPauta(bool isSecundario, int idProf, int idTurma, int periodo, int anoLetivo, bool usaSemestres)
         {
-            var service = PautaService.GetPauta(isSecundario, idProf, idTurma, periodo, anoLetivo, usaSemestres);
-            return Ok(service);
+            var result = PautaService.GetPauta(isSecundario, idProf, idTurma, periodo, anoLetivo, usaSemestres);
+            return Ok(result);
         }
 
         [HttpPost]
         [Route("pauta/save")]
         public IHttpActionResult Save(NotasToSave model)
         {
-            var service = PautaService.SaveNotas(model, UserIdentity.UserName, UserIdentity.IP);
-            return Ok(service);
+            var result = PautaService.SaveNotas(model, UserIdentity.UserName, UserIdentity.IP);
+            return Ok(result);
         }
 
         /// <summary>
@@ -34,8 +34,8 @@ namespace galnevex.API.InovarAlunos.Controllers.Avaliacoes
         [Route("pauta/averbamento")]
         public IHttpActionResult CalculaAverbamento(NotaParaAverbamento model)
         {
-            var t = PautaService.CalcularAverbamento(model);
-            return Ok(t);
+            var result = PautaService.CalcularAverbamento(model);
+            return Ok(result);
         }
     }
 }

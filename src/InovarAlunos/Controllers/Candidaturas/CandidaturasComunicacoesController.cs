@@ -73,8 +73,8 @@ namespace galnevex.API.InovarAlunos.Controllers.Candidaturas
         [Route("comunicacoes/comunicar")]
         public IHttpActionResult Comunicar(CandidaturaComunicarModel model)
         {
-            // The base URL of the current request is passed in, presumably for links in the
-            // emails; the false flag is passed as is.
+            // The base URL of the current request builds the links in the e-mails; false makes it a
+            // real send, not a simulation.
             var result = CandidaturasComunicarService.Comunicar(model, Utils.GetBaseURL(), false, UserIdentity.UserName, UserIdentity.IP);
 
             return Ok(result);
@@ -101,8 +101,8 @@ namespace galnevex.API.InovarAlunos.Controllers.Candidaturas
         [Route("comunicacoes/estado/{id:int}")]
         public IHttpActionResult GetEstado(int id)
         {
-            // Meant for polling while a send is in progress; per the summary, the count comes back
-            // null once no send is running.
+            // Meant for polling while a send is in progress; the count comes back null once no send
+            // is running.
             var result = CandidaturasComunicarService.GetEstadoComunicacao(id);
 
             return Ok(result);

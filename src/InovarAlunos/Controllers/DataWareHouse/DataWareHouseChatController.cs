@@ -69,7 +69,6 @@ namespace galnevex.API.InovarAlunos.Controllers.DataWareHouse
             try
             {
                 var scope   = LoadWarehouses(request.AnoLetivo);
-                DataWareHouseChatService chatService;
                 ChatResponse response;
 
                 // The AI path receives both the current and previous year warehouses, while the
@@ -81,7 +80,7 @@ namespace galnevex.API.InovarAlunos.Controllers.DataWareHouse
                 }
                 else
                 {
-                    chatService = new DataWareHouseChatService(scope.Atual, request);
+                    var chatService = new DataWareHouseChatService(scope.Atual, request);
                     response = chatService.ProcessarPergunta();
 
                     // The fallback service may leave the warnings list null, so it is created
@@ -128,8 +127,8 @@ namespace galnevex.API.InovarAlunos.Controllers.DataWareHouse
                 // The previous year is loaded tolerantly and may be null, so comparison is only
                 // reported as available when it holds at least one student.
                 bool hasWarehouseAnterior = scope.Anterior?.Students?.Any() == true;
-                int anterior_total = scope.Anterior?.Students?.Count ?? 0;
-                int anterior_turmas = scope.Anterior?.Turmas?.Count ?? 0;
+                int totalAlunosAnterior = scope.Anterior?.Students?.Count ?? 0;
+                int totalTurmasAnterior = scope.Anterior?.Turmas?.Count ?? 0;
 
                 return Ok(new
                 {
@@ -143,8 +142,8 @@ namespace galnevex.API.InovarAlunos.Controllers.DataWareHouse
                     AiError              = _aiInitError,
                     // Comparação com ano anterior
                     AnoLetivoAnterior        = anoLetivo - 1,
-                    TotalAlunosAnterior      = anterior_total,
-                    TotalTurmasAnterior      = anterior_turmas,
+                    TotalAlunosAnterior      = totalAlunosAnterior,
+                    TotalTurmasAnterior      = totalTurmasAnterior,
                     ComparacaoDisponivel     = hasWarehouseAnterior
                 });
             }

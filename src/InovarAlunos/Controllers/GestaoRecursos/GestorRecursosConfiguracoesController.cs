@@ -76,8 +76,6 @@ namespace galnevex.API.InovarAlunos.Controllers.GestaoRecursos
             if (files != null && files.Any()) {
                 // Only the first file is read; any other uploaded files are ignored.
                 var file = files.FirstOrDefault();
-                // The 8 * 1024 argument is 8192 bytes, passed to ToByteArray along with the
-                // stream.
                 dados.Ficheiro = file.Value.ToByteArray(8 * 1024);
             }
         }
