@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the annual activity plan (PAA) service, which can't be had here.
 
-Serves, on 127.0.0.1, the requests that src/Services/GalmelioPAA/CnnPAA.cs sends, from the
+Serves, on 127.0.0.1, the requests that src/Services/InovarPAA/CnnPAA.cs sends, from the
 activities stored in a JSON file (PAA_DATA): each activity has IDAtividade, NomeAtividade,
 anoLetivo, programa, turmas (class ids), utilizadores (user ids) and lDatas
 ([{data, inicio, termo}]). When PAA_APP_KEY is set, the RequestAppKey header must match it.
