@@ -14,6 +14,7 @@ using InovarServices.EnsinoBasico.Vocacional;
 using InovarServices.GLOBAL_;
 using InovarServices.GLOBAL_.Profissional;
 using InovarProfissionalDAL.DAL;
+using InovarMais.Core.Shared;
 
 namespace galnevex.API.Services.InovarAlunos
 {
@@ -25,7 +26,7 @@ namespace galnevex.API.Services.InovarAlunos
     {
         public static Result<CronogramaDisciplinasResponse> GetDisciplinas(int turmaId, int anoLetivo, int app)
         {
-            if (app == 1)
+            if (app == (int)AppItem.Profissional)
             {
                 return GetDisciplinasProfissional(turmaId, anoLetivo);
             }
@@ -281,7 +282,7 @@ namespace galnevex.API.Services.InovarAlunos
         public static Result<List<CronogramaModuloModel>> GetSumariosModulos(int turmaId, int disciplinaId,
             int grupoOpcaoDisciplinarId, int turno, int ofertaTurnoId, int professorId, int anoLetivo, int app)
         {
-            if (app == 1)
+            if (app == (int)AppItem.Profissional)
             {
                 return GetSumariosModulosProfissional(turmaId, disciplinaId, ofertaTurnoId, professorId, anoLetivo);
             }

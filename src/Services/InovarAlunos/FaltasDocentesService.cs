@@ -220,7 +220,6 @@ namespace galnevex.API.Services.InovarAlunos
 
         private static FaltasDocenteResult TryRemoveAbsence(InovarServices.EnsinoBasico.Professor.PresencaService.Appointment item, int? idProf, int userId, string userName, string ip, bool isAdmin)
         {
-            string userIP = ip;
 
             // Non-admins may only remove absences they recorded themselves.
             if (!isAdmin && item.Absence.UserId != userId)
@@ -233,11 +232,11 @@ namespace galnevex.API.Services.InovarAlunos
             else if (item.Id < 0) //Individualizado
             {
                 var serv = new InovarServices.EnsinoBasico.Professor.PresencaService();
-                serv.DeleteTeacherAbsence(item.Absence.Id, userName, userIP);
+                serv.DeleteTeacherAbsence(item.Absence.Id, userName, ip);
             }
             else
             {
-                DeleteTeacherAbsenceFromSchedule(item.Id, item.AssociatedIds, item.AplicacaoOrigem, (idProf > 0 ? idProf : null), userName, userIP);
+                DeleteTeacherAbsenceFromSchedule(item.Id, item.AssociatedIds, item.AplicacaoOrigem, (idProf > 0 ? idProf : null), userName, ip);
             }
 
             item.Absence.Remove();

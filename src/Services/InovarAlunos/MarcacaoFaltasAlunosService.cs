@@ -5,6 +5,7 @@ using InovarDal.DALENSINOBASICO;
 using InovarDal.DataStructRegular;
 using InovarMais.Core.Extensions;
 using InovarMais.Core.Extensions.Collections;
+using InovarMais.Core.Shared;
 using InovarServices;
 using System;
 using System.Collections.Generic;
@@ -23,7 +24,7 @@ namespace galnevex.API.Services.InovarAlunos
 
             // App 2 is the regular course and app 1 is the vocational one; any other value reaches
             // the else branch here and gets the vocational handling.
-            if (app == 2)
+            if (app == (int)AppItem.Regular)
             {
                 var disciplinas = new InovarServices.EnsinoBasico.TurmaServiceNovoLayout().DaListaDisciplinasEModulosTurmaOuDT(idTurma, idProf, false);
 
@@ -67,7 +68,7 @@ namespace galnevex.API.Services.InovarAlunos
 
             // Vocational periods come from the summary periods of the day; regular classes not
             // tied to a timetable get every class period, whatever the date or subject.
-            if (app == 1)
+            if (app == (int)AppItem.Profissional)
             {
                 var tempos = new InovarProfissionalDAL.DAL.ProfessorWebServise().GetListaTemposLetivoSumarioDia(data, idDisc, idTurma, idOfertaTurno);
                 foreach (var tempo in tempos)
@@ -100,9 +101,9 @@ namespace galnevex.API.Services.InovarAlunos
         }
         public static Result<List<AlunoFaltas>> GetAlunosFaltas(int idTurma, int idDisc, int idOferta, int idGrupo, int idMatrizVoc, int anoLetivo, string horaInicio, DateTime data, int idTempoLetivo, string horaTermo, int idSumario, int app)
         {
-            if (app == 2)
+            if (app == (int)AppItem.Regular)
                 return Result<List<AlunoFaltas>>.FromOk(GetAlunosFaltasRegular(idTurma, idDisc, idOferta, idGrupo, idMatrizVoc, anoLetivo, horaInicio.ToDateAndTime("yyyy-MM-ddTHH-mm"), data));
-            else if(app == 1)
+            else if (app == (int)AppItem.Profissional)
                 return Result<List<AlunoFaltas>>.FromOk(GetAlunosFaltasProfissional(idTempoLetivo, horaInicio, horaTermo, idDisc, idOferta, idSumario, idTurma, data));
 
             // Any app value other than 1 or 2 returns an error with an empty message.
@@ -229,9 +230,9 @@ namespace galnevex.API.Services.InovarAlunos
 
         public static Result SaveFaltas(FaltasAlunoToSave alunosFaltas, string user, string ip, string userLogProfissional)
         {
-            if (alunosFaltas.App == 2)
+            if (alunosFaltas.App == (int)AppItem.Regular)
                 return SaveFaltasRegular(alunosFaltas, user, ip);
-            else if (alunosFaltas.App == 1)
+            else if (alunosFaltas.App == (int)AppItem.Profissional)
                 return SaveFaltasProfissional(alunosFaltas, user, ip, userLogProfissional);
 
             // Any app value other than 1 or 2 saves nothing and returns an error with an empty

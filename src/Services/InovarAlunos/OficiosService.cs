@@ -58,9 +58,9 @@ namespace galnevex.API.Services.InovarAlunos
 
         public static Result<string> GetAssinaturaDocente(int idProfessor, int idProfessorInicial, int userId)
         {
-            var mudouDocente = idProfessorInicial > 0 && idProfessorInicial == idProfessor;
+            var mesmoDocente = idProfessorInicial > 0 && idProfessorInicial == idProfessor;
             var assinatura = "";
-            if (mudouDocente)
+            if (mesmoDocente)
             {
                 assinatura = InovarServices.EMAIL.EmailAssinaturaService.GetAssinaturaComLineBreaksHtml(userId);
             }

@@ -168,11 +168,10 @@ namespace galnevex.API.Services.InovarAlunos
         public static MembershipRolesProfiles.RGPD.RGPD_LOG_Entidade GetEntidadeUtilizador(string nome, string userName, int id, int idProfIniSessao)
         {
             string nomeUt = nome;
-            int identity = id;
             // obter o nome real de quem está a fazer a operação -> substituir o nome que aparece no login se existir
-            if (identity > 0)
+            if (id > 0)
             {
-                var nomeNovo = new UtilizadorService().GetRealUserName(identity);
+                var nomeNovo = new UtilizadorService().GetRealUserName(id);
                 if (!string.IsNullOrWhiteSpace(nomeNovo))
                 {
                     nomeUt = nomeNovo;
@@ -191,7 +190,7 @@ namespace galnevex.API.Services.InovarAlunos
                     identidade = professor.NumID;
                 }
             }
-            MembershipRolesProfiles.RGPD.RGPD_LOG_Entidade entidade = new MembershipRolesProfiles.RGPD.RGPD_LOG_Entidade(nomeUt, nC, identidade, "", "", "", identity, userName, "", 12);
+            MembershipRolesProfiles.RGPD.RGPD_LOG_Entidade entidade = new MembershipRolesProfiles.RGPD.RGPD_LOG_Entidade(nomeUt, nC, identidade, "", "", "", id, userName, "", 12);
             return entidade;
         }
     }

@@ -62,14 +62,14 @@ namespace galnevex.API.Services.InovarAlunos
                 var configP = new Configuracao(Configuracao.Columns.Fk_Escola, 1);
                 temProfissional = configP.AnoCurricular123;
             }
-            List<DALDTOs.DTOTurmas> candidaturasBD = new InovarServices.GLOBAL_.TurmaService().DaListaTurmasParaUtilizador(1, anoLetivo, anoLetivo, userId, 0, true, false, false, false, false, temProfissional);
+            List<DALDTOs.DTOTurmas> turmasBD = new InovarServices.GLOBAL_.TurmaService().DaListaTurmasParaUtilizador(1, anoLetivo, anoLetivo, userId, 0, true, false, false, false, false, temProfissional);
             // No classes is treated as an error, not as an empty success.
-            if (!candidaturasBD.Any())
+            if (!turmasBD.Any())
             {
                 return Result<List<Models.TurmaModel>>.FromError("");
             }
             List<Models.TurmaModel> dto = new List<Models.TurmaModel>();
-            foreach (DALDTOs.DTOTurmas c in candidaturasBD)
+            foreach (DALDTOs.DTOTurmas c in turmasBD)
             {
                 // verificar qual organização para esta turma
                 int idOrg = 0;

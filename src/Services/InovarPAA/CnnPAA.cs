@@ -111,7 +111,7 @@ namespace galnevex.API.Services.InovarPAA
                 if (result == null) return new List<StudentActivities>();
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StudentActivities>();
             }
@@ -135,7 +135,7 @@ namespace galnevex.API.Services.InovarPAA
                 if (result == null) return new List<StudentActivities>();
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return new List<StudentActivities>();
             }

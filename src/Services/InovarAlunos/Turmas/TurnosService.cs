@@ -239,8 +239,8 @@ namespace galnevex.API.Services.InovarAlunos.Turmas
 
         private static double GetValorFormulaParaMinutosTempoLectivo(int anoLetivo)
         {
-            var codigoEscola = new InovarServices.GLOBAL_.EscolaService().DaCodigoEscolaMISI((int)InovarMais.Core.Shared.AppItem.PROF).ToString();
-            var valorFormula = new InovarProfissionalDAL.DAL.UtilService().ConstroiValorFormulaParaMinutosTempoLectivo((int)InovarMais.Core.Shared.AppItem.PROF, codigoEscola);
+            var codigoEscola = new InovarServices.GLOBAL_.EscolaService().DaCodigoEscolaMISI(1).ToString();
+            var valorFormula = new InovarProfissionalDAL.DAL.UtilService().ConstroiValorFormulaParaMinutosTempoLectivo(1, codigoEscola);
             // A value configured for the year wins; otherwise years before 2012 use 0.75 and later
             // years use 50.
             if (valorFormula.ContainsKey(anoLetivo))

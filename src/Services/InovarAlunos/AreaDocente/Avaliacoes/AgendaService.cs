@@ -146,19 +146,19 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
         }
         public static Result<List<NamedItem<int>>> GetDisciplinasProfessor(int idProf, int idTurma)
         {
-            List<NamedItem<int>> tSource = new List<NamedItem<int>>();
+            List<NamedItem<int>> disciplinas = new List<NamedItem<int>>();
             // If the professor has no subjects for this class, an empty list is returned as
             // success, not as an error.
-            List<DTODisciplina> dTODisciplinas = new ProfessorService().DaListaDisciplinasProfessor(idProf, idTurma, false);
-            if (!dTODisciplinas.Any())
+            List<DTODisciplina> linhas = new ProfessorService().DaListaDisciplinasProfessor(idProf, idTurma, false);
+            if (!linhas.Any())
             {
-                return Result<List<NamedItem<int>>>.FromOk(tSource);
+                return Result<List<NamedItem<int>>>.FromOk(disciplinas);
             }
             // A subject can appear in several rows. Rows are grouped by subject id, the first
             // row's full name is kept, and the result is sorted by name.
-            tSource = dTODisciplinas.GroupBy((DTODisciplina x) => x.Pk_Disciplina).Select((IGrouping<int, DTODisciplina> x) => new NamedItem<int>(x.Key, x.First().NomeExtenso)).OrderBy((NamedItem<int> x) => x.Name)
+            disciplinas = linhas.GroupBy(x => x.Pk_Disciplina).Select(x => new NamedItem<int>(x.Key, x.First().NomeExtenso)).OrderBy(x => x.Name)
                 .ToList();
-            return Result<List<NamedItem<int>>>.FromOk(tSource);
+            return Result<List<NamedItem<int>>>.FromOk(disciplinas);
         }
 
         public static Result RemoverMarcacao(int id, string user, string ip)

@@ -292,7 +292,7 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
             }
             catch (Exception ex)
             {
-                return galnevex.Services.Responses.Result.FromError(ex.Message.ToString());
+                return galnevex.Services.Responses.Result.FromError(ex.Message);
             }
         }
 

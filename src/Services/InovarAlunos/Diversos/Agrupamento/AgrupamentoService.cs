@@ -27,9 +27,9 @@ namespace galnevex.API.Services.InovarAlunos.Diversos.Agrupamento
         {
             int novas = 0;
             var svcEscola = new InovarServices.GLOBAL_.EscolaService();
-            var t = svcEscola.VerificaEscolaAcores(idEscola);
+            var escolaAcores = svcEscola.VerificaEscolaAcores(idEscola);
 
-            if(t == true)
+            if(escolaAcores == true)
             {
                 novas = new InovarServices.GLOBAL_.EscolaService().SincronizaAgrupamentosAcores
                                                                     (userName, ip);
@@ -273,9 +273,9 @@ namespace galnevex.API.Services.InovarAlunos.Diversos.Agrupamento
             var svcUtil = new InovarServices.GLOBAL_.UtilService();
             // CodigoPostal must not be null here, or this line throws. The first matching postal
             // code is used; if none matches, the id becomes 0, meaning no postal code.
-            var t = svcUtil.ValidaCodigoPostal(escola.CodigoPostal.CodPostal4, escola.CodigoPostal.CodPostal3, escola.CodigoPostal.Localidade);
-            if (t.Count > 0)
-                escola.CodigoPostal.Id_CodigoPostal = (t[0]).ToInt();
+            var codigoPostal = svcUtil.ValidaCodigoPostal(escola.CodigoPostal.CodPostal4, escola.CodigoPostal.CodPostal3, escola.CodigoPostal.Localidade);
+            if (codigoPostal.Count > 0)
+                escola.CodigoPostal.Id_CodigoPostal = codigoPostal[0].ToInt();
             else
                 escola.CodigoPostal.Id_CodigoPostal = 0;
 
@@ -334,7 +334,7 @@ namespace galnevex.API.Services.InovarAlunos.Diversos.Agrupamento
             // are the first 2 and 4 characters of the parish code. For example, "110608" gives
             // district "11" and municipality "1106"; SafeSubstring keeps a shorter code from
             // throwing.
-            var codFreguesia = svcUtil.DaCodFreguesia((escola.Freguesia.ToInt(0) as int?).GetValueOrDefault());
+            var codFreguesia = svcUtil.DaCodFreguesia(escola.Freguesia.ToInt(0));
             string codConcelho = codFreguesia.SafeSubstring(0, 4);
             string codDistrito = codFreguesia.SafeSubstring(0, 2);
             result.Distrito = codDistrito;

@@ -1,6 +1,7 @@
 using galnevex.API.Models.Turmas.AulasPrevistas;
 using galnevex.Services.Responses;
 using System.Web;
+using InovarMais.Core.Shared;
 
 namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
 {
@@ -16,7 +17,7 @@ namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
 
             // The id 2 selects the two-semester layout. Every other class goes to the service
             // based on the three terms.
-            if (!TurmasService.TurmaUsaSemestres(idTurma, 2)) //PERIODOS NI
+            if (!TurmasService.TurmaUsaSemestres(idTurma, (int)AppItem.Regular)) //PERIODOS NI
             {
                 return PrevistasPeriodosService.GetPrevistas(idTurma);
             }
@@ -35,7 +36,7 @@ namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
             {
                 return Result.FromError("");
             }
-            if (!TurmasService.TurmaUsaSemestres(model.IdTurma, 2)) //PERIODOS NI
+            if (!TurmasService.TurmaUsaSemestres(model.IdTurma, (int)AppItem.Regular)) //PERIODOS NI
             {
                 return PrevistasPeriodosService.Save(model, user, ip);
             }
@@ -51,7 +52,7 @@ namespace galnevex.API.Services.InovarAlunos.Turmas.AulasPrevistas
             {
                 return Result<PrevistasTurmaResult>.FromError("");
             }
-            if (!TurmasService.TurmaUsaSemestres(model.IdTurma, 2)) //PERIODOS NI
+            if (!TurmasService.TurmaUsaSemestres(model.IdTurma, (int)AppItem.Regular)) //PERIODOS NI
             {
                 return PrevistasPeriodosService.Calcular(model, user, ip, emMassa);
             }
