@@ -90,22 +90,22 @@ namespace DW.Entities
 
         public bool Negativa(Nota n) => n.Valor.HasValue && n.Valor.Value < (EscalaVinte ? 9.5m : 3m);
 
-        IEnumerable<Nota> Do(PeriodsEnum p) => Notas.Where(n => n.Periodo == p && !string.IsNullOrWhiteSpace(n.Texto));
+        IEnumerable<Nota> NotasDoPeriodo(PeriodsEnum p) => Notas.Where(n => n.Periodo == p && !string.IsNullOrWhiteSpace(n.Texto));
 
-        public bool TenhoNotas(PeriodsEnum p) => Do(p).Any();
+        public bool TenhoNotas(PeriodsEnum p) => NotasDoPeriodo(p).Any();
 
-        public bool TenhoNotasQuantitativas(PeriodsEnum p) => Do(p).Any(n => n.Valor.HasValue);
+        public bool TenhoNotasQuantitativas(PeriodsEnum p) => NotasDoPeriodo(p).Any(n => n.Valor.HasValue);
 
-        public bool ComNegativas(PeriodsEnum p) => Do(p).Any(Negativa);
+        public bool ComNegativas(PeriodsEnum p) => NotasDoPeriodo(p).Any(Negativa);
 
-        public int ContaNegativasAluno(PeriodsEnum p) => Do(p).Count(Negativa);
+        public int ContaNegativasAluno(PeriodsEnum p) => NotasDoPeriodo(p).Count(Negativa);
 
-        public bool NegativeRate(string disciplina, PeriodsEnum p) => Do(p).Any(n => n.Disciplina == disciplina && Negativa(n));
+        public bool NegativeRate(string disciplina, PeriodsEnum p) => NotasDoPeriodo(p).Any(n => n.Disciplina == disciplina && Negativa(n));
 
         /// <summary>The average of the numeric grades of the moment; 0 when there is none.</summary>
         public double MediaAluno(PeriodsEnum p)
         {
-            var valores = Do(p).Where(n => n.Valor.HasValue).Select(n => (double)n.Valor.Value).ToList();
+            var valores = NotasDoPeriodo(p).Where(n => n.Valor.HasValue).Select(n => (double)n.Valor.Value).ToList();
             return valores.Any() ? valores.Average() : 0;
         }
     }
