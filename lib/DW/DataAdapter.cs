@@ -117,7 +117,7 @@ namespace DW
                 {
                     var classificadas = g.Where(r => r["nota_positiva"] is bool).ToList();
                     var notas = g.Where(r => r["nota"] != null).Select(r => Convert.ToDecimal(r["nota"])).ToList();
-                    var f = faltas.Where(r => r[dimensao]?.ToString() == g.Key.Item1 && r["periodo"]?.ToString() == g.Key.Item2).ToList();
+                    var faltasGrupo = faltas.Where(r => r[dimensao]?.ToString() == g.Key.Item1 && r["periodo"]?.ToString() == g.Key.Item2).ToList();
                     var alunos = g.Select(r => r["aluno_id"]).Distinct().Count();
                     var negativas = classificadas.Count(r => !(bool)r["nota_positiva"]);
                     linhas.Add(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
@@ -131,8 +131,8 @@ namespace DW
                         ["taxa_sucesso"] = classificadas.Any() ? Math.Round((classificadas.Count - negativas) * 100m / classificadas.Count, 1) : (decimal?)null,
                         ["taxa_negativas"] = classificadas.Any() ? Math.Round(negativas * 100m / classificadas.Count, 1) : (decimal?)null,
                         ["media_notas"] = notas.Any() ? Math.Round(notas.Average(), 2) : (decimal?)null,
-                        ["media_faltas_just"] = alunos == 0 ? 0 : Math.Round((decimal)f.Sum(r => (int)r["justificadas"]) / alunos, 2),
-                        ["media_faltas_injust"] = alunos == 0 ? 0 : Math.Round((decimal)f.Sum(r => (int)r["injustificadas"]) / alunos, 2),
+                        ["media_faltas_just"] = alunos == 0 ? 0 : Math.Round((decimal)faltasGrupo.Sum(r => (int)r["justificadas"]) / alunos, 2),
+                        ["media_faltas_injust"] = alunos == 0 ? 0 : Math.Round((decimal)faltasGrupo.Sum(r => (int)r["injustificadas"]) / alunos, 2),
                         ["ano_letivo"] = ano
                     });
                 }

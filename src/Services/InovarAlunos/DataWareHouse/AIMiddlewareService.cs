@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using SchoolLlmLib;
 using System;
 using System.Configuration;
-using System.Diagnostics;
 using System.Threading.Tasks;
 
 namespace galnevex.API.Services.InovarAlunos.DataWareHouse
@@ -59,7 +58,6 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             if (string.IsNullOrWhiteSpace(apiToken))
                 throw new InvalidOperationException("Não foi possível obter o token de acesso do utilizador para o AI Middleware.");
 
-            var sw = Stopwatch.StartNew();
             // The organisation is detected from the current warehouse only; whAnterior is used for
             // the prompt and the agent loop.
             var org = SchoolHelpers.DetectarOrganizacao(wh);
@@ -73,9 +71,6 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                 wh, whAnterior,
                 messagesArray, request.Mensagem,
                 _baseUrl, apiToken, _modelId);
-
-            // The elapsed time is measured but not returned or logged here.
-            sw.Stop();
 
             return resposta;
         }

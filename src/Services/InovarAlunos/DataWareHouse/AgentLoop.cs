@@ -1,6 +1,7 @@
 using DW;
 using DW.Chat;
 using galnevex.API.Services.InovarAlunos.DataWareHouse.Generic;
+using galnevex.API.Services.InovarAlunos.DataWareHouse.Tools;
 using InovarDal.DataAcessFactorys;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -73,7 +74,6 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             string previousIterationSignature = null;
             int consecutiveRepeats = 0;
 
-            var swTotal = System.Diagnostics.Stopwatch.StartNew();
             int completedIter = 0;
 
             // Modelo usado na última resposta e tokens acumulados em todas as iterações.
@@ -157,11 +157,11 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                     var currentIterationSignature = string.Join("|", toolCalls.Select(tc =>
                     {
                         var name = tc["function"]?["name"]?.ToString() ?? "";
-                        var ArgsStr = tc["function"]?["arguments"]?.ToString() ?? "{}";
+                        var argsStr = tc["function"]?["arguments"]?.ToString() ?? "{}";
                         // Arguments that are not a JSON object stay as the raw string and are
                         // compared verbatim.
-                        try { ArgsStr = JObject.Parse(ArgsStr).ToString(Formatting.None); } catch { }
-                        return name + ":" + ArgsStr;
+                        try { argsStr = JObject.Parse(argsStr).ToString(Formatting.None); } catch { }
+                        return name + ":" + argsStr;
                     }).OrderBy(s => s));
 
                     // The signature parts are sorted, so the same calls in a different order still
@@ -238,9 +238,9 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
 
                         // ── __DIRETO__: resposta direta da tool ─────────────
                         // O marcador __DIRETO__: é detetado e deserializado para ChatResponse.
-                        if (execResult.result != null && execResult.result.StartsWith("__DIRETO__:"))
+                        if (execResult.result != null && execResult.result.StartsWith(DwTool.DirectPrefix))
                         {
-                            try { directResponse = JsonConvert.DeserializeObject<ChatResponse>(execResult.result.Substring("__DIRETO__:".Length)); }
+                            try { directResponse = JsonConvert.DeserializeObject<ChatResponse>(execResult.result.Substring(DwTool.DirectPrefix.Length)); }
                             catch { }
                             // Stops at the first direct response, and the turn returns right
                             // after. Later results are therefore neither recorded nor sent. If
@@ -315,7 +315,6 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                     var semanticWarnings = SemanticGuardEngine.Check(allToolExecutions, resposta);
                     if (semanticWarnings.Any()) resposta.Avisos.AddRange(semanticWarnings);
 
-                    swTotal.Stop();
                     return ComConsumo(resposta, tokensPrompt, tokensResposta, completedIter);
                 }
             }

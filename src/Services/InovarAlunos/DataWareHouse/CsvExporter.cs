@@ -70,7 +70,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
 
         private static byte[] GerarCsvNegativas(WareHouse wh, PeriodsEnum periodo)
         {
-            var tDict = SchoolHelpers.TDict(wh.Turmas ?? new List<Classe>());
+            var nomesTurmas = SchoolHelpers.NomesTurmas(wh.Turmas ?? new List<Classe>());
             var sb    = new StringBuilder();
             sb.AppendLine("Turma;Número;Nome;Género;Nº Negativas");
             // Pupils with no enrolment are left out, since the sort key and the class lookup both
@@ -81,7 +81,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                 .ThenBy(s => s.Nome))
             {
                 sb.AppendLine(
-                    $"{SchoolHelpers.TurmaAluno(a, tDict)};{a.Number};{a.Nome};" +
+                    $"{SchoolHelpers.TurmaAluno(a, nomesTurmas)};{a.Number};{a.Nome};" +
                     $"{(a.Sexo == GenderEnum.Male ? "M" : "F")};" +
                     $"{a.ContaNegativasAluno(periodo)}");
             }
@@ -90,7 +90,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
 
         private static byte[] GerarCsvMedias(WareHouse wh, PeriodsEnum periodo)
         {
-            var tDict = SchoolHelpers.TDict(wh.Turmas ?? new List<Classe>());
+            var nomesTurmas = SchoolHelpers.NomesTurmas(wh.Turmas ?? new List<Classe>());
             var sb    = new StringBuilder();
             sb.AppendLine("Turma;Número;Nome;Género;Média");
             foreach (var a in (wh.Students ?? new List<Student>())
@@ -99,7 +99,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                 .ThenBy(s => s.Nome))
             {
                 sb.AppendLine(
-                    $"{SchoolHelpers.TurmaAluno(a, tDict)};{a.Number};{a.Nome};" +
+                    $"{SchoolHelpers.TurmaAluno(a, nomesTurmas)};{a.Number};{a.Nome};" +
                     $"{(a.Sexo == GenderEnum.Male ? "M" : "F")};" +
                     $"{a.MediaAluno(periodo):F2}");
             }
@@ -116,12 +116,12 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             {
                 // A pupil with no enrolment never matches any class, so such pupils are counted in
                 // no row.
-                var aEl  = students.Where(s => s.Matricula?.IDClasse == t.ID).ToList();
-                var ava  = aEl.Count(s => s.TenhoNotas(periodo));
-                var negs = aEl.Count(s => s.ComNegativas(periodo));
+                var alunosTurma = students.Where(s => s.Matricula?.IDClasse == t.ID).ToList();
+                var ava  = alunosTurma.Count(s => s.TenhoNotas(periodo));
+                var negs = alunosTurma.Count(s => s.ComNegativas(periodo));
                 sb.AppendLine(
                     $"{SchoolHelpers.NomeTurmaComAno(t)};{t.Escola};" +
-                    $"{aEl.Count};{ava};{negs};" +
+                    $"{alunosTurma.Count};{ava};{negs};" +
                     $"{(ava > 0 ? (negs * 100d / ava).ToString("F1") : "0,0")}");
             }
             return CsvBytes(sb);
@@ -129,7 +129,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
 
         private static byte[] GerarCsvGeral(WareHouse wh)
         {
-            var tDict = SchoolHelpers.TDict(wh.Turmas ?? new List<Classe>());
+            var nomesTurmas = SchoolHelpers.NomesTurmas(wh.Turmas ?? new List<Classe>());
             var sb    = new StringBuilder();
             sb.AppendLine("Turma;Número;Nome;Género;Ano de Escolaridade");
             foreach (var a in (wh.Students ?? new List<Student>())
@@ -138,7 +138,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                 .ThenBy(s => s.Nome))
             {
                 sb.AppendLine(
-                    $"{SchoolHelpers.TurmaAluno(a, tDict)};{a.Number};{a.Nome};" +
+                    $"{SchoolHelpers.TurmaAluno(a, nomesTurmas)};{a.Number};{a.Nome};" +
                     $"{(a.Sexo == GenderEnum.Male ? "M" : "F")};{a.Matricula.Level.NomeLongo}");
             }
             return CsvBytes(sb);

@@ -141,11 +141,8 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             var avaliadosData = new List<double>();
             var negativosData = new List<double>();
 
-            foreach (var p in Periodos)
+            foreach (var periodo in Periodos)
             {
-                // Each period is copied into a local before the lambdas capture it, so every Count
-                // uses the period of the current iteration.
-                var periodo = p;
                 int avaliados = alunos.Count(s => s.TenhoNotas(periodo));
                 // Periods in which no student was graded are left out entirely. This keeps the
                 // labels and both datasets at the same length and in the same order.
@@ -205,12 +202,11 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             var periodosPct = new List<double>();
             foreach (var p in Periodos)
             {
-                var periodoTmp = p;
-                int totalPeriodo = alunos.Count(s => s.TenhoNotas(periodoTmp));
+                int totalPeriodo = alunos.Count(s => s.TenhoNotas(p));
                 // Skipping periods with no grades also keeps the division below from dividing by
                 // zero.
                 if (totalPeriodo == 0) continue;
-                int comNeg = alunos.Count(s => s.ComNegativas(periodoTmp));
+                int comNeg = alunos.Count(s => s.ComNegativas(p));
                 periodosLabels.Add(NomePeriodo(p));
                 // Each percentage is taken over the students graded in that period, not over all
                 // students. For example, 18 students with negatives out of 120 graded gives 15.0.
@@ -456,9 +452,8 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             // Evolução da média global por período (linha)
             var mediaLabels = new List<string>();
             var mediaValues = new List<double>();
-            foreach (var p in Periodos)
+            foreach (var periodoMedia in Periodos)
             {
-                var periodoMedia = p;
                 var alunosPeriodo = alunos.Where(s => s.TenhoNotasQuantitativas(periodoMedia)).ToList();
                 // A period with no quantitative grades is skipped, so no Average is taken over an
                 // empty list.
@@ -618,9 +613,8 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                 GeradoEm = DateTime.Now,
             };
 
-            foreach (var p in Periodos)
+            foreach (var periodo in Periodos)
             {
-                var periodo = p;
                 // Each period is ranked on its own, over the students graded in that period. A
                 // period with no graded students adds no section.
                 var alunosAvaliados = alunos.Where(s => s.TenhoNotas(periodo)).ToList();

@@ -127,9 +127,9 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
                     }
                 }
 
-                JToken scorecedToken = responseJson["dadosScorecard"];
-                if (scorecedToken != null && scorecedToken.Type != JTokenType.Null)
-                    resultado.DadosScorecard = ParseScorecard(scorecedToken as JObject);
+                JToken scorecardToken = responseJson["dadosScorecard"];
+                if (scorecardToken != null && scorecardToken.Type != JTokenType.Null)
+                    resultado.DadosScorecard = ParseScorecard(scorecardToken as JObject);
 
                 JToken relatorioToken = responseJson["dadosRelatorio"];
                 if (relatorioToken != null && relatorioToken.Type != JTokenType.Null)

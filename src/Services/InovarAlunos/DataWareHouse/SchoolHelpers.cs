@@ -129,17 +129,17 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             }
         }
 
-        internal static Dictionary<string, string> TDict(IEnumerable<Classe> turmas)
+        internal static Dictionary<string, string> NomesTurmas(IEnumerable<Classe> turmas)
         {
             // Grouping by ID keeps the first class per ID, so duplicates do not make ToDictionary
             // throw.
             return turmas.GroupBy(t => t.ID).ToDictionary(g => g.Key, g => NomeTurmaComAno(g.First()));
         }
 
-        internal static string TurmaAluno(Student s, Dictionary<string, string> tDict)
+        internal static string TurmaAluno(Student s, Dictionary<string, string> nomesTurmas)
         {
-            if (s.Matricula != null && tDict.TryGetValue(s.Matricula.IDClasse, out var key))
-                return key;
+            if (s.Matricula != null && nomesTurmas.TryGetValue(s.Matricula.IDClasse, out var nome))
+                return nome;
             return "";
         }
 
@@ -154,10 +154,10 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
         internal static string NormalizarNumeroAluno(string n)
         {
             if (string.IsNullOrWhiteSpace(n)) return "";
-            var otherStr = n.Trim();
+            var texto = n.Trim();
             // Numeric values lose leading zeros and surrounding spaces, so "007" becomes "7";
             // other text is only trimmed and upper-cased.
-            if (!long.TryParse(otherStr, out var num)) return otherStr.ToUpperInvariant();
+            if (!long.TryParse(texto, out var num)) return texto.ToUpperInvariant();
             return num.ToString();
         }
 

@@ -39,35 +39,35 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
         /// </summary>
         internal static List<string> Check(List<ToolExecutionInfo> toolExecutions, ChatResponse response)
         {
-            List<string> list = new List<string>();
+            List<string> warnings = new List<string>();
             if (toolExecutions == null || toolExecutions.Count == 0 || response == null)
             {
-                return list;
+                return warnings;
             }
-            ToolExecutionInfo toolExecutionInfo = toolExecutions.LastOrDefault((ToolExecutionInfo t) => !string.IsNullOrWhiteSpace(t.ToolName));
-            if (toolExecutionInfo == null)
+            ToolExecutionInfo lastExecution = toolExecutions.LastOrDefault(t => !string.IsNullOrWhiteSpace(t.ToolName));
+            if (lastExecution == null)
             {
-                return list;
+                return warnings;
             }
-            if (string.Equals(toolExecutionInfo.ToolName, "search_entity", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(lastExecution.ToolName, "search_entity", StringComparison.OrdinalIgnoreCase))
             {
-                list.AddRange(CheckDisambiguationNeeded(toolExecutionInfo, response));
+                warnings.AddRange(CheckDisambiguationNeeded(lastExecution, response));
             }
             // Drops blank warnings and case-insensitive duplicates.
-            return list.Where((string w) => !string.IsNullOrWhiteSpace(w)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            return warnings.Where(w => !string.IsNullOrWhiteSpace(w)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         private static IEnumerable<string> CheckDisambiguationNeeded(ToolExecutionInfo execution, ChatResponse response)
         {
-            JObject jObject = TryParseObject(execution.RawResult);
+            JObject result = TryParseObject(execution.RawResult);
             // Unparseable or missing fields count as zero matches and no disambiguation flag.
-            int num = ((jObject?["total_matches"]?.ToObject<int?>()) ?? 0);
-            int num2 = ((jObject?["needs_disambiguation"]?.ToObject<bool?>() == true) ? 1 : 0);
+            int totalMatches = result?["total_matches"]?.ToObject<int?>() ?? 0;
+            bool needsDisambiguation = result?["needs_disambiguation"]?.ToObject<bool?>() == true;
             // Warns when either the flag is set or more than one match came back, unless the
             // answer already looks like a clarification.
-            if ((num2 != 0 || num > 1) && !LooksLikeClarification(response))
+            if ((needsDisambiguation || totalMatches > 1) && !LooksLikeClarification(response))
             {
-                return new string[1] { "Aviso de coerência: a pesquisa de identificação devolveu vários resultados, mas a resposta final não parece pedir clarificação ao utilizador." };
+                return new[] { "Aviso de coerência: a pesquisa de identificação devolveu vários resultados, mas a resposta final não parece pedir clarificação ao utilizador." };
             }
             return Enumerable.Empty<string>();
         }
@@ -106,7 +106,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             {
                 return false;
             }
-            return response.Sugestoes.Any((string s) => s != null && (s.IndexOf("nº", StringComparison.OrdinalIgnoreCase) >= 0 || s.IndexOf("n.º", StringComparison.OrdinalIgnoreCase) >= 0 || s.IndexOf("número", StringComparison.OrdinalIgnoreCase) >= 0));
+            return response.Sugestoes.Any(s => s != null && (s.IndexOf("nº", StringComparison.OrdinalIgnoreCase) >= 0 || s.IndexOf("n.º", StringComparison.OrdinalIgnoreCase) >= 0 || s.IndexOf("número", StringComparison.OrdinalIgnoreCase) >= 0));
         }
 
         private static bool ContainsAny(string text, IEnumerable<string> terms)
@@ -115,7 +115,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
             {
                 return false;
             }
-            return terms.Any((string t) => text.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0);
+            return terms.Any(t => text.IndexOf(t, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         /// <summary>
@@ -124,62 +124,62 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse
         /// </summary>
         private static string GetResponseSurfaceText(ChatResponse response)
         {
-            List<string> list = new List<string>();
+            List<string> texts = new List<string>();
             if (response == null)
             {
                 return string.Empty;
             }
             if (!string.IsNullOrWhiteSpace(response.TextoResposta))
             {
-                list.Add(response.TextoResposta);
+                texts.Add(response.TextoResposta);
             }
             if (!string.IsNullOrWhiteSpace(response.Erro))
             {
-                list.Add(response.Erro);
+                texts.Add(response.Erro);
             }
             if (response.Sugestoes != null)
             {
-                list.AddRange(response.Sugestoes.Where((string v) => !string.IsNullOrWhiteSpace(v)));
+                texts.AddRange(response.Sugestoes.Where(v => !string.IsNullOrWhiteSpace(v)));
             }
             if (response.DadosTabela != null)
             {
                 if (!string.IsNullOrWhiteSpace(response.DadosTabela.Titulo))
                 {
-                    list.Add(response.DadosTabela.Titulo);
+                    texts.Add(response.DadosTabela.Titulo);
                 }
                 if (response.DadosTabela.Colunas != null)
                 {
-                    list.AddRange(response.DadosTabela.Colunas.SelectMany((ChatTabelaColuna c) => new[] { c.Nome, c.Chave }).Where((string v) => !string.IsNullOrWhiteSpace(v)));
+                    texts.AddRange(response.DadosTabela.Colunas.SelectMany(c => new[] { c.Nome, c.Chave }).Where(v => !string.IsNullOrWhiteSpace(v)));
                 }
             }
             if (response.DadosGrafico != null)
             {
                 if (!string.IsNullOrWhiteSpace(response.DadosGrafico.Titulo))
                 {
-                    list.Add(response.DadosGrafico.Titulo);
+                    texts.Add(response.DadosGrafico.Titulo);
                 }
                 if (response.DadosGrafico.Labels != null)
                 {
-                    list.AddRange(response.DadosGrafico.Labels.Where((string v) => !string.IsNullOrWhiteSpace(v)));
+                    texts.AddRange(response.DadosGrafico.Labels.Where(v => !string.IsNullOrWhiteSpace(v)));
                 }
                 if (response.DadosGrafico.Datasets != null)
                 {
-                    list.AddRange(response.DadosGrafico.Datasets.Select((ChatGraficoDataset d) => d.Nome).Where((string v) => !string.IsNullOrWhiteSpace(v)));
+                    texts.AddRange(response.DadosGrafico.Datasets.Select(d => d.Nome).Where(v => !string.IsNullOrWhiteSpace(v)));
                 }
             }
             if (response.DadosScorecard != null)
             {
                 if (!string.IsNullOrWhiteSpace(response.DadosScorecard.Titulo))
                 {
-                    list.Add(response.DadosScorecard.Titulo);
+                    texts.Add(response.DadosScorecard.Titulo);
                 }
                 if (response.DadosScorecard.Kpis != null)
                 {
-                    list.AddRange(response.DadosScorecard.Kpis.Select((ChatScorecardKpi k) => k.Label).Where((string v) => !string.IsNullOrWhiteSpace(v)));
+                    texts.AddRange(response.DadosScorecard.Kpis.Select(k => k.Label).Where(v => !string.IsNullOrWhiteSpace(v)));
                 }
             }
             // The separator keeps adjacent fragments from forming a phrase that neither contains.
-            return string.Join(" | ", list);
+            return string.Join(" | ", texts);
         }
 
         /// <summary>

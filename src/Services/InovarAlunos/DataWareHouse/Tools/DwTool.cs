@@ -13,7 +13,7 @@ namespace galnevex.API.Services.InovarAlunos.DataWareHouse.Tools
 
         public abstract JObject GetDefinition();
 
-        public abstract string Execute(WareHouse wh, WareHouse whAnterior, JObject a, TipoOrganizacao org);
+        public abstract string Execute(WareHouse wh, WareHouse whAnterior, JObject args, TipoOrganizacao org);
 
         public string Name
         {
