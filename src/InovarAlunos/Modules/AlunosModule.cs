@@ -103,9 +103,9 @@ namespace galnevex.API.InovarAlunos.Modules
 
         private Negotiator PodeEscolherProcesso()
         {
-            bool PodeEditarProcesso = new InovarServices.ConfigInovarAlunosManager(AppItem.IdentUnicoNacional).PodeEditarNumeroProcessoNovoAluno();
+            bool podeEditarProcesso = new InovarServices.ConfigInovarAlunosManager(AppItem.IdentUnicoNacional).PodeEditarNumeroProcessoNovoAluno();
 
-            return this.Negotiate.SuccessWithModelAsJson(Result<bool>.FromOk(PodeEditarProcesso));
+            return this.Negotiate.SuccessWithModelAsJson(Result<bool>.FromOk(podeEditarProcesso));
         }
     }
 }

@@ -679,8 +679,8 @@ namespace galnevex.API.Services.InovarAlunos
 
         private static Relatorios.Alunos.RelatorioOficioAlunos.ODS PreparaOficio(Oficio oficio)
         {
-            var EscolaSvc = new EscolaService();
-            var escola = EscolaSvc.TryGetDadosEscola(1);
+            var escolaSvc = new EscolaService();
+            var escola = escolaSvc.TryGetDadosEscola(1);
 
 
             var imgSvc = new ImagensService();
