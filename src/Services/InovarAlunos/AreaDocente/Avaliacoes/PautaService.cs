@@ -107,7 +107,7 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
 
             var idAno = (new TurmaServiceNovoLayout()).DaPKAnoTurma(idTurma);
 
-            var AvHelper = new AvaliacoesHelper(new TurmaServiceNovoLayout().DaIDNivelEnsinoTurma(idTurma), idTurma);
+            var avHelper = new AvaliacoesHelper(new TurmaServiceNovoLayout().DaIDNivelEnsinoTurma(idTurma), idTurma);
 
             var models = new List<PautaAlunoAvaliacao>();
             // Every student gets one entry per class subject, in the order of discipScores. A
@@ -119,17 +119,16 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
                 foreach (var discip in discipScores)
                 {
                     var scModel = new PautaDisciplina();
-                    var thisDiscip = discip;
                     // A subject is matched on both offer id and group id. The same offer in two
                     // groups is treated as two different subjects.
-                    var discpScore = als.Disciplinas.Find(x => x.Disciplina.ID == thisDiscip.ID && x.Disciplina.IDGrupo == thisDiscip.IDGrupo);
+                    var discpScore = als.Disciplinas.Find(x => x.Disciplina.ID == discip.ID && x.Disciplina.IDGrupo == discip.IDGrupo);
 
-                    scModel.IdOfertaCurricular = thisDiscip.ID;
+                    scModel.IdOfertaCurricular = discip.ID;
                     scModel.IdAluno = als.IDAluno;
-                    scModel.NomeDisciplina = thisDiscip.Nome;
-                    scModel.IdMatrizCurricular = thisDiscip.IDMatrizCurricular;
-                    scModel.IdGrupo = thisDiscip.IDGrupo;
-                    scModel.IdTipo = thisDiscip.IDTipo;
+                    scModel.NomeDisciplina = discip.Nome;
+                    scModel.IdMatrizCurricular = discip.IDMatrizCurricular;
+                    scModel.IdGrupo = discip.IDGrupo;
+                    scModel.IdTipo = discip.IDTipo;
 
                     if (discpScore != null)
                     {
@@ -182,7 +181,7 @@ namespace galnevex.API.Services.InovarAlunos.AreaDocente.Avaliacoes
                                 continue;
                             }
 
-                            var scoresSimplePossibleCount = AvHelper.GetScores(
+                            var scoresSimplePossibleCount = avHelper.GetScores(
                                 alModel.NEE,
                                 alModel.PIEF,
                                 alModel.CurriculoAlternativo,
