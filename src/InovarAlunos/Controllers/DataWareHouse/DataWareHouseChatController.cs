@@ -250,7 +250,7 @@ namespace galnevex.API.InovarAlunos.Controllers.DataWareHouse
         {
             // At most top entries, newest first; a zero or negative top yields an empty list.
             var logs = InovarDal.DataAcessFactorys.LogPermanenteFactory
-                .GetAll("DW_AI_LOOP_DETECTADO")
+                .GetAll(AgentLoop.LoopDiagnosticsLogType)
                 .OrderByDescending(l => l.CreatedOn)
                 .Take(top)
                 .Select(l => new
