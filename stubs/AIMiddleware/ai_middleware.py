@@ -19,7 +19,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 subkeys = {}
 
 
-def primeiro_turno(mensagem, tools):
+def primeiro_turno(mensagem):
     m = mensagem.lower()
     literal = re.match(r"\s*(query_data|search_entity)\s+(.+)", mensagem, re.S)
     if literal:
@@ -91,7 +91,7 @@ class Handler(BaseHTTPRequestHandler):
             if ultima.get("role") == "tool":
                 conteudo = json.dumps(ultimo_turno(ultima.get("content") or ""), ensure_ascii=False)
                 return self.responde(200, dict(uso, finishReason="stop", content=conteudo, completionTokens=len(conteudo) // 4))
-            nome, args = primeiro_turno(str(ultima.get("content", "")), tools)
+            nome, args = primeiro_turno(str(ultima.get("content", "")))
             if nome not in tools:
                 return self.responde(200, dict(uso, finishReason="stop", completionTokens=1,
                                                content=json.dumps({"tipo": "Erro", "erro": "Ferramenta %s não disponível." % nome})))

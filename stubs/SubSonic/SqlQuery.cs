@@ -22,7 +22,7 @@ namespace SubSonic
         }
     }
 
-    public partial class SqlQuery
+    public class SqlQuery
     {
         readonly Func<IDbConnection> open;
         readonly string[] columns;
@@ -84,10 +84,7 @@ namespace SubSonic
                 return db.ExecuteScalar<T>(Sql(), parameters);
             }
         }
-    }
 
-    public partial class SqlQuery
-    {
         public List<T> ExecuteTypedList<T>()
         {
             using (var db = open())
