@@ -4,8 +4,6 @@ using galnevex.Services.Models;
 using galnevex.Services.Responses;
 using InovarDal;
 using InovarServices.EnsinoBasico;
-using Newtonsoft.Json;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -3,12 +3,7 @@ using galnevex.Integrations.AGSE.Models;
 using galnevex.Services.Models;
 using galnevex.Services.Responses;
 using InovarDal;
-using InovarServices.EnsinoBasico;
-using Newtonsoft.Json;
-using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Globalization;
 using System.Linq;
 
 namespace galnevex.Integrations.AGSE

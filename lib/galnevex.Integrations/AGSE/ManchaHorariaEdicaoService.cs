@@ -4,10 +4,7 @@ using galnevex.Services.Models;
 using galnevex.Services.Responses;
 using InovarDal;
 using InovarServices.EnsinoBasico;
-using Newtonsoft.Json;
 using System;
-using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.Linq;
 
