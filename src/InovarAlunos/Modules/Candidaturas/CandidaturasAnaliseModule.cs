@@ -1,7 +1,6 @@
 using galnevex.API.Common;
 using galnevex.API.Extensions;
 using galnevex.Services.Candidaturas.Services;
-using Nancy;
 using System;
 
 namespace galnevex.API.InovarAlunos.Modules.Candidaturas

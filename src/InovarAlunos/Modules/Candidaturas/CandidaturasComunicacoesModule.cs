@@ -1,10 +1,8 @@
 using galnevex.API.Common;
 using galnevex.API.Extensions;
 using galnevex.API.InovarAlunos.Security;
-using galnevex.Services.Candidaturas.Entities;
 using galnevex.Services.Candidaturas.Models;
 using galnevex.Services.Candidaturas.Services;
-using Nancy;
 using Nancy.ModelBinding;
 using System;
 
